@@ -1,0 +1,8 @@
+using Microsoft.Maui.Controls;
+
+namespace Congregation.App
+{
+    public partial class CongregationsAndSpeakersPage : ContentPage
+    {
+    }
+}

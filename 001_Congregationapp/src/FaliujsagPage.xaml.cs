@@ -1,0 +1,5 @@
+namespace Congregation.App;
+
+public partial class FaliujsagPage : ContentPage
+{
+}

@@ -1,0 +1,7 @@
+using Microsoft.Maui.Controls;
+
+namespace Congregation.App;
+
+public partial class GyulekezetiEsemenyekPage : ContentPage
+{
+}

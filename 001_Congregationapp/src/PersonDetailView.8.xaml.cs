@@ -1,0 +1,20 @@
+using Congregation.Application.Errors;
+using Congregation.Application;
+using Congregation.Core;
+
+namespace Congregation.App;
+
+public partial class PersonDetailView : ContentView
+{
+    /// <summary>
+    /// Anyone is the enum's zero value, so an unset eligibility means no limit.
+    /// </summary>
+    private enum DutyEligibility
+    {
+        Anyone,
+        ElderOrServant,
+        ElderOnly,
+        BaptizedMale,
+        Male,
+    }
+}

@@ -1,0 +1,11 @@
+using System.Net.Http;
+using System.Web;
+using Congregation.App.Services.Authentication;
+using Microsoft.Maui.Controls;
+
+namespace Congregation.App
+{
+    public partial class PublicTalkSelectionPage : ContentPage
+    {
+    }
+}

@@ -1,0 +1,37 @@
+namespace Congregation.FieldService;
+
+public static class MauiProgram
+{
+    public static MauiApp CreateMauiApp()
+    {
+        var builder = MauiApp.CreateBuilder();
+        builder
+            .UseMauiApp<App>()
+            .ConfigureFonts(fonts => { fonts.AddFont("MaterialIcons-Regular.ttf", "MaterialIcons"); })
+            .ConfigureMauiHandlers(handlers =>
+            {
+#if IOS || MACCATALYST
+                            Microsoft.Maui.Handlers.DatePickerHandler.Mapper.AppendToMapping(
+                            nameof(Microsoft.Maui.IDatePicker.Height),
+                            (handler, view) =>
+                            {
+                                var picker = handler.PlatformView as UIKit.UIDatePicker;
+                                if (picker is not null)
+                                    picker.ContentMode = UIKit.UIViewContentMode.Center;
+                            });
+#endif
+            });
+
+        builder.Services.AddSingleton<Congregation.Core.Storage.IAppPreferences, Congregation.FieldService.Storage.MobileAppPreferences>();
+        builder.Services.AddSingleton<Congregation.FieldService.Storage.ISettingsService, Congregation.FieldService.Storage.MobileSettingsService>();
+        builder.Services.AddSingleton<Congregation.FieldService.Services.IShareService, Congregation.FieldService.Services.MobileShareService>();
+        builder.Services.AddSingleton<Congregation.FieldService.Storage.SchemaManager>();
+        builder.Services.AddSingleton<Congregation.FieldService.Storage.AppSettings>();
+        builder.Services.AddSingleton<UpdateChecker>();
+        builder.Services.AddSingleton<Congregation.FieldService.Printing.IHtmlPrinter, Congregation.FieldService.MacHtmlPrinter>();
+
+        var app = builder.Build();
+
+        return app;
+    }
+}

@@ -1,0 +1,15 @@
+namespace Congregation.Core.Entities;
+
+/// <summary>
+/// Special events that can affect the regular schedule.
+/// </summary>
+public enum CongregationEventType
+{
+    Other,
+    CircuitAssembly,
+    RegionalConvention,
+    Memorial,
+    CircuitOverseerVisit,
+    SpecialMeeting,
+    SpecialCampaign,
+}

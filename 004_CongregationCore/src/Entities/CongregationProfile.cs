@@ -1,0 +1,84 @@
+using System;
+using static System.DateTimeOffset;
+
+namespace Congregation.Core.Entities
+{
+    /// <summary>
+    /// Congregation's profile entity
+    /// </summary>
+    public sealed class CongregationProfile
+    {
+        private readonly Guid id;
+        private readonly string code;
+        private string name;
+        private string number;
+        private string language;
+        private string country;
+        private string kingdomHallAddress;
+        private string latitude;
+        private string longitude;
+        private string meetingSoftware;
+        private string meetingPhone;
+        private string meetingLink;
+        private string meetingId;
+        private string meetingPassword;
+        private string districtName;
+        private string circuitOverseerName;
+        private string circuitOverseerWifeName;
+        private string circuitOverseerPhone;
+        private string circuitOverseerEmail;
+        private bool requireAssignmentConfirmations;
+        private DateTimeOffset updatedAt;
+        private Guid updatedBy;
+
+        /// <summary>
+        /// Id and Code are set once at creation; the remaining fields are write-only properties
+        /// that may be replaced at any time.
+        /// </summary>
+        public required Guid Id { get => id; init => id = value; }
+        public required string Code { get => code; init => code = value; }
+
+        /// <summary>
+        /// These string properties are non-nullable in declaration, but no setter checks its input,
+        /// so whatever a caller passes is stored as is.
+        /// </summary>
+        public string Name { set => name = value; }
+        public string Number { set => number = value; }
+        public string Language { set => language = value; }
+        public string Country { set => country = value; }
+        public string KingdomHallAddress { set => kingdomHallAddress = value; }
+
+        /// <summary>
+        /// Coordinates are held as strings, so no numeric range checking happens here.
+        /// </summary>
+        public string Latitude { set => latitude = value; }
+        public string Longitude { set => longitude = value; }
+
+        public string MeetingSoftware { set => meetingSoftware = value; }
+        public string MeetingPhone { set => meetingPhone = value; }
+        public string MeetingLink { set => meetingLink = value; }
+        public string MeetingId { set => meetingId = value; }
+        /// <summary>
+        /// Stored exactly as supplied; nothing in this entity transforms the value.
+        /// </summary>
+        public string MeetingPassword { set => meetingPassword = value; }
+
+        public string DistrictName { set => districtName = value; }
+        public string CircuitOverseerName { set => circuitOverseerName = value; }
+        public string CircuitOverseerWifeName { set => circuitOverseerWifeName = value; }
+        public string CircuitOverseerPhone { set => circuitOverseerPhone = value; }
+        public string CircuitOverseerEmail { set => circuitOverseerEmail = value; }
+
+        /// <summary>
+        /// Defaults to false when never set.
+        /// </summary>
+        public bool RequireAssignmentConfirmations { set => requireAssignmentConfirmations = value; }
+
+        /// <summary>
+        /// UpdatedAt and UpdatedBy are required so every instance carries who last changed it and
+        /// when.
+        /// </summary>
+        public required DateTimeOffset UpdatedAt { set => updatedAt = value; }
+        public required Guid UpdatedBy { set => updatedBy = value; }
+    }
+}

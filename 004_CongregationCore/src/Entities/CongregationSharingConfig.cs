@@ -1,0 +1,40 @@
+using System;
+
+namespace Congregation.Core.Entities
+{
+    /// <summary>
+    /// Per-congregation sync and encryption configuration.
+    /// </summary>
+    public sealed class CongregationSharingConfig
+    {
+        private readonly Guid id;
+        private string region;
+        private bool sharingEnabled;
+        private byte[] encryptionSalt;
+        private byte[] authSalt;
+        private int keyDerivationParametersVersion;
+        private byte syncEnvelopeFormatVersion;
+
+        /// <summary>
+        /// The backing field is named id but holds the congregation's Guid.
+        /// </summary>
+        public required Guid CongregationId { get => id; init => id = value; }
+        /// <summary>
+        /// Region is required; the other settings fall back to defaults (false, null, zero) when
+        /// not set.
+        /// </summary>
+        public required string Region { set => region = value; }
+        public bool SharingEnabled { set => sharingEnabled = value; }
+        /// <summary>
+        /// Arrays are stored by reference, so later changes to the caller's array are visible
+        /// through this object.
+        /// </summary>
+        public byte[] EncryptionSalt { set => encryptionSalt = value; }
+        public byte[] AuthSalt { set => authSalt = value; }
+        /// <summary>
+        /// Version fields record which key derivation parameters and envelope layout apply.
+        /// </summary>
+        public int KeyDerivationParametersVersion { set => keyDerivationParametersVersion = value; }
+        public byte SyncEnvelopeFormatVersion { set => syncEnvelopeFormatVersion = value; }
+    }
+}

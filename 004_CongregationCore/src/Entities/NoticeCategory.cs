@@ -1,0 +1,10 @@
+namespace Congregation.Core.Entities;
+
+/// <summary>
+/// Kinds of notice board items.
+/// </summary>
+public enum NoticeCategory
+{
+    Announcement,
+    Document,
+}

@@ -1,0 +1,13 @@
+namespace Congregation.Core.Entities;
+
+/// <summary>
+/// Source of a notification.
+/// </summary>
+public enum NotificationKind
+{
+    Message,
+    Assignment,
+    TerritoryOverdue,
+    AppUpdate,
+    SpeakerInvite,
+}

@@ -1,0 +1,14 @@
+namespace Congregation.Core.Entities;
+
+/// <summary>
+/// Schedule areas that are planned separately.
+/// </summary>
+public enum ScheduleModule
+{
+    Midweek,
+    Weekend,
+    TasksAttendant,
+    TasksAudioVideo,
+    Cleaning,
+    Field,
+}

@@ -1,0 +1,12 @@
+namespace Congregation.Core.Entities;
+
+/// <summary>
+/// State of sharing access with another user.
+/// </summary>
+public enum SharingStatus
+{
+    NotInvited,
+    Invited,
+    Active,
+    Revoked
+}

@@ -1,0 +1,21 @@
+namespace Congregation.Core.Entities;
+
+/// <summary>
+/// Visit state of one territory address.
+/// </summary>
+public enum TerritoryAddressStatus
+{
+    Available,
+    Done,
+    DoNotCall
+}
+
+/// <summary>
+/// How a territory is worked.
+/// </summary>
+public enum TerritoryAssignmentType
+{
+    InPerson,
+    Letter,
+    Phone,
+}

@@ -1,0 +1,18 @@
+using Congregation.Core.LifeAndMinistry;
+using Congregation.Core.Storage;
+
+namespace Congregation.Core.MeetingTasks;
+
+/// <summary>
+/// Builds an <see cref="IPersonAssignmentHistory"/> from the Feladatok tasks schedule.
+/// </summary>
+public sealed class FeladatokHistory : IPersonAssignmentHistory
+{
+    /// <summary>
+    /// Assignments are grouped per person key; built only through the private constructor.
+    /// </summary>
+    private readonly Dictionary<Guid, List<LamAssignment>> _byPerson;
+
+    private FeladatokHistory(Dictionary<Guid, List<LamAssignment>> byPerson) =>
+        _byPerson = byPerson;
+}

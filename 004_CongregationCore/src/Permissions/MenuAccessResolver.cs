@@ -1,0 +1,35 @@
+using Congregation.Core.Entities;
+using Congregation.Core.Storage;
+
+namespace Congregation.Core.Permissions;
+
+/// <summary>
+/// Decides which menus a person may open, based on stored global and per-menu grants.
+/// </summary>
+public static class MenuAccessResolver
+{
+    public static async Task<MenuAccess> ResolveAsync(ICongregationRepository repo, Guid? personId, CancellationToken cancellationToken = default)
+    {
+        // No person means a server-side caller, which gets full access.
+        if (personId is null)
+        {
+            return MenuAccess.FullAccessForServer();
+        }
+
+        var global = await repo.GetGlobalPermissionGrantAsync(personId.Value, cancellationToken).ConfigureAwait(false);
+        // A person with no global grant record is treated like the server, not locked out.
+        if (global is null)
+        {
+            return MenuAccess.FullAccessForServer();
+        }
+
+        if (global.Role == GlobalPermissionRole.CompleteAccess)
+        {
+            return MenuAccess.FullAccess();
+        }
+
+        // Only people below complete access reach the per-menu table.
+        var menus = await repo.GetMenuAccessAsync(personId.Value, cancellationToken).ConfigureAwait(false);
+        return new MenuAccess(false, menus);
+    }
+}

@@ -1,0 +1,5 @@
+namespace Congregation.Core.Storage;
+
+public sealed partial class SqliteCongregationRepository : ICongregationRepository, IAsyncDisposable
+{
+}
