@@ -26,19 +26,18 @@ namespace Congregation.Core.Entities
         private Guid updatedBy;
 
         /// <summary>
-        /// EventType is fixed after creation; every other field is write-only from outside and can
-        /// be reassigned.
+        /// EventType is fixed after creation; every other field can be reassigned.
         /// </summary>
         public required EventType EventType { get => eventType; init => eventType = value; }
-        public required DayOfWeek DayOfWeek { set => dayOfWeek = value; }
-        public TimeOnly? StartTime { set => startTime = value; }
-        public bool IsActive { set => isActive = value; }
+        public required DayOfWeek DayOfWeek { get => dayOfWeek; set => dayOfWeek = value; }
+        public TimeOnly? StartTime { get => startTime; set => startTime = value; }
+        public bool IsActive { get => isActive; set => isActive = value; }
         /// <summary>
         /// Required, so callers must choose a horizon explicitly; the default constants are not
         /// applied automatically.
         /// </summary>
-        public required int HorizonDays { set => horizonDays = value; }
-        public required DateTimeOffset UpdatedAt { set => updatedAt = value; }
-        public required Guid UpdatedBy { set => updatedBy = value; }
+        public required int HorizonDays { get => horizonDays; set => horizonDays = value; }
+        public required DateTimeOffset UpdatedAt { get => updatedAt; set => updatedAt = value; }
+        public required Guid UpdatedBy { get => updatedBy; set => updatedBy = value; }
     }
 }

@@ -32,8 +32,8 @@ namespace Congregation.Core.Entities
         private Guid updatedBy;
 
         /// <summary>
-        /// Id and Code are set once at creation; the remaining fields are write-only properties
-        /// that may be replaced at any time.
+        /// Id and Code are set once at creation; the remaining fields may be
+        /// replaced at any time.
         /// </summary>
         public required Guid Id { get => id; init => id = value; }
         public required string Code { get => code; init => code = value; }
@@ -42,43 +42,43 @@ namespace Congregation.Core.Entities
         /// These string properties are non-nullable in declaration, but no setter checks its input,
         /// so whatever a caller passes is stored as is.
         /// </summary>
-        public string Name { set => name = value; }
-        public string Number { set => number = value; }
-        public string Language { set => language = value; }
-        public string Country { set => country = value; }
-        public string KingdomHallAddress { set => kingdomHallAddress = value; }
+        public string Name { get => name; set => name = value; }
+        public string Number { get => number; set => number = value; }
+        public string Language { get => language; set => language = value; }
+        public string Country { get => country; set => country = value; }
+        public string KingdomHallAddress { get => kingdomHallAddress; set => kingdomHallAddress = value; }
 
         /// <summary>
         /// Coordinates are held as strings, so no numeric range checking happens here.
         /// </summary>
-        public string Latitude { set => latitude = value; }
-        public string Longitude { set => longitude = value; }
+        public string Latitude { get => latitude; set => latitude = value; }
+        public string Longitude { get => longitude; set => longitude = value; }
 
-        public string MeetingSoftware { set => meetingSoftware = value; }
-        public string MeetingPhone { set => meetingPhone = value; }
-        public string MeetingLink { set => meetingLink = value; }
-        public string MeetingId { set => meetingId = value; }
+        public string MeetingSoftware { get => meetingSoftware; set => meetingSoftware = value; }
+        public string MeetingPhone { get => meetingPhone; set => meetingPhone = value; }
+        public string MeetingLink { get => meetingLink; set => meetingLink = value; }
+        public string MeetingId { get => meetingId; set => meetingId = value; }
         /// <summary>
         /// Stored exactly as supplied; nothing in this entity transforms the value.
         /// </summary>
-        public string MeetingPassword { set => meetingPassword = value; }
+        public string MeetingPassword { get => meetingPassword; set => meetingPassword = value; }
 
-        public string DistrictName { set => districtName = value; }
-        public string CircuitOverseerName { set => circuitOverseerName = value; }
-        public string CircuitOverseerWifeName { set => circuitOverseerWifeName = value; }
-        public string CircuitOverseerPhone { set => circuitOverseerPhone = value; }
-        public string CircuitOverseerEmail { set => circuitOverseerEmail = value; }
+        public string DistrictName { get => districtName; set => districtName = value; }
+        public string CircuitOverseerName { get => circuitOverseerName; set => circuitOverseerName = value; }
+        public string CircuitOverseerWifeName { get => circuitOverseerWifeName; set => circuitOverseerWifeName = value; }
+        public string CircuitOverseerPhone { get => circuitOverseerPhone; set => circuitOverseerPhone = value; }
+        public string CircuitOverseerEmail { get => circuitOverseerEmail; set => circuitOverseerEmail = value; }
 
         /// <summary>
         /// Defaults to false when never set.
         /// </summary>
-        public bool RequireAssignmentConfirmations { set => requireAssignmentConfirmations = value; }
+        public bool RequireAssignmentConfirmations { get => requireAssignmentConfirmations; set => requireAssignmentConfirmations = value; }
 
         /// <summary>
         /// UpdatedAt and UpdatedBy are required so every instance carries who last changed it and
         /// when.
         /// </summary>
-        public required DateTimeOffset UpdatedAt { set => updatedAt = value; }
-        public required Guid UpdatedBy { set => updatedBy = value; }
+        public required DateTimeOffset UpdatedAt { get => updatedAt; set => updatedAt = value; }
+        public required Guid UpdatedBy { get => updatedBy; set => updatedBy = value; }
     }
 }

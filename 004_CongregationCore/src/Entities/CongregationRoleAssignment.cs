@@ -21,11 +21,11 @@ namespace Congregation.Core.Entities
         /// helpers may be reassigned or cleared with null.
         /// </summary>
         public required string RoleKey { get => roleKey; init => roleKey = value; }
-        public string CustomTitle { set => customTitle = value; }
-        public Guid? PersonId { set => personId = value; }
-        public Guid? Helper1Id { set => helper1Id = value;  }
-        public Guid? Helper2Id { set => helper2Id = value; }
-        public required DateTimeOffset UpdatedAt { set => updatedAt = value; }
-        public required Guid UpdatedBy { set => updatedBy = value; }
+        public string CustomTitle { get => customTitle; set => customTitle = value; }
+        public Guid? PersonId { get => personId; set => personId = value; }
+        public Guid? Helper1Id { get => helper1Id; set => helper1Id = value; }
+        public Guid? Helper2Id { get => helper2Id; set => helper2Id = value; }
+        public required DateTimeOffset UpdatedAt { get => updatedAt; set => updatedAt = value; }
+        public required Guid UpdatedBy { get => updatedBy; set => updatedBy = value; }
     }
 }

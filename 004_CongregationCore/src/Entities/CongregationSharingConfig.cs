@@ -23,18 +23,18 @@ namespace Congregation.Core.Entities
         /// Region is required; the other settings fall back to defaults (false, null, zero) when
         /// not set.
         /// </summary>
-        public required string Region { set => region = value; }
-        public bool SharingEnabled { set => sharingEnabled = value; }
+        public required string Region { get => region; set => region = value; }
+        public bool SharingEnabled { get => sharingEnabled; set => sharingEnabled = value; }
         /// <summary>
         /// Arrays are stored by reference, so later changes to the caller's array are visible
         /// through this object.
         /// </summary>
-        public byte[] EncryptionSalt { set => encryptionSalt = value; }
-        public byte[] AuthSalt { set => authSalt = value; }
+        public byte[] EncryptionSalt { get => encryptionSalt; set => encryptionSalt = value; }
+        public byte[] AuthSalt { get => authSalt; set => authSalt = value; }
         /// <summary>
         /// Version fields record which key derivation parameters and envelope layout apply.
         /// </summary>
-        public int KeyDerivationParametersVersion { set => keyDerivationParametersVersion = value; }
-        public byte SyncEnvelopeFormatVersion { set => syncEnvelopeFormatVersion = value; }
+        public int KeyDerivationParametersVersion { get => keyDerivationParametersVersion; set => keyDerivationParametersVersion = value; }
+        public byte SyncEnvelopeFormatVersion { get => syncEnvelopeFormatVersion; set => syncEnvelopeFormatVersion = value; }
     }
 }

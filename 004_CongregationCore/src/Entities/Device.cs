@@ -19,17 +19,17 @@ namespace Congregation.Core.Entities
         /// DeviceId is fixed at creation; PersonId stays required but may be reassigned later.
         /// </summary>
         public required Guid DeviceId { get => id; init => id = value; }
-        public required Guid PersonId { set => personId = value; }
+        public required Guid PersonId { get => personId; set => personId = value; }
         /// <summary>
         /// Holds a hash string, not a raw token; null when none is on record.
         /// </summary>
-        public string? RefreshTokenHash { set => refreshTokenHash = value; }
-        public DateTimeOffset? LastSeenAt { set => lastSeenAt = value; }
-        public string? Platform { set => platform = value; }
-        public string? FriendlyName { set => friendlyName = value; }
+        public string? RefreshTokenHash { get => refreshTokenHash; set => refreshTokenHash = value; }
+        public DateTimeOffset? LastSeenAt { get => lastSeenAt; set => lastSeenAt = value; }
+        public string? Platform { get => platform; set => platform = value; }
+        public string? FriendlyName { get => friendlyName; set => friendlyName = value; }
         /// <summary>
         /// Null means the device has not been revoked.
         /// </summary>
-        public DateTimeOffset? RevokedAt { set => revokedAt = value; }
+        public DateTimeOffset? RevokedAt { get => revokedAt; set => revokedAt = value; }
     }
 }

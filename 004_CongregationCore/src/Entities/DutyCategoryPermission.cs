@@ -26,14 +26,14 @@ namespace Congregation.Core.Entities
         /// <summary>
         /// All four flags default to false, so an unset flag denies that action.
         /// </summary>
-        public bool CanView { set => canView = value; }
+        public bool CanView { get => canView; set => canView = value; }
         /// <summary>
         /// The property name differs from its backing field; keep both in mind when renaming.
         /// </summary>
-        public bool CanEditSchedule { set => canEdit = value; }
-        public bool CanPublish { set => canPublish = value; }
-        public bool CanApproveSwaps { set => canApprove = value; }
-        public required DateTimeOffset UpdatedAt { set => updatedAt = value; }
-        public required Guid UpdatedBy { set => updatedBy = value; }
+        public bool CanEditSchedule { get => canEdit; set => canEdit = value; }
+        public bool CanPublish { get => canPublish; set => canPublish = value; }
+        public bool CanApproveSwaps { get => canApprove; set => canApprove = value; }
+        public required DateTimeOffset UpdatedAt { get => updatedAt; set => updatedAt = value; }
+        public required Guid UpdatedBy { get => updatedBy; set => updatedBy = value; }
     }
 }

@@ -1,4 +1,3 @@
-using Congregation.Core.Rules;
 
 namespace Congregation.Core.Entities;
 

@@ -13,7 +13,7 @@ namespace Congregation.Core.Entities
         /// <summary>
         /// Both lists are stored by reference and start as null until assigned.
         /// </summary>
-        public List<CongregationRole> AllowedRoles { set => allowedRoles = value; }
-        public List<Gender> AllowedGenders { set => allowedGenders = value; }
+        public List<CongregationRole> AllowedRoles { get => allowedRoles; set => allowedRoles = value; }
+        public List<Gender> AllowedGenders { get => allowedGenders; set => allowedGenders = value; }
     }
 }

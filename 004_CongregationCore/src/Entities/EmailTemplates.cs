@@ -42,9 +42,8 @@ public sealed class EmailTemplates
     public bool AutoSendAssignmentEmails { get => _autoSendAssignmentEmails; set => _autoSendAssignmentEmails = value; }
     public string? AppDownloadLink { get => _appDownloadLink; set => _appDownloadLink = value; }
     /// <summary>
-    /// UpdatedAt and UpdatedBy are write-only here: they can be set for auditing, but nothing in
-    /// this class reads them back.
+    /// UpdatedAt and UpdatedBy record who changed the templates last, for auditing.
     /// </summary>
-    public DateTimeOffset UpdatedAt { set => _updatedAt = value; }
-    public Guid UpdatedBy { set => _updatedBy = value; }
+    public DateTimeOffset UpdatedAt { get => _updatedAt; set => _updatedAt = value; }
+    public Guid UpdatedBy { get => _updatedBy; set => _updatedBy = value; }
 }

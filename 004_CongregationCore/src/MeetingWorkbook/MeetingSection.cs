@@ -1,4 +1,3 @@
-using Congregation.Core.Assignments;
 using Congregation.Core.Entities;
 
 namespace Congregation.Core.MeetingWorkbook;

@@ -5,14 +5,6 @@ using Microsoft.Data.Sqlite;
 
 namespace Congregation.Core.Storage
 {
-public enum SyncOperation
-{
-    /// <summary>
-    /// The numeric values are set explicitly, so keep them fixed if they are stored or sent.
-    /// </summary>
-    Upsert = 0,
-    Delete = 1
-}
     public sealed partial class SqliteCongregationRepository : ICongregationRepository, IAsyncDisposable
     {
         private sealed class GatedSqliteConnection : SqliteConnection

@@ -11,3 +11,12 @@ namespace Congregation.Core.Storage;
 /// <param name="CreatedAt">When the row was queued.</param>
 /// <param name="Payload">The serialized change.</param>
 public sealed record SyncOutboxEntry(string EntityType, string EntityId, SyncOperation Operation, long HlcTimestamp, Guid UpdatedBy, DateTimeOffset CreatedAt, byte[] Payload);
+
+public enum SyncOperation
+{
+    /// <summary>
+    /// The numeric values are set explicitly, so keep them fixed if they are stored or sent.
+    /// </summary>
+    Upsert = 0,
+    Delete = 1
+}
