@@ -11,4 +11,11 @@ public enum ScheduleModule
     TasksAudioVideo,
     Cleaning,
     Field,
+    Chairman,
+    AudioVideo,
+    FieldService,
+    Counselors,
+    Maintenance,
+    Service,
+    PublicTalk,
 }

@@ -5,6 +5,7 @@ namespace Congregation.Core.Entities;
 /// </summary>
 public enum SharingStatus
 {
+    None,
     NotInvited,
     Invited,
     Active,

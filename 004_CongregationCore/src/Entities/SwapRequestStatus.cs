@@ -5,6 +5,7 @@ namespace Congregation.Core.Entities;
 /// </summary>
 public enum SwapRequestStatus
 {
+    Open,
     Pending,
     Approved,
     Rejected,

@@ -15,6 +15,7 @@ public enum TerritoryAddressStatus
 /// </summary>
 public enum TerritoryAssignmentType
 {
+    Unknown,
     InPerson,
     Letter,
     Phone,

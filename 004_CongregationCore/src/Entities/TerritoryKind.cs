@@ -18,4 +18,5 @@ public enum TerritoryVisibility
     ServiceGroups,
     Family,
     Individuals,
+    Committee,
 }
