@@ -10,7 +10,7 @@ namespace Congregation.Core.Entities
         /// The array itself is readonly only as a reference, so elements can still be overwritten
         /// at runtime.
         /// </summary>
-        public static readonly (CongregationEventType Value, string Label)[] All =
+        public static readonly (CongregationEventType Type, string Label)[] All =
 {
             (CongregationEventType.MidweekMeeting,   "Midweek meeting"),
             (CongregationEventType.WeekendMeeting,   "Weekend meeting"),
@@ -26,5 +26,15 @@ namespace Congregation.Core.Entities
             (CongregationEventType.SpecialEvent,     "Special Event"),
             (CongregationEventType.PublicTalkCoverage, "Public Talk Coverage"),
         };
+
+        /// <summary>
+        /// The listed label of a type; a type missing from <see cref="All"/> shows its enum name.
+        /// </summary>
+        public static string Label(CongregationEventType type)
+        {
+            foreach (var (t, label) in All)
+                if (t == type) return label;
+            return type.ToString();
+        }
     }
 }

@@ -23,4 +23,10 @@ public enum DutySection
     FieldService,
     Tasks,
     Cleaning,
+    Snack,
+    Chair,
+    Microphone,
+    Video,
+    Driver,
+    RequestMic,
 }

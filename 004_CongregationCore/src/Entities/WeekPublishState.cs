@@ -31,4 +31,27 @@ public sealed class WeekPublishState
         ScheduleModule.Service,
         ScheduleModule.PublicTalk,
     ];
+
+    /// <summary>The Monday of the date's week; publish rows are keyed by it.</summary>
+    public static DateOnly MondayOf(DateOnly date) => date.AddDays(-(((int)date.DayOfWeek + 6) % 7));
+
+    /// <summary>
+    /// The same id for the same week and area on every device, so rows made apart merge on sync.
+    /// </summary>
+    public static Guid MakeId(DateOnly monday, ScheduleModule module) =>
+        new(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(
+            FormattableString.Invariant($"WeekPublishState|{monday:yyyy-MM-dd}|{module}"))));
+
+    /// <summary>
+    /// The task area whose publish flag gates a meeting-task duty: technicians go with audio/video,
+    /// attendants, microphones and the gate with the attendants; other duties have no area.
+    /// </summary>
+    public static ScheduleModule? TaskAreaForDuty(string dutyName)
+    {
+        var n = dutyName.Trim();
+        if (n.Contains("technikus", StringComparison.OrdinalIgnoreCase)) return ScheduleModule.TasksAudioVideo;
+        if (n.StartsWith("Rendez", StringComparison.OrdinalIgnoreCase) || n.StartsWith("Mikrofon", StringComparison.OrdinalIgnoreCase)
+            || n.StartsWith("Kapu", StringComparison.OrdinalIgnoreCase)) return ScheduleModule.TasksAttendant;
+        return null;
+    }
 }

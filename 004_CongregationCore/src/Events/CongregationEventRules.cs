@@ -1,3 +1,4 @@
+using System.Globalization;
 using Congregation.Core.Entities;
 
 namespace Congregation.Core.Events;
@@ -72,5 +73,38 @@ public static class CongregationEventRules
         var weekEnd = weekStart.AddDays(6);
         var d = TalkEventDate(talk);
         return d is { } date && date >= weekStart && date <= weekEnd;
+    }
+
+    /// <summary>The Monday of the date's week.</summary>
+    public static DateOnly MondayOf(DateOnly date) => date.AddDays(-(((int)date.DayOfWeek + 6) % 7));
+
+    /// <summary>Last day of the event: the start day for single-day events, else EndDate or the start day.</summary>
+    private static DateOnly LastDay(CongregationEvent e) =>
+        e.SingleDay || e.EndDate is not { } end || end < e.StartDate ? e.StartDate : end;
+
+    /// <summary>True when the event has a day within the Monday-based week.</summary>
+    public static bool OverlapsWeek(CongregationEvent e, DateOnly monday) =>
+        e.StartDate <= monday.AddDays(6) && LastDay(e) >= monday;
+
+    private static bool IsConvention(CongregationEventType type) => type is CongregationEventType.CircuitAssembly
+        or CongregationEventType.RegionalConvention or CongregationEventType.Convention or CongregationEventType.ConventionWeek;
+
+    /// <summary>A circuit assembly or convention overlapping the week: that week has no meetings.</summary>
+    public static CongregationEvent? ConventionForWeek(IEnumerable<CongregationEvent> events, DateOnly monday) =>
+        events.Where(e => IsConvention(e.Type) && OverlapsWeek(e, monday)).MinBy(e => e.StartDate);
+
+    public static CongregationEvent? CircuitOverseerForWeek(IEnumerable<CongregationEvent> events, DateOnly monday) =>
+        events.Where(e => e.Type == CongregationEventType.CircuitOverseerVisit && OverlapsWeek(e, monday)).MinBy(e => e.StartDate);
+
+    public static CongregationEvent? CircuitOverseerForDate(IEnumerable<CongregationEvent> events, DateOnly date) =>
+        events.Where(e => e.Type == CongregationEventType.CircuitOverseerVisit && e.StartDate <= date && LastDay(e) >= date)
+            .MinBy(e => e.StartDate);
+
+    /// <summary>The field-service notice shown in place of the visit's regular meetings.</summary>
+    public static string FieldServiceCoVisitNotice(CongregationEvent e)
+    {
+        var dates = e.StartDate.ToString("yyyy.MM.dd.", CultureInfo.InvariantCulture) + (LastDay(e) > e.StartDate ? " – " + LastDay(e).ToString("MM.dd.", CultureInfo.InvariantCulture) : "");
+        var who = string.IsNullOrWhiteSpace(e.CircuitOverseerName) ? "" : " (" + e.CircuitOverseerName.Trim() + ")";
+        return $"Körzetfelvigyázói látogatás{who}, {dates}: a szántóföldi szolgálati összejövetelek a látogatás programja szerint lesznek.";
     }
 }

@@ -1,3 +1,6 @@
+using Congregation.Core.Entities;
+using Congregation.Core.MeetingWorkbook;
+
 namespace Congregation.Core.LifeAndMinistry;
 
 public enum LamSlotKind
@@ -27,4 +30,30 @@ public static class LifeAndMinistryDuties
     public const string LivingPart = "Programrészek";
     public const string CbsConductor = "Gyülekezeti bibliatanulmányozás";
     public const string CbsReader = "Olvasó";
+
+    /// <summary>
+    /// The congregation Bible study: a Christian-living part typed "Gyülekezeti BT" or titled as
+    /// the study.
+    /// </summary>
+    public static bool IsCbs(LifeAndMinistryPart part) =>
+        part.Section == MeetingSection.ChristianLiving
+        && (string.Equals(part.PartType?.Trim(), "Gyülekezeti BT", StringComparison.OrdinalIgnoreCase)
+            || part.Title.Contains("bibliatanulmányozás", StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The duty name a part's assignee (or assistant) is picked and remembered under.</summary>
+    public static string DutyNameForPart(LifeAndMinistryPart part, bool assistant = false)
+    {
+        if (assistant) return IsCbs(part) ? CbsReader : Helper;
+        var text = (part.PartType ?? "") + " " + part.Title;
+        return part.Section switch
+        {
+            MeetingSection.Treasures when text.Contains(BibleReading, StringComparison.OrdinalIgnoreCase) => BibleReading,
+            MeetingSection.Treasures when text.Contains(SpiritualGems, StringComparison.OrdinalIgnoreCase) => SpiritualGems,
+            MeetingSection.Treasures => TreasuresTalk,
+            MeetingSection.Ministry when text.Contains("Beszéd", StringComparison.OrdinalIgnoreCase) => MinistryTalk,
+            MeetingSection.Ministry => MinistryStudent,
+            MeetingSection.ChristianLiving when IsCbs(part) => CbsConductor,
+            _ => LivingPart,
+        };
+    }
 }

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Congregation.Core.Model;
+using Congregation.Core.Entities;
 using Congregation.Core.Storage;
 
 namespace Congregation.Core.LifeAndMinistry;
@@ -28,4 +28,32 @@ public sealed class LifeAndMinistryHistory : IPersonAssignmentHistory
     /// </summary>
     private LifeAndMinistryHistory(Dictionary<Guid, List<LamAssignment>> byPerson) =>
         _byPerson = byPerson;
+
+    /// <summary>
+    /// Chairman and prayers under <see cref="LifeAndMinistryDuties"/>' names, parts under
+    /// <see cref="LifeAndMinistryDuties.DutyNameForPart"/>, each dated by its week.
+    /// </summary>
+    public static LifeAndMinistryHistory Build(IReadOnlyList<LifeAndMinistryMeeting> meetings)
+    {
+        var byPerson = new Dictionary<Guid, List<LamAssignment>>();
+        foreach (var m in meetings)
+        {
+            AssignmentLists.Add(byPerson, m.ChairmanId, m.WeekStart, LifeAndMinistryDuties.Chairman, "Elnöklő");
+            AssignmentLists.Add(byPerson, m.OpeningPrayerId, m.WeekStart, LifeAndMinistryDuties.Prayer, "Kezdő ima");
+            AssignmentLists.Add(byPerson, m.ClosingPrayerId, m.WeekStart, LifeAndMinistryDuties.Prayer, "Záró ima");
+            foreach (var p in m.Parts)
+            {
+                var title = p.Number is { } n ? $"{n}. {p.Title}" : p.Title;
+                AssignmentLists.Add(byPerson, p.AssigneeId, m.WeekStart, LifeAndMinistryDuties.DutyNameForPart(p), title);
+                var assistant = LifeAndMinistryDuties.DutyNameForPart(p, assistant: true);
+                AssignmentLists.Add(byPerson, p.AssistantId, m.WeekStart, assistant, $"{title} ({assistant})");
+            }
+        }
+        return new LifeAndMinistryHistory(byPerson);
+    }
+
+    public IReadOnlyList<LamAssignment> ForPerson(Guid personId) => AssignmentLists.ForPerson(_byPerson, personId);
+
+    public DateOnly? LastDate(Guid personId, string dutyName, DateOnly before) =>
+        AssignmentLists.LastDate(_byPerson, personId, dutyName, before);
 }

@@ -15,4 +15,9 @@ public sealed class FeladatokHistory : IPersonAssignmentHistory
 
     private FeladatokHistory(Dictionary<Guid, List<LamAssignment>> byPerson) =>
         _byPerson = byPerson;
+
+    public IReadOnlyList<LamAssignment> ForPerson(Guid personId) => AssignmentLists.ForPerson(_byPerson, personId);
+
+    public DateOnly? LastDate(Guid personId, string dutyName, DateOnly before) =>
+        AssignmentLists.LastDate(_byPerson, personId, dutyName, before);
 }

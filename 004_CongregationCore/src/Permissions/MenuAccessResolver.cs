@@ -16,20 +16,20 @@ public static class MenuAccessResolver
             return MenuAccess.FullAccessForServer();
         }
 
-        var global = await repo.GetGlobalPermissionGrantAsync(personId.Value, cancellationToken).ConfigureAwait(false);
+        var global = await repo.FindGlobalPermissionGrantAsync(personId.Value, cancellationToken).ConfigureAwait(false);
         // A person with no global grant record is treated like the server, not locked out.
         if (global is null)
         {
             return MenuAccess.FullAccessForServer();
         }
 
-        if (global.Role == GlobalPermissionRole.CompleteAccess)
+        if (global.IsAdmin)
         {
             return MenuAccess.FullAccess();
         }
 
         // Only people below complete access reach the per-menu table.
-        var menus = await repo.GetMenuAccessAsync(personId.Value, cancellationToken).ConfigureAwait(false);
-        return new MenuAccess(false, menus);
+        var menus = await repo.GetMenuPermissionsForPersonAsync(personId.Value, cancellationToken).ConfigureAwait(false);
+        return new MenuAccess(false, menus.ToDictionary(m => m.MenuKey, m => m.Level));
     }
 }

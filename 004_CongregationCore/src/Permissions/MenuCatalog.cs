@@ -33,4 +33,6 @@ public static class MenuCatalog
     /// manual Menu-control toggle, so a partial setup can't leave a screen unintentionally
     /// visible.</summary>
     public static readonly MenuAccessLevel DefaultLevel = MenuAccessLevel.None;
+
+    public static bool IsControlled(string route) => Controlled.Any(e => e.Key == route);
 }

@@ -17,29 +17,28 @@ public sealed class PermissionService
         Guid personId,
         CancellationToken cancellationToken = default)
     {
-        var global = await _repository.GetPersonGlobalPermissionAsync(personId, cancellationToken)
+        var global = await _repository.FindGlobalPermissionGrantAsync(personId, cancellationToken)
             .ConfigureAwait(false);
-        var grants = await _repository.GetPersonCategoryPermissionsAsync(personId, cancellationToken)
+        var grants = await _repository.GetDutyCategoryPermissionsForPersonAsync(personId, cancellationToken)
             .ConfigureAwait(false);
         return new PersonPermissions(global, grants);
     }
 }
 
 /// <summary>
-/// Holds the grants as loaded; IsAdmin and IsSharingAdministrator are never assigned here, so both
-/// read false.
+/// Holds the grants as loaded; without a global grant both flags read false.
 /// </summary>
 public sealed class PersonPermissions
 {
-    private readonly GlobalPermissionGrant GlobalGrant;
+    private readonly GlobalPermissionGrant? GlobalGrant;
     private readonly IReadOnlyList<DutyCategoryPermission> CategoryGrants;
     public PersonPermissions(
-        GlobalPermissionGrant globalGrant,
+        GlobalPermissionGrant? globalGrant,
         IReadOnlyList<DutyCategoryPermission> categoryGrants)
     {
         GlobalGrant = globalGrant;
         CategoryGrants = categoryGrants;
     }
-    public bool IsAdmin { get; }
-    public bool IsSharingAdministrator { get; }
+    public bool IsAdmin => GlobalGrant?.IsAdmin ?? false;
+    public bool IsSharingAdministrator => GlobalGrant?.IsSharingAdministrator ?? false;
 }

@@ -30,4 +30,31 @@ public sealed class PublicTalkHistory
         _byOutline = byOutline;
         _bySpeaker = bySpeaker;
     }
+
+    /// <summary>
+    /// Counts every meeting other than the one on <paramref name="forDate"/> that is either already
+    /// held (on or before <paramref name="today"/>) or planned before <paramref name="forDate"/>.
+    /// </summary>
+    public static PublicTalkHistory Build(IReadOnlyList<PublicTalkMeeting> meetings, DateOnly today, DateOnly forDate)
+    {
+        var byOutline = new Dictionary<Guid, OutlineLastUse>();
+        var lastBySpeaker = new Dictionary<Guid, DateOnly>();
+        var outlinesBySpeaker = new Dictionary<Guid, HashSet<Guid>>();
+        foreach (var m in meetings.Where(m => m.Date != forDate && (m.Date < forDate || m.Date <= today)).OrderBy(m => m.Date))
+        {
+            if (m.OutlineId is { } o) byOutline[o] = new OutlineLastUse(m.Date, m.SpeakerId);
+            if (m.SpeakerId is not { } s) continue;
+            lastBySpeaker[s] = m.Date;
+            if (!outlinesBySpeaker.TryGetValue(s, out var given)) outlinesBySpeaker[s] = given = [];
+            if (m.OutlineId is { } g) given.Add(g);
+        }
+        return new PublicTalkHistory(byOutline,
+            lastBySpeaker.ToDictionary(kv => kv.Key, kv => new SpeakerHistory(kv.Value, outlinesBySpeaker[kv.Key])));
+    }
+
+    /// <summary>The outline's most recent use, or null when it was never given.</summary>
+    public OutlineLastUse? ForOutline(Guid outlineId) => _byOutline.GetValueOrDefault(outlineId);
+
+    /// <summary>The speaker's last talk and the outlines given, or null when the speaker never spoke.</summary>
+    public SpeakerHistory? ForSpeaker(Guid speakerId) => _bySpeaker.GetValueOrDefault(speakerId);
 }

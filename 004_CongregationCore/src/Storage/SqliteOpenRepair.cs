@@ -32,4 +32,10 @@ public static partial class SqliteOpenRepair
             }
         }
     }
+
+    /// <summary>
+    /// A damaged or unreadable file (SQLITE_CORRUPT 11, SQLITE_NOTADB 26) is worth repairing;
+    /// every other error is passed on.
+    /// </summary>
+    public static bool IsRepairable(SqliteException ex) => (ex.SqliteErrorCode & 0xFF) is 11 or 26;
 }
