@@ -76,7 +76,7 @@ public static class CongregationEventRules
     }
 
     /// <summary>The Monday of the date's week.</summary>
-    public static DateOnly MondayOf(DateOnly date) => date.AddDays(-(((int)date.DayOfWeek + 6) % 7));
+    public static DateOnly MondayOf(DateOnly date) => WeekPublishState.MondayOf(date);
 
     /// <summary>Last day of the event: the start day for single-day events, else EndDate or the start day.</summary>
     private static DateOnly LastDay(CongregationEvent e) =>

@@ -16,7 +16,7 @@ public interface IAppPreferences
     T? Get<T>(string key)
     {
         var text = Get(key, "");
-        if (text.Length == 0) return default;
+        if (string.IsNullOrEmpty(text)) return default;
         if (typeof(T) == typeof(string)) return (T)(object)text;
         return System.Text.Json.JsonSerializer.Deserialize<T>(text);
     }
