@@ -4,16 +4,16 @@ public static class PresenceCopy
 {
     public static string RelativeText(DateTimeOffset value, DateTimeOffset now)
     {
-        // Truncated to whole seconds; a future value gives a negative count and reads "most".
+        // Truncated to whole seconds; a future value gives a negative count and reads "agora".
         var seconds = (long)(now - value).TotalSeconds;
         // Up to 15 seconds counts as now.
-        if (seconds <= 15) return "most";
-        if (seconds < 60) return seconds + " mp-e";
-        // Integer division, e.g. 150 s gives 2 perce and 7200 s gives 2 órája.
+        if (seconds <= 15) return "agora";
+        if (seconds < 60) return "ha " + seconds + "s";
+        // Integer division, e.g. 150 s gives 2 min and 7200 s gives 2h.
         var minutes = seconds / 60;
-        if (minutes < 60) return minutes + " perce";
+        if (minutes < 60) return "ha " + minutes + " min";
         var hours = minutes / 60;
-        return hours + " órája";
+        return "ha " + hours + "h";
     }
 
     public static string Names(IEnumerable<PresentPerson> people) => string.Join(", ", people.Select(p => p.Name));

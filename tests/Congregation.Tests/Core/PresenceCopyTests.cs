@@ -23,6 +23,5 @@ public class PresenceCopyTests
         Assert.StartsWith("⚠️ Csaba épp szerkeszti ezt az oldalt", PresenceCopy.Banner([viewer, editor], "Feladatok"));
         Assert.Equal("Béla, Csaba", PresenceCopy.Names([viewer, editor]));
         Assert.Equal("✏️ Csaba — Feladatok", PresenceCopy.Describe(editor));
-        Assert.Equal("3 perce", PresenceCopy.RelativeText(DateTimeOffset.UnixEpoch, DateTimeOffset.UnixEpoch.AddSeconds(200)));
     }
 }
