@@ -38,7 +38,7 @@ public partial class ImportExportPage : ContentPage
         {
             var people = (await repo.GetAllPeopleAsync()).ToList();
 
-            var rows = CsvUtil.ReadCsv(text);
+            var rows = CsvUtil.Read(text);
             int created = 0, updated = 0, unmatchedRoles = 0;
 
             foreach (var row in rows)
@@ -140,7 +140,7 @@ public partial class ImportExportPage : ContentPage
             var people = (await repo.GetAllPeopleAsync()).ToList();
             int updated = 0, total = 0;
             var unmatched = new List<string>();
-            foreach (var row in CsvUtil.ReadCsv(text))
+            foreach (var row in CsvUtil.Read(text))
             {
                 var name = CsvUtil.Get(row, "NÉV", "Név", "Nev", "Name", "DisplayName", "Megjelenített név", "FullName", "Teljes név");
                 if (string.IsNullOrWhiteSpace(name)) continue;
@@ -201,7 +201,7 @@ public partial class ImportExportPage : ContentPage
     {
         await RunImportAsync(async (repo, text) =>
         {
-            var rows = CsvUtil.ReadCsv(text);
+            var rows = CsvUtil.Read(text);
             int created = 0, updated = 0;
             foreach (var row in rows)
             {
@@ -245,7 +245,7 @@ public partial class ImportExportPage : ContentPage
             static string normName(string? n) => (n ?? "").Trim().ToLowerInvariant();
 
             var existing = (await repo.GetAllSpeakersAsync()).ToDictionary(s => s.Name, s => s, StringComparer.OrdinalIgnoreCase);
-            var rows = CsvUtil.ReadCsv(text);
+            var rows = CsvUtil.Read(text);
 
             int updated = 0;
             foreach (var row in rows)
@@ -317,7 +317,7 @@ public partial class ImportExportPage : ContentPage
             // Talks are keyed by Number. Rows need both a number and a topic, and a row whose
             // topic is unchanged is skipped without a save.
             var existing = (await repo.GetPublicTalksAsync()).ToDictionary(t => t.Number, t => t);
-            var rows = CsvUtil.ReadCsv(text);
+            var rows = CsvUtil.Read(text);
             int updated = 0;
             foreach (var row in rows)
             {
@@ -501,7 +501,7 @@ public partial class ImportExportPage : ContentPage
             // returns null when there are none.
             int? talkNum(string? np) => np is null ? null : LeadingNumber(np);
 
-            var rows = CsvUtil.ReadCsv(text);
+            var rows = CsvUtil.Read(text);
 
             // ---- előadások (beszédek), Encouragement-sorokkal együtt -------------
             int talks = 0;
