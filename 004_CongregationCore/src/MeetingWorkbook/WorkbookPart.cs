@@ -50,6 +50,81 @@ public static class MeetingWorkbookParser
         ["JAN"] = 1, ["FEB"] = 2, ["MAR"] = 3, ["APR"] = 4, ["MAY"] = 5, ["JUN"] = 6,
         ["JUL"] = 7, ["AUG"] = 8, ["SEP"] = 9, ["OCT"] = 10, ["NOV"] = 11, ["DEC"] = 12,
     };
+    /// <summary>
+    /// A week label: "JANUARY 5-11", "DEC 29-JAN 4", then the reading after '|' or ','. A label
+    /// whose range ends in the dash ("DECEMBER 29–") is joined with the next line ("JANUARY 4 | …").
+    /// </summary>
+    private static readonly System.Text.RegularExpressions.Regex WeekLine =
+        new(@"^(\p{L}{3})\p{L}*\.?\s+(\d{1,2})\s*[-–—]\s*(?:(\p{L}{3})\p{L}*\.?\s+)?(\d{1,2})?\s*(?:[|,]\s*(.*))?$", System.Text.RegularExpressions.RegexOptions.Compiled);
+
+    /// <summary>
+    /// Weeks of one workbook issue, in text order. Lines: a week label; "Songs,Day,#,#,#" (opening,
+    /// middle, closing); numbered parts "N,M-section title"; intro/outro lines "Opening comments,1".
+    /// Other lines are ignored. Years come from the issue: a week whose month lies more than half a
+    /// year from the issue month belongs to the neighbouring year.
+    /// </summary>
+    public static IReadOnlyList<WorkbookWeek> Parse(string text, int issueYear, int issueMonth)
+    {
+        var weeks = new List<WorkbookWeek>();
+        WorkbookWeek? week = null;
+        string? pending = null;
+        foreach (var raw in text.Split('\n'))
+        {
+            var line = raw.Trim();
+            if (line.Length == 0) continue;
+            if (pending != null) { line = pending + " " + line; pending = null; }
+            var w = WeekLine.Match(line);
+            if (w.Success && Months.TryGetValue(w.Groups[1].Value, out var m1))
+            {
+                if (!w.Groups[4].Success && !w.Groups[5].Success) { pending = line; continue; }
+                var year = issueYear + (m1 - issueMonth > 6 ? -1 : issueMonth - m1 > 6 ? 1 : 0);
+                var start = new DateOnly(year, m1, int.Parse(w.Groups[2].Value));
+                var m2 = w.Groups[3].Success && Months.TryGetValue(w.Groups[3].Value, out var mm) ? mm : m1;
+                DateOnly? end = w.Groups[4].Success
+                    ? new DateOnly(m2 < m1 ? year + 1 : year, m2, int.Parse(w.Groups[4].Value)) : null;
+                var label = (w.Groups[5].Success ? line[..w.Groups[5].Index] : line).TrimEnd(' ', '|', ',');
+                if (week != null) weeks.Add(week);
+                week = new WorkbookWeek(start, end, label, w.Groups[5].Success ? w.Groups[5].Value.Trim() : null,
+                    null, null, null, new List<WorkbookPart>());
+                continue;
+            }
+            if (week == null) continue;
+            var parts = (List<WorkbookPart>)week.Parts;
+            if (line.StartsWith("Songs", StringComparison.OrdinalIgnoreCase))
+            {
+                var songs = line.Split(',').Skip(1).Select(c => SongLine.Match(c)).Where(s => s.Success)
+                    .Select(s => (int?)int.Parse(s.Groups[1].Value)).ToList();
+                week = week with { OpeningSong = songs.ElementAtOrDefault(0), MiddleSong = songs.ElementAtOrDefault(1), ClosingSong = songs.ElementAtOrDefault(2) };
+                continue;
+            }
+            var n = NumberedPart.Match(line);
+            if (n.Success)
+            {
+                var section = n.Groups[3].Value.ToLowerInvariant() switch
+                {
+                    "treasure" => MeetingSection.Treasures,
+                    "ministry" or "m-" => MeetingSection.Ministry,
+                    _ => MeetingSection.ChristianLiving,
+                };
+                parts.Add(new WorkbookPart(int.Parse(n.Groups[1].Value), section,
+                    line[n.Length..].Trim(' ', '-', ':', '\t'), int.Parse(n.Groups[2].Value)));
+                continue;
+            }
+            var io = IntroOutro.Match(line);
+            if (io.Success)
+            {
+                var section = io.Groups[1].Value.ToLowerInvariant() switch
+                {
+                    "opening" => MeetingSection.Opening,
+                    "end" => MeetingSection.Closing,
+                    _ => MeetingSection.ChristianLiving,
+                };
+                parts.Add(new WorkbookPart(null, section, line[..line.LastIndexOf(',')].Trim(), int.Parse(io.Groups[2].Value)));
+            }
+        }
+        if (week != null) weeks.Add(week);
+        return weeks;
+    }
 }
 
 /// <summary>
