@@ -1,6 +1,7 @@
-using System.Net.Http.Json;
+using System.Net;
+using System.Text;
 using System.Text.Json;
-using Congregation.Core.LifeAndMinistry;
+using Congregation.Core.Entities;
 using Congregation.Core.Storage;
 
 namespace Congregation.Core.MeetingWorkbook;
@@ -22,6 +23,12 @@ public sealed partial class MeetingWorkbookWebImporter
     /// </summary>
     private const string LastAutoImportKey = "workbook.import.lastUtc";
     private const string LastAutoImportSummaryKey = "workbook.import.lastSummary";
+
+    /// <summary>
+    /// Preference holding the listing URL (ending in "issue="); a run here points it at a local
+    /// stand-in. Empty or missing means <see cref="PubMediaUrl"/>.
+    /// </summary>
+    public const string BaseUrlKey = "workbook.import.baseUrl";
 
     /// <summary>
     /// The issue value is appended last, so this string must keep ending with "issue=".
@@ -79,7 +86,7 @@ public sealed partial class MeetingWorkbookWebImporter
     public string? LastAutoImportSummary
     {
         get => _prefs.Get<string?>(LastAutoImportSummaryKey);
-        private set => _prefs.Set(LastAutoImportSummaryKey, value);
+        private set => _prefs.Set(LastAutoImportSummaryKey, value ?? "");
     }
 
     /// <summary>
@@ -92,5 +99,153 @@ public sealed partial class MeetingWorkbookWebImporter
         return ignoreForceLastUtc
             || lastUtc is not { } last
             || DateTimeOffset.UtcNow - last >= AutoImportInterval;
+    }
+
+    /// <summary>True when no run is stored or at least seven days have passed by <paramref name="nowUtc"/>.</summary>
+    public bool IsAutoImportDue(DateTimeOffset nowUtc) =>
+        LastAutoImportUtc is not { } last || nowUtc - last >= AutoImportInterval;
+
+    private string BaseUrl => _prefs.Get(BaseUrlKey, "") is { Length: > 0 } url ? url : PubMediaUrl;
+
+    /// <summary>Stores the listing URL setting with its default, so it can be seen and changed.</summary>
+    public void Migrate()
+    {
+        if (string.IsNullOrWhiteSpace(_prefs.Get(BaseUrlKey, ""))) _prefs.Set(BaseUrlKey, PubMediaUrl);
+    }
+
+    /// <summary>
+    /// Imports when due (or forced) and records the time and the result's message; null when not due.
+    /// </summary>
+    public async Task<WorkbookImportResult?> AutoImportIfDueAsync(ICongregationRepository repo, DateOnly today, bool force = false, CancellationToken ct = default)
+    {
+        if (!ShouldAutoRun(force)) return null;
+        var result = await ImportAllAvailableAsync(repo, today, ct).ConfigureAwait(false);
+        LastAutoImportUtc = DateTimeOffset.UtcNow;
+        LastAutoImportSummary = result.Message;
+        return result;
+    }
+
+    /// <summary>
+    /// Downloads today's workbook issue and the following ones until an issue has no files, and
+    /// saves their weeks from this week on. Existing assignees stay on their parts (matched by
+    /// section and number, or section and title); a week is skipped (guarded) when one of its
+    /// assigned parts has no counterpart in the workbook, as saving would drop that assignment.
+    /// </summary>
+    public async Task<WorkbookImportResult> ImportAllAvailableAsync(ICongregationRepository repo, DateOnly today, CancellationToken ct = default)
+    {
+        var weeks = new List<WorkbookWeek>();
+        // Workbook issues are bimonthly and named by their odd first month: 202601, 202603, …
+        var issue = new DateOnly(today.Year, today.Month - (today.Month - 1) % 2, 1);
+        for (var n = 0; n < 4; n++, issue = issue.AddMonths(2))
+        {
+            List<WeekFile>? files;
+            try
+            {
+                files = await ListIssueAsync($"{issue:yyyyMM}", ct).ConfigureAwait(false);
+                if (files is null or { Count: 0 }) break;
+                foreach (var f in files)
+                {
+                    var rtf = await FetchAsync(f.Url, ct).ConfigureAwait(false);
+                    if (rtf is null) continue;
+                    weeks.AddRange(MeetingWorkbookParser.Parse(RtfText.ToPlainText(Encoding.Latin1.GetString(rtf)), issue.Year, issue.Month));
+                }
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+            {
+                if (n == 0) return new WorkbookImportResult(false, 0, 0, "A munkafüzet letöltése nem sikerült: " + ex.Message);
+                break;
+            }
+        }
+
+        var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+        int savedWeeks = 0, savedParts = 0;
+        var skipped = new List<string>();
+        foreach (var w in weeks.Where(w => w.StartDate is { } d && d >= monday).GroupBy(w => w.StartDate!.Value).Select(g => g.Last()))
+        {
+            var weekStart = w.StartDate!.Value;
+            var existing = await repo.FindLifeAndMinistryMeetingAsync(weekStart, ct).ConfigureAwait(false);
+            var old = existing?.Parts ?? [];
+            var parts = new List<LifeAndMinistryPart>();
+            foreach (var p in w.Parts)
+            {
+                var match = old.FirstOrDefault(o => o.Section == p.Section
+                    && (p.Number is { } num ? o.Number == num : o.Number is null && string.Equals(o.Title, p.Title, StringComparison.OrdinalIgnoreCase)));
+                var part = match ?? new LifeAndMinistryPart { Id = Guid.NewGuid(), WeekStart = weekStart };
+                part.Ordinal = parts.Count;
+                part.Section = p.Section;
+                part.Number = p.Number;
+                part.Title = p.Title;
+                part.Minutes = p.Minutes;
+                parts.Add(part);
+            }
+            if (old.Any(o => (o.AssigneeId ?? o.AssistantId) is not null && !parts.Contains(o)))
+            {
+                skipped.Add(w.WeekLabel ?? weekStart.ToString("yyyy-MM-dd"));
+                continue;
+            }
+            var meeting = existing ?? new LifeAndMinistryMeeting { WeekStart = weekStart, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty };
+            meeting.WeekLabel = w.WeekLabel ?? meeting.WeekLabel;
+            meeting.BibleReading = w.BibleReading ?? meeting.BibleReading;
+            meeting.OpeningSong = w.OpeningSong ?? meeting.OpeningSong;
+            meeting.MiddleSong = w.MiddleSong ?? meeting.MiddleSong;
+            meeting.ClosingSong = w.ClosingSong ?? meeting.ClosingSong;
+            meeting.Parts = parts;
+            meeting.UpdatedAt = DateTimeOffset.UtcNow;
+            await repo.SaveLifeAndMinistryMeetingAsync(meeting, ct).ConfigureAwait(false);
+            savedWeeks++;
+            savedParts += parts.Count;
+        }
+
+        var message = savedWeeks == 0 && skipped.Count == 0
+            ? "Nem találtam importálható munkafüzet-hetet."
+            : $"{savedWeeks} hét, {savedParts} programrész importálva"
+              + (skipped.Count > 0 ? $"; {skipped.Count} hét kihagyva (beosztott részek): {string.Join(", ", skipped)}" : "") + ".";
+        return new WorkbookImportResult(true, savedWeeks, savedParts, message) { SkippedWeeks = skipped };
+    }
+
+    /// <summary>
+    /// The RTF files of one issue from the listing JSON: every object with a "url" ending in .rtf
+    /// (its "title", or that of the object holding it, is the title). Null when the issue is not
+    /// published (404).
+    /// </summary>
+    private async Task<List<WeekFile>?> ListIssueAsync(string issue, CancellationToken ct)
+    {
+        var json = await FetchAsync(BaseUrl + issue, ct).ConfigureAwait(false);
+        if (json is null) return null;
+        using var doc = JsonDocument.Parse(json);
+        var files = new List<WeekFile>();
+        void Walk(JsonElement e, string? title)
+        {
+            if (e.ValueKind == JsonValueKind.Array)
+                foreach (var x in e.EnumerateArray()) Walk(x, title);
+            if (e.ValueKind != JsonValueKind.Object) return;
+            if (e.TryGetProperty("title", out var t) && t.ValueKind == JsonValueKind.String) title = t.GetString();
+            if (e.TryGetProperty("url", out var u) && u.GetString() is { } url
+                && url.EndsWith(".rtf", StringComparison.OrdinalIgnoreCase) && files.All(f => f.Url != url))
+                files.Add(new WeekFile(url, title ?? ""));
+            foreach (var p in e.EnumerateObject()) Walk(p.Value, title);
+        }
+        Walk(doc.RootElement, null);
+        return files;
+    }
+
+    /// <summary>The body, or null on 404; other failures are retried up to MaxAttempts times.</summary>
+    private async Task<byte[]?> FetchAsync(string url, CancellationToken ct)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                using var resp = await _httpClient.GetAsync(url, ct).ConfigureAwait(false);
+                if (resp.StatusCode == HttpStatusCode.NotFound) return null;
+                resp.EnsureSuccessStatusCode();
+                return await resp.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (attempt < MaxAttempts && !ct.IsCancellationRequested
+                                       && ex is HttpRequestException or TaskCanceledException)
+            {
+                await Task.Delay(200 * attempt, ct).ConfigureAwait(false);
+            }
+        }
     }
 }
