@@ -1,3 +1,6 @@
+using Congregation.Core.Entities;
+using Congregation.Core.MeetingWorkbook;
+
 namespace Congregation.Core.Storage;
 
 /// <summary>Deterministic 72-person sample congregation profile for mobile testing/screenshots.</summary>
@@ -62,6 +65,8 @@ public static partial class SampleDataSeeder
         ids.Add(Id("territory-map", 0));
         ids.Add(Id("territory-map", 1));
 
+        ids.UnionWith(FieldServiceSeedMeetingTimeIds!);
+
         return ids;
     });
 
@@ -77,9 +82,10 @@ public static partial class SampleDataSeeder
     /// <summary>All row ids created by <see cref="SeedAsync"/>.</summary>
     public static IReadOnlyCollection<Guid> SampleRowIds
     {
+        // Read on first use, after every static field (the meeting-time ids included) is set.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        get;
-    } = SampleIds.Value;
+        get => SampleIds.Value;
+    }
 
     /// <summary>
     /// Five weekly slots with no Friday or Sunday; each pairs a weekday with a local start time.
@@ -99,7 +105,7 @@ public static partial class SampleDataSeeder
     /// </summary>
     public static readonly Guid[] FieldServiceSeedMeetingTimeIds =
         new[] { "mtg-mon-0930", "mtg-tue-1900", "mtg-wed-1000", "mtg-thu-1900", "mtg-sat-0930" }
-            .Select(Id)
+            .Select(t => Id(t))
             .ToArray();
 
     private static readonly string[] Surnames =
@@ -150,4 +156,208 @@ public static partial class SampleDataSeeder
     /// </summary>
     private const int PeopleCount = 72;
     private const int GroupCount = 5;
+
+    /// <summary>Name-based id: MD5 of the namespace and the tag, so a tag always gives the same id.</summary>
+    public static Guid Id(string tag)
+    {
+        var hash = System.Security.Cryptography.MD5.HashData(Ns.ToByteArray().Concat(System.Text.Encoding.UTF8.GetBytes(tag)).ToArray());
+        return new Guid(hash);
+    }
+
+    public static Guid Id(string tag, int i) => Id($"{tag}-{i}");
+
+    public static bool IsSampleRowId(Guid id) => SampleIds.Value.Contains(id);
+
+    /// <summary>
+    /// A field-service row at a seed slot's day and time that no real (non-sample) meeting time
+    /// covers: what the sample seed left behind once its meeting times were removed.
+    /// </summary>
+    public static bool IsLeftoverSampleFieldServiceSlot(DateOnly date, TimeOnly time, IReadOnlyList<FieldServiceMeetingTime> times) =>
+        FieldServiceSeedSlots.Contains((date.DayOfWeek, time))
+        && !times.Any(t => !IsSampleRowId(t.Id) && t.DayOfWeek == date.DayOfWeek && t.StartTime == time);
+
+    /// <summary>
+    /// Writes the sample congregation: profile, groups, 72 people, field-service times and the
+    /// next two weeks' assignments, this week's midweek parts, duty slots, schedule events,
+    /// speakers, outlines, outgoing talks, notifications, boundaries and two mapped territories.
+    /// Then the importer fills the workbook weeks when it can reach its source.
+    /// </summary>
+    public static async Task SeedAsync(ICongregationRepository repo, MeetingWorkbookWebImporter? importer = null, CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var by = Guid.Empty;
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+
+        await repo.SaveCongregationProfileAsync(new CongregationProfile
+        {
+            Id = ProfileId, Code = "MINTA", Name = CongregationName, Number = "00000", Language = "hu", Country = "HU",
+            KingdomHallAddress = Streets[1], UpdatedAt = now, UpdatedBy = by,
+        }, ct);
+
+        var groups = Enumerable.Range(0, GroupCount).Select(i => Id("fsgroup", i))
+            .Append(Id("circuitfwd-fsgroup")).ToList();
+        for (var i = 0; i < groups.Count; i++)
+            await repo.SaveServiceGroupAsync(new ServiceGroup
+            {
+                Id = groups[i], Name = i < GroupCount ? $"{i + 1}. csoport" : "Körzeti csoport", CreatedAt = now, UpdatedAt = now,
+            }, ct);
+
+        var people = new List<Person>();
+        for (var i = 0; i < PeopleCount; i++)
+        {
+            var female = i % 2 == 1;
+            var first = female ? FemaleFirst[i / 2 % FemaleFirst.Length] : MaleFirst[i / 2 % MaleFirst.Length];
+            var last = Surnames[i % Surnames.Length];
+            people.Add(new Person
+            {
+                Id = Id("person", i), DisplayName = $"{last} {first}", FullName = $"{last} {first}",
+                LastName = last, FirstName = first, Gender = female ? Gender.Female : Gender.Male,
+                Address = Streets[i % Streets.Length], MobilePhone = $"+36 30 555 {i:0000}",
+                Privilege = female ? CongregationPrivilege.Publisher
+                    : i < 10 ? CongregationPrivilege.Elder : i < 20 ? CongregationPrivilege.MinisterialServant : CongregationPrivilege.Publisher,
+                PioneerStatus = i % 9 == 0 ? PioneerStatus.Regular : PioneerStatus.None,
+                ServiceGroupId = groups[i % GroupCount],
+                GroupRole = i < GroupCount * 2 && !female ? (i < GroupCount ? GroupRole.Overseer : GroupRole.Assistant) : GroupRole.None,
+                IsClmStudent = true, CreatedAt = now, UpdatedAt = now, UpdatedBy = by,
+            });
+        }
+        people.Add(new Person
+        {
+            Id = Id("circuitfwd-person"), DisplayName = "Körzetfelvigyázó", FullName = "Körzetfelvigyázó",
+            Gender = Gender.Male, Privilege = CongregationPrivilege.Elder, ServiceGroupId = groups[^1],
+            CreatedAt = now, UpdatedAt = now, UpdatedBy = by,
+        });
+        foreach (var p in people) await repo.SavePersonAsync(p, ct);
+        Guid P(int i) => people[i].Id;
+
+        for (var i = 0; i < FieldServiceSeedSlots.Length; i++)
+        {
+            var (day, time) = FieldServiceSeedSlots[i];
+            await repo.SaveFieldServiceMeetingTimeAsync(new FieldServiceMeetingTime
+            {
+                Id = FieldServiceSeedMeetingTimeIds[i], DayOfWeek = day, StartTime = time, Location = "Királyság-terem",
+                GroupIds = [groups[i % GroupCount]], UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+            for (var w = 0; w < 2; w++)
+                await repo.SaveFieldServiceAssignmentAsync(new FieldServiceAssignment
+                {
+                    Date = monday.AddDays(7 * w + ((int)day + 6) % 7), StartTime = time, ConductorId = P(2 * ((i + w) % 5)),
+                    GroupId = groups[i % GroupCount], UpdatedAt = now, UpdatedBy = by,
+                }, ct);
+        }
+
+        (MeetingSection Section, string Title, int Minutes)[] lm =
+        [
+            (MeetingSection.Treasures, "Kincsek Isten Szavából", 10), (MeetingSection.Treasures, "Szellemi drágakövek", 10),
+            (MeetingSection.Treasures, "Bibliaolvasás", 4), (MeetingSection.Ministry, "Beszélgetés kezdeményezése", 3),
+            (MeetingSection.Ministry, "Újralátogatás", 4), (MeetingSection.ChristianLiving, "Gyülekezeti bibliatanulmányozás", 30),
+        ];
+        await repo.SaveLifeAndMinistryMeetingAsync(new LifeAndMinistryMeeting
+        {
+            WeekStart = monday, WeekLabel = "Minta hét", ChairmanId = P(0), OpeningPrayerId = P(2), ClosingPrayerId = P(4),
+            UpdatedAt = now, UpdatedBy = by,
+            Parts = lm.Select((x, i) => new LifeAndMinistryPart
+            {
+                Id = Id("lm", i), WeekStart = monday, Ordinal = i, Number = i + 1, Section = x.Section, Title = x.Title,
+                Minutes = x.Minutes, AssigneeId = P(x.Section == MeetingSection.Ministry ? 21 + 2 * i : 2 * i),
+                AssistantId = x.Section == MeetingSection.Ministry ? P(41 + 2 * i) : null,
+            }).ToList(),
+        }, ct);
+
+        // Duty slots need the standard duty types.
+        await StandardDutyTypeSeeder.EnsureAsync(repo, ct);
+        var duties = await repo.GetAllDutyTypesAsync(ct);
+        if (duties.Count > 0)
+        {
+            (string Tag, EventType Type, int Duty, Cadence Cadence)[] slots =
+            [
+                ("slot0", EventType.MidweekMeeting, 0, new Cadence { Kind = CadenceKind.EveryOccurrence }),
+                ("slot2", EventType.MidweekMeeting, 2 % duties.Count, new Cadence { Kind = CadenceKind.EveryOccurrence }),
+                ("slot0add", EventType.WeekendMeeting, 0, new Cadence { Kind = CadenceKind.EveryOccurrence }),
+                ("publicFreqSlot", EventType.WeekendMeeting, 1 % duties.Count, new Cadence { Kind = CadenceKind.NthWeekOfMonth, WeekOfMonth = 1 }),
+            ];
+            for (var i = 0; i < slots.Length; i++)
+                await repo.SaveSlotTemplateAsync(new SlotTemplate
+                {
+                    Id = Id(slots[i].Tag), EventType = slots[i].Type, DutyTypeId = duties[slots[i].Duty].Id, OrderIndex = i,
+                    Cadence = slots[i].Cadence, IsActive = true, UpdatedAt = now, UpdatedBy = by,
+                }, ct);
+
+            var sunday = monday.AddDays(6);
+            (string Tag, DateOnly Date, EventType Type)[] events =
+            [
+                ("otito-sun1", sunday, EventType.WeekendMeeting), ("otito-sunpast", sunday.AddDays(-7), EventType.WeekendMeeting),
+                ("otito-satpast", sunday.AddDays(-8), EventType.WeekendMeeting), ("otito-othermtg", monday.AddDays(2), EventType.MidweekMeeting),
+            ];
+            foreach (var e in events)
+                await repo.SaveScheduleEventAsync(new ScheduleEvent
+                {
+                    Id = Id(e.Tag), Date = e.Date, EventType = e.Type, UpdatedAt = now, UpdatedBy = by,
+                    Slots = e.Tag != "otito-sun1" ? [] : Enumerable.Range(0, 3).Select(i => new AssignmentSlot
+                    {
+                        Id = Id("otito", i), ScheduleEventId = Id(e.Tag), DutyTypeId = duties[i % duties.Count].Id,
+                        AssignedPersonId = P(20 + 2 * i), Status = AssignmentSlotStatus.Published,
+                    }).ToList(),
+                }, ct);
+        }
+
+        for (var i = 0; i < 5; i++)
+            await repo.SaveSpeakerAsync(new Speaker
+            {
+                Id = Id("speaker", i), Name = $"{Surnames[29 - i]} {MaleFirst[17 - i]}", Privilege = CongregationPrivilege.Elder,
+                TalkNumbers = $"{i + 1},{i + 10}", UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+        string[] outlines = ["Mennyire ismered Istent?", "Túléled az utolsó napokat?", "Jehova szervezete", "Hogyan ismerjük fel az igaz vallást?"];
+        for (var i = 0; i < outlines.Length; i++)
+            await repo.SavePublicTalkOutlineAsync(new PublicTalkOutline
+            {
+                Id = Id("outline", i), Number = i + 1, Title = outlines[i], IsActive = true, UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+        for (var i = 0; i < 2; i++)
+            await repo.SaveSpeakerAwayEngagementAsync(new SpeakerAwayEngagement
+            {
+                Id = Id("pubqueue", i), PersonId = P(2 * i), WeekendDate = monday.AddDays(13 + 7 * i), TalkNumber = i + 1,
+                UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+
+        foreach (var (tag, answered) in new[] { ("sonq", true), ("sonq-null", false) })
+            await repo.SaveNotificationAsync(new Notification
+            {
+                Id = Id(tag), RecipientPersonId = P(0), Kind = NotificationKind.Assignment, Title = "Minta megbízás",
+                Body = "Vállalod a vasárnapi feladatot?", RequiresResponse = true, ResponseOptions = "Igen|Nem",
+                Response = answered ? NotificationResponse.Accepted : NotificationResponse.None,
+                ResponseChoice = answered ? "Igen" : "", RespondedAt = answered ? now : null,
+                CreatedAt = now, UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+
+        (string Tag, string Points)[] polygons =
+        [
+            ("polygon-0", "47.50,19.00;47.50,19.10;47.45,19.10;47.45,19.00"),
+            ("polygon-1", "47.50,19.00;47.50,19.05;47.45,19.05;47.45,19.00"),
+            ("polygon-nested", "47.49,19.01;47.49,19.03;47.47,19.03;47.47,19.01"),
+        ];
+        foreach (var (tag, points) in polygons)
+            await repo.SaveTerritoryBoundaryAsync(new TerritoryBoundary
+            {
+                Id = Id(tag), Kind = TerritoryKind.Main, Name = $"Minta {tag}", PointsText = points, UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+        var png = Convert.FromBase64String(SampleTerritoryMapPngBase64);
+        for (var i = 0; i < 2; i++)
+        {
+            await repo.SaveTerritoryAsync(new Territory
+            {
+                Id = Id("territory-map", i), Number = $"M-{i + 1}", Name = $"Minta terület {i + 1}", CityArea = "Belváros",
+                PointsText = polygons[i].Points, UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+            await repo.SaveTerritoryImageAsync(new TerritoryImage
+            {
+                TerritoryId = Id("territory-map", i), Data = png, FileName = $"M-{i + 1}.png", UpdatedAt = now, UpdatedBy = by,
+            }, ct);
+        }
+
+        if (importer is null) return;
+        try { await importer.AutoImportIfDueAsync(repo, today, force: true, ct); }
+        catch { } // The sample stands without the workbook weeks when the source cannot be reached.
+    }
 }
