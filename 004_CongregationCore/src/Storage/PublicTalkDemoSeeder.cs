@@ -60,6 +60,66 @@ public static class PublicTalkDemoSeeder
     private const int YearsBack = 4;
 
     /// <summary>
+    /// Saves the demo congregations and speakers (each with a talk repertoire) and gives every past
+    /// Sunday of the last four years that has no meeting yet a demo speaker and talk.
+    /// </summary>
+    public static async Task<string> SeedAsync(ICongregationRepository repo, CancellationToken ct = default)
+    {
+        var now = DateTimeOffset.UtcNow;
+        for (var i = 0; i < DemoCongregations.Length; i++)
+            await repo.SaveExternalCongregationAsync(new ExternalCongregation
+            {
+                Id = DemoCongregationIds[i], Name = DemoCongregations[i], UpdatedAt = now, UpdatedBy = Guid.Empty,
+            }, ct);
+        var repertoire = new List<int[]>();
+        for (var i = 0; i < DemoSpeakers.Length; i++)
+        {
+            var talks = Enumerable.Range(0, 6).Select(k => 1 + (i * 17 + k * 29) % 194).ToArray();
+            repertoire.Add(talks);
+            await repo.SaveSpeakerAsync(new Speaker
+            {
+                Id = DemoSpeakerIds[i], Name = DemoSpeakers[i], CongregationId = DemoCongregationIds[i % DemoCongregationIds.Length],
+                Privilege = CongregationPrivilege.Elder, TalkNumbers = string.Join(",", talks), UpdatedAt = now, UpdatedBy = Guid.Empty,
+            }, ct);
+        }
+
+        var outlines = (await repo.GetAllPublicTalkOutlinesAsync(ct)).GroupBy(o => o.Number).ToDictionary(g => g.Key, g => g.First());
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var last = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
+        var first = last.AddYears(-YearsBack);
+        var taken = (await repo.GetPublicTalkMeetingsInRangeAsync(first, last, ct)).Select(m => m.Date).ToHashSet();
+        var added = 0;
+        var n = 0;
+        for (var d = first.AddDays(((int)DayOfWeek.Sunday - (int)first.DayOfWeek + 7) % 7); d <= last; d = d.AddDays(7), n++)
+        {
+            if (taken.Contains(d)) continue;
+            var s = n % DemoSpeakers.Length;
+            var talk = repertoire[s][n / DemoSpeakers.Length % repertoire[s].Length];
+            var outline = outlines.GetValueOrDefault(talk);
+            await repo.SavePublicTalkMeetingAsync(new PublicTalkMeeting
+            {
+                Date = d, SpeakerId = DemoSpeakerIds[s], OutlineId = outline?.Id,
+                OutlineTitleOverride = outline is null ? $"{talk}. vázlat" : null, UpdatedAt = now, UpdatedBy = Guid.Empty,
+            }, ct);
+            added++;
+        }
+        return $"Demo adatok feltöltve: {DemoCongregations.Length} gyülekezet, {DemoSpeakers.Length} előadó, {added} múltbeli vasárnap.";
+    }
+
+    /// <summary>Deletes the demo speakers, congregations and every meeting a demo speaker holds.</summary>
+    public static async Task<string> ClearAsync(ICongregationRepository repo, CancellationToken ct = default)
+    {
+        var demo = AllDemoIds.ToHashSet();
+        var meetings = (await repo.GetAllPublicTalkMeetingsAsync(ct)).Where(m => m.SpeakerId is { } id && demo.Contains(id)).ToList();
+        foreach (var m in meetings) await repo.DeletePublicTalkMeetingAsync(m.Date, ct);
+        var speakers = (await repo.GetAllSpeakersAsync(ct)).Where(s => demo.Contains(s.Id)).ToList();
+        foreach (var s in speakers) await repo.DeleteSpeakerAsync(s.Id, ct);
+        var congregations = (await repo.GetAllExternalCongregationsAsync(ct)).Where(c => demo.Contains(c.Id)).ToList();
+        foreach (var c in congregations) await repo.DeleteExternalCongregationAsync(c.Id, ct);
+        return $"Demo adatok törölve: {meetings.Count} beosztás, {speakers.Count} előadó, {congregations.Count} gyülekezet.";
+    }
+
+    /// <summary>
     /// Builds a name-based version 5 UUID: SHA-1 over the namespace bytes followed by the UTF-8
     /// name. The same name always yields the same Guid.
     /// </summary>
