@@ -112,6 +112,7 @@ public class WorkbookImportTests
 
             // Assign a part; give the next week an assigned part the workbook lacks (guarded week).
             var someone = Guid.NewGuid();
+            await repo.SavePersonAsync(new Person { Id = someone, DisplayName = "Kis Anna", FullName = "Kis Anna", Gender = Gender.Female, CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
             ministry.AssigneeId = someone;
             await repo.SaveLifeAndMinistryMeetingAsync(week);
             var next = (await repo.FindLifeAndMinistryMeetingAsync(new DateOnly(2026, 1, 12)))!;
