@@ -218,7 +218,7 @@ public partial class App : Application
 
             var profile = await sqlite.GetCongregationProfileAsync().ConfigureAwait(false);
             var polluted = profile is not null
-                && (profile.Name == "Minta gyülekezet" || SampleDataSeeder.IsSampleRowId(profile.Id));
+                && (profile.Name == SampleDataSeeder.CongregationName || SampleDataSeeder.IsSampleRowId(profile.Id));
             if (!polluted)
             {
                 var people = await sqlite.GetAllPeopleAsync().ConfigureAwait(false);

@@ -169,12 +169,12 @@ public static partial class SampleDataSeeder
     public static bool IsSampleRowId(Guid id) => SampleIds.Value.Contains(id);
 
     /// <summary>
-    /// A field-service row at a seed slot's day and time that no real (non-sample) meeting time
-    /// covers: what the sample seed left behind once its meeting times were removed.
+    /// A field-service row at a seed slot's day and time that no meeting time covers: what the
+    /// sample seed left behind once its meeting times were removed.
     /// </summary>
     public static bool IsLeftoverSampleFieldServiceSlot(DateOnly date, TimeOnly time, IReadOnlyList<FieldServiceMeetingTime> times) =>
         FieldServiceSeedSlots.Contains((date.DayOfWeek, time))
-        && !times.Any(t => !IsSampleRowId(t.Id) && t.DayOfWeek == date.DayOfWeek && t.StartTime == time);
+        && !times.Any(t => t.DayOfWeek == date.DayOfWeek && t.StartTime == time);
 
     /// <summary>
     /// Writes the sample congregation: profile, groups, 72 people, field-service times and the
