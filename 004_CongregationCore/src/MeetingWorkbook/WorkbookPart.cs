@@ -78,10 +78,13 @@ public static class MeetingWorkbookParser
             {
                 if (!w.Groups[4].Success && !w.Groups[5].Success) { pending = line; continue; }
                 var year = issueYear + (m1 - issueMonth > 6 ? -1 : issueMonth - m1 > 6 ? 1 : 0);
-                var start = new DateOnly(year, m1, int.Parse(w.Groups[2].Value));
                 var m2 = w.Groups[3].Success && Months.TryGetValue(w.Groups[3].Value, out var mm) ? mm : m1;
-                DateOnly? end = w.Groups[4].Success
-                    ? new DateOnly(m2 < m1 ? year + 1 : year, m2, int.Parse(w.Groups[4].Value)) : null;
+                var y2 = m2 < m1 ? year + 1 : year;
+                int d1 = int.Parse(w.Groups[2].Value), d2 = w.Groups[4].Success ? int.Parse(w.Groups[4].Value) : 1;
+                // A day the month does not have means the line is not a week label.
+                if (d1 < 1 || d1 > DateTime.DaysInMonth(year, m1) || d2 < 1 || d2 > DateTime.DaysInMonth(y2, m2)) continue;
+                var start = new DateOnly(year, m1, d1);
+                DateOnly? end = w.Groups[4].Success ? new DateOnly(y2, m2, d2) : null;
                 var label = (w.Groups[5].Success ? line[..w.Groups[5].Index] : line).TrimEnd(' ', '|', ',');
                 if (week != null) weeks.Add(week);
                 week = new WorkbookWeek(start, end, label, w.Groups[5].Success ? w.Groups[5].Value.Trim() : null,
