@@ -174,7 +174,7 @@ public sealed class AssignmentConfirmations
             {
                 "Eletunk" or "HelyiSzukseglet" => ScheduleModule.Midweek,
                 "Weekend" => ScheduleModule.Weekend,
-                "Task" => dutyNames.TryGetValue(parts[3], out string? name) ? TaskAreaForDuty(name) : null,
+                "Task" => dutyNames.TryGetValue(parts[3], out string? name) ? WeekPublishState.TaskAreaForDuty(name) : null,
                 _ => null,
             };
             if (area == module)
@@ -184,8 +184,6 @@ public sealed class AssignmentConfirmations
         }
         await SetActiveAsync(repo, rows, active, by).ConfigureAwait(false);
     }
-
-    static ScheduleModule? TaskAreaForDuty(string name) => null; // TEMP until WeekPublishState.TaskAreaForDuty lands
 
     static async Task SetActiveAsync(ICongregationRepository repo, List<Notification> rows, bool active, Guid by)
     {
