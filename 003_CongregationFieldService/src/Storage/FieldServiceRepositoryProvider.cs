@@ -47,7 +47,7 @@ public sealed class FieldServiceRepositoryProvider
         var repository = new SqliteCongregationRepository(DatabasePath, key);
 
         await repository
-            .InitializeDatabaseAsync()
+            .InitializeAsync()
             .ConfigureAwait(false);
 
         return repository;

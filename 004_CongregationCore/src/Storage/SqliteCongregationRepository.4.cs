@@ -1,5 +1,0 @@
-namespace Congregation.Core.Storage;
-
-public sealed partial class SqliteCongregationRepository : ICongregationRepository, IAsyncDisposable
-{
-}
