@@ -177,6 +177,68 @@ public static partial class SampleDataSeeder
         && !times.Any(t => t.DayOfWeek == date.DayOfWeek && t.StartTime == time);
 
     /// <summary>
+    /// Deletes, through the repository, every row with a sample id, the field-service rows left at
+    /// the seed slots, and the links other rows keep to sample rows. The profile has no delete
+    /// member: the repository removes it.
+    /// </summary>
+    internal static async Task PurgeAsync(ICongregationRepository repo, CancellationToken ct = default)
+    {
+        bool S(Guid? id) => id is { } g && IsSampleRowId(g);
+        DateOnly min = DateOnly.MinValue, max = DateOnly.MaxValue;
+        foreach (var e in await repo.GetScheduleEventsInRangeAsync(min, max, ct))
+        {
+            if (S(e.Id)) { await repo.DeleteScheduleEventAsync(e.Id, ct); continue; }
+            foreach (var slot in e.Slots.Where(x => S(x.Id))) await repo.DeleteAssignmentSlotAsync(slot.Id, ct);
+        }
+        foreach (var t in (await repo.GetAllFieldServiceMeetingTimesAsync(ct)).Where(t => S(t.Id)))
+            await repo.DeleteFieldServiceMeetingTimeAsync(t.Id, ct);
+        var times = await repo.GetAllFieldServiceMeetingTimesAsync(ct);
+        foreach (var a in await repo.GetFieldServiceAssignmentsInRangeAsync(min, max, ct))
+            if (IsLeftoverSampleFieldServiceSlot(a.Date, a.StartTime, times)) await repo.DeleteFieldServiceAssignmentAsync(a.Date, a.StartTime, ct);
+        foreach (var m in await repo.GetLifeAndMinistryMeetingsInRangeAsync(min, max, ct))
+        {
+            if (!m.Parts.Any(p => S(p.Id))) continue;
+            m.Parts = m.Parts.Where(p => !S(p.Id)).ToList();
+            if (m.Parts.Count == 0) await repo.DeleteLifeAndMinistryMeetingAsync(m.WeekStart, ct);
+            else await repo.SaveLifeAndMinistryMeetingAsync(m, ct);
+        }
+        foreach (var m in await repo.GetAllPublicTalkMeetingsAsync(ct))
+        {
+            if (!S(m.SpeakerId) && !S(m.OutlineId)) continue;
+            if (S(m.SpeakerId)) m.SpeakerId = null;
+            if (S(m.OutlineId)) m.OutlineId = null;
+            await repo.SavePublicTalkMeetingAsync(m, ct);
+        }
+        foreach (var n in (await repo.GetAllNotificationsAsync(ct)).Where(n => S(n.Id) || S(n.RecipientPersonId)))
+            await repo.DeleteNotificationAsync(n.Id, ct);
+        foreach (var x in (await repo.GetAllSpeakerAwayEngagementsAsync(ct)).Where(x => S(x.Id)))
+            await repo.DeleteSpeakerAwayEngagementAsync(x.Id, ct);
+        foreach (var x in (await repo.GetAllPublicTalkOutlinesAsync(ct)).Where(x => S(x.Id)))
+            await repo.DeletePublicTalkOutlineAsync(x.Id, ct);
+        foreach (var x in (await repo.GetAllSpeakersAsync(ct)).Where(x => S(x.Id)))
+            await repo.DeleteSpeakerAsync(x.Id, ct);
+        foreach (var x in (await repo.GetAllTerritoriesAsync(ct)).Where(x => S(x.Id)))
+        {
+            await repo.DeleteTerritoryImageAsync(x.Id, ct);
+            await repo.DeleteTerritoryAsync(x.Id, ct);
+        }
+        foreach (var x in (await repo.GetAllTerritoryBoundariesAsync(ct)).Where(x => S(x.Id)))
+            await repo.DeleteTerritoryBoundaryAsync(x.Id, ct);
+        foreach (var type in Enum.GetValues<EventType>())
+            foreach (var x in (await repo.GetSlotTemplatesForEventTypeAsync(type, ct)).Where(x => S(x.Id)))
+                await repo.DeleteSlotTemplateAsync(x.Id, ct);
+        foreach (var c in (await repo.GetCleaningAssignmentsInRangeAsync(min, max, ct)).Where(c => S(c.ServiceGroupId)))
+            await repo.DeleteCleaningAssignmentAsync(c.WeekStart, c.DutyTypeId, c.ServiceGroupId, ct);
+        foreach (var p in await repo.GetAllPeopleAsync(ct))
+        {
+            if (S(p.Id)) await repo.DeletePersonAsync(p.Id, ct);
+            else if (S(p.ServiceGroupId)) { p.ServiceGroupId = null; await repo.SavePersonAsync(p, ct); }
+        }
+        foreach (var g in (await repo.GetAllServiceGroupsAsync(ct)).Where(g => S(g.Id)))
+            await repo.DeleteServiceGroupAsync(g.Id, ct);
+    }
+
+    /// <summary>
     /// Writes the sample congregation: profile, groups, 72 people, field-service times and the
     /// next two weeks' assignments, this week's midweek parts, duty slots, schedule events,
     /// speakers, outlines, outgoing talks, notifications, boundaries and two mapped territories.

@@ -1235,6 +1235,15 @@ FROM FieldServiceReport
     public Task SetSyncCursorAsync(string name, long value, CancellationToken cancellationToken = default)
         => WriteAsync(tx => Execute(tx, "INSERT INTO SyncCursor (Key, Value) VALUES ($p0, $p1) ON CONFLICT (Key) DO UPDATE SET Value = excluded.Value", name, value), cancellationToken);
 
+    /// <summary>Removes what the sample seed wrote (<see cref="SampleDataSeeder"/>), its profile included.</summary>
+    public async Task PurgeSampleDataAsync(CancellationToken cancellationToken = default)
+    {
+        await SampleDataSeeder.PurgeAsync(this, cancellationToken).ConfigureAwait(false);
+        var profile = await GetCongregationProfileAsync(cancellationToken).ConfigureAwait(false);
+        if (profile is not null && (SampleDataSeeder.IsSampleRowId(profile.Id) || profile.Name == SampleDataSeeder.CongregationName))
+            await WriteAsync(tx => DeleteRow(tx, nameof(CongregationProfile), profile.Id), cancellationToken).ConfigureAwait(false);
+    }
+
     // ── ICongregationRepository ────────────────────────────────────────────────
 
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
