@@ -1,6 +1,5 @@
 using System.Text;
 using Congregation.Core.Entities;
-using Congregation.Core.Helpers;
 using Congregation.Core.Storage;
 
 namespace Congregation.Core.Printing;
@@ -27,6 +26,33 @@ public static class AttendancePrinter
         int Month, int Meetings, int Total, int WeeklyAverage);
 
     /// <summary>
+    /// Builds the report for the service year that ends in August of <paramref name="serviceYear"/>.
+    /// Saturday and Sunday entries count as weekend meetings, every other day as midweek.
+    /// </summary>
+    public static async Task<string> BuildHtmlAsync(ICongregationRepository repo, int serviceYear, Mode mode)
+    {
+        var rows = await repo.GetMeetingAttendanceInRangeAsync(new DateOnly(serviceYear - 1, 9, 1), new DateOnly(serviceYear, 8, 31)).ConfigureAwait(false);
+        MonthStats[] Stats(bool weekend) => MonthOrder.Select(m =>
+        {
+            var days = rows.Where(r => r.Date.Month == m + 1 && (r.Date.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday) == weekend
+                && (r.InPerson ?? r.Online) is not null).ToList();
+            var total = days.Sum(r => (r.InPerson ?? 0) + (r.Online ?? 0));
+            return new MonthStats(m, days.Count, total, days.Count == 0 ? 0 : (int)Math.Round((double)total / days.Count));
+        }).ToArray();
+
+        var sb = new StringBuilder();
+        sb.Append($"<h1>Összejöveteli létszám — {serviceYear - 1}/{serviceYear} szolgálati év</h1>");
+        foreach (var (weekend, title) in new[] { (false, "Hét közbeni összejövetel"), (true, "Hétvégi összejövetel") })
+        {
+            if (mode == (weekend ? Mode.Midweek : Mode.Weekend)) continue;
+            var s = Stats(weekend);
+            sb.Append($"<h2>{IndexPrinter.H(title)}</h2>");
+            AppendTable(sb, serviceYear, s[..6], s[6..]);
+        }
+        return HtmlPrintable.Paginate(new List<StringBuilder> { sb });
+    }
+
+    /// <summary>
     /// Per-month table cells: month label; meeting count; monthly attendance
     /// total; weekly average.
     /// </summary>
@@ -34,7 +60,11 @@ public static class AttendancePrinter
     {
         sb.Append("<table class=\"att-table\"><thead><tr>");
         HeaderCells(sb, serviceYear);
-        sb.Append("</tr></thead>");
+        sb.Append("</tr></thead><tbody>");
+        foreach (var m in left.Concat(right)) BodyCells(sb, m);
+        sb.Append("</tbody><tfoot><tr>");
+        FootCells(sb, [.. left, .. right]);
+        sb.Append("</tr></tfoot></table>");
     }
 
     private static void HeaderCells(StringBuilder sb, int serviceYear)

@@ -25,35 +25,35 @@ public static class CircuitOverseerWeekAgendaPrinter
     {
         // People are keyed by Id, so duplicate Ids would make ToDictionary throw.
         var people = (await repo.GetAllPeopleAsync().ConfigureAwait(false)).ToDictionary(p => p.Id);
-        var congName = (await repo.GetCongregationProfileAsync().ConfigureAwait(false)).CongregationName ?? "";
-        var sched = await repo.GetCongregationMeetingScheduleAsync().ConfigureAwait(false);
+        var congName = (await repo.GetCongregationProfileAsync().ConfigureAwait(false))?.Name ?? "";
+        var midweek = await repo.FindCongregationMeetingScheduleAsync(EventType.MidweekMeeting).ConfigureAwait(false);
+        var weekend = await repo.FindCongregationMeetingScheduleAsync(EventType.WeekendMeeting).ConfigureAwait(false);
 
-        // A midweek time exists only when the schedule has EachWeek set, midweek is active and
-        // both hour and minute are present; otherwise no plenary visits are listed.
-        var midweekTime = sched is { EachWeek: not null, MidweekActive: true, MidweekHour: { } mh, MidweekMinute: { } mmi }
-            ? new TimeOnly(mh, mmi) : (TimeOnly?)null;
-        var midweekDow = sched?.MidweekDay ?? DayOfWeek.Thursday;
-        var weekendTime = sched is { EachWeek: not null, WeekendActive: true, WeekendHour: { } wh, WeekendMinute: { } wmin }
-            ? new TimeOnly(wh, wmin) : (TimeOnly?)null;
+        // A midweek time exists only when the midweek schedule is active and has a start time;
+        // otherwise no visits are listed.
+        var midweekTime = midweek is { IsActive: true, StartTime: { } mt } ? mt : (TimeOnly?)null;
+        var midweekDow = midweek?.DayOfWeek ?? DayOfWeek.Thursday;
+        var weekendTime = weekend is { IsActive: true, StartTime: { } wt } ? wt : (TimeOnly?)null;
 
-        var events = await repo.GetCongregationEventsAsync(from, to, congregationId: null, genre: null).ConfigureAwait(false);
-        var schedule = await repo.GetScheduleAsync(from, to).ConfigureAwait(false);
+        var events = (await repo.GetAllCongregationEventsAsync().ConfigureAwait(false))
+            .Where(e => e.StartDate >= from && e.StartDate <= to).ToList();
+        var schedule = await repo.GetFieldServiceAssignmentsInRangeAsync(from, to).ConfigureAwait(false);
 
         var visits = new List<(DateOnly Date, TimeOnly T, string Circuit, List<string> Lines)>();
 
         if (midweekTime.HasValue)
         {
-            foreach (var ev in events.Where(e => e is { IsDeleted: false, Genre: CongregationEventGenre.Plenary }).OrderBy(e => e.Date))
+            foreach (var ev in events.Where(e => e.Type == CongregationEventType.CircuitOverseerVisit).OrderBy(e => e.StartDate))
             {
-                var d = ev.Date;
+                var d = ev.StartDate;
 
-                // Every schedule row on the event's date becomes one line under the date heading,
-                // ordered by start time.
-                var tables = schedule.Where(s => s.Date == d).OrderBy(s => new TimeOnly(s.Hour, s.Minute)).ToList();
+                // Every field-service meeting on the visit's first day becomes one line under the
+                // date heading, ordered by start time, with its conductor.
+                var tables = schedule.Where(s => s.Date == d).OrderBy(s => s.StartTime).ToList();
                 var lines = new List<string> { d.ToString("dddd, MMMM d.", Hu) };
                 foreach (var s in tables)
-                    lines.Add(new TimeOnly(s.Hour, s.Minute).ToString("H:mm") + (s.Profile is { Length: > 0 } ? " — " + s.Profile : ""));
-                visits.Add((d, midweekTime.Value, ev.Circuit ?? "", lines));
+                    lines.Add(s.StartTime.ToString("H:mm") + (s.ConductorId is { } c && people.TryGetValue(c, out var p) ? " — " + p.DisplayName : ""));
+                visits.Add((d, midweekTime.Value, ev.CircuitOverseerName ?? "", lines));
             }
         }
 

@@ -22,11 +22,13 @@ public static class CongregationEventsPrinter
     public static async Task<string> BuildHtmlAsync(
         ICongregationRepository repo, DateOnly from, DateOnly to)
     {
-        var evs = await repo.GetCongregationEventsAsync(from, to, congregationId: null, genre: null).ConfigureAwait(false);
-        var gsById = (await repo.GetServiceGroupsAsync().ConfigureAwait(false)).ToDictionary(gg => gg.Id, gg => gg.Name);
-        var congName = (await repo.GetCongregationProfileAsync().ConfigureAwait(false)).CongregationName ?? "";
+        // An event is listed when any of its days falls in the range.
+        var evs = (await repo.GetAllCongregationEventsAsync().ConfigureAwait(false))
+            .Where(e => e.StartDate <= to && (e.EndDate ?? e.StartDate) >= from);
+        var gsById = (await repo.GetAllServiceGroupsAsync().ConfigureAwait(false)).ToDictionary(gg => gg.Id, gg => gg.Name);
+        var congName = (await repo.GetCongregationProfileAsync().ConfigureAwait(false))?.Name ?? "";
 
-        var rows = evs.OrderBy(e => e.Date).ThenBy(e => e.Time).ToList();
+        var rows = evs.OrderBy(e => e.StartDate).ThenBy(e => e.StartTime).ToList();
 
         var page = new StringBuilder();
         var pages = new List<StringBuilder>();
@@ -40,17 +42,18 @@ public static class CongregationEventsPrinter
 
         foreach (var e in rows)
         {
-            // A blank title falls back to the genre name.
-            var title = string.IsNullOrWhiteSpace(e.Title) ? e.Genre.ToString() : e.Title;
+            // A blank name falls back to the type name.
+            var title = string.IsNullOrWhiteSpace(e.Name) ? e.Type.ToString() : e.Name;
             // The group line appears only when the event has a group Id that matches a known
             // service group.
-            var sgName = e.GenreServiceGroupId is { } gid && gsById.TryGetValue(gid, out var n) ? n : null;
+            var sgName = e.ServiceGroupId is { } gid && gsById.TryGetValue(gid, out var n) ? n : null;
 
             var lines = new List<string>();
-            lines.Add(e.Date.ToString("dddd, yyyy. MMMM d.", Hu) + " " + e.Time.ToString("H:mm"));
+            lines.Add(e.StartDate.ToString("dddd, yyyy. MMMM d.", Hu) + (e.StartTime is { } t ? " " + t.ToString("H:mm") : "")
+                + (e.EndDate is { } ed && ed != e.StartDate ? " – " + ed.ToString("MMMM d.", Hu) : ""));
             if (sgName is not null) lines.Add("Csoport: " + sgName);
-            if (e.Circuit is { Length: > 0 }) lines.Add("Circuit: " + e.Circuit);
-            if (e.IsSpecial) lines.Add("Különleges esemény");
+            if (e.CircuitOverseerName is { Length: > 0 }) lines.Add("Körzetfelvigyázó: " + e.CircuitOverseerName);
+            if (e.Type == CongregationEventType.SpecialMeeting) lines.Add("Különleges esemény");
 
             // Titles longer than 40 characters double the per-line cost. For example, three lines
             // with a short title cost 52 + 9 + 3 × 13 = 100.

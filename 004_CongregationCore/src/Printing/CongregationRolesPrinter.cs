@@ -12,96 +12,50 @@ namespace Congregation.Core.Printing;
 public static class CongregationRolesPrinter
 {
     /// <summary>
-    /// Fixed print order of groups and roles; each role key is matched against the assignments'
-    /// RoleKey.
+    /// Fixed print order of groups and roles, the same keys and titles as the congregation roles
+    /// page stores; each role key is matched against the assignments' RoleKey.
     /// </summary>
     private static readonly Group[] Groups =
     [
-        new("🎤", "Nyilvános beszéd", [
-            new("public-speaker", "Nyilvános beszéd"),
-            new("watchtower", "Őrtorony-tanulmány"),
-            new("wt-circuit", "Őrtorony-tanulmány — circuit felügyelő segítsége")]),
-        new("👍", "Gyülekezeti Bibliaiskola", [
-            new("main-hall", "Bevezetés a nagyteremben"),
-            new("main-hall-cbs-reader", "Gyülekezeti Bibliaiskola — a szemináriumot vezeti"),
-            new("consellheaded-sister-aux", "Fejléces lány — csoport tagja"),
-            new("consellheaded-sister-aux-reading", "Fejléces lány — a felolvasást olvassa"),
-            new("bible-reading", "A Bibliai rész felolvasása"),
-            new("theo-gem", "Théokratikus Szóhúzal játék")]),
-        new("🎙️", "Gyülekezeti szemináriumi beszéd", []),
-        new("🍾", "Szemináriumi beszéd 10 perces", [
-            new("first-sem", "Nyilvános beszéd 10 perces — szemináriumi előadás"),
-            new("first-speech", "Tanulmányi beszéd szemináriumi előadása")]),
-        new("🧑", "Beadások a színpadon", [
-            new("cbs-pp-stage-handler", "Szeminárium — a dobogós kezelése"),
-            new("reading-sem", "Felolvasás 4 perces"),
-            new("reading", "Felolvasás"),
-            new("introduce-sem", "Bevezető szeminárium")]),
-        new("🩺", "Imák", [
-            new("prayer", "Ima"),
-            new("reading-prayer", "Felolvasási ima"),
-            new("sem-song-prayer", "Szeminárium ima"),
-            new("public-talk-song-prayer", "Nyilvános beszéd ima"),
-            new("watchtower-song-prayer", "Őrtorony-tanulmány ima"),
-            new("wt-prayer", "Őrtorony-tanulmány ima"),
-            new("sem-prayer", "Szeminárium ima day-day")]),
-        new("🔑", "Gyülekezeti Bibliaiskola", [
-            new("spiritual-search", "Lelkiállapot-kutatás"),
-            new("gem-bible-reading-second", "Gyülekezeti Bibliaiskola — a szemináriumot vezeti")]),
-        new("🔧", "Szolgálati hely", [
-            new("hall-supervision", "Szolgálati hely — felügyelő segítségével (a szolgatársad circuit felügyelőjével)"),
-            new("hall-supervision-cong", "Szolgálati hely — felügyelő segítségével"),
-            new("hall-pp-steward", "Szolgálati hely — felügyelő az egyéni tanulmányi pulton"),
-            new("ps-lecture", "Előadás"),
-            new("music-player", "Zene lejátszása"),
-            new("organ", "Orgona-kísérettel éneklő"),
-            new("hall-libbler-long", "Hallottató"),
-            new("withchert", "Orgona-"),
-            new("morning-intro", "Reggeli bevezető"),
-            new("cong-service-song-prayer-help", "Omelógiai szolgálati ima segítsége"),
-            new("wt-first-song-prayer-help", "Első énekes és imás segítsége"),
-            new("public-talk-intro-c", "Bejelentő Nyilvános beszédhez"),
-            new("congstage", "dobogós kezelése"),
-            new("evening-counter", "Szolgálatban"),
-            new("last-wt-lecture", "Tanulmányi bejelentő"),
-            new("cong-day", "Megállítás"),
-            new("outgoing", "Kisállat-gondozás"),
-            new("informbouncing", "A tanácskozás elhagyása"),
-            new("visits", "Látogatások alkalmával")]),
-        new("🔊", "Hangtechnikus", [
-            new("congtech-sound", "Hanghenger"),
-            new("congtech-camera", "Hangkamera"),
-            new("first-video-service", "Video-kísérettel énekli"),
-            new("second-video-service", "Video-kísérettel énekli")]),
-        new("🧑‍🦲", "A csoportokban", [
-            new("group-overseer", "Csoport felügyelő"),
-            new("group-watch-tower", "Őrtorony tanulmányt vezet"),
-            new("group-circuit-overseer", "Körutazó felügyelő"),
-            new("group-cbs", "Fejléces tanulmány vezetője"),
-            new("song-leader", "Dalvezető"),
-            new("group-elder", "Vénilap-felelős"),
-            new("group-genservant", "Általános szolgálatvezető"),
-            new("group-schoolservant", "Tanulás-helyiségfelelős"),
-            new("group-attendant-servant", "Részvétel-szolgálatfelelős"),
-            new("group-field-service", "Terepszolgálat-felelős"),
-            new("group-prayer-master", "Imavezető"),
-            new("group-reading", "Felolvasó"),
-            new("group-service-servant", "Imás")])
+        new("🧑‍⚖️", "Vének Testületének Koordinátora", [
+            new("VTK.Coordinator", "Vének Testületének Koordinátora"),
+            new("VTK.PublicTalks", "Nyilvános előadások koordinátora"),
+            new("VTK.Attendant", "Rendezésszolga"),
+            new("VTK.AudioVideo", "Hang- és videótechnika koordinátor")]),
+        new("🪪", "Titkár", [
+            new("SEC.Secretary", "Titkár"),
+            new("SEC.Reports", "Jelentésszolga"),
+            new("SEC.Accounts", "Könyvelésszolga")]),
+        new("🚪", "Szolgálatfelvigyázó", [
+            new("SVC.Overseer", "Szolgálatfelvigyázó"),
+            new("SVC.Literature", "Irodalomszolga"),
+            new("SVC.Territory", "Területszolga")]),
+        new("💬", "Összejövetelek", [
+            new("MTG.LamOverseer", "Életünk és szolgálatunk összejövetel felvigyázója"),
+            new("MTG.Counselor", "Segítő tanácsadó"),
+            new("MTG.Watchtower", "Őrtorony-tanulmányozás-vezető")]),
+        new("🏠", "Királyságterem", [
+            new("KH.Committee", "Királyságterem fenntartási bizottsága"),
+            new("KH.Maintenance", "Karbantartási koordinátor"),
+            new("KH.Cleaning", "Takarítási koordinátor")]),
+        new("⚙️", "Egyedi", [
+            new("Custom.1", "", Custom: true),
+            new("Custom.2", "", Custom: true),
+            new("Custom.3", "", Custom: true)])
     ];
 
     public static async Task<string> BuildHtmlAsync(ICongregationRepository repo)
     {
-        var names = (await repo.GetAllPeopleAsync().ConfigureAwait(false)).ToDictionary(p => p.Id, p => p.Name);
+        var names = (await repo.GetAllPeopleAsync().ConfigureAwait(false)).ToDictionary(p => p.Id, p => p.DisplayName);
         // Only the first assignment per role key is kept; any later assignments for the same key
         // are not printed.
-        var byRole = (await repo.GetCongregationRoleAssignmentsAsync().ConfigureAwait(false))
+        var byRole = (await repo.GetAllCongregationRoleAssignmentsAsync().ConfigureAwait(false))
             .GroupBy(a => a.RoleKey)
             .ToDictionary(x => x.Key, x => x.First());
 
-        // A person found by Id supplies the current name; otherwise the name stored on the
-        // assignment is used.
-        string nameOf(CongregationRoleAssignment a) =>
-            a.PersonId is { } id && names.TryGetValue(id, out var nm) ? nm : a.PersonName;
+        // The person and the two helpers, those found by Id, in this order.
+        string nameOf(CongregationRoleAssignment a) => string.Join(", ",
+            new[] { a.PersonId, a.Helper1Id, a.Helper2Id }.Select(id => id is { } g && names.TryGetValue(g, out var nm) ? nm : null).OfType<string>());
 
         var page = new StringBuilder();
         var pages = new List<StringBuilder>();
@@ -116,7 +70,8 @@ public static class CongregationRolesPrinter
                 // Roles with no usable name are omitted, and a group with no remaining rows is
                 // skipped entirely.
                 if (string.IsNullOrWhiteSpace(name)) continue;
-                rows.Add((role.Title, name));
+                // A custom role carries its own title.
+                rows.Add((role.Custom ? a.CustomTitle ?? "" : role.Title, name));
             }
 
             if (rows.Count == 0) continue;

@@ -5,26 +5,23 @@ using Congregation.Core.Storage;
 namespace Congregation.Core.Printing;
 
 /// <summary>
-/// Terepszolgálat csoportok HTML — csoportonként név + bejelentő nap + tagok, csoport fejsorok.
+/// Terepszolgálat csoportok HTML — csoportonként név + tagok, csoport fejsorok, összesítés.
 /// Lapozás: <see cref="HtmlPrintable"/>.
 /// </summary>
 public static class FieldServiceGroupsPrinter
 {
     /// <summary>
-    /// Prints one block per service group, ordered by Order and then by name ignoring case, with
-    /// member counts and names.
+    /// Prints one block per service group, ordered by name ignoring case, with member counts and
+    /// names, and with <paramref name="withSummary"/> a closing summary of all groups.
     /// </summary>
     public static async Task<string> BuildHtmlAsync(
         ICongregationRepository repo,
-        bool includeInactive,
         bool withPrivileges = false,
-        bool withSummary = true)
+        bool withSummary = true,
+        bool includeInactive = false)
     {
         var people = await repo.GetAllPeopleAsync().ConfigureAwait(false);
-        var groups = await repo.GetServiceGroupsAsync().ConfigureAwait(false);
-
-        var profile = await repo.GetCongregationProfileAsync().ConfigureAwait(false);
-        var congName = profile.CongregationName ?? "";
+        var groups = await repo.GetAllServiceGroupsAsync().ConfigureAwait(false);
 
         var sb = new StringBuilder();
         var lines = new List<string>();
@@ -34,9 +31,16 @@ public static class FieldServiceGroupsPrinter
             lines.Add(label + " — " + count.ToString());
         }
 
+        void addPrivileges(List<Person> members)
+        {
+            addCount("Vének", members.Count(p => p.Privilege == CongregationPrivilege.Elder));
+            addCount("Kisegítőszolgák", members.Count(p => p.Privilege == CongregationPrivilege.MinisterialServant));
+            addCount("Általános úttörők", members.Count(p => p.PioneerStatus == PioneerStatus.Regular));
+        }
+
+        var printed = new List<Person>();
         foreach (var g in groups
-            .OrderBy(x => x.Order)
-            .ThenBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase))
+            .OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase))
         {
             // The shared list is reused per group, so it must be cleared before the group's lines
             // are built.
@@ -44,21 +48,15 @@ public static class FieldServiceGroupsPrinter
             var members = people
                 .Where(p => p.ServiceGroupId == g.Id && (includeInactive || p.Status == PersonStatus.Active))
                 .ToList();
+            printed.AddRange(members);
             var memberNames = members
-                .Select(p => p.Name)
+                .Select(p => p.DisplayName)
                 .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
 
             lines.Add($"{g.Name} — {members.Count} fő");
-            // The reporting day is printed as day then month.
-            if (g.ReportingDay is not null) lines.Add($"Bejelentő nap — {g.ReportingDay.Day}..{g.ReportingDay.Month}");
 
-            if (withPrivileges)
-            {
-                addCount("Vének", members.Count(p => p.IsElder));
-                addCount("Kisegítőszolgák", members.Count(p => p.IsMinisterialServant));
-                addCount("Általános úttörők", members.Count(p => p.IsRegularPioneer));
-            }
+            if (withPrivileges) addPrivileges(members);
 
             // The name list is added only when the group has members, but the header still shows a
             // count of 0.
@@ -76,6 +74,18 @@ public static class FieldServiceGroupsPrinter
                 sb.Append($"<tr><td style='width:220px;'><b>{System.Net.WebUtility.HtmlEncode(parts[0])}</b></td><td>{System.Net.WebUtility.HtmlEncode(parts[1])}</td></tr>");
             }
             sb.AppendLine("</tbody></table></div>");
+        }
+
+        if (withSummary)
+        {
+            lines.Clear();
+            lines.Add($"Csoportok — {groups.Count}");
+            lines.Add($"Tagok — {printed.Count} fő");
+            if (withPrivileges) addPrivileges(printed);
+            sb.Append("<h3>Összesítés</h3><table style='width:97%; margin-top:0'><tbody>");
+            foreach (var parts in lines.Select(l => l.Split(" — ")))
+                sb.Append($"<tr><td style='width:220px;'><b>{System.Net.WebUtility.HtmlEncode(parts[0])}</b></td><td>{System.Net.WebUtility.HtmlEncode(parts[1])}</td></tr>");
+            sb.AppendLine("</tbody></table>");
         }
 
         // All groups go out as a single chunk, so any page breaking is left to HtmlPrintable.

@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text;
-using System.Text.RegularExpressions;
 using Congregation.Core.Entities;
-using Congregation.Core.Scheduling;
 using Congregation.Core.Storage;
 
 namespace Congregation.Core.Printing;
@@ -19,29 +17,36 @@ public static class FieldServiceSchedulePrinter
     /// </summary>
     private const double Pad = 6, LineH = 11, TitleCost = 38, HeaderCost = 24;
     private const double PortraitPageBody = 730, LandscapePageBody = 495;
+    /// <summary>Rows per occurrence table chunk.</summary>
+    private const int PointsPerPage = 12;
     private static readonly CultureInfo Hu = new("hu-HU");
 
     private sealed record OccLine(DateOnly Date, TimeOnly Time, string Group, string Conductor, string HostName, string HostAddr, string Technician);
     private sealed record CoLine(CongregationEvent Visit);
 
+    /// <summary>
+    /// Days before <paramref name="clipStart"/> or after <paramref name="clipEnd"/> are left out.
+    /// </summary>
     public static async Task<string> BuildHtmlAsync(
-        bool landscape,
-        IReadOnlyList<DateOnly> weekMondays,
         ICongregationRepository repo,
+        IReadOnlyList<DateOnly> weekMondays,
+        bool landscape,
         DateOnly? clipStart = null,
         DateOnly? clipEnd = null)
     {
-        var people = (await repo.ListPeopleAsync().ConfigureAwait(false)).ToDictionary(p => p.Id);
-        var times = (await repo.ListFieldServiceMeetingTimesAsync().ConfigureAwait(false)).ToDictionary(t => t.Id, t => t.StartTime);
-        var groupNames = (await repo.ListServiceGroupsAsync().ConfigureAwait(false))
-            .ToDictionary(g => g.Id, g => string.IsNullOrWhiteSpace(g.Name) ? "Csoport " + g.Ordinal : g.Name!);
+        var people = (await repo.GetAllPeopleAsync().ConfigureAwait(false)).ToDictionary(p => p.Id);
+        var times = await repo.GetAllFieldServiceMeetingTimesAsync().ConfigureAwait(false);
+        var groupNames = (await repo.GetAllServiceGroupsAsync().ConfigureAwait(false)).ToDictionary(g => g.Id, g => g.Name);
         var profile = await repo.GetCongregationProfileAsync().ConfigureAwait(false);
-        string congName = profile is null ? "Gyülekezet" : CongregationIdentity.LocalizedCongregationKingdomHall(profile);
-        var saved = (await repo.ListFieldServiceAssignmentsAsync(weekMondays).ConfigureAwait(false))
-            .ToDictionary(a => (a.WeekStart, times.GetValueOrDefault(a.FieldServiceMeetingTimeId, new TimeOnly(19, 30))));
-        var jelenlet = weekMondays.Count == 0
-            ? new List<CongregationEvent>()
-            : (await repo.ListCalendarEventsAsync(weekMondays[0], weekMondays[^1].AddDays(6)).ConfigureAwait(false)).Where(e => e.Kind == CalendarEventKind.CongregationMeeting).ToList();
+        string congName = profile is null ? "Gyülekezet"
+            : string.Join(" — ", new[] { profile.Name, profile.KingdomHallAddress }.Where(x => !string.IsNullOrWhiteSpace(x)));
+        var saved = weekMondays.Count == 0
+            ? new Dictionary<(DateOnly, TimeOnly), FieldServiceAssignment>()
+            : (await repo.GetFieldServiceAssignmentsInRangeAsync(weekMondays.Min(), weekMondays.Max().AddDays(6)).ConfigureAwait(false))
+                .ToDictionary(a => (a.Date, a.StartTime));
+        var jelenlet = (await repo.GetAllCongregationEventsAsync().ConfigureAwait(false)).ToList();
+        bool clipped(DateOnly d) => d < clipStart || d > clipEnd;
+        string nameOf(Guid? id) => id is { } g && people.TryGetValue(g, out var p) ? p.DisplayName : "";
 
         // WrapHtml later derives the page orientation by comparing this value to
         // LandscapePageBody, so body must be exactly one of the two constants.
@@ -71,7 +76,7 @@ public static class FieldServiceSchedulePrinter
             string range = $" ({wk:dd.} – {wk.AddDays(6):dd. MMM})";
             // Every week after the first repeats the timestamp line above itself, so only the
             // first heading is one line.
-            page.Append($"<div class=\"h2\">{(firstPage ? "" : Abr(LazyPrintAlignment.MeetingTimestampLineText(wk)) + "<br>")}{Abr(LazyPrintAlignment.MeetingTimestampLineText(wk))}{Enc(range)}</div>");
+            page.Append($"<div class=\"h2\">{(firstPage ? "" : Abr(WeekLine(wk)) + "<br>")}{Abr(WeekLine(wk))}{Enc(range)}</div>");
             firstPage = false;
 
             void EmitOccRows(IReadOnlyList<OccLine> rows, bool showHost, bool conductor, bool tech)
@@ -81,7 +86,7 @@ public static class FieldServiceSchedulePrinter
                 {
                     // Splits long occurrence lists into chunks of at most PointsPerPage rows, each
                     // chunk its own table with a repeated header row.
-                    int n = Math.Min(AccountOnePage.PointsPerPage, rows.Count - idx);
+                    int n = Math.Min(PointsPerPage, rows.Count - idx);
                     // Example: 5 rows cost 10 + 11 × 6 + 6 = 82, with one extra line counted for
                     // the header row.
                     double cost = 10 + LineH * (n + 1) + Pad;
@@ -95,7 +100,7 @@ public static class FieldServiceSchedulePrinter
                     for (int k = 0; k < n; k++)
                     {
                         var o = rows[idx + k];
-                        table.Append("<tr><td class=\"c\">" + (idx + k + 1) + ".</td>");
+                        table.Append("<tr><td class=\"c\">" + (idx + k + 1) + ". " + Enc(o.Date.ToString("ddd d.", Hu)) + " " + o.Time.ToString("H:mm") + "</td>");
                         if (conductor) table.Append("<td>" + Enc(o.Conductor) + "</td>");
                         if (showHost) table.Append("<td>" + Enc(o.HostName) + (o.HostAddr == "" ? "" : " — " + Enc(o.HostAddr)) + "</td>");
                         if (tech) table.Append("<td>" + Enc(o.Technician) + "</td>");
@@ -114,7 +119,7 @@ public static class FieldServiceSchedulePrinter
             {
                 // Community evening chunks hold twice as many rows as occurrence chunks because
                 // they are laid out in three columns.
-                int groupN = AccountOnePage.PointsPerPage * 2;
+                int groupN = PointsPerPage * 2;
                 var idx = 0;
                 while (idx < rows.Count)
                 {
@@ -126,7 +131,7 @@ public static class FieldServiceSchedulePrinter
                     table.Append($"<tr><th colspan=\"{Math.Max(1, 1 + (n + 2) / 3)}\">Közösségi esték" + (idx == 0 ? "" : " (folytatás)") + "</th></tr>");
                     // Sorted by time of day within the chunk only; the date order from coRows is
                     // not preserved across equal times.
-                    var ordered = rows.Skip(idx).Take(n).OrderBy(r => r.Visit.StartTimestampLocal.TimeOfDay).ToList();
+                    var ordered = rows.Skip(idx).Take(n).OrderBy(r => r.Visit.StartTime).ToList();
                     const int cols = 3;
                     // Column-major fill: with 7 entries perCol is 3, so columns hold 3, 3 and 1,
                     // and the empty slots get a blank two-cell span.
@@ -144,7 +149,7 @@ public static class FieldServiceSchedulePrinter
                             else
                             {
                                 var v = ordered[i];
-                                table.Append("<td class=\"c\">" + v.Visit.StartTimestampLocal.ToString("d.", Hu) + "</td><td>" + Enc(v.Visit.Title ?? "") + "</td>");
+                                table.Append("<td class=\"c\">" + v.Visit.StartDate.ToString("d.", Hu) + "</td><td>" + Enc(v.Visit.Name) + "</td>");
                             }
                         }
                         table.Append("</tr>");
@@ -156,18 +161,27 @@ public static class FieldServiceSchedulePrinter
                 }
             }
 
-            LazySchedulePrinter.OccurrenceTable(wk, saved, people, groupNames, times,
-                out var o1, out var o2, out var o3);
-            EmitOccRows([.. o1.Select(o => new OccLine(Op.DateOf(o), Op.TimeOfOcc(o), Op.GroupNameOf(o), Op.ManNameOf(o), Op.NameOfHost(o), Op.AddressOf(o), Op.ManNameOf(o)))], showHost: false, conductor: true, tech: true);
-            EmitOccRows([.. o2.Select(o => new OccLine(Op.DateOf(o), Op.TimeOfOcc(o), Op.GroupNameOf(o), Op.ManNameOf(o), Op.NameOfHost(o), Op.AddressOf(o), Op.ManNameOf(o)))], showHost: true, conductor: false, tech: false);
+            // Every meeting time of each day is one occurrence: those at the Kingdom Hall (or with no
+            // host) list conductor and technician, those at a host's home list the host.
+            var occ = Enumerable.Range(0, 7).Select(i => wk.AddDays(i)).Where(d => !clipped(d))
+                .SelectMany(d => times.Where(t => t.DayOfWeek == d.DayOfWeek).OrderBy(t => t.StartTime).Select(t =>
+                {
+                    saved.TryGetValue((d, t.StartTime), out var a);
+                    var host = a?.HostId is { } h && people.TryGetValue(h, out var hp) ? hp : null;
+                    return (AtHome: host is not null && a?.HostIsKingdomHall != true, Line: new OccLine(d, t.StartTime,
+                        a?.GroupId is { } gid ? groupNames.GetValueOrDefault(gid, "") : "", nameOf(a?.ConductorId),
+                        host?.DisplayName ?? "", host?.Address ?? "", nameOf(a?.TechnicianId)));
+                })).ToList();
+            EmitOccRows([.. occ.Where(o => !o.AtHome).Select(o => o.Line)], showHost: false, conductor: true, tech: true);
+            EmitOccRows([.. occ.Where(o => o.AtHome).Select(o => o.Line)], showHost: true, conductor: false, tech: false);
 
             var coRows = new List<CoLine>();
             for (var i = 0; i < 7; i++)
             {
                 var d = wk.AddDays(i);
-                // Matches events by calendar day only, comparing against midnight of each day in
-                // the week.
-                foreach (var v in jelenlet.Where(e => e.StartTimestampLocal.Date == d.ToDateTime(TimeOnly.MinValue)))
+                if (clipped(d)) continue;
+                // Matches events by their start day only.
+                foreach (var v in jelenlet.Where(e => e.StartDate == d))
                     coRows.Add(new CoLine(v));
             }
             // Weeks with no congregation meetings skip the evening table entirely.
@@ -189,6 +203,8 @@ public static class FieldServiceSchedulePrinter
     /// Title-cases and abbreviates only the May month name; other months pass through unchanged.
     /// </summary>
     private static string Abr(string? s) => Hu.TextInfo.ToTitleCase(TranslitForPrint.Convert(s)).Replace("Május", "Máj.", StringComparison.Ordinal);
+
+    private static string WeekLine(DateOnly monday) => monday.ToString("yyyy. MMMM d.", Hu) + " kezdődő hét";
 
     private static string WrapHtml(string sections, double body)
     {

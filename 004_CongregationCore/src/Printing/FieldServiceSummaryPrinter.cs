@@ -6,7 +6,7 @@ using Congregation.Core.Storage;
 namespace Congregation.Core.Printing;
 
 /// <summary>
-/// Builds the monthly per-publisher report table as a single landscape HTML page.
+/// Builds the monthly report table per publisher category as a single landscape HTML page.
 /// </summary>
 public static class FieldServiceSummaryPrinter
 {
@@ -15,24 +15,20 @@ public static class FieldServiceSummaryPrinter
     public static async Task<string> BuildHtmlAsync(
         ICongregationRepository repo, int year, int month)
     {
-        var people = (await repo.ListPeopleAsync().ConfigureAwait(false))
-            .ToDictionary(p => p.Id);
-        var saved = await repo.ListMonthlyFieldServiceReportsAsync(year, month).ConfigureAwait(false);
+        var people = await repo.GetAllPeopleAsync().ConfigureAwait(false);
+        var summary = FieldServiceSummary.ComputeMonth(year, month,
+            await repo.GetAllFieldServiceReportsAsync().ConfigureAwait(false), people.ToDictionary(p => p.Id));
 
         var sb = new StringBuilder();
         // month must be 1 to 12, or the array index throws.
         sb.Append($"<h2>{Months[month - 1]} hónap szolgálati jelentés - tézisek ({year}.)</h2>");
         sb.Append("<h3>Résztvevők szolgálativégzése (összesen)</h3>");
-        sb.Append("<table><tr><th></th><th>Kiadások</th><th>Bibliaismetlések</th><th>Videók</th><th>M + V</th><th>Szolgálati idő (óra)</th><th>Tanulmányok</th></tr>");
-        foreach (var r in saved)
-        {
-            // A report whose PublisherId is not in the people list leaves p null, and the
-            // dereference on the next line throws.
-            people.TryGetValue(r.PublisherId, out var p);
-            Row(sb, p!.FullName(), r.Field, true);
-            // An empty spacer row separates publishers.
-            sb.Append("<tr class=\"br\"><td colspan=\"7\"></td></tr>");
-        }
+        sb.Append("<table><tr><th></th><th>Jelentések száma</th><th>Szolgálati idő (óra)</th><th>Bibliatanulmányozások</th><th>Jóváírt órák</th></tr>");
+        Row(sb, "Hírnökök", summary.Publishers, false);
+        Row(sb, "Kisegítő úttörők", summary.AuxiliaryPioneers, true);
+        Row(sb, "Általános úttörők", summary.RegularPioneers, true);
+        Row(sb, "Különleges úttörők", summary.SpecialPioneers, true);
+        sb.Append($"<tr><td><strong>Összesen</strong></td><td style='text-align:center;'>{summary.PublishersReporting}</td><td style='text-align:center;'>{summary.TotalHours}</td><td style='text-align:center;'>{summary.TotalBibleStudies}</td><td></td></tr>");
         sb.Append("</table>");
 
         return WrapHtml(sb.ToString());
@@ -40,11 +36,10 @@ public static class FieldServiceSummaryPrinter
 
     private static void Row(StringBuilder sb, string category, CategoryTotals t, bool showHours)
     {
-        // Hours are written with invariant culture, so a decimal point is used, not the Hungarian
-        // comma; 2.25 prints as "2.3" or "2.2" depending on rounding.
-        string h = showHours ? t.Hours.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) : "";
-        sb.Append($"<tr><td><strong>{Enc(category)}</strong></td><td style='text-align:center;'>{t.Walk}</td><td style='text-align:center;'>{t.Item1}</td><td style='text-align:center;'>{t.Video}</td><td style='text-align:center;'>{t.Mv}</td><td style='text-align:center;'>{h}</td>");
-        sb.Append($"<td style='text-align:center;'>{t.Study}</td></tr>");
+        // Publishers' hours are not part of the form, so their cell stays empty.
+        string h = showHours ? t.TotalHours.ToString(System.Globalization.CultureInfo.InvariantCulture) : "";
+        sb.Append($"<tr><td><strong>{Enc(category)}</strong></td><td style='text-align:center;'>{t.ReportCount}</td><td style='text-align:center;'>{h}</td><td style='text-align:center;'>{t.TotalBibleStudies}</td>");
+        sb.Append($"<td style='text-align:center;'>{(showHours ? t.TotalCreditHours.ToString() : "")}</td></tr>");
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using Congregation.Core.Entities;
-using Congregation.Core.Scheduling;
 using Congregation.Core.Storage;
 
 namespace Congregation.Core.Printing;
@@ -20,18 +19,24 @@ public static class PublicTalkSchedulePrinter
     private const double LineH = 13;
     private static readonly CultureInfo Hu = new("hu-HU");
 
-    public static async Task<string> BuildHtmlAsync(ICongregationRepository repo, DateOnly from, DateOnly to)
+    /// <summary>
+    /// Without a range it prints from today to the last scheduled meeting.
+    /// </summary>
+    public static async Task<string> BuildHtmlAsync(ICongregationRepository repo, DateOnly? fromDate = null, DateOnly? toDate = null)
     {
+        var from = fromDate ?? DateOnly.FromDateTime(DateTime.Today);
         // Meetings are sorted by date here, so the repository's order does not matter.
-        var meetings = (await repo.ListPublicTalkMeetingsAsync(from, to).ConfigureAwait(false)).OrderBy(m => m.Date).ToList();
-        var people   = (await repo.ListPeopleAsync().ConfigureAwait(false));
-        var speakers = await repo.ListSpeakersAsync().ConfigureAwait(false);
-        var outlines = await repo.ListPublicTalkOutlinesAsync().ConfigureAwait(false);
-        var cngs     = await repo.ListExternalCongregationsAsync().ConfigureAwait(false);
+        var all = await repo.GetAllPublicTalkMeetingsAsync().ConfigureAwait(false);
+        var to = toDate ?? all.Select(m => m.Date).Where(d => d >= from).DefaultIfEmpty(from).Max();
+        var meetings = all.Where(m => m.Date >= from && m.Date <= to).OrderBy(m => m.Date).ToList();
+        var people   = await repo.GetAllPeopleAsync().ConfigureAwait(false);
+        var speakers = await repo.GetAllSpeakersAsync().ConfigureAwait(false);
+        var outlines = await repo.GetAllPublicTalkOutlinesAsync().ConfigureAwait(false);
+        var cngs     = await repo.GetAllExternalCongregationsAsync().ConfigureAwait(false);
         var profile  = await repo.GetCongregationProfileAsync().ConfigureAwait(false);
 
         // ToDictionary throws on duplicate ids in any of these lists.
-        var personName  = people.ToDictionary(p => p.Id, p => PersonNames.Format(p.FirstName, p.LastName));
+        var personName  = people.ToDictionary(p => p.Id, p => PersonNames.Format(p.FirstName, p.LastName) is { Length: > 0 } n ? n : p.DisplayName);
         var speakerById = speakers.ToDictionary(s => s.Id);
         var congName    = cngs.ToDictionary(c => c.Id, c => c.Name);
         var outlineById = outlines.ToDictionary(o => o.Id);
@@ -47,11 +52,7 @@ public static class PublicTalkSchedulePrinter
 
         string orgCong = profile is null
             ? ""
-            : CongregationLabels.Full(
-                profile.Name,
-                CongregationCircuitDisplay.Format(profile.Circuit, profile.Number),
-                CongregationKhAlpha.DefaultPrintDisambiguationCode(profile),
-                profile.Language);
+            : CongregationLabels.Full(profile.Name, profile.DistrictName, profile.Number, profile.Language);
 
         // With no congregation profile the sender line is omitted and costs no space.
         if (orgCong.Length > 0)
@@ -82,37 +83,33 @@ public static class PublicTalkSchedulePrinter
 
                 page.Append("<div class=\"h2\">" + Enc(dateLine) + "</div>");
 
+                // The first row is the name written on the meeting itself, or its special label.
                 var rows = new List<string[]>
                 {
-                    new[] { "Beszéd", PersonNames.Format(m.FirstName, m.LastName) }
+                    new[] { "Beszéd", m.SpecialLabel ?? m.SpeakerNameOverride ?? "" }
                 };
 
-                if (!string.IsNullOrWhiteSpace(m.Chairman))
-                    rows.Add(new[] { "Elnök", m.Chairman! });
+                if (m.ChairmanId is { } chairId && personName.TryGetValue(chairId, out var chair))
+                    rows.Add(new[] { "Elnök", chair });
 
-                // Guid.Empty marks no speaker; an id that is not found is skipped silently, as is
-                // an unknown outline id below.
-                if (m.SpeakerId != Guid.Empty && speakerById.TryGetValue(m.SpeakerId, out var sp))
+                // An id that is not found is skipped silently, as is an unknown outline id below.
+                if (m.SpeakerId is { } spId && speakerById.TryGetValue(spId, out var sp))
                 {
                     // An unknown external congregation leaves the speaker shown without a
                     // congregation.
-                    string? cong = congName.TryGetValue(sp.ExternalCongregationId, out var cn) ? cn : null;
-                    // Name takes precedence; first and last names are used only when Name is null,
-                    // not when it is blank.
-                    var spParts = new List<string> { sp.Name ?? PersonNames.Format(sp.FirstName ?? "", sp.LastName ?? "") };
+                    string? cong = sp.CongregationId is { } cid && congName.TryGetValue(cid, out var cn) ? cn : null;
+                    var spParts = new List<string> { sp.Name };
                     if (!string.IsNullOrWhiteSpace(cong)) spParts.Add(cong!);
                     rows.Add(new[] { "Vendég előadó", string.Join(", ", spParts.Where(p => !string.IsNullOrWhiteSpace(p))) });
-                    if (!string.IsNullOrWhiteSpace(sp.PastoralDataNumber))
-                        rows.Add(new[] { "Papi adatsz.", sp.PastoralDataNumber! });
-                    if (!string.IsNullOrWhiteSpace(sp.CarPlate))
-                        rows.Add(new[] { "Rendszám", sp.CarPlate! });
                 }
 
-                if (m.OutlineId != Guid.Empty && outlineById.TryGetValue(m.OutlineId, out var outline))
-                    rows.Add(new[] { "Beszéd", AtPluralMarker.Render($"{outline.Number}. — {outline.Title}") });
+                if (!string.IsNullOrWhiteSpace(m.OutlineTitleOverride))
+                    rows.Add(new[] { "Beszéd", m.OutlineTitleOverride! });
+                else if (m.OutlineId is { } oid && outlineById.TryGetValue(oid, out var outline))
+                    rows.Add(new[] { "Beszéd", $"{outline.Number}. — {outline.Title}" });
 
-                if (!string.IsNullOrWhiteSpace(m.Song))
-                    rows.Add(new[] { "Ének", m.Song! });
+                if (m.SongNumber is { } song)
+                    rows.Add(new[] { "Ének", song.ToString() });
 
                 const double lineH = 13;
                 // Example: 4 rows cost 14 + 13 × 4 + 9 = 75. The header row is covered by the
