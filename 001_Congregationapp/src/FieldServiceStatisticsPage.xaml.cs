@@ -209,7 +209,7 @@ public partial class FieldServiceStatisticsPage : ContentPage
         try
         {
             ICongregationRepository repo = await _repositoryProvider.GetRepositoryAsync();
-            string html = await FieldServiceSummaryPrinter.BuildMonthHtmlAsync(repo, _year, _month);
+            string html = await FieldServiceSummaryPrinter.BuildHtmlAsync(repo, _year, _month);
             // The file name is built from the year and month, so a repeated export of the same
             // month overwrites the earlier cache files.
             string baseName = $"szantofoldi-kimutatas-{_year:D4}-{_month:D2}";

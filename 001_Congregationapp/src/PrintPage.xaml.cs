@@ -710,7 +710,7 @@ public partial class PrintPage : ContentPage
             }
             case "s1":
             {
-                var html = await FieldServiceSummaryPrinter.BuildMonthHtmlAsync(repo, _year, _month);
+                var html = await FieldServiceSummaryPrinter.BuildHtmlAsync(repo, _year, _month);
                 return (html, $"gyulekezeti-osszesito-{_year}-{_month:D2}");
             }
             case "people-list":
