@@ -14,7 +14,7 @@ public static class WeeklyProgramPrinter
 {
     private static readonly CultureInfo Hu = CultureInfo.GetCultureInfo("hu-HU");
 
-    public static DateOnly MondayOf(DateOnly d) => d.AddDays(-(((int)d.DayOfWeek + 6) % 7));
+    public static DateOnly MondayOf(DateOnly d) => WeekPublishState.MondayOf(d);
 
     /// <summary>For example "2025. március 31. – április 6.".</summary>
     public static string WeekLabel(DateOnly monday)
