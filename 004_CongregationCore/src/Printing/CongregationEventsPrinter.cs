@@ -42,8 +42,8 @@ public static class CongregationEventsPrinter
 
         foreach (var e in rows)
         {
-            // A blank name falls back to the type name.
-            var title = string.IsNullOrWhiteSpace(e.Name) ? e.Type.ToString() : e.Name;
+            // A blank name falls back to the type's label.
+            var title = string.IsNullOrWhiteSpace(e.Name) ? CongregationEventTypes.Label(e.Type) : e.Name;
             // The group line appears only when the event has a group Id that matches a known
             // service group.
             var sgName = e.ServiceGroupId is { } gid && gsById.TryGetValue(gid, out var n) ? n : null;
@@ -53,7 +53,7 @@ public static class CongregationEventsPrinter
                 + (e.EndDate is { } ed && ed != e.StartDate ? " – " + ed.ToString("MMMM d.", Hu) : ""));
             if (sgName is not null) lines.Add("Csoport: " + sgName);
             if (e.CircuitOverseerName is { Length: > 0 }) lines.Add("Körzetfelvigyázó: " + e.CircuitOverseerName);
-            if (e.Type == CongregationEventType.SpecialMeeting) lines.Add("Különleges esemény");
+            if (e.Type is CongregationEventType.SpecialMeeting or CongregationEventType.SpecialEvent) lines.Add("Különleges esemény");
 
             // Titles longer than 40 characters double the per-line cost. For example, three lines
             // with a short title cost 52 + 9 + 3 × 13 = 100.

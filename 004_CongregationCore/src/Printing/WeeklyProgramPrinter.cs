@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using Congregation.Core.Entities;
+using Congregation.Core.Events;
 using Congregation.Core.MeetingWorkbook;
 using Congregation.Core.Storage;
 
@@ -69,7 +70,7 @@ public static class WeeklyProgramPrinter
                 sb.Append("</tbody></table>");
             }
 
-            var evs = events.Where(e => e.StartDate <= end && (e.EndDate ?? e.StartDate) >= start).ToList();
+            var evs = events.Where(e => CongregationEventRules.OverlapsWeek(e, start)).ToList();
             if (evs.Count > 0)
                 table("Gyülekezeti esemény", evs.Select(e => (e.Name, e.StartDate.ToString("MMMM d.", Hu) + (e.EndDate is { } ed && ed != e.StartDate ? " – " + ed.ToString("MMMM d.", Hu) : ""))));
 
