@@ -57,9 +57,9 @@ public static class RtfText
             if (ch == '\\' && i + 1 < rtf.Length)
             {
                 var next = rtf[i + 1];
-                if (next == '\'' && i + 3 < rtf.Length)
+                if (next == '\'' && i + 3 < rtf.Length
+                    && byte.TryParse(rtf.AsSpan(i + 2, 2), System.Globalization.NumberStyles.HexNumber, null, out var b))
                 {
-                    var b = Convert.ToByte(rtf.Substring(i + 2, 2), 16);
                     i += 3;
                     if (pendingSkip > 0) { pendingSkip--; continue; }
                     if (!skip) sb.Append(b < 0x80 ? (char)b : Cp1250High[b - 0x80]);
