@@ -90,6 +90,13 @@ public partial class App : Application
         });
     }
 
+    protected override Window CreateWindow(IActivationState? activationState)
+    {
+        var window = new Window(new AppShell());
+        EnforceMinimumWindowSize(window);
+        return window;
+    }
+
     // Enforce a sane starting window size on desktop so the app doesn't pop up
     // full-screen on large displays.
     private static void EnforceMinimumWindowSize(Window window)

@@ -22,13 +22,15 @@ public static class MauiProgram
 #endif
             });
 
-        builder.Services.AddSingleton<Congregation.Core.Storage.IAppPreferences, Congregation.FieldService.Storage.MobileAppPreferences>();
-        builder.Services.AddSingleton<Congregation.FieldService.Storage.ISettingsService, Congregation.FieldService.Storage.MobileSettingsService>();
-        builder.Services.AddSingleton<Congregation.FieldService.Services.IShareService, Congregation.FieldService.Services.MobileShareService>();
-        builder.Services.AddSingleton<Congregation.FieldService.Storage.SchemaManager>();
+        builder.Services.AddSingleton<Congregation.Core.Storage.IAppPreferences, Congregation.FieldService.Storage.MauiAppPreferences>();
+        builder.Services.AddSingleton<Congregation.Crypto.ISecureKeyStore, Congregation.FieldService.Storage.SecureStorageKeyStore>();
         builder.Services.AddSingleton<Congregation.FieldService.Storage.AppSettings>();
         builder.Services.AddSingleton<UpdateChecker>();
+#if IOS || MACCATALYST
         builder.Services.AddSingleton<Congregation.FieldService.Printing.IHtmlPrinter, Congregation.FieldService.MacHtmlPrinter>();
+#else
+        builder.Services.AddSingleton<Congregation.FieldService.Printing.IHtmlPrinter, Congregation.FieldService.Printing.NoHtmlPrinter>();
+#endif
 
         var app = builder.Build();
 

@@ -71,6 +71,10 @@ public sealed partial class UpdateChecker
         }
     }
 
+    /// <summary>The saved override URL, or the default when none is saved.</summary>
+    private static Task<string> ResolveUrlAsync()
+        => Task.FromResult(Preferences.Default.Get(UrlPrefKey, DefaultSourceUrl));
+
     private static DateTimeOffset LastCheck
     {
         // Stored in UTC so the saved time does not depend on the local time zone.

@@ -8,4 +8,8 @@ public sealed class NoHtmlPrinter : IHtmlPrinter
 
     /// <summary>Always reports preview is unavailable.</summary>
     public bool CanPreview => false;
+
+    public Task<bool> PrintAsync(string html, string jobName, bool landscape = false) => Task.FromResult(false);
+
+    public Task<bool> PreviewAsync(string html, string jobName, bool landscape = false) => Task.FromResult(false);
 }

@@ -15,7 +15,7 @@ public sealed class AppSettings
 
     public bool FullCircuitOverseerProgram
     {
-        set => _preferences.Set(FullCircuitOverseerProgramKey, value);
+        set => _preferences.Set(FullCircuitOverseerProgramKey, value.ToString());
     }
 
     public AppSettings(IAppPreferences preferences)

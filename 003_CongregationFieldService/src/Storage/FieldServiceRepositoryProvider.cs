@@ -27,27 +27,28 @@ public sealed class FieldServiceRepositoryProvider
 
     public string DatabaseFilePath => DatabasePath;
 
+    public Task<ICongregationRepository> GetRepositoryAsync() => _repository.Value;
+
     /// <summary>
-    /// The database sits in the Personal folder, which is created if it is missing.
+    /// The database sits in the app data folder.
     /// </summary>
-    private static string DatabasePath => Path.Combine(
-        Environment.GetFolderPath(
-            Environment.SpecialFolder.Personal,
-            Environment.SpecialFolderOption.Create),
-        AppPaths.DatabaseFileName);
+    private static string DatabasePath => Path.Combine(FileSystem.AppDataDirectory, AppPaths.DatabaseFileName);
 
     private async Task<ICongregationRepository> InitializeAsync()
     {
         // The key is created on first use. If it is lost or unreadable, a new key is generated and
         // the existing database file cannot be opened with it.
-        var key = await _keyStore
-            .GetOrCreateKeyAsync(LocalDatabaseKeyName)
-            .ConfigureAwait(false);
+        var key = await _keyStore.RetrieveAsync(LocalDatabaseKeyName).ConfigureAwait(false);
+        if (key is null)
+        {
+            key = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+            await _keyStore.StoreAsync(LocalDatabaseKeyName, key).ConfigureAwait(false);
+        }
 
         var repository = new SqliteCongregationRepository(DatabasePath, key);
 
         await repository
-            .InitializeDatabaseAsync()
+            .InitializeAsync()
             .ConfigureAwait(false);
 
         return repository;

@@ -8,6 +8,9 @@ namespace Congregation.FieldService.Storage;
 /// </summary>
 public sealed class MauiAppPreferences : IAppPreferences
 {
+    public string Get(string key, string fallback)
+        => Microsoft.Maui.Storage.Preferences.Default.Get(key, fallback);
+
     public void Set(string key, string value)
     {
         // Empty keys are rejected. A null value is rejected rather than stored.

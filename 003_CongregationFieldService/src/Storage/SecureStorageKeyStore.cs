@@ -34,7 +34,7 @@ public sealed class SecureStorageKeyStore : ISecureKeyStore
         {
             try
             {
-                return CongregationSecurity.ParseKeyStoreMaterial(encoded!);
+                return ParseKeyStoreMaterial(encoded!);
             }
             catch (Exception)
             {
@@ -53,6 +53,39 @@ public sealed class SecureStorageKeyStore : ISecureKeyStore
 
     public Task StoreKeyMaterialAsync(string keyName, ReadOnlyMemory<byte> keyMaterial)
         => WriteKeyMaterialAsync(keyName, keyMaterial);
+
+    public Task StoreAsync(string keyName, ReadOnlyMemory<byte> keyMaterial)
+        => WriteKeyMaterialAsync(keyName, keyMaterial);
+
+    /// <summary>Null when nothing (or nothing readable) is stored under the name.</summary>
+    public async Task<byte[]?> RetrieveAsync(string keyName)
+    {
+        var encoded = await SecureStorage.Default.GetAsync(keyName).ConfigureAwait(false);
+        if (string.IsNullOrWhiteSpace(encoded))
+            return null;
+        try
+        {
+            return ParseKeyStoreMaterial(encoded);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    public Task RemoveAsync(string keyName)
+    {
+        SecureStorage.Default.Remove(keyName);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Strips the prefix and decodes the base64; anything but 32 bytes is rejected.</summary>
+    private static byte[] ParseKeyStoreMaterial(string encoded)
+    {
+        var text = encoded.StartsWith(FallbackPrefix, StringComparison.Ordinal) ? encoded[FallbackPrefix.Length..] : encoded;
+        var key = Convert.FromBase64String(text);
+        return key.Length == 32 ? key : throw new FormatException("The stored key is not 32 bytes.");
+    }
 
     /// <summary>
     /// Overwrites any existing entry under the same name.

@@ -1,0 +1,280 @@
+// Stand-in for the Apple application host (UIApplication + scene delegate): starts an app through its own
+// MauiProgram and CreateWindow, fires the window lifecycle, shows pages and runs the console commands.
+using System.Diagnostics;
+using System.Reflection;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace MauiHost;
+
+public sealed class HostSession : IDisposable
+{
+    /// <summary>MAUI's Application.Current and the Essentials defaults are process-wide: one session at a time.</summary>
+    static readonly SemaphoreSlim OneAtATime = new(1, 1);
+
+    readonly UiLoop _loop = new();
+    readonly StringBuilder _output = new();
+    readonly TextWriter? _echo;
+    readonly Queue<string> _answers = new(), _files = new();
+    readonly Screen _screen = new();
+    readonly Dictionary<Page, int> _parkedOps = [];
+    PendingDialog? _dialog;
+    MauiApp _app = null!;
+    Window _window = null!;
+    Page? _shown;
+    int _parked, _navigationOps;
+    bool _disposed;
+
+    public string DataDir { get; }
+    /// <summary>The app's services (what its MauiProgram registered).</summary>
+    public IServiceProvider Services => _app.Services;
+    /// <summary>Everything printed so far.</summary>
+    public string Output { get { lock (_output) return _output.ToString(); } }
+
+    HostSession(string dataDir, TextWriter? echo)
+    {
+        DataDir = Path.GetFullPath(dataDir);
+        _echo = echo;
+        _loop.Error = ex => Print("[error] " + ex);
+    }
+
+    /// <summary>Starts APP with its data under DATADIR and returns once its first page has settled.</summary>
+    public static HostSession Start(string app, string? dataDir = null, TextWriter? echo = null)
+    {
+        if (!HostApps.All.TryGetValue(app, out var create))
+            throw new ArgumentException($"Unknown app '{app}' (known: {string.Join(", ", HostApps.All.Keys)}).");
+        OneAtATime.Wait();
+        var session = new HostSession(dataDir ?? Path.Combine(".appdata", app.ToLowerInvariant()), echo);
+        try
+        {
+            session.Boot(create);
+            return session;
+        }
+        catch
+        {
+            session.Dispose();
+            throw;
+        }
+    }
+
+    void Boot(Func<MauiApp> create)
+    {
+        _loop.Invoke(() =>
+        {
+            PlatformServices.Install(this, _loop, DataDir);
+            _app = create();
+            var application = (IApplication)_app.Services.GetRequiredService<IApplication>();
+            var context = new MauiContext(new HostServices(_app.Services, AlertProxy.Create(this)));
+            _window = (Window)application.CreateWindow(new ActivationState(context));
+            var handler = new HostWindowHandler();
+            handler.SetMauiContext(context);
+            _window.Handler = handler;
+            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
+            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
+            if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
+            ((IWindow)_window).Created();
+            ((IWindow)_window).Activated();
+            return 0;
+        });
+        Settle();
+        Print(_loop.Invoke(Render));
+    }
+
+    /// <summary>Runs one command line and returns what it printed (messages, then the page).</summary>
+    public string Send(string line)
+    {
+        int start;
+        lock (_output) start = _output.Length;
+        line = line.Trim();
+        var space = line.IndexOf(' ');
+        var (command, argument) = space < 0 ? (line.ToLowerInvariant(), "") : (line[..space].ToLowerInvariant(), line[(space + 1)..].Trim());
+        switch (command)
+        {
+            case "quit":
+                Dispose();
+                break;
+            case "wait":
+                var until = Stopwatch.StartNew();
+                var open = _dialog;
+                while (until.ElapsedMilliseconds < (int.TryParse(argument, out var ms) ? ms : 1000) && (_dialog == open || _dialog == null))
+                    Thread.Sleep(10);
+                break;
+            case "file":
+                lock (_files) _files.Enqueue(argument);
+                break;
+            default:
+                var message = _loop.Invoke(() => Run(command, argument));
+                if (message != null) Print("! " + message);
+                break;
+        }
+        if (!_disposed)
+        {
+            Settle();
+            Print(_loop.Invoke(Render));
+        }
+        lock (_output) return _output.ToString(start, _output.Length - start);
+    }
+
+    string? Run(string command, string argument)
+    {
+        var space = argument.IndexOf(' ');
+        var (reference, value) = space < 0 ? (argument, "") : (argument[..space], argument[(space + 1)..]);
+        Screen.Control? Target() => _screen.Find(reference);
+        switch (command)
+        {
+            case "show":
+                return null;
+            case "tap":
+                return _screen.Find(argument) is { } tapped ? Screen.Tap(tapped) : $"no control '{argument}'";
+            case "toggle":
+                return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
+            case "type":
+                if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
+                input.Text = value;
+                return null;
+            case "pick":
+                if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";
+                var index = picker.Items.IndexOf(picker.Items.FirstOrDefault(i => string.Equals(i, value.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "\0");
+                if (index < 0) return $"no item '{value}' (items: {string.Join(" | ", picker.Items)})";
+                picker.SelectedIndex = index;
+                return null;
+            case "date":
+                switch (Target()?.Target)
+                {
+                    case DatePicker dp when DateTime.TryParseExact(value.Trim(), "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var date):
+                        dp.Date = date;
+                        return null;
+                    case TimePicker tp when TimeSpan.TryParse(value.Trim(), out var time):
+                        tp.Time = time;
+                        return null;
+                    default:
+                        return "use: date #N yyyy-MM-dd (or HH:mm for a time picker)";
+                }
+            case "go":
+                if (_window.Page is not Shell shell) return "the app has no shell";
+                var item = shell.Items.FirstOrDefault(i => string.Equals(i.Title, argument, StringComparison.OrdinalIgnoreCase));
+                _ = shell.GoToAsync(item != null ? "//" + item.Route : argument);
+                return null;
+            case "back":
+                var navigation = _window.Navigation;
+                if (navigation.ModalStack.Count > 0) _ = navigation.PopModalAsync();
+                else if (_shown?.Navigation.NavigationStack.Count > 1) _ = _shown.Navigation.PopAsync();
+                else return "nothing to go back to";
+                return null;
+            case "answer":
+                if (_dialog is null)
+                {
+                    _answers.Enqueue(argument);
+                    return null;
+                }
+                if (!_dialog.Answer(argument)) return $"'{argument}' is none of the dialog's buttons";
+                Print("  → " + argument);
+                _dialog = null;
+                return null;
+            default:
+                return "commands: show, tap #N|TEXT, type #N TEXT, pick #N ITEM, toggle #N, date #N yyyy-MM-dd, go ROUTE, back, answer TEXT, file PATH, wait MS, quit";
+        }
+    }
+
+    /// <summary>Pumps until the UI thread is idle and no handler is running, except those awaiting an open page or dialog.</summary>
+    void Settle(int timeoutMs = 30000)
+    {
+        var clock = Stopwatch.StartNew();
+        long quietSince = 0;
+        while (clock.ElapsedMilliseconds < timeoutMs)
+        {
+            Thread.Sleep(5);
+            if (!_loop.Idle || _loop.Invoke(SyncShownPage) || (_loop.Operations > _parked && _dialog is null))
+                quietSince = clock.ElapsedMilliseconds;
+            else if (clock.ElapsedMilliseconds - quietSince >= 40)
+                return;
+        }
+        Print("! still busy after " + timeoutMs + " ms");
+    }
+
+    /// <summary>Sends Disappearing/Appearing when the page on top changed.</summary>
+    bool SyncShownPage()
+    {
+        var page = CurrentPage();
+        if (page == _shown) return false;
+        _shown?.SendDisappearing();
+        _shown = page;
+        if (page != null)
+        {
+            if (!_parkedOps.TryGetValue(page, out _parked)) _parkedOps[page] = _parked = _navigationOps;
+            _navigationOps = 0;
+            foreach (var p in new[] { _window.Page, _window.Navigation.ModalStack.LastOrDefault(), page })
+                if (p != null) p.IsPlatformEnabled = true;
+            page.SendAppearing();
+        }
+        return true;
+    }
+
+    Page? CurrentPage() => Leaf(_window.Navigation.ModalStack.LastOrDefault() ?? _window.Page);
+
+    static Page? Leaf(Page? page) => page switch
+    {
+        Shell s => Leaf(s.CurrentPage ?? (s.CurrentItem?.CurrentItem?.CurrentItem as IShellContentController)?.GetOrCreateContent()),
+        NavigationPage n => Leaf(n.CurrentPage),
+        FlyoutPage f => Leaf(f.Detail),
+        TabbedPage t => Leaf(t.CurrentPage),
+        _ => page,
+    };
+
+    string Render()
+    {
+        SyncShownPage();
+        var menu = _window.Page is Shell shell
+            ? string.Join(" | ", shell.Items.Where(i => i.FlyoutItemIsVisible).Select(i => $"{i.Title} (go {i.Route})"))
+            : null;
+        var text = _shown is null ? "(no page)\n" : _screen.Render(_shown, menu, _window.Navigation.ModalStack.Count > 0);
+        return _dialog is null ? text : text + _dialog.Text + "\n  (dialog open: answer TEXT)\n";
+    }
+
+    internal void Ask(PendingDialog dialog)
+    {
+        Print(dialog.Text);
+        while (_answers.Count > 0)
+        {
+            var answer = _answers.Dequeue();
+            if (dialog.Answer(answer)) { Print("  → " + answer); return; }
+        }
+        _dialog = dialog;
+    }
+
+    internal string? TakeFile() { lock (_files) return _files.Count > 0 ? _files.Dequeue() : null; }
+
+    internal void Print(string text)
+    {
+        text = text.EndsWith('\n') ? text : text + "\n";
+        lock (_output)
+        {
+            _output.Append(text);
+            _echo?.Write(text);
+            _echo?.Flush();
+        }
+    }
+
+    /// <summary>Quit: the window gets Stopped and Destroying, then the UI thread ends.</summary>
+    public void Dispose()
+    {
+        if (_disposed) return;
+        _disposed = true;
+        try
+        {
+            if (_window != null)
+            {
+                _loop.Invoke(() => { ((IWindow)_window).Deactivated(); ((IWindow)_window).Stopped(); ((IWindow)_window).Destroying(); return 0; });
+                Settle(5000);
+            }
+            _app?.Dispose();
+        }
+        finally
+        {
+            _loop.Stop();
+            if (HostDispatcherProvider.Instance.Loop == _loop) HostDispatcherProvider.Instance.Loop = null;
+            OneAtATime.Release();
+        }
+    }
+}
