@@ -4,7 +4,7 @@ public partial class AppShell : Shell
 {
     public AppShell()
     {
-        // Builds the shell declared in AppShell.xaml; the markup declares no routes or items.
+        // Builds the shell declared in AppShell.xaml: one flyout item per top-level page.
         InitializeComponent();
     }
 }

@@ -12,6 +12,8 @@ public sealed class HostSession : IDisposable
     /// <summary>MAUI's Application.Current and the Essentials defaults are process-wide: one session at a time.</summary>
     static readonly SemaphoreSlim OneAtATime = new(1, 1);
 
+    static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.Instance | BindingFlags.NonPublic)!;
+
     readonly UiLoop _loop = new();
     readonly StringBuilder _output = new();
     readonly TextWriter? _echo;
@@ -38,12 +40,17 @@ public sealed class HostSession : IDisposable
         _loop.Error = ex => Print("[error] " + ex);
     }
 
-    /// <summary>Starts APP with its data under DATADIR and returns once its first page has settled.</summary>
-    public static HostSession Start(string app, string? dataDir = null, TextWriter? echo = null)
+    /// <summary>
+    /// Starts APP with its data under DATADIR and returns once its first page has settled. ENVIRONMENT
+    /// variables are set once this session holds the process (sessions run one at a time).
+    /// </summary>
+    public static HostSession Start(string app, string? dataDir = null, TextWriter? echo = null, IReadOnlyDictionary<string, string?>? environment = null)
     {
         if (!HostApps.All.TryGetValue(app, out var create))
             throw new ArgumentException($"Unknown app '{app}' (known: {string.Join(", ", HostApps.All.Keys)}).");
         OneAtATime.Wait();
+        foreach (var (name, value) in environment ?? new Dictionary<string, string?>())
+            Environment.SetEnvironmentVariable(name, value);
         var session = new HostSession(dataDir ?? Path.Combine(".appdata", app.ToLowerInvariant()), echo);
         try
         {
@@ -95,15 +102,16 @@ public sealed class HostSession : IDisposable
                 Dispose();
                 break;
             case "wait":
+                // Waits MS milliseconds, or less when a dialog is (or gets) open.
                 var until = Stopwatch.StartNew();
-                var open = _dialog;
-                while (until.ElapsedMilliseconds < (int.TryParse(argument, out var ms) ? ms : 1000) && (_dialog == open || _dialog == null))
+                while (until.ElapsedMilliseconds < (int.TryParse(argument, out var ms) ? ms : 1000) && _dialog == null)
                     Thread.Sleep(10);
                 break;
             case "file":
                 lock (_files) _files.Enqueue(argument);
                 break;
             default:
+                Unpark();
                 var message = _loop.Invoke(() => Run(command, argument));
                 if (message != null) Print("! " + message);
                 break;
@@ -168,10 +176,12 @@ public sealed class HostSession : IDisposable
                     _answers.Enqueue(argument);
                     return null;
                 }
-                if (!_dialog.Answer(argument)) return $"'{argument}' is none of the dialog's buttons";
-                Print("  → " + argument);
+                // The answer may run the app on to its next dialog, so this one is closed first.
+                var dialog = _dialog;
                 _dialog = null;
-                return null;
+                if (dialog.Answer(argument)) return null;
+                _dialog = dialog;
+                return $"'{argument}' is none of the dialog's buttons";
             default:
                 return "commands: show, tap #N|TEXT, type #N TEXT, pick #N ITEM, toggle #N, date #N yyyy-MM-dd, go ROUTE, back, answer TEXT, file PATH, wait MS, quit";
         }
@@ -185,12 +195,21 @@ public sealed class HostSession : IDisposable
         while (clock.ElapsedMilliseconds < timeoutMs)
         {
             Thread.Sleep(5);
+            Unpark();
             if (!_loop.Idle || _loop.Invoke(SyncShownPage) || (_loop.Operations > _parked && _dialog is null))
                 quietSince = clock.ElapsedMilliseconds;
             else if (clock.ElapsedMilliseconds - quietSince >= 40)
                 return;
         }
-        Print("! still busy after " + timeoutMs + " ms");
+        Print($"! still busy after {timeoutMs} ms");
+    }
+
+    /// <summary>Handlers that ended since a page opened are no longer waiting for it.</summary>
+    void Unpark()
+    {
+        var running = _loop.Operations;
+        if (running < _parked && _shown != null)
+            _parkedOps[_shown] = _parked = running;
     }
 
     /// <summary>Sends Disappearing/Appearing when the page on top changed.</summary>
@@ -204,8 +223,13 @@ public sealed class HostSession : IDisposable
         {
             if (!_parkedOps.TryGetValue(page, out _parked)) _parkedOps[page] = _parked = _navigationOps;
             _navigationOps = 0;
+            // Dialogs asked for before a page was shown wait in the page until the platform takes it.
             foreach (var p in new[] { _window.Page, _window.Navigation.ModalStack.LastOrDefault(), page })
-                if (p != null) p.IsPlatformEnabled = true;
+                if (p != null && !p.IsPlatformEnabled)
+                {
+                    p.IsPlatformEnabled = true;
+                    FlushPendingActions.Invoke(p, [p, EventArgs.Empty]);
+                }
             page.SendAppearing();
         }
         return true;
@@ -238,7 +262,8 @@ public sealed class HostSession : IDisposable
         while (_answers.Count > 0)
         {
             var answer = _answers.Dequeue();
-            if (dialog.Answer(answer)) { Print("  → " + answer); return; }
+            Print("  → " + answer);
+            if (dialog.Answer(answer)) return;
         }
         _dialog = dialog;
     }

@@ -11,6 +11,8 @@ sealed class Screen
 
     public readonly List<Control> Controls = [];
     readonly StringBuilder _sb = new();
+    /// <summary>Inside a collection row, whose labels already stand on the row's own line.</summary>
+    bool _inRow;
 
     public string Render(Page page, string? menu, bool modal)
     {
@@ -40,7 +42,7 @@ sealed class Screen
         {
             case Label l:
                 var text = l.Text ?? l.FormattedText?.ToString() ?? "";
-                Line(depth, $"#{Add(l, text)} {text}{tap}");
+                if (tap.Length > 0 || (text.Length > 0 && !_inRow)) Line(depth, $"#{Add(l, text)} {text}{tap}");
                 break;
             case Button b:
                 Line(depth, $"#{Add(b, b.Text)} [{b.Text}]{(b.IsEnabled ? "" : " (disabled)")}");
@@ -79,7 +81,7 @@ sealed class Screen
             case ContentView cv: Walk(cv.Content, depth); break;
             case Border bo: Walk(bo.Content, depth); break;
             case Layout layout:
-                if (tap.Length > 0) Line(depth, $"#{Add(layout, RowText(layout))}{tap}");
+                if (tap.Length > 0) Line(depth, $"#{Add(layout, RowText(layout))} {RowText(layout)}{tap}");
                 foreach (var child in layout.Children.OfType<Element>()) Walk(child, depth + (tap.Length > 0 ? 1 : 0));
                 break;
             case BoxView or Image or ActivityIndicator or ProgressBar:
@@ -104,8 +106,11 @@ sealed class Screen
                 _ => false,
             };
             var text = content is null ? item.ToString() : RowText(content);
-            Line(depth + 1, $"#{Add(owner, text, item)} row{(selected ? " (selected)" : "")}{(content is null ? ": " + text : "")}");
+            Line(depth + 1, $"#{Add(owner, text, item)} row{(selected ? " (selected)" : "")}: {text}");
+            var outer = _inRow;
+            _inRow = true;
             Walk(content, depth + 2);
+            _inRow = outer;
         }
     }
 
@@ -132,16 +137,18 @@ sealed class Screen
         _ => ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().SelectMany(Texts),
     };
 
-    /// <summary>#N, or the first control whose text is TEXT (buttons first), or else contains it.</summary>
+    /// <summary>#N, or the first control whose text is TEXT (tappable ones first), or else contains it.</summary>
     public Control? Find(string reference)
     {
         reference = reference.Trim();
         if (reference.StartsWith('#') && int.TryParse(reference[1..], out var n))
             return n >= 1 && n <= Controls.Count ? Controls[n - 1] : null;
-        static int Rank(Control c) => c.Target is Button or ToolbarItem ? 0 : c.Item != null ? 1 : c.Target is Layout ? 2 : 3;
-        var ordered = Controls.OrderBy(Rank).ToList();
-        return ordered.FirstOrDefault(c => string.Equals(c.Text, reference, StringComparison.OrdinalIgnoreCase))
-            ?? ordered.FirstOrDefault(c => c.Text.Contains(reference, StringComparison.OrdinalIgnoreCase));
+        static bool Tappable(Control c) => c.Target is Button or ToolbarItem || c.Item != null
+            || c.Target is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+        bool Is(Control c) => string.Equals(c.Text, reference, StringComparison.OrdinalIgnoreCase);
+        bool Has(Control c) => c.Text.Contains(reference, StringComparison.OrdinalIgnoreCase);
+        return Controls.FirstOrDefault(c => Tappable(c) && Is(c)) ?? Controls.FirstOrDefault(c => Tappable(c) && Has(c))
+            ?? Controls.FirstOrDefault(Is) ?? Controls.FirstOrDefault(Has);
     }
 
     static readonly MethodInfo SendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;

@@ -1,12 +1,20 @@
 using System;
-using Congregation.FieldService.Themes;
+using Congregation.FieldService.Scheduling;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Storage;
 
 namespace Congregation.FieldService.Pages;
 
 public sealed partial class AutoAssignPage : ContentPage
 {
+    /// <summary>
+    /// Completes once: with the chosen options, or null when cancelled or closed.
+    /// </summary>
+    private readonly TaskCompletionSource<AutoAssignOptions?> _completion = new();
+
+    public Task<AutoAssignOptions?> Result => _completion.Task;
+
+    private bool _closing;
+
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public AutoAssignPage(
         int conductorCount,
@@ -14,15 +22,8 @@ public sealed partial class AutoAssignPage : ContentPage
         int technicianCount,
         DateOnly? preselect = null)
     {
-        // Index 0 is the middle-morning slot, always allowed; index 1 gates the afternoon slot on
-        // the Thursday day-off rule for the preselected date, or for the default date when none is
-        // given.
-        bool[] afternoonsAllowed =
-        [
-            true,
-            ThursdayDayOff.AfternoonAssignmentAllowed(preselect ?? default, TimeOnly.FromDateTime(DateTime.Now))
-        ];
         BackgroundColor = ColorOf("BackgroundAltColor");
+        Title = "Auto-assign";
 
         var root = new ScrollView();
         var form = new VerticalStackLayout { Padding = 24, Spacing = 16 };
@@ -30,69 +31,36 @@ public sealed partial class AutoAssignPage : ContentPage
         form.Add(new Label { Text = "Auto-assign", FontAttributes = FontAttributes.Bold, FontSize = 28 });
         form.Add(new Label
         {
-            Text = "Choose the days and times to fill. Compatibility and time conflicts are skipped "
-                + "automatically. Predefined Sundays stay as they are; Wednesday assignments already "
-                + "published to the web app are never overwritten.",
+            Text = "Egy hónap alkalmait tölti ki körbeforgással: aki a legkevesebbszer és a legrégebben szolgált, "
+                + "az jön. Csak a megbízatással bírók kerülnek sorra, a nem elérhetők kimaradnak.",
             FontSize = 14
         });
 
-        var fromRow = new Grid
-        {
-            ColumnDefinitions =
-            {
-                new ColumnDefinition(GridLength.Star),
-                new ColumnDefinition(GridLength.Star)
-            },
-            ColumnSpacing = 16
-        };
-        // With a preselected date both pickers start on that day, so the range covers a single
-        // date; otherwise it runs from today to three months ahead.
-        var from = new DatePicker { Date = preselect?.ToDateTime(TimeOnly.MinValue) ?? DateTime.Today };
-        var to = new DatePicker { Date = preselect?.ToDateTime(TimeOnly.MinValue) ?? DateTime.Today.AddMonths(3) };
-        fromRow.Add(BlockWithLabel("From", from), 0, 0);
-        fromRow.Add(BlockWithLabel("To", to), 1, 0);
-        form.Add(fromRow);
+        // The month of the preselected date comes first, or else the current one; the list covers
+        // the months the schedule shows.
+        var first = preselect ?? DateOnly.FromDateTime(DateTime.Today);
+        var months = Enumerable.Range(-1, 6)
+            .Select(i => new DateOnly(first.Year, first.Month, 1).AddMonths(i))
+            .ToList();
+        var month = new Picker { ItemsSource = months.Select(AutoAssignRunner.MonthLabel).ToList(), SelectedIndex = 1 };
+        form.Add(BlockWithLabel("Month", month));
 
-        var zoneBlock = new VerticalStackLayout { Spacing = 4 };
-        zoneBlock.Add(LabelWithAccent("DAYS AND TIMES TO FILL"));
-        zoneBlock.Add(new Label
-        {
-            Text = "Anything already filled is left untouched.",
-            FontSize = 12,
-            TextColor = ColorOf("TextSubColor")
-        });
+        var roleBlock = new VerticalStackLayout { Spacing = 4 };
+        roleBlock.Add(LabelWithAccent("ROLES TO FILL"));
+        // A role with nobody eligible starts unchecked and cannot be checked.
+        var conductor = RoleCheck(roleBlock, "Conductor", conductorCount);
+        var host = RoleCheck(roleBlock, "Host", hostCount);
+        var technician = RoleCheck(roleBlock, "Technician", technicianCount);
+        form.Add(roleBlock);
 
-        // The afternoon cell starts unchecked when the Thursday rule forbids it at the current
-        // time of day.
-        var checkboxLayout = new DaysAndTimesGrid(
-            (GridCell.MiddleMorning, true),
-            (GridCell.Afternoon, afternoonsAllowed[1]));
-        Grid.SetRow(checkboxLayout, 2);
-        zoneBlock.Add(checkboxLayout);
-        form.Add(zoneBlock);
+        var keepExisting = new CheckBox { VerticalOptions = LayoutOptions.Center };
+        var keepRow = new HorizontalStackLayout { Spacing = 8 };
+        keepRow.Add(keepExisting);
+        keepRow.Add(new Label { Text = "Keep existing assignments (fill empty places only)", FontSize = 18, TextColor = ColorOf("TextColor") });
+        form.Add(keepRow);
 
-        var kingdomHallHosts = new CheckBox
-        {
-            VerticalOptions = LayoutOptions.Center,
-            IsChecked = true
-        };
-        var kingdomHallRow = new HorizontalStackLayout { Spacing = 8 };
-        kingdomHallRow.Add(kingdomHallHosts);
-        kingdomHallRow.Add(new Label { Text = "Use congregation Kingdom Hall for host", FontSize = 18, TextColor = ColorOf("TextColor") });
-        form.Add(BlockWithLabel("Host zone", kingdomHallRow));
-
-        var usMidweek = new CheckBox { VerticalOptions = LayoutOptions.Center, IsChecked = false };
-        var usMidweekRow = new HorizontalStackLayout { Spacing = 8 };
-        usMidweekRow.Add(usMidweek);
-        usMidweekRow.Add(new Label { Text = "Midweek combined ATM (public talk + ATM)", FontSize = 18, TextColor = ColorOf("TextColor") });
-        form.Add(BlockWithLabel("Zone ATM oratio", usMidweekRow));
-
-        form.Add(new Label
-        {
-            Text = "Only days that still need filling are included. Compatible partners are assigned automatically.",
-            FontSize = 12,
-            TextColor = ColorOf("TextSubColor")
-        });
+        var error = new Label { IsVisible = false, FontSize = 12, TextColor = Colors.Red };
+        form.Add(error);
 
         var actions = new HorizontalStackLayout
         {
@@ -106,41 +74,18 @@ public sealed partial class AutoAssignPage : ContentPage
         var autoAssign = new Button { Text = "Auto-assign", BackgroundColor = ColorOf("PrimaryColor"), TextColor = Colors.White };
         autoAssign.Clicked += (_, _) =>
         {
-            // The middle-morning cell feeds the midweek flag and the display-slot cell feeds the
-            // weekend flag.
-            bool midweek = checkboxLayout.IsMiddleMorningChecked;
-            bool weekend = checkboxLayout.IsDisplaySlotChecked;
-            bool useKingdomHall = kingdomHallHosts.IsChecked;
-            bool combined = usMidweek.IsChecked;
-            bool hasTimeSlot = midweek || weekend;
-            // A host zone counts only when Kingdom Hall hosting is ticked and at least one host
-            // exists; a technician zone needs the combined box and at least one technician.
-            bool hasHostZone = useKingdomHall && hostCount > 0;
-            bool hasTechnicianZone = combined && technicianCount > 0;
-            // With no conductors, no time slot, or neither zone usable, the click does nothing and
-            // the page stays open without feedback.
-            if (conductorCount <= 0 || !hasTimeSlot ||
-                !(hasHostZone || hasTechnicianZone))
+            if (!conductor.IsChecked && !host.IsChecked && !technician.IsChecked)
             {
+                error.Text = "Válassz legalább egy szerepet.";
+                error.IsVisible = true;
                 return;
             }
-
-            // Picker dates are cut to the calendar day, dropping any time part. The combined
-            // checkbox sets both of its option fields; the other flags are fixed to false and both
-            // lists start empty.
-            var assignment = new AutoAssignOptions(
-                new DateOnly(from.Date!.Value.Year, from.Date.Value.Month, from.Date.Value.Day),
-                new DateOnly(to.Date!.Value.Year, to.Date.Value.Month, to.Date.Value.Day),
-                midweek,
-                weekend,
-                useKingdomHall,
-                false,
-                combined,
-                combined,
-                false,
-                [],
-                []);
-            Complete(assignment);
+            Complete(new AutoAssignOptions(
+                months[Math.Max(0, month.SelectedIndex)],
+                conductor.IsChecked,
+                host.IsChecked,
+                technician.IsChecked,
+                keepExisting.IsChecked));
         };
         actions.Add(cancel);
         actions.Add(autoAssign);
@@ -160,9 +105,55 @@ public sealed partial class AutoAssignPage : ContentPage
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void Complete(AutoAssignOptions? value)
+    private async void Complete(AutoAssignOptions? value)
     {
-        return;
+        // The first completion wins: the page's own disappearing while it closes changes nothing.
+        // The result follows the close, so the caller goes on with its page back on top.
+        if (_closing)
+            return;
+        _closing = true;
+        if (Navigation.ModalStack.Contains(this))
+            await Navigation.PopModalAsync();
+        _completion.TrySetResult(value);
     }
 
+    private static CheckBox RoleCheck(Layout block, string role, int poolCount)
+    {
+        var check = new CheckBox { VerticalOptions = LayoutOptions.Center, IsChecked = poolCount > 0, IsEnabled = poolCount > 0 };
+        var row = new HorizontalStackLayout { Spacing = 8 };
+        row.Add(check);
+        row.Add(new Label
+        {
+            Text = poolCount > 0 ? $"{role} ({poolCount})" : $"{role} (nincs megfelelő személy)",
+            FontSize = 18,
+            TextColor = ColorOf("TextColor")
+        });
+        block.Add(row);
+        return check;
+    }
+
+    private static View BlockWithLabel(string label, View content)
+    {
+        var block = new VerticalStackLayout { Spacing = 4 };
+        block.Add(LabelWithAccent(label.ToUpperInvariant()));
+        block.Add(content);
+        return block;
+    }
+
+    private static Label LabelWithAccent(string text) =>
+        new() { Text = text, FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = ColorOf("PrimaryColor") };
+
+    private static readonly Dictionary<string, Color> Palette = new()
+    {
+        ["BackgroundColor"] = Colors.White,
+        ["BackgroundAltColor"] = Color.FromArgb("#F4F5F8"),
+        ["TextColor"] = Color.FromArgb("#1C1C1E"),
+        ["TextSubColor"] = Color.FromArgb("#6B6B73"),
+        ["CardColor"] = Color.FromArgb("#E6E8EE"),
+        ["PrimaryColor"] = Color.FromArgb("#3B6FB6"),
+    };
+
+    /// <summary>An app resource colour of that key, or the built-in light palette's.</summary>
+    private static Color ColorOf(string key) =>
+        Application.Current?.Resources.TryGetValue(key, out var value) == true && value is Color color ? color : Palette[key];
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Congregation.Core.Entities;
 using Congregation.FieldService.Scheduling;
 using Microsoft.Maui.Controls;
 
@@ -37,19 +38,16 @@ public sealed class OccurrenceEditPage : ContentPage
         hostButton.Clicked += OnPickHost;
 
         // The switch starts on only when the occurrence already has a host.
-        var groupsSwitch = new Switch { IsToggled = !string.IsNullOrEmpty(current.HostIdText) };
+        var groupsSwitch = new Switch { IsToggled = current.HostId != null || current.HostIsKingdomHall };
         hostButton.IsEnabled = groupsSwitch.IsToggled;
         groupsSwitch.Toggled += (sender, e) =>
         {
             hostButton.IsEnabled = e.Value;
             if (!e.Value)
             {
-                // Turning groups off clears the host and the group together, since the group is
+                // Turning groups off clears the host and with it the group, since the group is
                 // always taken from the chosen host.
-                this.current.HostIdText = null;
-                this.current.HostName = null;
-                this.current.GroupIdText = null;
-                this.current.GroupName = null;
+                this.current = this.current with { HostId = null, HostIsKingdomHall = false };
             }
             RefreshValues();
         };
@@ -103,19 +101,12 @@ public sealed class OccurrenceEditPage : ContentPage
 
     private void RefreshValues()
     {
-        // Names are shown only when their id is set; an empty id shows "None" even if a stale name
-        // remains.
-        conductorLabel.Text = string.IsNullOrEmpty(current.ConductorIdText)
-            ? "None"
-            : current.ConductorName;
+        // Names are shown only when their id is set.
+        conductorLabel.Text = schedule.NameOf(current.ConductorId) ?? "None";
 
-        technicianLabel.Text = string.IsNullOrEmpty(current.TechnicianIdText)
-            ? "None"
-            : current.TechnicianName;
+        technicianLabel.Text = schedule.NameOf(current.TechnicianId) ?? "None";
 
-        hostLabel.Text = string.IsNullOrEmpty(current.HostIdText)
-            ? "No host"
-            : current.HostName;
+        hostLabel.Text = schedule.HostLabel(current) ?? "No host";
 
         RefreshGroupsLabel();
     }
@@ -123,10 +114,11 @@ public sealed class OccurrenceEditPage : ContentPage
     private void RefreshGroupsLabel()
     {
         var labels = new List<string>();
-        // At most one group is listed, and only when both its id and name are set; the list form
-        // keeps the join ready for more.
-        if (!string.IsNullOrEmpty(current.GroupIdText) && !string.IsNullOrEmpty(current.GroupName))
-            labels.Add(current.GroupName);
+        // At most one group is listed: the host's own group; the list form keeps the join ready
+        // for more.
+        var hostGroup = schedule.People.FirstOrDefault(p => p.Id == current.HostId)?.ServiceGroupId;
+        if (schedule.Groups.FirstOrDefault(g => g.Id == hostGroup) is { } group)
+            labels.Add(group.Name);
 
         if (labels.Count == 0)
         {
@@ -141,53 +133,55 @@ public sealed class OccurrenceEditPage : ContentPage
 
     private async void OnPickConductor(object? sender, EventArgs e)
     {
-        var eligible = schedule.Members.Where(m => m.IsEligible).ToArray();
-        var choice = await DisplayActionSheet(
-            "Pick overseer", "Cancel", null,
-            eligible.Select(m => m.Name).ToArray());
-        // The choice is matched back by name, so among eligible members sharing a name the first
-        // one wins. Cancel or dismissal matches no one and leaves the value unchanged.
-        var chosen = eligible.FirstOrDefault(m => m.Name == choice);
-        if (chosen is null) return;
-        current.ConductorIdText = chosen.Id.ToString();
-        current.ConductorName = chosen.Name;
+        if (await PickAsync("Conductor", schedule.Conductors, current.ConductorId, false) is { } chosen)
+            current = current with { ConductorId = chosen.PersonId };
         RefreshValues();
     }
 
     private async void OnPickTechnician(object? sender, EventArgs e)
     {
-        var eligible = schedule.Members.Where(m => m.IsEligible).ToArray();
-        var choice = await DisplayActionSheet(
-            "Pick technician", "Cancel", null,
-            eligible.Select(m => m.Name).ToArray());
-        var chosen = eligible.FirstOrDefault(m => m.Name == choice);
-        if (chosen is null) return;
-        current.TechnicianIdText = chosen.Id.ToString();
-        current.TechnicianName = chosen.Name;
+        if (await PickAsync("Technician", schedule.Technicians, current.TechnicianId, false) is { } chosen)
+            current = current with { TechnicianId = chosen.PersonId };
         RefreshValues();
     }
 
     private async void OnPickHost(object? sender, EventArgs e)
     {
-        var eligible = schedule.Members.Where(m => m.IsEligible).ToArray();
-        var choice = await DisplayActionSheet(
-            "Pick host of groups", "Cancel", null,
-            eligible.Select(m => m.Name).ToArray());
-        var member = eligible.FirstOrDefault(m => m.Name == choice);
-        if (member is null) return;
-        current.HostIdText = member.Id.ToString();
-        current.HostName = member.Name;
-        // A host with no group clears the group fields, so no group from an earlier host is left
-        // behind.
-        current.GroupIdText = member.GroupId is { } g ? g.ToString() : null;
-        current.GroupName = member.GroupName;
+        if (await PickAsync("Host", schedule.Hosts, current.HostId, true) is { } chosen)
+            current = current with { HostId = chosen.PersonId, HostIsKingdomHall = chosen.IsKingdomHall };
         RefreshValues();
     }
 
-    private void Complete(Occurrence? value)
+    /// <summary>
+    /// Opens the person picker over everyone: the role's pool is eligible unless away that day or
+    /// already serving in another meeting of the day; Cancel returns null.
+    /// </summary>
+    private async Task<PersonPickerPage.PersonPickResult?> PickAsync(string role, List<Person> pool, Guid? currentId, bool offerKingdomHall)
     {
-        schedule.SetOccurrence(row, value);
+        var conflicts = new Dictionary<Guid, List<string>>();
+        void Note(Guid? id, string reason)
+        {
+            if (id is not { } v) return;
+            if (!conflicts.TryGetValue(v, out var list)) conflicts[v] = list = [];
+            list.Add(reason);
+        }
+        foreach (var u in schedule.Unavailability.Where(u => u.DateRangeStart <= row.Date && row.Date <= u.DateRangeEnd))
+            Note(u.PersonId, string.IsNullOrWhiteSpace(u.Reason) ? "Nem elérhető" : "Nem elérhető: " + u.Reason);
+        foreach (var a in schedule.Assignments.Values.Where(a => a.Date == row.Date && a.StartTime != row.StartTime))
+            foreach (var id in new[] { a.ConductorId, a.HostId, a.TechnicianId }.Distinct())
+                Note(id, $"Taken on {a.Date:yyyy-MM-dd} {a.StartTime:H:mm}");
+        var allowed = pool.Select(p => p.Id).Where(id => !conflicts.ContainsKey(id)).ToHashSet();
+        var picker = new PersonPickerPage(role, $"{row.DateLabel} {row.TimeLabel}", row.Groups, schedule.People, allowed, conflicts, currentId,
+            offerKingdomHall: offerKingdomHall);
+        if (!picker.Result.IsCompleted)
+            await Navigation.PushModalAsync(picker);
+        return await picker.Result;
+    }
+
+    private async void Complete(Occurrence? value)
+    {
+        await schedule.SetOccurrence(row, value);
         // Closing always pops the modal stack, so this page has to be shown with PushModalAsync.
-        Navigation.PopModalAsync();
+        await Navigation.PopModalAsync();
     }
 }

@@ -70,7 +70,7 @@ public sealed class PersonPickerPage : ContentPage
 		RoleLabel.Text = $"{role} pick";
 		DayLabel.Text = $"{dayLabel} · Service Groups {groupsLabel}";
 
-		foreach (var person in candidates.OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase))
+		foreach (var person in candidates.OrderBy(p => p.DisplayName, StringComparer.OrdinalIgnoreCase))
 		{
 			// The person already set on this day stays eligible even when absent from allowed, so
 			// re-picking them is never blocked.
@@ -109,7 +109,7 @@ public sealed class PersonPickerPage : ContentPage
 			// The name column is dimmed to 0.5 when ineligible and the whole row to 0.45, so the
 			// text shows about 0.5 × 0.45 ≈ 0.23 opacity.
 			var name = new VerticalStackLayout { Spacing = 3, Opacity = eligible ? 1 : 0.5 };
-			View nameContent = new Label { Text = person.Name, FontAttributes = FontAttributes.Bold };
+			View nameContent = new Label { Text = person.DisplayName, FontAttributes = FontAttributes.Bold };
 			if (showAddress && !string.IsNullOrWhiteSpace(person.Address))
 			{
 				var nameAndAddress = new Grid
@@ -121,7 +121,7 @@ public sealed class PersonPickerPage : ContentPage
 					},
 					RowSpacing = 2
 				};
-				nameAndAddress.Add(new Label { Text = person.Name, FontAttributes = FontAttributes.Bold,
+				nameAndAddress.Add(new Label { Text = person.DisplayName, FontAttributes = FontAttributes.Bold,
 					LineBreakMode = LineBreakMode.TailTruncation }, 0, 0);
 				nameAndAddress.Add(new Label { Text = person.Address,
 					FontSize = 14, LineBreakMode = LineBreakMode.TailTruncation }, 0, 1);

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Congregation.Core.Calendar;
 using Congregation.FieldService.Scheduling;
 using Microsoft.Maui.Graphics;
 
@@ -22,32 +21,21 @@ public sealed class ScheduleRowView : INotifyPropertyChanged
     public ScheduleRowView(ScheduleRow row)
     {
         Row = row;
-        // The short date uses the current culture, so the text differs between locales.
-        DateLabel = row.ServiceDate.ToString("d");
-        // Only Monday and Sunday rows carry a time caption; every other weekday gets an empty one.
-        TimeLabel = row.ServiceWeekDay switch
-        {
-            DayOfWeek.Monday => "Lunes " + row.ServiceTime,
-            DayOfWeek.Sunday => "Domingo " + row.ServiceTime,
-            _ => ""
-        };
-        Groups = row.GroupNames;
-        IsCoVisitNotice = row.IsCoVisit;
-        IsOccurrence = row.Service is MeetingConstants.OccurrenceMonday or MeetingConstants.OccurrenceSunday;
-        CoVisitMessage = row.IsCoVisit
-            ? $"{MeetingConstants.MondayVisit} del {row.VisitWeek.StartDay} al {row.VisitWeek.EndDay} de {row.VisitWeek.MonthName}"
-            : "";
-        // Red takes precedence: student weeks, holidays and the Monday group's Monday rows.
-        // Otherwise Sunday is blue and all other days are black.
-        DateEmphasis = row.HasStudent || row.IsHoliday ||
-                       (row.IsMondayGroup && row.ServiceWeekDay == DayOfWeek.Monday)
-            ? "red"
-            : (row.ServiceWeekDay == DayOfWeek.Sunday ? "blue" : "black");
+        DateLabel = row.DateLabel;
+        TimeLabel = row.TimeLabel;
+        Groups = row.Groups;
+        IsCoVisitNotice = row.IsCoVisitNotice;
+        IsOccurrence = !row.IsCoVisitNotice;
+        CoVisitMessage = row.CoVisitMessage ?? "";
+        // Sunday is blue and all other days are black.
+        DateEmphasis = row.Date.DayOfWeek == DayOfWeek.Sunday ? "blue" : "black";
         // The theme is read once at construction, so an open row does not follow a later
-        // light/dark switch; visit rows keep their fixed light blue in both themes.
-        RowBackground = row.IsCoVisit
+        // light/dark switch; visit rows keep their fixed light blue and the next meeting its yellow in both themes.
+        RowBackground = row.IsCoVisitNotice
             ? Color.FromArgb("#E1F6FD")
+            : row.IsNext ? Color.FromArgb("#FBEAB0")
             : Application.Current?.RequestedTheme == AppTheme.Dark ? Color.FromArgb("#2C2C2E") : Colors.White;
+        Apply(row.Conductor ?? "—", row.Host ?? "—", row.Technician ?? "—");
     }
 
     public ScheduleRow Row { get; }
@@ -56,6 +44,7 @@ public sealed class ScheduleRowView : INotifyPropertyChanged
     public string Groups { get; }
     public bool IsCoVisitNotice { get; }
     public bool IsOccurrence { get; }
+    public bool IsNext => Row.IsNext;
     public string CoVisitMessage { get; }
     public string DateEmphasis { get; }
     public Color RowBackground { get; }
