@@ -162,12 +162,12 @@ public sealed class HostSession : IDisposable
             case "go":
                 if (_window.Page is not Shell shell) return "the app has no shell";
                 var item = shell.Items.FirstOrDefault(i => string.Equals(i.Title, argument, StringComparison.OrdinalIgnoreCase));
-                _ = shell.GoToAsync(item != null ? "//" + item.Route : argument);
+                Watch(shell.GoToAsync(item != null ? "//" + item.Route : argument));
                 return null;
             case "back":
                 var navigation = _window.Navigation;
-                if (navigation.ModalStack.Count > 0) _ = navigation.PopModalAsync();
-                else if (_shown?.Navigation.NavigationStack.Count > 1) _ = _shown.Navigation.PopAsync();
+                if (navigation.ModalStack.Count > 0) Watch(navigation.PopModalAsync());
+                else if (_shown?.Navigation.NavigationStack.Count > 1) Watch(_shown.Navigation.PopAsync());
                 else return "nothing to go back to";
                 return null;
             case "answer":
@@ -186,6 +186,8 @@ public sealed class HostSession : IDisposable
                 return "commands: show, tap #N|TEXT, type #N TEXT, pick #N ITEM, toggle #N, date #N yyyy-MM-dd, go ROUTE, back, answer TEXT, file PATH, wait MS, quit";
         }
     }
+
+    void Watch(Task task) => task.ContinueWith(t => Print("! " + t.Exception!.GetBaseException().Message), TaskContinuationOptions.OnlyOnFaulted);
 
     /// <summary>Pumps until the UI thread is idle and no handler is running, except those awaiting an open page or dialog.</summary>
     void Settle(int timeoutMs = 30000)
