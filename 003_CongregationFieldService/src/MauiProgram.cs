@@ -31,6 +31,11 @@ public static class MauiProgram
 #else
         builder.Services.AddSingleton<Congregation.FieldService.Printing.IHtmlPrinter, Congregation.FieldService.Printing.NoHtmlPrinter>();
 #endif
+        builder.Services.AddSingleton<Congregation.FieldService.Storage.FieldServiceRepositoryProvider>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.PeoplePage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.GroupsPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.MeetingTimesPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.UnavailabilityPage>();
 
         var app = builder.Build();
 

@@ -12,12 +12,18 @@ namespace Congregation.FieldService.Pages;
 /// </summary>
 public sealed partial class GroupPickerPage : ContentPage
 {
+    /// <summary>Set to null by Complete, so only the first OK, Back or close sets Result.</summary>
+    private TaskCompletionSource<List<Guid>?>? _completion = new();
+
+    public Task<List<Guid>?> Result { get; }
+
     /// <summary>
     /// Each group becomes one checkbox row; rows keep the order of the list passed in.
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public GroupPickerPage(IReadOnlyList<ServiceGroup> groups, IReadOnlyList<Guid> selected)
     {
+        Result = _completion!.Task;
         BackgroundColor = ColorOf("BackgroundColor");
 
         var root = new Grid { RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Star), new RowDefinition(GridLength.Auto) } };
@@ -47,13 +53,8 @@ public sealed partial class GroupPickerPage : ContentPage
                 BackgroundColor = ColorOf("CardColor")
             };
             row.Add(check);
-            // A blank or whitespace-only name falls back to the number alone, e.g. "Group 3";
-            // otherwise e.g. "Group 3 — North".
-            string label = string.IsNullOrWhiteSpace(group.Name) ? $"Group {group.GroupNumber}" : $"Group {group.GroupNumber} — {group.Name}";
-            // The pioneer group is recognised by its number, shared with the local leader picker,
-            // so both pages label it alike.
-            if (group.GroupNumber == LocalLeaderPickerPage.PioneerGroupNumber)
-                label += " (Pioneers)";
+            // Groups have no number, so the label is the name.
+            string label = group.Name;
             row.Add(new Label
             {
                 Text = label,
@@ -87,13 +88,24 @@ public sealed partial class GroupPickerPage : ContentPage
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     protected override void OnDisappearing()
     {
-        Complete(null);
+        base.OnDisappearing();
+        _completion?.TrySetResult(null);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    private void Complete(List<Guid>? value)
+    private async void Complete(List<Guid>? value)
     {
-        return;
+        var completion = _completion;
+        _completion = null;
+        if (completion is null) return;
+        if (Navigation.ModalStack.Contains(this))
+            await Navigation.PopModalAsync();
+        completion.TrySetResult(value);
     }
+
+    /// <summary>The app's colour resource of that key, else a plain light-theme colour.</summary>
+    private static Color ColorOf(string key) =>
+        Application.Current?.Resources.TryGetValue(key, out var value) == true && value is Color color ? color
+        : key switch { "TextColor" => Colors.Black, "TextSubColor" => Colors.Gray, "PrimaryColor" => Colors.SteelBlue, "CardColor" => Colors.WhiteSmoke, _ => Colors.White };
 
 }

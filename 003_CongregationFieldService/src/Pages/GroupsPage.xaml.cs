@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Congregation.Core.Entities;
+using Congregation.Core.Storage;
 using Congregation.FieldService.Storage;
 using Microsoft.Maui.Controls;
 
@@ -16,7 +18,6 @@ public partial class GroupsPage : ContentPage
     private readonly FieldServiceRepositoryProvider repositoryProvider;
     private readonly ObservableCollection<GroupRow> groups = new();
     private readonly ObservableCollection<MemberRow> members = new();
-    private string? accessCode;
     // null when adding a new group.
     private Guid? selectedGroupId;
 
@@ -33,24 +34,12 @@ public partial class GroupsPage : ContentPage
         base.OnAppearing();
         try
         {
-            // A null code skips loading, leaving the list empty so the page falls through to the
-            // empty state.
-            accessCode = await repositoryProvider.GetAccessCodeAsync();
             // Both lists are cleared on every appearance so that returning to the page never shows
             // stale or doubled rows.
             members.Clear();
-            groups.Clear();
-            if (accessCode is not null)
-            {
-                await repositoryProvider.Call(async (repo) =>
-                {
-                    var loaded = await repo.GetGroupsAsync(accessCode);
-                    // Groups are sorted case-insensitively by name, so the first row selected
-                    // below is the alphabetically first group.
-                    foreach (var group in loaded.OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase))
-                        groups.Add(new GroupRow(group.Name, group.Id, group.Members));
-                });
-            }
+            // Groups are sorted case-insensitively by name, so the first row selected below is
+            // the alphabetically first group.
+            await LoadGroupsAsync(await repositoryProvider.GetRepositoryAsync());
 
             if (groups.Count > 0)
             {
@@ -69,6 +58,15 @@ public partial class GroupsPage : ContentPage
         {
             StatusLabel.Text = "Failed to load groups: " + ex.Message;
         }
+    }
+
+    /// <summary>Fills the group list, each group with the people in it.</summary>
+    private async Task LoadGroupsAsync(ICongregationRepository repo)
+    {
+        var people = await repo.GetAllPeopleAsync();
+        groups.Clear();
+        foreach (var group in (await repo.GetAllServiceGroupsAsync()).OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase))
+            groups.Add(new GroupRow(group.Id, group.Name, people.Where(p => p.ServiceGroupId == group.Id).ToList()));
     }
 
     private void ShowEmptyState()
@@ -122,8 +120,8 @@ public partial class GroupsPage : ContentPage
         members.Clear();
         // Members are listed case-insensitively by name, independent of the order the repository
         // returns them in.
-        foreach (var member in row.Members.OrderBy(m => m.Name, StringComparer.OrdinalIgnoreCase))
-            members.Add(new MemberRow(member.Name, $"{member.Name} >"));
+        foreach (var member in row.Members.OrderBy(m => m.DisplayName, StringComparer.OrdinalIgnoreCase))
+            members.Add(new MemberRow(member.DisplayName, $"{member.DisplayName} >"));
 
         StatusLabel.Text = $"{members.Count} member(s).";
     }
@@ -152,28 +150,22 @@ public partial class GroupsPage : ContentPage
             return;
         }
 
-        if (accessCode is null)
-        {
-            StatusLabel.Text = "Sign in again to save groups.";
-            return;
-        }
-
         try
         {
-            await repositoryProvider.Call(async (repo) =>
+            var repo = await repositoryProvider.GetRepositoryAsync();
+            // A selected id means rename; no selection means create. The reload below also
+            // picks up the id given to a new group.
+            var stored = selectedGroupId is { } id ? (await repo.GetAllServiceGroupsAsync()).FirstOrDefault(g => g.Id == id) : null;
+            if (stored is not null)
             {
-                // A selected id means rename; no selection means create. The reload below also
-                // picks up the id given to a new group.
-                if (selectedGroupId is { } id)
-                    await repo.SaveGroupAsync(accessCode, id, name);
-                else
-                    await repo.CreateGroupAsync(accessCode, name);
+                stored.Name = name;
+                stored.UpdatedAt = DateTimeOffset.UtcNow;
+                await repo.SaveServiceGroupAsync(stored);
+            }
+            else
+                await repo.SaveServiceGroupAsync(new ServiceGroup { Id = Guid.NewGuid(), Name = name, CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow });
 
-                var loaded = await repo.GetGroupsAsync(accessCode);
-                groups.Clear();
-                foreach (var group in loaded.OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase))
-                    groups.Add(new GroupRow(group.Name, group.Id, group.Members));
-            });
+            await LoadGroupsAsync(repo);
             // This reads selectedGroupId before ShowEmptyState clears it; moving it below would
             // always report "Created".
             var message = selectedGroupId is not null
@@ -192,7 +184,7 @@ public partial class GroupsPage : ContentPage
 
     private async void OnDeleteClicked(object? sender, EventArgs e)
     {
-        if (selectedGroupId is not { } id || accessCode is null)
+        if (selectedGroupId is not { } id)
             return;
 
         var selectedRow = groups.FirstOrDefault(g => g.Id == id);
@@ -207,7 +199,14 @@ public partial class GroupsPage : ContentPage
 
         try
         {
-            await repositoryProvider.Call(async (repo) => await repo.DeleteGroupAsync(accessCode, id));
+            var repo = await repositoryProvider.GetRepositoryAsync();
+            foreach (var member in selectedRow.Members)
+            {
+                member.ServiceGroupId = null;
+                member.UpdatedAt = DateTimeOffset.UtcNow;
+                await repo.SavePersonAsync(member);
+            }
+            await repo.DeleteServiceGroupAsync(id);
             // The local row is removed rather than reloading all groups, so the list needs no
             // second repository call.
             groups.Remove(selectedRow);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using Congregation.Core.Entities;
 using Congregation.FieldService.Storage;
 using Microsoft.Maui.Controls;
 
@@ -13,6 +14,9 @@ public partial class MeetingTimesPage : ContentPage
 {
     private readonly FieldServiceRepositoryProvider repositoryProvider;
     private readonly ObservableCollection<MeetingTimeRow> times = new();
+    private List<ServiceGroup> groups = [];
+    /// <summary>Set while the group picker is open, so coming back keeps the rows being edited.</summary>
+    private bool keepRows;
 
     public MeetingTimesPage(FieldServiceRepositoryProvider repositoryProvider)
     {
@@ -24,23 +28,27 @@ public partial class MeetingTimesPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        if (keepRows)
+        {
+            keepRows = false;
+            return;
+        }
         try
         {
-            await repositoryProvider.Call(async (repo) =>
+            var repo = await repositoryProvider.GetRepositoryAsync();
+            groups = (await repo.GetAllServiceGroupsAsync()).OrderBy(g => g.Name, StringComparer.OrdinalIgnoreCase).ToList();
+            var stored = await repo.GetAllFieldServiceMeetingTimesAsync();
+            // Clearing after the reads keeps the old rows on screen if the repository fails.
+            times.Clear();
+            // Rows are shown by weekday index, then by start time; StartTime orders by its own
+            // comparison.
+            foreach (var time in stored
+                .OrderBy(t => t.DayOfWeek)
+                .ThenBy(t => t.StartTime))
             {
-                // Clearing inside the call keeps the old rows on screen if the provider fails
-                // before reaching the repository.
-                times.Clear();
-                // Rows are shown by weekday index, then by start time; StartTime orders by its own
-                // comparison.
-                foreach (var time in (await repo.GetMeetingTimesAsync())
-                    .OrderBy(t => t.Weekday)
-                    .ThenBy(t => t.StartTime))
-                {
-                    times.Add(new MeetingTimeRow(time.Weekday, time.StartTime));
-                }
-                StatusLabel.Text = $"{times.Count} meeting time(s).";
-            });
+                times.Add(new MeetingTimeRow(time.Id, time.DayOfWeek, time.StartTime, time.GroupIds ?? [], groups));
+            }
+            StatusLabel.Text = $"{times.Count} meeting time(s).";
         }
         catch (Exception ex)
         {
@@ -72,7 +80,7 @@ public partial class MeetingTimesPage : ContentPage
     {
         // A new row starts on weekday 0 (Sunday, the first picker entry) with an empty time for
         // the user to fill in.
-        times.Add(new MeetingTimeRow(0, ""));
+        times.Add(new MeetingTimeRow(Guid.NewGuid(), DayOfWeek.Sunday, default, [], groups) { TimeText = "" });
         StatusLabel.Text = $"{times.Count} meeting time(s).";
     }
 
@@ -102,18 +110,44 @@ public partial class MeetingTimesPage : ContentPage
         await Navigation.PushModalAsync(new GroupsPage(repositoryProvider) { Title = "Groups" });
     }
 
+    /// <summary>Opens the group choice of the row whose button was clicked.</summary>
+    private async void OnPickGroupsClicked(object? sender, EventArgs e)
+    {
+        if ((sender as BindableObject)?.BindingContext is not MeetingTimeRow row)
+            return;
+        var picker = new GroupPickerPage(groups, row.GroupIds);
+        keepRows = true;
+        await Navigation.PushModalAsync(picker);
+        if (await picker.Result is { } ids)
+            row.SetGroups(ids);
+    }
+
     private async void OnSaveClicked(object? sender, EventArgs e)
     {
+        var parsed = new List<(MeetingTimeRow Row, TimeOnly Start)>();
+        foreach (var row in times)
+        {
+            if (!TimeOnly.TryParseExact((row.TimeText ?? "").Trim(), ["H:mm", "HH:mm"], out var start))
+            {
+                StatusLabel.Text = $"Hibás időpont: „{row.TimeText}” (ÓÓ:pp).";
+                return;
+            }
+            parsed.Add((row, start));
+        }
         try
         {
-            await repositoryProvider.Call(async (repo) =>
-            {
-                // Every row is sent in its current order as one list, so rows added, edited or
-                // removed since loading are saved together.
-                await repo.SaveMeetingTimesAsync(times
-                    .Select(t => (t.Weekday, t.StartTime))
-                    .ToList());
-            });
+            var repo = await repositoryProvider.GetRepositoryAsync();
+            // Every row is saved in its current state, and stored times whose row was removed
+            // are deleted, so rows added, edited or removed since loading are saved together.
+            foreach (var old in await repo.GetAllFieldServiceMeetingTimesAsync())
+                if (parsed.All(p => p.Row.Id != old.Id))
+                    await repo.DeleteFieldServiceMeetingTimeAsync(old.Id);
+            foreach (var (row, start) in parsed)
+                await repo.SaveFieldServiceMeetingTimeAsync(new FieldServiceMeetingTime
+                {
+                    Id = row.Id, DayOfWeek = row.Weekday, StartTime = start, GroupIds = row.GroupIds,
+                    UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty,
+                });
             StatusLabel.Text = "Saved.";
             Close();
         }

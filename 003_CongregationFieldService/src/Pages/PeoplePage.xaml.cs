@@ -1,12 +1,11 @@
+using Congregation.Core.Entities;
+using Congregation.Core.Storage;
 using Congregation.FieldService.Storage;
 
 namespace Congregation.FieldService.Pages;
 
 public partial class PeoplePage
 {
-	/// <summary>
-	/// Without a provider every handler returns early and the list stays as it was last loaded.
-	/// </summary>
 	private readonly FieldServiceRepositoryProvider _repositoryProvider;
 	private readonly List<PersonRow> _rows = [];
 
@@ -19,8 +18,69 @@ public partial class PeoplePage
 	protected override void OnAppearing()
 	{
 		base.OnAppearing();
-		if (_repositoryProvider.Has)
-			_ = ReloadAsync();
+		_ = ReloadAsync();
+	}
+
+	private async Task ReloadAsync()
+	{
+		try
+		{
+			var repo = await _repositoryProvider.GetRepositoryAsync();
+			var catalog = GroupCatalog.From((await repo.GetAllServiceGroupsAsync()).OrderBy(g => g.Name, StringComparer.CurrentCultureIgnoreCase));
+			var eligibility = await FieldServiceEligibility.LoadAsync(repo);
+			_rows.Clear();
+			foreach (var person in (await repo.GetAllPeopleAsync()).OrderBy(p => p.FullName, StringComparer.CurrentCultureIgnoreCase))
+				_rows.Add(new PersonRow(person, eligibility, catalog, SaveAsync));
+			ApplyFilter(SearchBox.Text ?? "");
+			PeopleList.ItemsSource = _rows.ToList();
+		}
+		catch (Exception ex)
+		{
+			StatusLabel.Text = ex.Message;
+		}
+	}
+
+	/// <summary>Stores one toggle or the group of a row: the host flag and group on the person, the roles as duty assignments.</summary>
+	private async Task SaveAsync(PersonRow row, PersonRow.Field field, bool value)
+	{
+		try
+		{
+			var repo = await _repositoryProvider.GetRepositoryAsync();
+			var person = row.Person;
+			if (field is PersonRow.Field.CanHost or PersonRow.Field.Group)
+			{
+				if (field == PersonRow.Field.CanHost) person.CanHostFieldService = value;
+				else person.ServiceGroupId = row.GroupId;
+				person.UpdatedAt = DateTimeOffset.UtcNow;
+				await repo.SavePersonAsync(person);
+				return;
+			}
+			var dutyName = field switch
+			{
+				PersonRow.Field.Technician => FieldServiceEligibility.TechnicianDutyName,
+				PersonRow.Field.Conductor => FieldServiceEligibility.ConductorDutyName,
+				_ => FieldServiceEligibility.PublicWitnessingDutyName,
+			};
+			var duty = await DutyTypeAsync(repo, dutyName);
+			if (value)
+				await repo.SavePersonDutyTypeAssignmentAsync(new PersonDutyTypeAssignment { PersonId = person.Id, DutyTypeId = duty.Id });
+			else
+				await repo.DeletePersonDutyTypeAssignmentAsync(person.Id, duty.Id);
+		}
+		catch (Exception ex)
+		{
+			StatusLabel.Text = ex.Message;
+		}
+	}
+
+	/// <summary>The duty type of that name; created on first use.</summary>
+	private static async Task<DutyType> DutyTypeAsync(ICongregationRepository repo, string name)
+	{
+		var duty = (await repo.GetAllDutyTypesAsync()).FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
+		if (duty is not null) return duty;
+		duty = new DutyType { Id = Guid.NewGuid(), Name = name, Category = DutyCategory.FieldService, EligibilityRule = new() { AllowedRoles = [], AllowedGenders = [] } };
+		await repo.SaveDutyTypeAsync(duty);
+		return duty;
 	}
 
 	private void OnSearchTextChanged(object sender, TextChangedEventArgs e) =>
@@ -43,20 +103,23 @@ public partial class PeoplePage
 	{
 		try
 		{
-			// The editor sees the service groups as core entities, so each is copied field by
-			// field here.
-			if (!_repositoryProvider.Has) return;
-			var repo = _repositoryProvider.Repositories;
-			var fsGroups = await repo.ServiceGroups.ListAsync();
-			var editor = new PersonEditPage(fsGroups.Select(g => new Congregation.Core.Entities.ServiceGroup(
-				g.Id, g.ServiceGroupNumber, g.GroupName, g.RotationOrder, g.ReturnVisitLocation)).ToList());
+			var repo = await _repositoryProvider.GetRepositoryAsync();
+			var groups = await repo.GetAllServiceGroupsAsync();
+			var editor = new PersonEditPage(groups);
 			await Navigation.PushModalAsync(editor);
 			// Completes with null on cancel or when the modal closes some other way, so nothing is
 			// added then.
 			var result = await editor.Result;
 			if (result is not PersonEditPage.EditResult r) return;
-			await repo.People.AddAsync(new Congregation.Core.Entities.Person(
-				Guid.NewGuid(), r.Name, r.Address, r.GroupId, null));
+			// The editor's stand-in group (offered when there are none) is stored with the person.
+			if (r.GroupId is { } groupId && groups.All(g => g.Id != groupId))
+				await repo.SaveServiceGroupAsync(new ServiceGroup { Id = groupId, Name = "NA", CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow });
+			await repo.SavePersonAsync(new Person
+			{
+				Id = Guid.NewGuid(), DisplayName = r.Name, FullName = r.Name, Gender = Gender.Male,
+				Address = r.Address.Length == 0 ? null : r.Address, ServiceGroupId = r.GroupId,
+				CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty,
+			});
 			await ReloadAsync();
 			StatusLabel.Text = $"Added {r.Name}.";
 		}
@@ -70,7 +133,6 @@ public partial class PeoplePage
 	{
 		try
 		{
-			if (!_repositoryProvider.Has) return;
 			var selected = _rows.Where(r => r.Selected).ToList();
 			if (selected.Count == 0)
 			{
@@ -79,11 +141,11 @@ public partial class PeoplePage
 			}
 			if (!await DisplayAlertAsync("Remove people", $"Remove {selected.Count} selected person(s)?", "Remove", "Cancel"))
 				return;
-			var repo = _repositoryProvider.Repositories;
+			var repo = await _repositoryProvider.GetRepositoryAsync();
 			// Deletes run one at a time; if one throws, earlier ones stay deleted and the reload
 			// is skipped.
 			foreach (var r in selected)
-				await repo.People.DeleteAsync(r.Person.Id);
+				await repo.DeletePersonAsync(r.Person.Id);
 			await ReloadAsync();
 			StatusLabel.Text = $"Removed {selected.Count} person(s).";
 		}
@@ -97,21 +159,15 @@ public partial class PeoplePage
 	{
 		try
 		{
-			if (!_repositoryProvider.Has) return;
-			var picked = await FileUpload.PickFileAsync("xlsx", "txt");
+			var picked = await FileUpload.PickFileAsync("csv");
 			if (picked is null) return;
-			using var stream = await picked.OpenReadAsync();
-			// Any name not ending in ".xlsx" (either case) is read as tab-separated text.
-			var rows = picked.FileName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase)
-				? FieldService.Repositories.FieldServiceExchange.ParseXlsx(stream)
-				: FieldService.Repositories.FieldServiceExchange.ParseTabText(stream);
-			var repo = _repositoryProvider.Repositories;
-			// Imported people get new ids and no group, so importing a file twice adds duplicates.
-			var people = rows.Select(row => new Congregation.Core.Entities.Person(
-				Guid.NewGuid(), row.Name, row.Address, null, null)).ToList();
-			await repo.People.AddManyAsync(people);
+			using var reader = new StreamReader(await picked.OpenReadAsync());
+			var repo = await _repositoryProvider.GetRepositoryAsync();
+			// people.csv: groups are created, people are updated by name and birth date or added.
+			var result = await PeopleImport.ImportAsync(await reader.ReadToEndAsync(), repo);
 			await ReloadAsync();
-			StatusLabel.Text = $"Imported {people.Count} people from {picked.FileName}.";
+			StatusLabel.Text = $"Imported from {picked.FileName}: {result.Created} new, {result.Updated} updated, {result.GroupsCreated} new group(s)."
+				+ string.Concat(result.Errors.Select(e => "\n" + e));
 		}
 		catch (Exception ex)
 		{

@@ -15,7 +15,7 @@ public sealed class PersonEditPage : ContentPage
 
 	readonly Entry Name = new() { Placeholder = "Name" };
 	readonly Entry Address = new() { Placeholder = "Address" };
-	readonly Picker Groups = new() { Title = "Service group", ItemDisplayBinding = new Binding("GroupName") };
+	readonly Picker Groups = new() { Title = "Service group", ItemDisplayBinding = new Binding(nameof(ServiceGroup.Name)) };
 	readonly Label Validation = new() { TextColor = Colors.Red };
 
 	/// <param name="groups">Service groups; empty creates a single NA group
@@ -50,8 +50,10 @@ public sealed class PersonEditPage : ContentPage
 		// With no groups a single "NA" group with a fresh id is made up, so the picker is never
 		// empty and Save is not blocked.
 		if (groups.Count == 0)
-			groups = [new Congregation.Core.Entities.ServiceGroup(
-				Guid.NewGuid(), "NA", "NA", 0)];
+			groups = [new Congregation.Core.Entities.ServiceGroup
+			{
+				Id = Guid.NewGuid(), Name = "NA", CreatedAt = DateTimeOffset.UtcNow, UpdatedAt = DateTimeOffset.UtcNow,
+			}];
 		Groups.ItemsSource = groups.ToList();
 		Groups.SelectedIndex = 0;
 	}

@@ -1,9 +1,7 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Congregation.Core.Entities;
-using Congregation.FieldService.Scheduling;
 using Congregation.FieldService.Storage;
-using Microsoft.Maui.Graphics;
 
 namespace Congregation.FieldService.Pages;
 
@@ -20,20 +18,24 @@ public sealed partial class PersonRow(
 {
     /// <summary>
     /// Receives the row, the field touched and a flag; for a group change the flag is whether the
-    /// new index is above zero, not the index itself.
+    /// new index is above zero, and the group itself is <see cref="GroupId"/>.
     /// </summary>
     private readonly Func<PersonRow, PersonRow.Field, bool, Task> _save = save;
     private readonly GroupCatalog _groups = groups;
 
-    private bool _canHost = eligibility.CanHost;
-    private bool _isTechnician = eligibility.Technician;
-    private bool _isConductor = eligibility.Conductor;
-    private bool _isPublicWitnessing = eligibility.PublicWitnessing;
+    private bool _canHost = person.CanHostFieldService;
+    private bool _isTechnician = eligibility.TechnicianIds.Contains(person.Id);
+    private bool _isConductor = eligibility.ConductorIds.Contains(person.Id);
+    private bool _isPublicWitnessing = eligibility.PublicWitnessingIds.Contains(person.Id);
+    private bool _selected;
+    private bool _isVisible = true;
     /// <summary>
     /// Starts from the catalog position of the stored group, so the first assignment through the
     /// setter with that same index saves nothing.
     /// </summary>
-    private int _groupIndex = groups.IndexOf(person.GroupId);
+    private int _groupIndex = groups.IndexOf(person.ServiceGroupId);
+
+    public Person Person { get; } = person;
 
     public string Name
     {
@@ -66,10 +68,14 @@ public sealed partial class PersonRow(
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
         get;
-    } = groups.Names();
+    } = groups.Names;
+
+    /// <summary>The chosen group; null for the "no group" choice.</summary>
+    public Guid? GroupId => _groups.IdAt(_groupIndex);
 
     public int GroupIndex
     {
+        get => _groupIndex;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
@@ -85,29 +91,49 @@ public sealed partial class PersonRow(
 
     public bool CanHost
     {
+        get => _canHost;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set => Set(ref _canHost, value, Field.CanHost);
     }
 
     public bool IsTechnician
     {
+        get => _isTechnician;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set => Set(ref _isTechnician, value, Field.Technician);
     }
 
     public bool IsConductor
     {
+        get => _isConductor;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set => Set(ref _isConductor, value, Field.Conductor);
     }
 
     public bool IsPublicWitnessing
     {
+        get => _isPublicWitnessing;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set => Set(ref _isPublicWitnessing, value, Field.PublicWitnessing);
     }
 
+    /// <summary>Checked for removal.</summary>
+    public bool Selected
+    {
+        get => _selected;
+        set { _selected = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Selected))); }
+    }
+
+    /// <summary>False while a search hides the row.</summary>
+    public bool IsVisible
+    {
+        get => _isVisible;
+        set { _isVisible = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsVisible))); }
+    }
+
     public event PropertyChangedEventHandler? PropertyChanged;
+
+    private static string BuildAddress(Person person) => person.Address?.Trim() ?? "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Set(ref bool field, bool value, Field which, [CallerMemberName] string? propertyName = null)

@@ -69,7 +69,7 @@ public sealed class UnavailabilityEditPage : ContentPage
 		{
 			Title = "Publisher",
 			ItemsSource = people.ToList(),
-			ItemDisplayBinding = new Binding("Name")
+			ItemDisplayBinding = new Binding(nameof(Person.DisplayName))
 		};
 		_startPicker = new DatePicker
 		{
@@ -169,7 +169,7 @@ public sealed class UnavailabilityEditPage : ContentPage
 		string? reason = string.IsNullOrWhiteSpace(_reasonEntry.Text) ? null : _reasonEntry.Text.Trim();
 		// Complete runs before PopAsync so the OnDisappearing that follows sees _completed and
 		// does not fail the task.
-		Complete(new EditResult(person.PersonId, start, end, reason));
+		Complete(new EditResult(person.Id, start, end, reason));
 		await Navigation.PopAsync();
 	}
 

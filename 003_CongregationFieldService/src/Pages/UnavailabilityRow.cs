@@ -12,6 +12,7 @@ public sealed class UnavailabilityRow
     [MethodImpl(MethodImplOptions.NoInlining)]
     public UnavailabilityRow(Guid id, string personName, DateOnly start, DateOnly end, string reason, DateOnly today)
     {
+        Id = id;
         PersonName = personName;
         Reason = reason;
         StartLabel = start.ToString("d");
@@ -19,7 +20,10 @@ public sealed class UnavailabilityRow
         // Both ends are inclusive: a range from the 3rd to the 5th is current on the 3rd and on
         // the 5th.
         IsCurrent = today >= start && today <= end;
+        RowBackground = IsCurrent ? Color.FromArgb("#FFF4D6") : Colors.Transparent;
     }
+
+    public Guid Id { get; }
 
     public string PersonName
     {

@@ -20,6 +20,12 @@ public sealed partial class FieldServiceEligibility
     {
     }
 
+    public HashSet<Guid> ConductorIds { get; } = [];
+
+    public HashSet<Guid> TechnicianIds { get; } = [];
+
+    public HashSet<Guid> PublicWitnessingIds { get; } = [];
+
     /// <summary>
     /// Loads eligibility lists off the persisted duty rows.
     /// </summary>
@@ -32,31 +38,32 @@ public sealed partial class FieldServiceEligibility
         var eligibility = new FieldServiceEligibility();
 
         var assignments = await repository
-            .GetPersonDutyTypeAssignmentsAsync(cancellationToken)
+            .GetAllPersonDutyTypeAssignmentsAsync(cancellationToken)
             .ConfigureAwait(false);
+        var dutyNames = (await repository.GetAllDutyTypesAsync(cancellationToken).ConfigureAwait(false))
+            .ToDictionary(d => d.Id, d => d.Name);
 
-        foreach (var assignment in assignments)
+        foreach (var assignment in assignments.Where(a => dutyNames.ContainsKey(a.DutyTypeId)))
         {
+            var dutyName = dutyNames[assignment.DutyTypeId];
             // Matching ignores case, but the stored text must otherwise match the Hungarian
             // constants exactly. An assignment matching none of the three is ignored.
             if (string.Equals(
-                    assignment.DutyName,
+                    dutyName,
                     ConductorDutyName,
                     StringComparison.OrdinalIgnoreCase))
             {
-                // A person with several matching assignments may be added more than once,
-                // depending on the set type.
                 eligibility.ConductorIds.Add(assignment.PersonId);
             }
             else if (string.Equals(
-                    assignment.DutyName,
+                    dutyName,
                     TechnicianDutyName,
                     StringComparison.OrdinalIgnoreCase))
             {
                 eligibility.TechnicianIds.Add(assignment.PersonId);
             }
             else if (string.Equals(
-                    assignment.DutyName,
+                    dutyName,
                     PublicWitnessingDutyName,
                     StringComparison.OrdinalIgnoreCase))
             {

@@ -1,5 +1,4 @@
 using Congregation.Core.Entities;
-using Congregation.Core.Interchange;
 using Congregation.Core.Storage;
 
 namespace Congregation.FieldService.Storage;
@@ -12,10 +11,12 @@ namespace Congregation.FieldService.Storage;
 ///   <item>Match-by-full-name upsert: existing row identifies by normalized
 ///   <c>LastName + FirstName + BirthDate</c>; new row inserted otherwise.</item>
 /// </list>
+/// Only the columns that have a <see cref="Person"/> property are stored; rows that cannot be read
+/// are skipped and listed in <see cref="Result.Errors"/>.
 /// </summary>
 public static class PeopleImport
 {
-    public sealed record Result(int Created, int Updated, int GroupsCreated);
+    public sealed record Result(int Created, int Updated, int GroupsCreated, IReadOnlyList<string> Errors);
 
     public static async Task<Result> ImportAsync(
         string csv,
@@ -29,15 +30,15 @@ public static class PeopleImport
         // An empty parse returns zero counts without reading the database.
         if (rows.Count == 0)
         {
-            return new Result(Created: 0, Updated: 0, GroupsCreated: 0);
+            return new Result(Created: 0, Updated: 0, GroupsCreated: 0, rows.Errors);
         }
 
         var existingPeople = await repository
-            .GetPeopleAsync(cancellationToken)
+            .GetAllPeopleAsync(cancellationToken)
             .ConfigureAwait(false);
 
         var groups = await repository
-            .GetServiceGroupsAsync(cancellationToken)
+            .GetAllServiceGroupsAsync(cancellationToken)
             .ConfigureAwait(false);
 
         // Step 1: ensure every CSV-referenced group exists. Walk CSV rows; for any
@@ -54,8 +55,7 @@ public static class PeopleImport
 
         foreach (var csvRow in rows)
         {
-            // Rows with a blank group get no group created, and GetValueOrDefault later gives them
-            // a null ServiceGroupId.
+            // Rows with a blank group get no group created, and a null ServiceGroupId later.
             if (string.IsNullOrWhiteSpace(csvRow.GroupName))
             {
                 continue;
@@ -68,9 +68,10 @@ public static class PeopleImport
 
             var newGroup = new ServiceGroup
             {
-                Id = Guid.NewGuid().ToString(),
+                Id = Guid.NewGuid(),
                 Name = csvRow.GroupName,
-                SortOrder = groups.Count + groupsCreated,
+                CreatedAt = DateTimeOffset.UtcNow,
+                UpdatedAt = DateTimeOffset.UtcNow,
             };
 
             await repository
@@ -99,90 +100,51 @@ public static class PeopleImport
             var key = PeopleMatching.BuildKey(csvRow);
             // The lookup ignores case, so a CSV group name of "north" maps to an existing "North"
             // group.
-            var groupId = groupNameToId.GetValueOrDefault(csvRow.GroupName);
+            Guid? groupId = groupNameToId.TryGetValue(csvRow.GroupName, out var id) ? id : null;
 
             // This index is not extended with newly created people, so duplicate rows for a new
             // person insert it more than once. Duplicate rows for an existing person update it
             // repeatedly, and the last row wins.
-            if (matchIndex.TryGetValue(key, out var existing))
+            var isNew = !matchIndex.TryGetValue(key, out var person);
+            // Update path: refresh the fields from the CSV row but keep the person's id so
+            // references to this person stay valid.
+            person ??= new Person
             {
-                // Update path: refresh the fields from the CSV row but keep the
-                // person's id so references to this person stay valid.
-                existing.CongregationName = csvRow.CongregationName;
-                existing.FirstName = csvRow.FirstName;
-                existing.LastName = csvRow.LastName;
-                existing.BirthDate = csvRow.BirthDate;
-                // Every field is overwritten, including clearing the group when the CSV group is
-                // blank.
-                existing.ServiceGroupId = groupId;
-                existing.PioneerType = csvRow.PioneerType;
-                existing.PosterType = csvRow.PosterType;
-                existing.ElderType = csvRow.ElderType;
-                existing.MinisterialServantType = csvRow.MinisterialServantType;
-                existing.AccessToSpecialTalks = csvRow.AccessToSpecialTalks;
-                existing.FieldServiceExempt = csvRow.FieldServiceExempt;
-                existing.EmergencyCallExempt = csvRow.EmergencyCallExempt;
-                existing.ReadingDemonstrationStudent = csvRow.ReadingDemonstrationStudent;
-                existing.TalkDemonstrationStudent = csvRow.TalkDemonstrationStudent;
-                existing.PartingDemonstrationStudent = csvRow.PartingDemonstrationStudent;
-                existing.CanBeFamilyHead = csvRow.CanBeFamilyHead;
-                existing.FemaleFlag = csvRow.FemaleFlag;
-                existing.EnrollmentDate = csvRow.EnrollmentDate;
-                existing.BaptismDate = csvRow.BaptismDate;
-                existing.EmailAddress = csvRow.EmailAddress;
-                existing.PhoneNumber = csvRow.PhoneNumber;
-                existing.MobilePhoneNumber = csvRow.MobilePhoneNumber;
-                existing.Address = csvRow.Address;
-                existing.VacationStart = csvRow.VacationStart;
-                existing.VacationEnd = csvRow.VacationEnd;
-                existing.PocketFlag = csvRow.PocketFlag;
-
-                await repository
-                    .UpdatePersonAsync(existing, cancellationToken)
-                    .ConfigureAwait(false);
-
-                updated++;
-                continue;
-            }
-
-            var newPerson = new Person
-            {
-                Id = Guid.NewGuid().ToString(),
-                CongregationName = csvRow.CongregationName,
-                FirstName = csvRow.FirstName,
-                LastName = csvRow.LastName,
-                BirthDate = csvRow.BirthDate,
-                ServiceGroupId = groupId,
-                PioneerType = csvRow.PioneerType,
-                PosterType = csvRow.PosterType,
-                ElderType = csvRow.ElderType,
-                MinisterialServantType = csvRow.MinisterialServantType,
-                AccessToSpecialTalks = csvRow.AccessToSpecialTalks,
-                FieldServiceExempt = csvRow.FieldServiceExempt,
-                EmergencyCallExempt = csvRow.EmergencyCallExempt,
-                ReadingDemonstrationStudent = csvRow.ReadingDemonstrationStudent,
-                TalkDemonstrationStudent = csvRow.TalkDemonstrationStudent,
-                PartingDemonstrationStudent = csvRow.PartingDemonstrationStudent,
-                CanBeFamilyHead = csvRow.CanBeFamilyHead,
-                FemaleFlag = csvRow.FemaleFlag,
-                EnrollmentDate = csvRow.EnrollmentDate,
-                BaptismDate = csvRow.BaptismDate,
-                EmailAddress = csvRow.EmailAddress,
-                PhoneNumber = csvRow.PhoneNumber,
-                MobilePhoneNumber = csvRow.MobilePhoneNumber,
-                Address = csvRow.Address,
-                VacationStart = csvRow.VacationStart,
-                VacationEnd = csvRow.VacationEnd,
-                PocketFlag = csvRow.PocketFlag,
+                Id = Guid.NewGuid(),
+                DisplayName = "",
+                FullName = "",
+                Gender = Gender.Male,
+                CreatedAt = DateTimeOffset.UtcNow,
+                UpdatedAt = DateTimeOffset.UtcNow,
+                UpdatedBy = Guid.Empty,
             };
+            person.FirstName = csvRow.FirstName;
+            person.LastName = csvRow.LastName;
+            person.DisplayName = person.FullName = $"{csvRow.LastName} {csvRow.FirstName}".Trim();
+            person.DateOfBirth = csvRow.BirthDate;
+            // Every field is overwritten, including clearing the group when the CSV group is
+            // blank.
+            person.ServiceGroupId = groupId;
+            person.PioneerStatus = csvRow.PioneerType;
+            person.CongregationRoles.RemoveAll(r => r is CongregationRole.Elder or CongregationRole.MinisterialServant);
+            if (csvRow.ElderType) person.CongregationRoles.Add(CongregationRole.Elder);
+            if (csvRow.MinisterialServantType) person.CongregationRoles.Add(CongregationRole.MinisterialServant);
+            person.Gender = csvRow.FemaleFlag ? Gender.Female : Gender.Male;
+            person.BaptismDate = csvRow.BaptismDate;
+            person.Email = csvRow.EmailAddress;
+            person.PhoneNumber = csvRow.PhoneNumber;
+            person.MobilePhone = csvRow.MobilePhoneNumber;
+            person.Address = csvRow.Address;
+            person.UpdatedAt = DateTimeOffset.UtcNow;
 
             await repository
-                .SavePersonAsync(newPerson, cancellationToken)
+                .SavePersonAsync(person, cancellationToken)
                 .ConfigureAwait(false);
 
-            created++;
+            if (isNew) created++;
+            else updated++;
         }
 
-        return new Result(created, updated, groupsCreated);
+        return new Result(created, updated, groupsCreated, rows.Errors);
     }
 }
