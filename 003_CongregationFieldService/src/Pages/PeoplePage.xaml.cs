@@ -161,10 +161,9 @@ public partial class PeoplePage
 		{
 			var picked = await FileUpload.PickFileAsync("csv");
 			if (picked is null) return;
-			using var reader = new StreamReader(await picked.OpenReadAsync());
 			var repo = await _repositoryProvider.GetRepositoryAsync();
 			// people.csv: groups are created, people are updated by name and birth date or added.
-			var result = await PeopleImport.ImportAsync(await reader.ReadToEndAsync(), repo);
+			var result = await PeopleImport.ImportAsync(await File.ReadAllTextAsync(picked.FullPath), repo);
 			await ReloadAsync();
 			StatusLabel.Text = $"Imported from {picked.FileName}: {result.Created} new, {result.Updated} updated, {result.GroupsCreated} new group(s)."
 				+ string.Concat(result.Errors.Select(e => "\n" + e));
