@@ -15,10 +15,10 @@ public partial class PeoplePage
 		InitializeComponent();
 	}
 
-	protected override void OnAppearing()
+	protected override async void OnAppearing()
 	{
 		base.OnAppearing();
-		_ = ReloadAsync();
+		await ReloadAsync();
 	}
 
 	private async Task ReloadAsync()
