@@ -33,6 +33,10 @@ public static class MauiProgram
         builder.Services.AddSingleton<Congregation.FieldService.Printing.IHtmlPrinter, Congregation.FieldService.Printing.NoHtmlPrinter>();
 #endif
         builder.Services.AddTransient<Congregation.FieldService.Pages.SchedulePage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.PeoplePage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.GroupsPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.MeetingTimesPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.UnavailabilityPage>();
 
         var app = builder.Build();
 
