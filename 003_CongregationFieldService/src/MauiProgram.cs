@@ -24,6 +24,7 @@ public static class MauiProgram
 
         builder.Services.AddSingleton<Congregation.Core.Storage.IAppPreferences, Congregation.FieldService.Storage.MauiAppPreferences>();
         builder.Services.AddSingleton<Congregation.Crypto.ISecureKeyStore, Congregation.FieldService.Storage.SecureStorageKeyStore>();
+        builder.Services.AddSingleton<Congregation.FieldService.Storage.FieldServiceRepositoryProvider>();
         builder.Services.AddSingleton<Congregation.FieldService.Storage.AppSettings>();
         builder.Services.AddSingleton<UpdateChecker>();
 #if IOS || MACCATALYST
@@ -31,6 +32,7 @@ public static class MauiProgram
 #else
         builder.Services.AddSingleton<Congregation.FieldService.Printing.IHtmlPrinter, Congregation.FieldService.Printing.NoHtmlPrinter>();
 #endif
+        builder.Services.AddTransient<Congregation.FieldService.Pages.BackupPage>();
 
         var app = builder.Build();
 

@@ -11,8 +11,7 @@ namespace Congregation.FieldService.Storage;
 public sealed class BackupData
 {
     /// <summary>
-    /// Written by ExportAsync from AppPaths.BackupFormatVersion; ImportAsync does not check it, so
-    /// any version gets restored.
+    /// Written by ExportAsync from AppPaths.BackupFormatVersion; FromJson refuses any other version.
     /// </summary>
     public int FormatVersion { get; set; }
 
@@ -23,6 +22,9 @@ public sealed class BackupData
     public string CongregationName { get; set; } = string.Empty;
 
     public CongregationProfile? Profile { get; set; }
+
+    /// <summary>The duty types the duty assignments point at.</summary>
+    public List<DutyType> DutyTypes { get; set; } = [];
 
     public List<ServiceGroup> Groups { get; set; } = [];
 

@@ -25,47 +25,69 @@ public static class BackupService
         ArgumentNullException.ThrowIfNull(repository);
 
         var today = DateOnly.FromDateTime(DateTime.Today);
+        DateOnly from = today.AddYears(-YearsBack), to = today.AddYears(YearsForward);
+        var profile = await repository
+            .GetCongregationProfileAsync(cancellationToken)
+            .ConfigureAwait(false);
 
         return new BackupData
         {
             FormatVersion = AppPaths.BackupFormatVersion,
             App = AppPaths.ApkName,
             CreatedAt = DateTimeOffset.UtcNow,
-            Profile = await repository
-                .GetCongregationAsync(cancellationToken)
-                .ConfigureAwait(false),
+            CongregationName = profile?.Name ?? string.Empty,
+            Profile = profile,
+            DutyTypes = [.. await repository
+                .GetAllDutyTypesAsync(cancellationToken)
+                .ConfigureAwait(false)],
             Groups = [.. await repository
-                .GetServiceGroupsAsync(cancellationToken)
+                .GetAllServiceGroupsAsync(cancellationToken)
                 .ConfigureAwait(false)],
             People = [.. await repository
-                .GetPeopleAsync(cancellationToken)
+                .GetAllPeopleAsync(cancellationToken)
                 .ConfigureAwait(false)],
             DutyAssignments = [.. await repository
-                .GetPersonDutyTypeAssignmentsAsync(cancellationToken)
+                .GetAllPersonDutyTypeAssignmentsAsync(cancellationToken)
                 .ConfigureAwait(false)],
             MeetingTimes = [.. await repository
-                .GetFieldServiceMeetingTimesAsync(cancellationToken)
+                .GetAllFieldServiceMeetingTimesAsync(cancellationToken)
                 .ConfigureAwait(false)],
             Assignments = [.. await repository
-                .GetFieldServiceAssignmentsAsync(
-                    today.AddYears(-YearsBack),
-                    today.AddYears(YearsForward),
-                    cancellationToken)
+                .GetFieldServiceAssignmentsInRangeAsync(from, to, cancellationToken)
                 .ConfigureAwait(false)],
-            Unavailability = [.. await repository
-                .GetUnavailabilityEntriesAsync(
-                    today.AddYears(-YearsBack),
-                    today.AddYears(YearsForward),
-                    cancellationToken)
-                .ConfigureAwait(false)],
-            CircuitOverseerVisits = [.. (await repository
-                .GetEventsAsync(
-                    today.AddYears(-YearsBack),
-                    today.AddYears(YearsForward),
-                    cancellationToken)
+            Unavailability = [.. (await repository
+                .GetAllUnavailabilityAsync(cancellationToken)
                 .ConfigureAwait(false))
-                .Where(e => e.EventType == CongregationEventType.CircuitOverseerVisit)],
+                .Where(u => u.DateRangeEnd >= from && u.DateRangeStart <= to)],
+            CircuitOverseerVisits = [.. (await repository
+                .GetAllCongregationEventsAsync(cancellationToken)
+                .ConfigureAwait(false))
+                .Where(e => e.Type == CongregationEventType.CircuitOverseerVisit && e.StartDate >= from && e.StartDate <= to)],
         };
+    }
+
+    /// <summary>The backup as the JSON file holds it.</summary>
+    public static string ToJson(BackupData data) =>
+        System.Text.Json.JsonSerializer.Serialize(data, BackupJsonContext.Default.BackupData);
+
+    /// <summary>
+    /// Reads a backup file; anything that is not a backup of this app and format is refused with
+    /// an <see cref="InvalidDataException"/>.
+    /// </summary>
+    public static BackupData FromJson(string json)
+    {
+        BackupData? data;
+        try
+        {
+            data = System.Text.Json.JsonSerializer.Deserialize(json, BackupJsonContext.Default.BackupData);
+        }
+        catch (System.Text.Json.JsonException ex)
+        {
+            throw new InvalidDataException("A fájl nem biztonsági mentés.", ex);
+        }
+        if (data is null || data.App != AppPaths.ApkName || data.FormatVersion != AppPaths.BackupFormatVersion)
+            throw new InvalidDataException("A fájl nem ennek az alkalmazásnak a biztonsági mentése.");
+        return data;
     }
 
     /// <summary>
@@ -82,15 +104,20 @@ public static class BackupService
 
         // Every existing row is cleared before any save, so a failure or cancellation partway
         // through leaves a partly restored database.
-        await repository
-            .ClearAllAsync(cancellationToken)
-            .ConfigureAwait(false);
+        await ClearAllAsync(repository, cancellationToken).ConfigureAwait(false);
 
         // A backup without a profile leaves the congregation profile empty after the clear.
         if (data.Profile is not null)
         {
             await repository
-                .SaveCongregationAsync(data.Profile, cancellationToken)
+                .SaveCongregationProfileAsync(data.Profile, cancellationToken)
+                .ConfigureAwait(false);
+        }
+
+        foreach (var dutyType in data.DutyTypes)
+        {
+            await repository
+                .SaveDutyTypeAsync(dutyType, cancellationToken)
                 .ConfigureAwait(false);
         }
 
@@ -141,8 +168,32 @@ public static class BackupService
         foreach (var visit in data.CircuitOverseerVisits)
         {
             await repository
-                .SaveEventAsync(visit, cancellationToken)
+                .SaveCongregationEventAsync(visit, cancellationToken)
                 .ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// Deletes every row of the tables a backup holds (the profile is overwritten by the restore).
+    /// </summary>
+    private static async Task ClearAllAsync(ICongregationRepository repository, CancellationToken cancellationToken)
+    {
+        foreach (var e in await repository.GetAllCongregationEventsAsync(cancellationToken).ConfigureAwait(false))
+            if (e.Type == CongregationEventType.CircuitOverseerVisit)
+                await repository.DeleteCongregationEventAsync(e.Id, cancellationToken).ConfigureAwait(false);
+        foreach (var u in await repository.GetAllUnavailabilityAsync(cancellationToken).ConfigureAwait(false))
+            await repository.DeleteUnavailabilityEntryAsync(u.Id, cancellationToken).ConfigureAwait(false);
+        foreach (var a in await repository.GetFieldServiceAssignmentsInRangeAsync(DateOnly.MinValue, DateOnly.MaxValue, cancellationToken).ConfigureAwait(false))
+            await repository.DeleteFieldServiceAssignmentAsync(a.Date, a.StartTime, cancellationToken).ConfigureAwait(false);
+        foreach (var t in await repository.GetAllFieldServiceMeetingTimesAsync(cancellationToken).ConfigureAwait(false))
+            await repository.DeleteFieldServiceMeetingTimeAsync(t.Id, cancellationToken).ConfigureAwait(false);
+        foreach (var d in await repository.GetAllPersonDutyTypeAssignmentsAsync(cancellationToken).ConfigureAwait(false))
+            await repository.DeletePersonDutyTypeAssignmentAsync(d.PersonId, d.DutyTypeId, cancellationToken).ConfigureAwait(false);
+        foreach (var p in await repository.GetAllPeopleAsync(cancellationToken).ConfigureAwait(false))
+            await repository.DeletePersonAsync(p.Id, cancellationToken).ConfigureAwait(false);
+        foreach (var g in await repository.GetAllServiceGroupsAsync(cancellationToken).ConfigureAwait(false))
+            await repository.DeleteServiceGroupAsync(g.Id, cancellationToken).ConfigureAwait(false);
+        foreach (var t in await repository.GetAllDutyTypesAsync(cancellationToken).ConfigureAwait(false))
+            await repository.DeleteDutyTypeAsync(t.Id, cancellationToken).ConfigureAwait(false);
     }
 }
