@@ -32,6 +32,7 @@ public static class MauiProgram
 #else
         builder.Services.AddSingleton<Congregation.FieldService.Printing.IHtmlPrinter, Congregation.FieldService.Printing.NoHtmlPrinter>();
 #endif
+        builder.Services.AddTransient<Congregation.FieldService.Pages.CircuitOverseerPage>();
         builder.Services.AddTransient<Congregation.FieldService.Pages.BackupPage>();
 
         var app = builder.Build();

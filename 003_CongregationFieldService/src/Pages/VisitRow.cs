@@ -1,7 +1,6 @@
 namespace Congregation.FieldService.Pages;
 
 using System;
-using Congregation.Core.Entities;
 
 /// <summary>
 /// One visit as a list row: its range and its overseer. The id is kept for the creation step.

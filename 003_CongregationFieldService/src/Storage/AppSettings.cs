@@ -12,10 +12,19 @@ public sealed class AppSettings
 
     // Preference keys
     private const string FullCircuitOverseerProgramKey = "kof-full-program";
+    private const string ScheduleWeeksKey = "schedule-weeks";
 
     public bool FullCircuitOverseerProgram
     {
+        get => bool.TryParse(_preferences.Get(FullCircuitOverseerProgramKey, ""), out var full) && full;
         set => _preferences.Set(FullCircuitOverseerProgramKey, value.ToString());
+    }
+
+    /// <summary>How many weeks the printed schedule covers (1–8, 4 when unset).</summary>
+    public int ScheduleWeeks
+    {
+        get => int.TryParse(_preferences.Get(ScheduleWeeksKey, ""), out var weeks) ? Math.Clamp(weeks, 1, 8) : 4;
+        set => _preferences.Set(ScheduleWeeksKey, value.ToString());
     }
 
     public AppSettings(IAppPreferences preferences)
