@@ -153,7 +153,7 @@ public sealed class HostSession : IDisposable
                 }
             case "go":
                 if (_window.Page is not Shell shell) return "the app has no shell";
-                var item = shell.Items.FirstOrDefault(i => string.Equals(i.Title, argument, StringComparison.OrdinalIgnoreCase));
+                var item = shell.Items.FirstOrDefault(i => string.Equals(i.Title, argument, StringComparison.OrdinalIgnoreCase) || string.Equals(i.Route, argument, StringComparison.OrdinalIgnoreCase));
                 _ = shell.GoToAsync(item != null ? "//" + item.Route : argument);
                 return null;
             case "back":

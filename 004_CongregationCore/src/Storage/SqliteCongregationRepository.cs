@@ -555,11 +555,15 @@ CREATE TABLE IF NOT EXISTS CongregationEvent (
     EndTime TEXT NULL,
     ServiceGroupId TEXT NULL REFERENCES ServiceGroup(Id),
     CircuitOverseerName TEXT NULL,
+    CircuitOverseerSpouseName TEXT NULL,
     ServiceTalkTitle TEXT NULL,
+    PublicTalkTitle TEXT NULL,
     ConcludingTalkTitle TEXT NULL,
     FieldServicePlan TEXT NULL,
     LunchPlan TEXT NULL,
     OutreachPlan TEXT NULL,
+    PioneerMeeting TEXT NULL,
+    EldersMeeting TEXT NULL,
     UpdatedAt TEXT NOT NULL,
     UpdatedBy TEXT NOT NULL
 );
@@ -1703,6 +1707,8 @@ UPDATE CongregationRoleAssignment SET Helper2Id = NULL WHERE Helper2Id = $p0;
         e.FieldServicePlan = FromJson<List<CoFieldServiceSlot>>(Get<string>(r, "FieldServicePlan"));
         e.LunchPlan = FromJson<List<CoLunchSlot>>(Get<string>(r, "LunchPlan"));
         e.OutreachPlan = FromJson<List<CoOutreachSlot>>(Get<string>(r, "OutreachPlan"));
+        e.PioneerMeeting = FromJson<CoPioneerMeetingSlot>(Get<string>(r, "PioneerMeeting"));
+        e.EldersMeeting = FromJson<CoEldersMeetingSlot>(Get<string>(r, "EldersMeeting"));
         return e;
     }
 
@@ -1715,6 +1721,8 @@ UPDATE CongregationRoleAssignment SET Helper2Id = NULL WHERE Helper2Id = $p0;
             ["FieldServicePlan"] = ToJson(ev.FieldServicePlan),
             ["LunchPlan"] = ToJson(ev.LunchPlan),
             ["OutreachPlan"] = ToJson(ev.OutreachPlan),
+            ["PioneerMeeting"] = ToJson(ev.PioneerMeeting),
+            ["EldersMeeting"] = ToJson(ev.EldersMeeting),
         });
 
     public Task DeleteCongregationEventAsync(Guid id, CancellationToken cancellationToken = default) => DeleteAsync<CongregationEvent>(cancellationToken, id);
