@@ -17,8 +17,7 @@ public sealed class FieldServiceApp : IDisposable
 
     public void Start(bool updateCheck = false)
     {
-        Environment.SetEnvironmentVariable("GF_DISABLE_UPDATE_CHECK", updateCheck ? null : "1");
-        Host = HostSession.Start("fieldservice", Dir);
+        Host = HostSession.Start("fieldservice", Dir, environment: new Dictionary<string, string?> { ["GF_DISABLE_UPDATE_CHECK"] = updateCheck ? null : "1" });
         Screen = Host.Output;
     }
 
@@ -62,7 +61,7 @@ public sealed class FieldServiceApp : IDisposable
             p.ServiceGroupId = group.Id;
             await repo.SavePersonAsync(p);
         }
-        foreach (var (name, holders) in new[] { ("Szántóföldi összejövetelek vezetése", conductors), ("Technikus", technicians) })
+        foreach (var (name, holders) in new[] { (FieldServiceEligibility.ConductorDutyName, conductors), (FieldServiceEligibility.TechnicianDutyName, technicians) })
         {
             var duty = new DutyType { Id = Guid.NewGuid(), Name = name, Category = DutyCategory.FieldService, EligibilityRule = new() { AllowedRoles = [], AllowedGenders = [] } };
             await repo.SaveDutyTypeAsync(duty);
