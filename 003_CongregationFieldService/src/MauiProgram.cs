@@ -34,6 +34,7 @@ public static class MauiProgram
 #endif
         builder.Services.AddTransient<Congregation.FieldService.Pages.SchedulePage>();
         builder.Services.AddTransient<Congregation.FieldService.Pages.CircuitOverseerPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.PrintPage>();
         builder.Services.AddTransient<Congregation.FieldService.Pages.BackupPage>();
 
         var app = builder.Build();

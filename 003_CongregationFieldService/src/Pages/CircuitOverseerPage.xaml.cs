@@ -103,7 +103,7 @@ public partial class CircuitOverseerPage : ContentPage
         {
             Id = Guid.NewGuid(),
             Type = CongregationEventType.CircuitOverseerVisit,
-            Name = CongregationEventTypes.Label(CongregationEventType.CircuitOverseerVisit),
+            Name = "Körzetfelvigyázói látogatás",
             StartDate = start,
             EndDate = start.AddDays(5),
             CircuitOverseerName = _profile?.CircuitOverseerName,

@@ -1,3 +1,5 @@
+using Congregation.Core.Entities;
+using Congregation.Core.Printing;
 using Congregation.FieldService.Printing;
 using Congregation.FieldService.Storage;
 
@@ -5,10 +7,6 @@ namespace Congregation.FieldService.Pages;
 
 public partial class PrintPage : ContentPage
 {
-	/// <summary>
-	/// Each handler opens its own Database from this provider and disposes it when done; no
-	/// connection is held across awaits.
-	/// </summary>
 	private readonly FieldServiceRepositoryProvider _repositoryProvider;
 
 	private readonly IHtmlPrinter _printer;
@@ -16,6 +14,15 @@ public partial class PrintPage : ContentPage
 	private readonly AppSettings _settings;
 
 	private Picker? _anchorPicker;
+
+	private List<DateOnly> _mondays = [];
+
+	private readonly CheckBox _landscape = new(), _withPrivileges = new(), _withSummary = new() { IsChecked = true },
+		_includeInactive = new(), _withMeetingTimes = new() { IsChecked = true };
+
+	private Picker? _visitPicker;
+
+	private List<CongregationEvent> _visits = [];
 
 	/// <summary>
 	/// Collaborators come from the caller; the constructor only stores them before building the
@@ -30,8 +37,8 @@ public partial class PrintPage : ContentPage
 	}
 
 	/// <summary>
-	/// The report list and option controls are rebuilt every time the page appears, so list
-	/// selection and picker choices start over on each visit.
+	/// The report list is rebuilt every time the page appears, so the selection and the options
+	/// start over on each visit.
 	/// </summary>
 	protected override void OnAppearing()
 	{
@@ -40,55 +47,74 @@ public partial class PrintPage : ContentPage
 	}
 
 	/// <summary>
-	/// Mirrors the single CollectionView selection onto each row's IsSelected flag and clears any
-	/// earlier status text.
+	/// Shows the options of the chosen sheet and clears any earlier status text.
 	/// </summary>
-	private void OnReportSelected(object? sender, SelectionChangedEventArgs e)
+	private async void OnReportSelected(object? sender, SelectionChangedEventArgs e)
 	{
 		StatusLabel.Text = string.Empty;
-		foreach (ReportRow item in ReportsList.ItemsSource)
+		OptionsContainer.Children.Clear();
+		try
 		{
-			item.IsSelected = e.CurrentSelection.Contains(item);
+			switch ((e.CurrentSelection.FirstOrDefault() as ReportRow)?.Report)
+			{
+				case PrintReport.FieldSchedule:
+					BuildFieldScheduleOptions();
+					break;
+				case PrintReport.Groups:
+					AddCheck(_withPrivileges, "Kiváltságokkal");
+					AddCheck(_withSummary, "Összesítéssel");
+					AddCheck(_includeInactive, "Inaktívakkal együtt");
+					break;
+				case PrintReport.CircuitOverseer:
+					await BuildVisitOptionsAsync();
+					break;
+				case PrintReport.PublicWitnessing:
+					AddCheck(_withMeetingTimes, "A csoportok összejövetel-időpontjaival");
+					break;
+			}
+		}
+		catch (Exception ex)
+		{
+			StatusLabel.Text = ex.Message;
 		}
 	}
 
 	private void BuildOptions()
 	{
+		ReportsList.SelectedItem = null;
+		OptionsContainer.Children.Clear();
 		ReportsList.ItemsSource = new List<ReportRow>
 		{
-			new ReportRow("Field Service Schedule"),
-			new ReportRow("Publisher Directory"),
-			new ReportRow("Meeting Assignments"),
-			new ReportRow("Street Address Labels"),
-			new ReportRow("Call Backs"),
-			new ReportRow("Return Visits"),
-			new ReportRow("Placements"),
-			new ReportRow("Placement Visits"),
-			new ReportRow("Meeting Attendance"),
-			new ReportRow("Ministry Records")
+			new(PrintReport.FieldSchedule, "Szolgálati beosztás", "A szántóföldi összejövetelek hetenként"),
+			new(PrintReport.Groups, "Szolgálati csoportok", "Csoportonként a tagok"),
+			new(PrintReport.CircuitOverseer, "Körzetfelvigyázói látogatás", "A látogatás szolgálati terve"),
+			new(PrintReport.PublicWitnessing, "Közterületi tanúskodás", "Csoportonként a közterületi tanúskodók"),
 		};
-		BuildFieldScheduleOptions();
 	}
 
+	private void AddCheck(CheckBox check, string text) =>
+		OptionsContainer.Children.Add(new HorizontalStackLayout
+		{
+			Spacing = 8,
+			Children = { check, new Label { Text = text, VerticalOptions = LayoutOptions.Center } }
+		});
+
 	/// <summary>
-	/// Rebuilds the option rows from scratch, so repeated appearances never stack duplicate
+	/// Rebuilds the option rows from scratch, so repeated selections never stack duplicate
 	/// controls in OptionsContainer.
 	/// </summary>
 	private void BuildFieldScheduleOptions()
 	{
-		OptionsContainer.Children.Clear();
-
 		HorizontalStackLayout anchorRow = new HorizontalStackLayout
 		{
 			Spacing = 8
 		};
 		Label anchorLabel = new Label
 		{
-			Text = "Anchor week",
+			Text = "Kezdő hét",
 			VerticalOptions = LayoutOptions.Center
 		};
 		Picker anchorPicker = new Picker();
-		// Assigned before RebuildWeeks, which returns early while _anchorPicker is still null.
 		_anchorPicker = anchorPicker;
 		RebuildWeeks();
 		anchorRow.Children.Add(anchorLabel);
@@ -101,106 +127,28 @@ public partial class PrintPage : ContentPage
 		};
 		Label countLabel = new Label
 		{
-			Text = "Number of weeks",
+			Text = "Hetek száma",
 			VerticalOptions = LayoutOptions.Center
 		};
-		// Stepper starts from the saved ScheduleWeeks setting; moving it never writes that setting
-		// back.
-		Stepper countStepper = new Stepper
+		// Starts from the saved ScheduleWeeks setting and writes each change back.
+		Picker countPicker = new Picker
 		{
-			Minimum = 1.0,
-			Maximum = 8.0,
-			Increment = 1.0,
-			Value = _settings.ScheduleWeeks
+			ItemsSource = Enumerable.Range(1, 8).Select(n => n.ToString()).ToList(),
+			SelectedIndex = _settings.ScheduleWeeks - 1
 		};
-		Label countValue = new Label
+		countPicker.SelectedIndexChanged += delegate
 		{
-			Text = _settings.ScheduleWeeks.ToString(),
-			VerticalOptions = LayoutOptions.Center
-		};
-		// Rebuilding keeps the previous anchor week if it is still listed; the label shows the
-		// stepper value truncated to an int.
-		countStepper.ValueChanged += delegate
-		{
-			RebuildWeeks();
-			countValue.Text = ((int)countStepper.Value).ToString();
+			if (countPicker.SelectedIndex >= 0)
+				_settings.ScheduleWeeks = countPicker.SelectedIndex + 1;
 		};
 		countRow.Children.Add(countLabel);
-		countRow.Children.Add(countStepper);
-		countRow.Children.Add(countValue);
+		countRow.Children.Add(countPicker);
 		OptionsContainer.Children.Add(countRow);
-
-		HorizontalStackLayout signatureRow = new HorizontalStackLayout
-		{
-			Spacing = 8
-		};
-		// This Database is not disposed here; the preferences object keeps it and writes each
-		// checkbox change through it later.
-		Database db = _repositoryProvider.Open();
-		SchedulePreferences schedulePreferences = new SchedulePreferences(db);
-		CheckBox signatureCheckBox = new CheckBox
-		{
-			IsChecked = schedulePreferences.IncludeCoordinatorSignatureFields()
-		};
-		signatureCheckBox.CheckedChanged += delegate(object? s, CheckedChangedEventArgs e)
-		{
-			schedulePreferences.SetIncludeCoordinatorSignatureFields(e.Value);
-		};
-		Label signatureLabel = new Label
-		{
-			Text = "Include coordinator signature fields",
-			VerticalOptions = LayoutOptions.Center
-		};
-		signatureRow.Children.Add(signatureCheckBox);
-		signatureRow.Children.Add(signatureLabel);
-		OptionsContainer.Children.Add(signatureRow);
-
-		HorizontalStackLayout daySignatureRow = new HorizontalStackLayout
-		{
-			Spacing = 8
-		};
-		CheckBox daySignatureCheckBox = new CheckBox
-		{
-			IsChecked = schedulePreferences.IncludeDayCoordinatorSignatureFields()
-		};
-		daySignatureCheckBox.CheckedChanged += delegate(object? s, CheckedChangedEventArgs e)
-		{
-			schedulePreferences.SetIncludeDayCoordinatorSignatureFields(e.Value);
-		};
-		Label daySignatureLabel = new Label
-		{
-			Text = "Include day coordinator signature fields",
-			VerticalOptions = LayoutOptions.Center
-		};
-		daySignatureRow.Children.Add(daySignatureCheckBox);
-		daySignatureRow.Children.Add(daySignatureLabel);
-		OptionsContainer.Children.Add(daySignatureRow);
-
-		HorizontalStackLayout dayNameRow = new HorizontalStackLayout
-		{
-			Spacing = 8
-		};
-		CheckBox dayNameCheckBox = new CheckBox
-		{
-			IsChecked = schedulePreferences.IncludeDayNameInDayDetails()
-		};
-		dayNameCheckBox.CheckedChanged += delegate(object? s, CheckedChangedEventArgs e)
-		{
-			schedulePreferences.SetIncludeDayNameInDayDetails(e.Value);
-		};
-		Label dayNameLabel = new Label
-		{
-			Text = "Include day name in Day Assignment Details",
-			VerticalOptions = LayoutOptions.Center
-		};
-		dayNameRow.Children.Add(dayNameCheckBox);
-		dayNameRow.Children.Add(dayNameLabel);
-		OptionsContainer.Children.Add(dayNameRow);
+		AddCheck(_landscape, "Fekvő tájolás");
 	}
 
 	/// <summary>
-	/// Does nothing until the anchor picker exists. Always lists four eligible Mondays, whatever
-	/// the stepper says.
+	/// Lists the Mondays from four weeks back to twelve ahead; the current week is chosen.
 	/// </summary>
 	private void RebuildWeeks()
 	{
@@ -209,113 +157,95 @@ public partial class PrintPage : ContentPage
 		{
 			return;
 		}
-		SelectableWeek? previous = picker.SelectedItem as SelectableWeek;
-		DateOnly[] mondays = ScheduleExportService.EligibleWeeks(4);
-		List<SelectableWeek> list = new List<SelectableWeek>();
-		foreach (DateOnly monday in mondays)
+		var today = DateOnly.FromDateTime(DateTime.Today);
+		var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+		_mondays = [.. Enumerable.Range(-4, 17).Select(w => monday.AddDays(7 * w))];
+		picker.ItemsSource = _mondays.Select(m => m.ToString("yyyy.MM.dd.")).ToList();
+		picker.SelectedIndex = 4;
+	}
+
+	private async Task BuildVisitOptionsAsync()
+	{
+		var repository = await _repositoryProvider.GetRepositoryAsync();
+		_visits = [.. (await repository.GetAllCongregationEventsAsync())
+			.Where(v => v.Type == CongregationEventType.CircuitOverseerVisit)
+			.OrderByDescending(v => v.StartDate)];
+		_visitPicker = new Picker
 		{
-			list.Add(new SelectableWeek(monday));
+			ItemsSource = _visits.Select(v => $"{v.StartDate:yyyy.MM.dd.} {v.CircuitOverseerName}").ToList(),
+			SelectedIndex = _visits.Count > 0 ? 0 : -1
+		};
+		OptionsContainer.Children.Add(new HorizontalStackLayout
+		{
+			Spacing = 8,
+			Children = { new Label { Text = "Látogatás", VerticalOptions = LayoutOptions.Center }, _visitPicker }
+		});
+	}
+
+	/// <summary>
+	/// The chosen sheet's HTML with its options; null (and a status text) when nothing is chosen.
+	/// </summary>
+	private async Task<(string Html, string Name, bool Landscape)?> BuildAsync()
+	{
+		if (ReportsList.SelectedItem is not ReportRow reportRow)
+		{
+			StatusLabel.Text = "Előbb válassz egy nyomtatványt";
+			return null;
 		}
-		picker.ItemsSource = list;
-		picker.ItemDisplayBinding = new Binding("Label");
-		// Matches on Monday rather than object identity because every rebuild creates new
-		// SelectableWeek instances.
-		SelectableWeek? match = ((previous == null) ? null : list.FirstOrDefault((SelectableWeek w) => w.Monday == previous.Monday));
-		// Falls back to the first listed week, or null when no week is eligible.
-		picker.SelectedItem = match ?? list.FirstOrDefault();
+		var repository = await _repositoryProvider.GetRepositoryAsync();
+		switch (reportRow.Report)
+		{
+			case PrintReport.FieldSchedule:
+				var first = _mondays[Math.Max(0, _anchorPicker?.SelectedIndex ?? 0)];
+				var weeks = Enumerable.Range(0, _settings.ScheduleWeeks).Select(w => first.AddDays(7 * w)).ToList();
+				return (await FieldServiceSchedulePrinter.BuildHtmlAsync(repository, weeks, _landscape.IsChecked), reportRow.Title, _landscape.IsChecked);
+			case PrintReport.Groups:
+				return (await FieldServiceGroupsPrinter.BuildHtmlAsync(repository, withPrivileges: _withPrivileges.IsChecked, withSummary: _withSummary.IsChecked, includeInactive: _includeInactive.IsChecked), reportRow.Title, false);
+			case PrintReport.CircuitOverseer:
+				if (_visitPicker?.SelectedIndex is not (>= 0 and var index))
+				{
+					StatusLabel.Text = "Nincs kiválasztott látogatás";
+					return null;
+				}
+				var visit = _visits[index];
+				return (await CircuitOverseerFieldSchedulePrinter.BuildHtmlAsync(repository, visit.StartDate, visit.EndDate ?? visit.StartDate), reportRow.Title, false);
+			default:
+				return (await GroupsSheetPrinter.BuildHtmlAsync(repository, _withMeetingTimes.IsChecked), reportRow.Title, false);
+		}
 	}
 
 	/// <summary>
 	/// async void event handler: exceptions are caught inside so none escape to the UI thread.
 	/// </summary>
-	private async void OnPrintClicked(object? sender, EventArgs e)
-	{
-		string? reportName = null;
-		if (ReportsList.SelectedItem is ReportRow reportRow)
-		{
-			reportName = reportRow.Name;
-		}
-		if (string.IsNullOrEmpty(reportName))
-		{
-			StatusLabel.Text = "Select a report first";
-		}
-		else
-		{
-			StatusLabel.Text = "Sending to printer";
-			// Both buttons stay disabled until the finally block, so a second print or preview
-			// cannot start meanwhile.
-			PrintButton.IsEnabled = false;
-			PreviewButton.IsEnabled = false;
-			try
-			{
-				// HTML is built on a worker thread with its own connection; only the Print call
-				// runs back on the UI thread.
-				Task<(string Html, string Name)> task = Task.Run(delegate
-				{
-					using Database db = _repositoryProvider.Open();
-					string fieldServiceHtml = FieldServiceHtmlBuilder.Build(db, reportName);
-					return (Html: fieldServiceHtml, Name: reportName);
-				});
-				(string Html, string Name) result = await task;
-				string item = result.Html;
-				string item2 = result.Name;
-				_printer.Print(item, item2);
-				StatusLabel.Text = "Printed";
-			}
-			catch (Exception ex)
-			{
-				// Any failure in building or printing only shows up as the status text.
-				StatusLabel.Text = ex.Message;
-			}
-			finally
-			{
-				PrintButton.IsEnabled = true;
-				PreviewButton.IsEnabled = true;
-			}
-		}
-	}
+	private async void OnPrintClicked(object? sender, EventArgs e) => await RunAsync(print: true);
 
-	private async void OnPreviewClicked(object? sender, EventArgs e)
+	private async void OnPreviewClicked(object? sender, EventArgs e) => await RunAsync(print: false);
+
+	private async Task RunAsync(bool print)
 	{
-		string? reportName = null;
-		if (ReportsList.SelectedItem is ReportRow reportRow)
+		// Both buttons stay disabled until the finally block, so a second print or preview
+		// cannot start meanwhile.
+		PrintButton.IsEnabled = false;
+		PreviewButton.IsEnabled = false;
+		try
 		{
-			reportName = reportRow.Name;
+			if (await BuildAsync() is not { } job)
+				return;
+			StatusLabel.Text = print ? "Nyomtatás…" : "";
+			var done = print
+				? await _printer.PrintAsync(job.Html, job.Name, job.Landscape)
+				: await _printer.PreviewAsync(job.Html, job.Name, job.Landscape);
+			StatusLabel.Text = done ? (print ? "Elküldve a nyomtatóra" : "Előnézet megnyitva") : "A nyomtatás nem sikerült";
 		}
-		if (string.IsNullOrEmpty(reportName))
+		catch (Exception ex)
 		{
-			StatusLabel.Text = "Select a report first";
+			// Any failure in building or printing only shows up as the status text.
+			StatusLabel.Text = ex.Message;
 		}
-		else
+		finally
 		{
-			StatusLabel.Text = "";
-			PrintButton.IsEnabled = false;
-			PreviewButton.IsEnabled = false;
-			try
-			{
-				Task<string> task = Task.Run(delegate
-				{
-					using Database db = _repositoryProvider.Open();
-					return FieldServiceHtmlBuilder.Build(db, reportName);
-				});
-				string item = await task;
-				string reportName2 = reportName;
-				// The preview receives the same printer so printing can happen from the preview
-				// page.
-				PreviewPage preview = new PreviewPage(item, reportName2, _printer, delegate
-				{
-				});
-				await Navigation.PushAsync(preview);
-			}
-			catch (Exception ex)
-			{
-				StatusLabel.Text = ex.Message;
-			}
-			finally
-			{
-				PrintButton.IsEnabled = true;
-				PreviewButton.IsEnabled = true;
-			}
+			PrintButton.IsEnabled = true;
+			PreviewButton.IsEnabled = true;
 		}
 	}
 }
