@@ -25,8 +25,8 @@ public partial class CircuitOverseerPage : ContentPage
     private Entry? _serviceTalk, _publicTalk, _concludingTalk;
 
     /// <summary>
-    /// The repository provider and settings are taken as arguments; only the XAML layout is built
-    /// here.
+    /// The repository provider and settings are taken as arguments; the visits are read when the
+    /// page appears.
     /// </summary>
     public CircuitOverseerPage(
         FieldServiceRepositoryProvider repositoryProvider,

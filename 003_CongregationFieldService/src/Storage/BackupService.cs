@@ -106,7 +106,7 @@ public static class BackupService
         // through leaves a partly restored database.
         await ClearAllAsync(repository, cancellationToken).ConfigureAwait(false);
 
-        // A backup without a profile leaves the congregation profile empty after the clear.
+        // A backup without a profile keeps the current profile (the clear leaves it in place).
         if (data.Profile is not null)
         {
             await repository
