@@ -37,6 +37,9 @@ public static class MauiProgram
         builder.Services.AddTransient<Congregation.FieldService.Pages.GroupsPage>();
         builder.Services.AddTransient<Congregation.FieldService.Pages.MeetingTimesPage>();
         builder.Services.AddTransient<Congregation.FieldService.Pages.UnavailabilityPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.CircuitOverseerPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.PrintPage>();
+        builder.Services.AddTransient<Congregation.FieldService.Pages.BackupPage>();
 
         var app = builder.Build();
 
