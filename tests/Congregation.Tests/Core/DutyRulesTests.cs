@@ -4,7 +4,7 @@ using Congregation.Core.Storage;
 
 namespace Congregation.Tests.Core;
 
-public class DutyRulesTests
+public class DutyRulesTests : RepositoryFixture
 {
     [Fact]
     public void Brothers_only_duties_are_the_catalog_duties_outside_hospitality()
@@ -19,19 +19,22 @@ public class DutyRulesTests
     [Fact]
     public async Task Seeder_adds_only_the_missing_standard_duty_types_with_stable_ids()
     {
-        var (repo, data) = FakeRepository.Create();
-        data.DutyTypes.Add(new DutyType { Id = Guid.NewGuid(), Name = "Coffee", Category = DutyCategory.Other, Section = DutySection.Snack, EligibilityRule = new() });
+        await Repo.SaveDutyTypeAsync(new DutyType { Id = Guid.NewGuid(), Name = "Coffee", Category = DutyCategory.Other, Section = DutySection.Snack, EligibilityRule = new() });
 
-        await StandardDutyTypeSeeder.EnsureAsync(repo);
-        await StandardDutyTypeSeeder.EnsureAsync(repo);
+        await StandardDutyTypeSeeder.EnsureAsync(Repo);
+        await StandardDutyTypeSeeder.EnsureAsync(Repo);
 
-        Assert.Equal(StandardDutyCatalog.Items.Count, data.DutyTypes.Count);
-        Assert.Equal(DutyCategory.Other, data.DutyTypes.Single(d => d.Name == "Coffee").Category);
-        var reading = data.DutyTypes.Single(d => d.Section == DutySection.Video && d.Name == "Bible Reading");
+        var types = await Repo.GetAllDutyTypesAsync();
+        Assert.Equal(StandardDutyCatalog.Items.Count, types.Count);
+        Assert.Equal(DutyCategory.Other, types.Single(d => d.Name == "Coffee").Category);
+        var reading = types.Single(d => d.Section == DutySection.Video && d.Name == "Bible Reading");
         Assert.Equal([Gender.Male], reading.EligibilityRule.AllowedGenders);
 
-        var (again, other) = FakeRepository.Create();
-        await StandardDutyTypeSeeder.EnsureAsync(again);
-        Assert.Equal(reading.Id, other.DutyTypes.Single(d => d.Section == DutySection.Video && d.Name == "Bible Reading").Id);
+        var otherDir = Path.Combine(Dir, "other");
+        Directory.CreateDirectory(otherDir);
+        await using var other = new SqliteCongregationRepository(Path.Combine(otherDir, "other.db"), Key);
+        await other.InitializeAsync();
+        await StandardDutyTypeSeeder.EnsureAsync(other);
+        Assert.Equal(reading.Id, (await other.GetAllDutyTypesAsync()).Single(d => d.Section == DutySection.Video && d.Name == "Bible Reading").Id);
     }
 }

@@ -3,23 +3,27 @@ using Congregation.Core.Permissions;
 
 namespace Congregation.Tests.Core;
 
-public class MenuAccessTests
+public class MenuAccessTests : RepositoryFixture
 {
     [Fact]
     public async Task Resolver_gives_admins_and_unknown_people_full_access_and_others_their_stored_levels()
     {
-        var (repo, data) = FakeRepository.Create();
+        var repo = Repo;
         var me = Guid.NewGuid();
+        await repo.SavePersonAsync(new Person { Id = me, DisplayName = "Kiss Béla", FullName = "Kiss Béla", Gender = Gender.Male, CreatedAt = Now, UpdatedAt = Now, UpdatedBy = By });
 
         Assert.True((await MenuAccessResolver.ResolveAsync(repo, null)).IsAdmin);
         Assert.True((await MenuAccessResolver.ResolveAsync(repo, me)).IsAdmin);     // no grant row yet
 
-        data.Grant = new GlobalPermissionGrant { PersonId = me, IsAdmin = true, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = me };
+        var grant = new GlobalPermissionGrant { PersonId = me, IsAdmin = true, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = me };
+        await repo.SaveGlobalPermissionGrantAsync(grant);
         Assert.True((await MenuAccessResolver.ResolveAsync(repo, me)).CanEdit("Szantofoldi"));
 
-        data.Grant.IsAdmin = false;
+        grant.IsAdmin = false;
+        await repo.SaveGlobalPermissionGrantAsync(grant);
         MenuPermission P(string key, MenuAccessLevel level) => new() { PersonId = me, MenuKey = key, Level = level, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = me };
-        data.Menus.AddRange([P("Szantofoldi", MenuAccessLevel.View), P("Territories", MenuAccessLevel.None), P("dutyCategory.cleaning", MenuAccessLevel.Edit)]);
+        foreach (var p in new[] { P("Szantofoldi", MenuAccessLevel.View), P("Territories", MenuAccessLevel.None), P("dutyCategory.cleaning", MenuAccessLevel.Edit) })
+            await repo.SaveMenuPermissionAsync(p);
         var access = await MenuAccessResolver.ResolveAsync(repo, me);
 
         Assert.False(access.IsAdmin);
