@@ -1,5 +1,6 @@
 using System;
 using Congregation.FieldService.Scheduling;
+using static Congregation.FieldService.Pages.PageColors;
 using Microsoft.Maui.Controls;
 
 namespace Congregation.FieldService.Pages;
@@ -142,18 +143,4 @@ public sealed partial class AutoAssignPage : ContentPage
 
     private static Label LabelWithAccent(string text) =>
         new() { Text = text, FontSize = 12, FontAttributes = FontAttributes.Bold, TextColor = ColorOf("PrimaryColor") };
-
-    private static readonly Dictionary<string, Color> Palette = new()
-    {
-        ["BackgroundColor"] = Colors.White,
-        ["BackgroundAltColor"] = Color.FromArgb("#F4F5F8"),
-        ["TextColor"] = Color.FromArgb("#1C1C1E"),
-        ["TextSubColor"] = Color.FromArgb("#6B6B73"),
-        ["CardColor"] = Color.FromArgb("#E6E8EE"),
-        ["PrimaryColor"] = Color.FromArgb("#3B6FB6"),
-    };
-
-    /// <summary>An app resource colour of that key, or the built-in light palette's.</summary>
-    private static Color ColorOf(string key) =>
-        Application.Current?.Resources.TryGetValue(key, out var value) == true && value is Color color ? color : Palette[key];
 }

@@ -47,7 +47,7 @@ public partial class BackupPage : ContentPage
     {
         try
         {
-            var file = await FilePicker.Default.PickAsync(new PickOptions { PickerTitle = "Biztonsági mentés" });
+            var file = await FileUpload.PickFileAsync("json");
             if (file is null)
                 return;
             var data = BackupService.FromJson(await File.ReadAllTextAsync(file.FullPath));

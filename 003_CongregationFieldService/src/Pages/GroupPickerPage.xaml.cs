@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Congregation.Core.Entities;
 using Microsoft.Maui.Controls;
+using static Congregation.FieldService.Pages.PageColors;
 
 namespace Congregation.FieldService.Pages;
 
@@ -102,10 +103,4 @@ public sealed partial class GroupPickerPage : ContentPage
             await Navigation.PopModalAsync();
         completion.TrySetResult(value);
     }
-
-    /// <summary>The app's colour resource of that key, else a plain light-theme colour.</summary>
-    private static Color ColorOf(string key) =>
-        Application.Current?.Resources.TryGetValue(key, out var value) == true && value is Color color ? color
-        : key switch { "TextColor" => Colors.Black, "TextSubColor" => Colors.Gray, "PrimaryColor" => Colors.SteelBlue, "CardColor" => Colors.WhiteSmoke, _ => Colors.White };
-
 }
