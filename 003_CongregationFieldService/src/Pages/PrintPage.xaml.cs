@@ -158,7 +158,7 @@ public partial class PrintPage : ContentPage
 			return;
 		}
 		var today = DateOnly.FromDateTime(DateTime.Today);
-		var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+		var monday = WeekPublishState.MondayOf(today);
 		_mondays = [.. Enumerable.Range(-4, 17).Select(w => monday.AddDays(7 * w))];
 		picker.ItemsSource = _mondays.Select(m => m.ToString("yyyy.MM.dd.")).ToList();
 		picker.SelectedIndex = 4;

@@ -157,7 +157,7 @@ public sealed partial class MeetingWorkbookWebImporter
             }
         }
 
-        var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+        var monday = WeekPublishState.MondayOf(today);
         int savedWeeks = 0, savedParts = 0;
         var skipped = new List<string>();
         foreach (var w in weeks.Where(w => w.StartDate is { } d && d >= monday).GroupBy(w => w.StartDate!.Value).Select(g => g.Last()))

@@ -85,7 +85,7 @@ public static class PublicTalkDemoSeeder
 
         var outlines = (await repo.GetAllPublicTalkOutlinesAsync(ct)).GroupBy(o => o.Number).ToDictionary(g => g.Key, g => g.First());
         var today = DateOnly.FromDateTime(DateTime.Today);
-        var last = today.AddDays(-(((int)today.DayOfWeek + 6) % 7) - 1);
+        var last = WeekPublishState.MondayOf(today).AddDays(-1);
         var first = last.AddYears(-YearsBack);
         var taken = (await repo.GetPublicTalkMeetingsInRangeAsync(first, last, ct)).Select(m => m.Date).ToHashSet();
         var added = 0;

@@ -249,7 +249,7 @@ public static partial class SampleDataSeeder
         var now = DateTimeOffset.UtcNow;
         var by = Guid.Empty;
         var today = DateOnly.FromDateTime(DateTime.Today);
-        var monday = today.AddDays(-(((int)today.DayOfWeek + 6) % 7));
+        var monday = WeekPublishState.MondayOf(today);
 
         await repo.SaveCongregationProfileAsync(new CongregationProfile
         {
