@@ -9,6 +9,7 @@ using Congregation.App.Sync;
 using Congregation.Core.Entities;
 using Congregation.Core.MeetingWorkbook;
 using Congregation.Core.Storage;
+using Congregation.FieldService;
 using Microsoft.Maui.ApplicationModel;
 
 namespace Congregation.App;
@@ -28,6 +29,9 @@ public partial class App : Application
     // saved under `sync-relay-url`, we swap the URL to the Cloudflare relay, reset
     // `last_pull_seq` and trigger a re-upload of every local entity through the new path.
     private const string RelayMigratedFlagKey = "relay-migrated-cloudflare-v1";
+
+    /// <summary>The app's services (MauiProgram's).</summary>
+    public static IServiceProvider Services => MauiProgram.Services;
 
     public App(
         PublicTalkOutlineWebSync outlineSync,
@@ -366,7 +370,7 @@ public partial class App : Application
             PublicTalkOutlineWebSync.SourceUrl = "https://docs.jw.org/hu/-/pub-s-34";
         }
 
-        _ = Task.Run(() => outlineSync.SyncAsync(forceDownload: false));
+        _ = Task.Run(() => outlineSync.SyncAsync(force: false));
     }
 
     // Auto-import meeting workbooks into the congregation DB when the import is due.

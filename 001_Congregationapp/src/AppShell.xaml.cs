@@ -228,7 +228,7 @@ namespace Congregation.App
             // nothing is read-only.
             _currentReadOnly = _access != null
                 && MenuCatalog.IsControlled(route)
-                && _access.LevelFor(route) == MenuAccessLevel.CanView
+                && _access.LevelFor(route) == MenuAccessLevel.View
                 && !(route == "Feladatok" && _access.HasAnyDutyEdit());
         }
 

@@ -77,7 +77,7 @@ public static class LocalSpeakerSync
         {
             // Only members with Online status become active speakers. Other qualifying members are
             // kept but marked inactive.
-            var isActive = p.Status == PersonStatus.Online;
+            var isActive = p.Status == PersonStatus.Active;
 
             if (byId.TryGetValue(p.Id, out var existing) &&
                 existing.CongregationId == targetCongId &&

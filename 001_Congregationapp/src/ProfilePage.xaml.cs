@@ -265,6 +265,24 @@ public partial class ProfilePage : ContentPage
                 : new[] { $"{missing.Count} programrész nincs beütemezve", string.Join("  ", missing.Take(8)) + (missing.Count > 8 ? "…" : "") });
     }
 
+    /// <summary>Szántóföldi szolgálati összejövetelek — a heti időpontok alkalmai levezető nélkül (30 nap).</summary>
+    private async Task AddFieldServiceMeetingAsync(ICongregationRepository repo, DateOnly today)
+    {
+        var times = await repo.GetAllFieldServiceMeetingTimesAsync();
+        var assigned = (await repo.GetFieldServiceAssignmentsInRangeAsync(today, today.AddDays(30)))
+            .Where(a => a.ConductorId is not null)
+            .Select(a => (a.Date, a.StartTime)).ToHashSet();
+        var missing = new List<string>();
+        for (var d = today; d <= today.AddDays(30); d = d.AddDays(1))
+            foreach (var t in times.Where(t => t.DayOfWeek == d.DayOfWeek).OrderBy(t => t.StartTime))
+                if (!assigned.Contains((d, t.StartTime)))
+                    missing.Add($"{d.ToString("yyyy. MM. dd", System.Globalization.CultureInfo.InvariantCulture)} {t.StartTime:HH\\:mm}");
+        AddSection("Szántóföldi szolgálati összejövetelek", ok: missing.Count == 0,
+            missing.Count == 0
+                ? new[] { "Minden alkalomnak van levezetője." }
+                : new[] { $"{missing.Count} alkalomnak nincs levezetője", string.Join("  ", missing.Take(8)) + (missing.Count > 8 ? "…" : "") });
+    }
+
     private async Task AddPublicTalksAsync(ICongregationRepository repo, DateOnly today)
     {
         var meetings = await repo.GetPublicTalkMeetingsInRangeAsync(today, today.AddDays(90));
@@ -295,7 +313,7 @@ public partial class ProfilePage : ContentPage
     private async Task AddPersonDataAsync(ICongregationRepository repo, DateOnly today)
     {
         var list = (await repo.GetAllPeopleAsync())
-            .Where(p => p.Status != PersonStatus.Deleted && string.IsNullOrWhiteSpace(p.Address))
+            .Where(p => p.Status != PersonStatus.Moved && string.IsNullOrWhiteSpace(p.Address))
             .Select(p => p.DisplayName).ToList();
         AddSection("Személyi adatok", ok: list.Count == 0,
             list.Count == 0 ? new[] { "Minden személynek megvan a címe." }

@@ -31,10 +31,10 @@ internal static class WeekPublishSeeder
         var weeksWithData = new HashSet<(DateOnly, ScheduleModule)>();
 
         foreach (var meeting in await repo.GetLifeAndMinistryMeetingsInRangeAsync(min, max))
-            weeksWithData.Add((WeekPublishState.MondayOf(meeting.WeekStart), ScheduleModule.LifeAndMinistry));
+            weeksWithData.Add((WeekPublishState.MondayOf(meeting.WeekStart), ScheduleModule.Midweek));
 
         foreach (var talk in await repo.GetPublicTalkMeetingsInRangeAsync(min, max))
-            weeksWithData.Add((WeekPublishState.MondayOf(talk.Date), ScheduleModule.PublicTalks));
+            weeksWithData.Add((WeekPublishState.MondayOf(talk.Date), ScheduleModule.Weekend));
 
         var dutyTypes = await repo.GetAllDutyTypesAsync();
         var dutyNameById = dutyTypes.ToDictionary(d => d.Id, d => d.Name);

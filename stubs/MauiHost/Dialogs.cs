@@ -19,6 +19,13 @@ sealed class HostServices(IServiceProvider app, object alerts) : IServiceProvide
     public object? GetService(Type serviceType) => serviceType == AlertSubscription ? alerts : app.GetService(serviceType);
 }
 
+/// <summary>What UIKit's MauiUIApplicationDelegate is to the app: IPlatformApplication.Current.</summary>
+sealed class HostPlatformApplication(IServiceProvider services, IApplication application) : IPlatformApplication
+{
+    public IServiceProvider Services => services;
+    public IApplication Application => application;
+}
+
 /// <summary>A dialog waiting for its answer.</summary>
 sealed record PendingDialog(string Text, Func<string, bool> Answer);
 

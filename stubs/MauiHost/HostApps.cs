@@ -9,5 +9,6 @@ public static class HostApps
     public static readonly Dictionary<string, Func<MauiApp>> All = new(StringComparer.OrdinalIgnoreCase)
     {
         ["fieldservice"] = Congregation.FieldService.MauiProgram.CreateMauiApp,
+        ["congregation"] = Congregation.App.MauiProgram.CreateMauiApp,
     };
 }

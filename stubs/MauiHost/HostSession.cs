@@ -71,6 +71,7 @@ public sealed class HostSession : IDisposable
             PlatformServices.Install(this, _loop, DataDir);
             _app = create();
             var application = (IApplication)_app.Services.GetRequiredService<IApplication>();
+            IPlatformApplication.Current = new HostPlatformApplication(_app.Services, application);
             var context = new MauiContext(new HostServices(_app.Services, AlertProxy.Create(this)));
             _window = (Window)application.CreateWindow(new ActivationState(context));
             var handler = new HostWindowHandler();
@@ -161,7 +162,7 @@ public sealed class HostSession : IDisposable
                 }
             case "go":
                 if (_window.Page is not Shell shell) return "the app has no shell";
-                var item = shell.Items.FirstOrDefault(i => string.Equals(i.Title, argument, StringComparison.OrdinalIgnoreCase) || string.Equals(i.Route, argument, StringComparison.OrdinalIgnoreCase));
+                var item = MenuItems(shell).FirstOrDefault(i => string.Equals(i.Title, argument, StringComparison.OrdinalIgnoreCase) || string.Equals(i.Route, argument, StringComparison.OrdinalIgnoreCase));
                 Watch(shell.GoToAsync(item != null ? "//" + item.Route : argument));
                 return null;
             case "back":
@@ -248,11 +249,15 @@ public sealed class HostSession : IDisposable
         _ => page,
     };
 
+    /// <summary>The shell's pages: its items, or the contents of an item that Shell made from a bare ShellContent.</summary>
+    static IEnumerable<BaseShellItem> MenuItems(Shell shell) => shell.Items.SelectMany(i =>
+        i.Route.StartsWith("IMPL_") && i.Items.Count == 1 && i.Items[0].Items.Count == 1 ? [i.Items[0].Items[0]] : new BaseShellItem[] { i });
+
     string Render()
     {
         SyncShownPage();
         var menu = _window.Page is Shell shell
-            ? string.Join(" | ", shell.Items.Where(i => i.FlyoutItemIsVisible).Select(i => $"{i.Title} (go {i.Route})"))
+            ? string.Join(" | ", MenuItems(shell).Where(i => i.FlyoutItemIsVisible).Select(i => $"{i.Title} (go {i.Route})"))
             : null;
         var text = _shown is null ? "(no page)\n" : _screen.Render(_shown, menu, _window.Navigation.ModalStack.Count > 0);
         return _dialog is null ? text : text + _dialog.Text + "\n  (dialog open: answer TEXT)\n";

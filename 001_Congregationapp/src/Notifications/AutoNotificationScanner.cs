@@ -181,7 +181,7 @@ public sealed class AutoNotificationScanner
             {
                 // Reminder rows and ":changed" rows never require a response, but the suffix
                 // checks below also skip them explicitly in case a stored row does.
-                if (n.Kind != NotificationKind.AssignmentCheck || !n.RequiresResponse)
+                if (n.Kind != NotificationKind.Assignment || !n.RequiresResponse)
                 {
                     continue;
                 }
@@ -214,7 +214,7 @@ public sealed class AutoNotificationScanner
                             && heldBy != Guid.Empty && peopleIds.Contains(heldBy))
                         {
                             string cRole = StripPrefix(n.Title);
-                            toCreate.Add(new Hit(cLink, heldBy, NotificationKind.AssignmentCheck,
+                            toCreate.Add(new Hit(cLink, heldBy, NotificationKind.Assignment,
                                 "Beosztás módosult: " + cRole,
                                 "A(z) " + cRole + " beosztásodat módosították — ezt már nem téged érint.",
                                 RequiresResponse: false));
@@ -352,8 +352,8 @@ public sealed class AutoNotificationScanner
 
             // A ":changed" notice is an AssignmentCheck without a response, so it uses the
             // reminder templates, as an actual reminder does.
-            bool reminder = h.Kind == NotificationKind.Reminder
-                || (h.Kind == NotificationKind.AssignmentCheck && !h.RequiresResponse);
+            bool reminder = h.Kind == NotificationKind.TerritoryOverdue
+                || (h.Kind == NotificationKind.Assignment && !h.RequiresResponse);
             string subjTemplate = reminder ? templates.ReminderSubject : templates.AssignmentSubject;
             string bodyTemplate = reminder ? templates.ReminderBody : templates.AssignmentBody;
 
@@ -546,7 +546,7 @@ public sealed class AutoNotificationScanner
         {
             return;
         }
-        hits.Add(new Hit(key, p, NotificationKind.AssignmentCheck,
+        hits.Add(new Hit(key, p, NotificationKind.Assignment,
             "Új beosztás: " + role, whenLabel + " — " + role, RequiresResponse: true));
     }
 
@@ -559,7 +559,7 @@ public sealed class AutoNotificationScanner
         DateOnly cutoff = today.AddDays(ReminderLeadDays);
         foreach (Notification n in allNotifs)
         {
-            if (n.Kind != NotificationKind.AssignmentCheck || !n.RequiresResponse) continue;
+            if (n.Kind != NotificationKind.Assignment || !n.RequiresResponse) continue;
             if (n.ResponseChoice != null) continue;          // already accepted or declined
             if (n.CreatedBy != me) continue;                 // admin-authored per-person asks only
             if (string.IsNullOrEmpty(n.Link)) continue;
@@ -582,7 +582,7 @@ public sealed class AutoNotificationScanner
             hits.Add(new Hit(
                 n.Link + ":reminder",
                 n.RecipientPersonId,
-                NotificationKind.AssignmentCheck,
+                NotificationKind.Assignment,
                 "Emlékeztető: " + role,
                 Hu(d) + " — még nem erősítetted meg a beosztásodat. Kérjük, jelezd vissza a(z) " + role + " feladatot.",
                 RequiresResponse: false));
@@ -611,7 +611,7 @@ public sealed class AutoNotificationScanner
             hits.Add(new Hit(
                 $"auto:terr:{a.TerritoryId}:{Iso(a.DateOut)}:{a.PersonId}",
                 a.PersonId,
-                NotificationKind.Reminder,
+                NotificationKind.TerritoryOverdue,
                 "Területkártya emlékeztető: " + num + ".",
                 $"A(z) {num}. területkártya kb. {months} hónapja nálad van. Kérjük, dolgozd fel és juttasd vissza, vagy hosszabbítsd meg.",
                 RequiresResponse: false));

@@ -93,7 +93,7 @@ public partial class OnboardingJoinPage : ContentPage
         SetBusy(true, "Csatlakozás és adatok letöltése…");
         try
         {
-            await _onboarding.EnableAsync(rawCode, region, url, password, promoteToAdmin: false);
+            await _onboarding.EnableAsync(rawCode, region, url, password, createIfMissing: false);
             // The password is cleared only after EnableAsync accepts it, so after a rejection the
             // user can correct it without retyping.
             PasswordEntry.Text = string.Empty;

@@ -51,7 +51,7 @@ public sealed class IdentityService
 
         // Removed status takes priority over both flags. Otherwise either IsSharedPerson or
         // CanUseMobileApp is enough for access.
-        if (me.SharingStatus == SharingStatus.Removed || (!me.IsSharedPerson && !me.CanUseMobileApp))
+        if (me.SharingStatus == SharingStatus.Revoked || (!me.IsSharedPerson && !me.CanUseMobileApp))
         {
             OnboardingState.AccessGranted = false;
             OnboardingState.IsAdministrator = false;
@@ -127,7 +127,7 @@ public sealed class IdentityService
                 Email = mail,
                 IsSharedPerson = true,
                 CanUseMobileApp = true,
-                SharingStatus = SharingStatus.Approved
+                SharingStatus = SharingStatus.Active
             };
             await repo.SavePersonAsync(person, cancellationToken).ConfigureAwait(false);
         }
@@ -196,7 +196,7 @@ public sealed class IdentityService
             FirstName = displayName,
             Email = email.Trim(),
             IsSharedPerson = true,
-            SharingStatus = SharingStatus.Approved
+            SharingStatus = SharingStatus.Active
         };
         await repo.SavePersonAsync(person, cancellationToken).ConfigureAwait(false);
 
@@ -244,7 +244,7 @@ public sealed class IdentityService
         var me = MatchMe(people);
         if (me is not null)
         {
-            if (me.SharingStatus == SharingStatus.Removed)
+            if (me.SharingStatus == SharingStatus.Revoked)
             {
                 return $"Megtaláltalak ({me.DisplayName}), de a hozzáférésed vissza van vonva.";
             }

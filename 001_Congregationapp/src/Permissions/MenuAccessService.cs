@@ -62,6 +62,6 @@ public sealed class MenuAccessService
         // as is.
         var myId = await _identity.ResolveMyPersonIdAsync(cancellationToken).ConfigureAwait(false);
         var repo = await _repositoryProvider.GetRepositoryAsync().ConfigureAwait(false);
-        return await CoreMenuAccessResolver.ForPersonAsync(repo, myId, cancellationToken).ConfigureAwait(false);
+        return await CoreMenuAccessResolver.ResolveAsync(repo, myId, cancellationToken).ConfigureAwait(false);
     }
 }

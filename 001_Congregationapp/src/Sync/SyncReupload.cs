@@ -47,62 +47,62 @@ public sealed class SyncReupload
 
         // The person list is kept because it also drives the per-person loop below, so people and
         // their child records come from the same snapshot.
-        var persons = await repo.GetPersonsAsync(cancellationToken).ConfigureAwait(false);
+        var persons = await repo.GetAllPeopleAsync(cancellationToken).ConfigureAwait(false);
         total += await ReuploadEach(persons,
             (r, ct) => repo.SavePersonAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetServiceGroupsAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllServiceGroupsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveServiceGroupAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetDutyTypesAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllDutyTypesAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveDutyTypeAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetSpeakersAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllSpeakersAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveSpeakerAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetExternalCongregationsAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllExternalCongregationsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveExternalCongregationAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetPublicTalkOutlinesAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllPublicTalkOutlinesAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SavePublicTalkOutlineAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetCongregationMeetingSchedulesAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllCongregationMeetingSchedulesAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveCongregationMeetingScheduleAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetUnavailabilityEntriesAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllUnavailabilityAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveUnavailabilityEntryAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetPersonDutyTypeAssignmentsAsync(cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllPersonDutyTypeAssignmentsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SavePersonDutyTypeAssignmentAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetNoticeBoardItemsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetNoticeBoardItemsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveNoticeBoardItemAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetPublicTalkMeetingsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetPublicTalkMeetingsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SavePublicTalkMeetingAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetLocalNeedsTopicsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllLocalNeedsTopicsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveLocalNeedsTopicAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetCongregationEventsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllCongregationEventsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveCongregationEventAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetFieldServiceMeetingTimesAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllFieldServiceMeetingTimesAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveFieldServiceMeetingTimeAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetFieldServiceReportsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllFieldServiceReportsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveFieldServiceReportAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetScheduleEventsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetScheduleEventsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveScheduleEventAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetLifeAndMinistryMeetingsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetLifeAndMinistryMeetingsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveLifeAndMinistryMeetingAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetMeetingTaskAssignmentsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetMeetingTaskAssignmentsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveMeetingTaskAssignmentAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetCleaningAssignmentsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
-            (r, ct) => repo.SaveCleaningAssignmentAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetFieldServiceAssignmentsAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetCleaningAssignmentsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.UpsertCleaningAssignmentAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetFieldServiceAssignmentsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveFieldServiceAssignmentAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetUserActivitiesAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        total += await ReuploadEach(await repo.GetAllUserActivityAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveUserActivityAsync(r, ct), cancellationToken);
 
         // These record types are queried by person id. Records whose person no longer appears in
         // the person list are not re-saved.
         foreach (var person in persons)
         {
-            total += await ReuploadEach(await repo.GetEmergencyContactsAsync(person.Id, cancellationToken).ConfigureAwait(false),
+            total += await ReuploadEach(await repo.GetEmergencyContactsForPersonAsync(person.Id, cancellationToken).ConfigureAwait(false),
                 (r, ct) => repo.SaveEmergencyContactAsync(r, ct), cancellationToken);
-            total += await ReuploadEach(await repo.GetDutyCategoryPermissionsAsync(person.Id, cancellationToken).ConfigureAwait(false),
+            total += await ReuploadEach(await repo.GetDutyCategoryPermissionsForPersonAsync(person.Id, cancellationToken).ConfigureAwait(false),
                 (r, ct) => repo.SaveDutyCategoryPermissionAsync(r, ct), cancellationToken);
-            total += await ReuploadEach(await repo.GetMenuPermissionsAsync(person.Id, cancellationToken).ConfigureAwait(false),
+            total += await ReuploadEach(await repo.GetMenuPermissionsForPersonAsync(person.Id, cancellationToken).ConfigureAwait(false),
                 (r, ct) => repo.SaveMenuPermissionAsync(r, ct), cancellationToken);
             // Each person has at most one global grant, so it adds 0 or 1 to the total.
-            var grant = await repo.GetGlobalPermissionGrantAsync(person.Id, cancellationToken).ConfigureAwait(false);
+            var grant = await repo.FindGlobalPermissionGrantAsync(person.Id, cancellationToken).ConfigureAwait(false);
             if (grant is not null)
             {
                 await repo.SaveGlobalPermissionGrantAsync(grant, cancellationToken).ConfigureAwait(false);
