@@ -13,11 +13,38 @@ public sealed record MenuCatalogEntry(string Key, string Title, string Section);
 public static class MenuCatalog
 {
     /// <summary>
-    /// Empty as shown, so Preset and Apply walk no screens from here and only the three duty keys
-    /// Apply sets by name end up in a profile.
+    /// The shell's controlled pages: the key is the page's shell route, the section its rail
+    /// section (in Sections' order).
     /// </summary>
-    public static readonly IReadOnlyList<MenuCatalogEntry> Controlled =
-        Array.Empty<MenuCatalogEntry>();
+    public static readonly IReadOnlyList<MenuCatalogEntry> Controlled = new MenuCatalogEntry[]
+    {
+        new("CongregationOverview", "Gyülekezet áttekintése", "Gyülekezet"),
+        new("CongregationInfo", "Gyülekezeti információk", "Gyülekezet"),
+        new("MainPage", "Személyek", "Gyülekezet"),
+        new("ServiceGroups", "Szántóföldi csoportok", "Gyülekezet"),
+        new("CongregationRoles", "Gyülekezeti feladatok", "Gyülekezet"),
+        new("MeetingAttendance", "Összejöveteli létszám", "Gyülekezet"),
+        new("GyulekezetiEsemenyek", "Gyülekezeti események", "Gyülekezet"),
+        new("Faliujsag", "Faliújság", "Gyülekezet"),
+        new("PeopleMap", "Testvérek a térképen", "Gyülekezet"),
+        new("HetiProgramterv", "Heti programterv", "Programterv"),
+        new("LifeAndMinistrySchedule", "Életünk és szolgálatunk", "Programterv"),
+        new("HelyiSzuksegletek", "Helyi szükségletek", "Programterv"),
+        new("KofSzolgalatiHet", "KÖF szolgálati hét", "Programterv"),
+        new("PublicTalkSchedule", "Nyilvános előadások", "Programterv"),
+        new("SpeakerAway", "Nyilvános előadások – Máshol", "Programterv"),
+        new("PublicTalkOutlines", "Előadások", "Programterv"),
+        new("CongregationsAndSpeakers", "Gyülekezetek és előadók", "Programterv"),
+        new("Feladatok", "Feladatok", "Programterv"),
+        new("Takaritas", "Takarítás", "Programterv"),
+        new("Szantofoldi", "Szántóföldi szolgálat", "Szántóföldi szolgálat"),
+        new("KozteruletiTanuskodas", "Közterületi tanúskodás", "Szántóföldi szolgálat"),
+        new("SzantofoldiJelentes", "Szántóföldi jelentés", "Szántóföldi szolgálat"),
+        new("SzantofoldiOsszesito", "Gyülekezeti összesítő (S-1)", "Szántóföldi szolgálat"),
+        new("SzantofoldiStatisztika", "Gyülekezeti kimutatás", "Szántóföldi szolgálat"),
+        new("Territories", "Területek", "Területek"),
+        new("Print", "Nyomtatás", "Nyomtatás"),
+    };
 
     /// <summary>Screens that are Administrator-only (on the sidebar, so not View-controllable).</summary>
     public static readonly IReadOnlySet<string> AdminOnly = new HashSet<string>();
@@ -25,8 +52,7 @@ public static class MenuCatalog
     /// <summary>Section order for the permissions matrix, matching the sidebar groups.</summary>
     public static readonly IReadOnlyList<string> Sections = new[]
     {
-        "Main", "Roll and Duty Management", "Privilege Management", "Congregation Business",
-        "Data Management", "Reports",
+        "Gyülekezet", "Programterv", "Szántóföldi szolgálat", "Területek", "Nyomtatás",
     };
 
     /// <summary>No column shows by default — every menu is opt-in via a role preset or a
