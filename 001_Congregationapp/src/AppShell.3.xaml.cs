@@ -150,9 +150,9 @@ namespace Congregation.App
             // Oldalak és útvonalak
             AddPage("Én", typeof(ProfilePage), "Profile");
             AddPage("⚙ Megjelenés (betűméret)", typeof(AppearancePage), "Appearance");
-            // Not built yet: AddPage("⇄ Adatok átvitele", typeof(DataMigrationPage), "DataMigration");
+            AddPage("⇄ Adatok átvitele", typeof(DataMigrationPage), "DataMigration");
             // Not built yet: AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
-            // Not built yet: AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
+            AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
             // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
             // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
             // Not built yet: AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");

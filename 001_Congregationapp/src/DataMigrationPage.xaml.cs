@@ -32,6 +32,7 @@ public partial class DataMigrationPage : ContentPage
                 return;
             }
 
+#if IOS || MACCATALYST
             // Only WinUI returns above, so this branch runs on Mac Catalyst, where the UIKit
             // document picker lets the user choose where the decrypted copy is saved.
             var url = Foundation.NSUrl.FromFilename(plain);
@@ -57,6 +58,12 @@ public partial class DataMigrationPage : ContentPage
             }
             else
                 StatusLabel.Text = "Nem sikerült megnyitni a mentés ablakot.";
+#else
+            // Other platforms offer the decrypted copy through the share sheet.
+            await Share.Default.RequestAsync(new ShareFileRequest("Visszafejtett másolat", new ShareFile(plain)));
+            StatusLabel.Text =
+                "Kész. A visszafejtett másolat itt van:\n" + plain + "\n\nVidd át az új gépre, majd ott „Import fájlból…”. A fájl titkosítatlan — átvitel után töröld.";
+#endif
         }
         catch (Exception ex)
         {

@@ -131,10 +131,9 @@ public partial class SharingPage : ContentPage
     {
         // Canonicalize first, so ValidateBasics checks the value that will
         // actually be stored instead of validating one thing and saving
-        // another.
-        var relay = RelayDirectory.UrlForRegion(RegionButton.Text);
-        // The entry is overwritten with the region's canonical URL, so any relay URL typed by hand
-        // is replaced before validation and saving.
+        // another. A blank field falls back to the region's URL.
+        var relay = NormalizeUrl(RelayUrlEntry.Text ?? string.Empty);
+        if (relay.Length == 0) relay = RelayDirectory.UrlForRegion(RegionButton.Text);
         RelayUrlEntry.Text = relay;
         if (!ValidateBasics(relay))
         {

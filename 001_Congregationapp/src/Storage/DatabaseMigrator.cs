@@ -76,6 +76,7 @@ public static class DatabaseMigrator
         await using (var connection = new SqliteConnection(builder.ConnectionString))
         {
             await connection.OpenAsync().ConfigureAwait(false);
+            SqlCipherExport.Register(connection);
             // The path is bound as a parameter, so quotes or spaces in the cache path need no
             // escaping.
             await ExecuteAsync(connection, "ATTACH DATABASE @path AS plaintext KEY '';", ("@path", outPath)).ConfigureAwait(false);
@@ -132,6 +133,7 @@ public static class DatabaseMigrator
         await using (var connection = new SqliteConnection(sourceBuilder.ConnectionString))
         {
             await connection.OpenAsync().ConfigureAwait(false);
+            SqlCipherExport.Register(connection);
             await ExecuteAsync(connection,
                 $"ATTACH DATABASE @path AS encrypted KEY '{keyLiteral}';",
                 ("@path", tempPath)).ConfigureAwait(false);
