@@ -488,7 +488,14 @@ namespace Congregation.App
         /// <summary>Friss adat érkezett a szinkronból.</summary>
         private void OnSyncPulled() => Dispatcher.Dispatch(() => ReloadCurrentPage());
 
-        internal void ReloadCurrentPage() { }
+        /// <summary>Az oldalak megjelenéskor töltik be az adataikat: egy eltűnés–megjelenés pár újraolvastatja
+        /// az éppen látható oldallal a szinkronból beolvasztott adatokat.</summary>
+        internal void ReloadCurrentPage()
+        {
+            if (CurrentPage is not { } page) return;
+            page.SendDisappearing();
+            page.SendAppearing();
+        }
 
         private string CurrentPageLabel()
         {

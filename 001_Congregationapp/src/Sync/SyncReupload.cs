@@ -78,7 +78,8 @@ public sealed class SyncReupload
             (r, ct) => repo.SaveFieldServiceMeetingTimeAsync(r, ct), cancellationToken);
         total += await ReuploadEach(await repo.GetAllFieldServiceReportsAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveFieldServiceReportAsync(r, ct), cancellationToken);
-        total += await ReuploadEach(await repo.GetScheduleEventsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+        var events = await repo.GetScheduleEventsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false);
+        total += await ReuploadEach(events,
             (r, ct) => repo.SaveScheduleEventAsync(r, ct), cancellationToken);
         total += await ReuploadEach(await repo.GetLifeAndMinistryMeetingsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveLifeAndMinistryMeetingAsync(r, ct), cancellationToken);
@@ -90,6 +91,69 @@ public sealed class SyncReupload
             (r, ct) => repo.SaveFieldServiceAssignmentAsync(r, ct), cancellationToken);
         total += await ReuploadEach(await repo.GetAllUserActivityAsync(cancellationToken).ConfigureAwait(false),
             (r, ct) => repo.SaveUserActivityAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllCongregationRoleAssignmentsAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveCongregationRoleAssignmentAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetMeetingAttendanceInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveMeetingAttendanceAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllSpeakerAwayEngagementsAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveSpeakerAwayEngagementAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllMobileAppUsersAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveMobileAppUserAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllMobileAppInstallsAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveMobileAppInstallAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllMessageTemplatesAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveMessageTemplateAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllNotificationsAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveNotificationAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllWeekPublishStatesAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveWeekPublishStateAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllPublicWitnessingLocationsAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SavePublicWitnessingLocationAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetPublicWitnessingShiftsInRangeAsync(RangeStart, RangeEnd, cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SavePublicWitnessingShiftAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllPublicWitnessingSignupsAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SavePublicWitnessingSignupAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllTerritoryCategoriesAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveTerritoryCategoryAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllTerritoryBoundariesAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveTerritoryBoundaryAsync(r, ct), cancellationToken);
+        var territories = await repo.GetAllTerritoriesAsync(cancellationToken).ConfigureAwait(false);
+        total += await ReuploadEach(territories,
+            (r, ct) => repo.SaveTerritoryAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllTerritoryAssignmentsAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveTerritoryAssignmentAsync(r, ct), cancellationToken);
+        total += await ReuploadEach(await repo.GetAllTerritoryAddressesAsync(cancellationToken).ConfigureAwait(false),
+            (r, ct) => repo.SaveTerritoryAddressAsync(r, ct), cancellationToken);
+        foreach (var territory in territories)
+        {
+            if (await repo.GetTerritoryImageAsync(territory.Id, cancellationToken).ConfigureAwait(false) is { } image)
+            {
+                await repo.SaveTerritoryImageAsync(image, cancellationToken).ConfigureAwait(false);
+                total += 1;
+            }
+        }
+        foreach (var eventType in Enum.GetValues<EventType>())
+        {
+            total += await ReuploadEach(await repo.GetSlotTemplatesForEventTypeAsync(eventType, cancellationToken).ConfigureAwait(false),
+                (r, ct) => repo.SaveSlotTemplateAsync(r, ct), cancellationToken);
+        }
+        foreach (var slot in events.SelectMany(e => e.Slots))
+        {
+            total += await ReuploadEach(await repo.GetSwapRequestsForSlotAsync(slot.Id, cancellationToken).ConfigureAwait(false),
+                (r, ct) => repo.SaveSwapRequestAsync(r, ct), cancellationToken);
+        }
+        // The mobile app settings and the e-mail templates are single optional records, like the
+        // profile.
+        if (await repo.GetMobileAppSettingsAsync(cancellationToken).ConfigureAwait(false) is { } mobileSettings)
+        {
+            await repo.SaveMobileAppSettingsAsync(mobileSettings, cancellationToken).ConfigureAwait(false);
+            total += 1;
+        }
+        if (await repo.GetEmailTemplatesAsync(cancellationToken).ConfigureAwait(false) is { } emailTemplates)
+        {
+            await repo.SaveEmailTemplatesAsync(emailTemplates, cancellationToken).ConfigureAwait(false);
+            total += 1;
+        }
 
         // These record types are queried by person id. Records whose person no longer appears in
         // the person list are not re-saved.
@@ -101,6 +165,8 @@ public sealed class SyncReupload
                 (r, ct) => repo.SaveDutyCategoryPermissionAsync(r, ct), cancellationToken);
             total += await ReuploadEach(await repo.GetMenuPermissionsForPersonAsync(person.Id, cancellationToken).ConfigureAwait(false),
                 (r, ct) => repo.SaveMenuPermissionAsync(r, ct), cancellationToken);
+            total += await ReuploadEach(await repo.GetFieldServiceActivitiesForPersonAsync(person.Id, cancellationToken).ConfigureAwait(false),
+                (r, ct) => repo.SaveFieldServiceActivityAsync(r, ct), cancellationToken);
             // Each person has at most one global grant, so it adds 0 or 1 to the total.
             var grant = await repo.FindGlobalPermissionGrantAsync(person.Id, cancellationToken).ConfigureAwait(false);
             if (grant is not null)
