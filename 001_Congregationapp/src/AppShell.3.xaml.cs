@@ -153,7 +153,7 @@ namespace Congregation.App
             AddPage("⇄ Adatok átvitele", typeof(DataMigrationPage), "DataMigration");
             // Not built yet: AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
             AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
-            // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
+            AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
             // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
             // Not built yet: AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
             // Not built yet: AddPage("Személyek", typeof(MainPage), "MainPage");
