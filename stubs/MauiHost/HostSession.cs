@@ -21,6 +21,7 @@ public sealed class HostSession : IDisposable
     readonly Screen _screen = new();
     readonly Dictionary<Page, int> _parkedOps = [];
     PendingDialog? _dialog;
+    Action _subscribeAlerts = () => { };
     MauiApp _app = null!;
     Window _window = null!;
     Page? _shown;
@@ -78,7 +79,8 @@ public sealed class HostSession : IDisposable
             handler.SetMauiContext(context);
             _window.Handler = handler;
             var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            _subscribeAlerts = () => alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            _subscribeAlerts();
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
             ((IWindow)_window).Created();
@@ -224,6 +226,8 @@ public sealed class HostSession : IDisposable
         _shown = page;
         if (page != null)
         {
+            // A new root page (window.Page set by the app) drops the window's alert subscription: take it again.
+            _subscribeAlerts();
             if (!_parkedOps.TryGetValue(page, out _parked)) _parkedOps[page] = _parked = _navigationOps;
             _navigationOps = 0;
             // Dialogs asked for before a page was shown wait in the page until the platform takes it.
