@@ -1,0 +1,33 @@
+using Congregation.App.Permissions;
+using Congregation.Core.Entities;
+using Congregation.Core.Permissions;
+
+namespace Congregation.Tests.App;
+
+public class UsersPermissionsTests
+{
+    [Fact]
+    public async Task A57_ALevelSetOnUsersHidesTheOtherMenusAndLocksThisOneForThatPersonAndPreviewShowsIt()
+    {
+        using var app = new CongregationApp(onboard: true);
+        var repo = await app.Repository();
+        var bela = DataTransferTests.NewPerson("Kovács Béla", "bela@example.org");
+        await repo.SavePersonAsync(bela);
+
+        app.Send("go Users");
+        app.Send($"pick {app.Ref("Picker Személy:")} Kovács Béla");
+        Assert.Contains("mindenhez hozzáfér", app.Screen);
+        app.Send($"pick {app.Ref("Picker Személyek:")} Megtekintés");
+        Assert.Contains("Picker Területek: *Nincs*", app.Screen);
+
+        var access = await MenuAccessResolver.ResolveAsync(repo, bela.Id);
+        Assert.Equal(MenuAccessLevel.View, access.LevelFor("MainPage"));
+        Assert.False(access.CanEdit("MainPage"));
+        Assert.False(access.CanView("Territories"));
+
+        app.Send("tap Előnézet: így látja");
+        Assert.Equal(MenuAccessLevel.View, MenuAccessService.PreviewOverride?.LevelFor("MainPage"));
+        app.Send("tap Előnézet vége");
+        Assert.False(MenuAccessService.IsPreviewing);
+    }
+}
