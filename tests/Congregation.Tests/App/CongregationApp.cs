@@ -35,13 +35,27 @@ public sealed class CongregationApp : IDisposable
     public void Start()
     {
         Host = HostSession.Start("congregation", Dir);
+        _age.Restart();
         Screen = Host.Output;
+    }
+
+    readonly System.Diagnostics.Stopwatch _age = new();
+
+    /// <summary>
+    /// Quits, once the app's start-up work (its access check after 2.5 s, its update check after 8 s) has run:
+    /// run later, it would reach the next session's app and preferences (one process holds them all).
+    /// </summary>
+    void Quit()
+    {
+        var left = 9000 - _age.ElapsedMilliseconds;
+        if (left > 0) Thread.Sleep((int)left);
+        Host.Dispose();
     }
 
     /// <summary>Quits and starts again on the same data.</summary>
     public void Restart()
     {
-        Host.Dispose();
+        Quit();
         Start();
     }
 
@@ -66,7 +80,7 @@ public sealed class CongregationApp : IDisposable
 
     public void Dispose()
     {
-        Host.Dispose();
+        Quit();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }

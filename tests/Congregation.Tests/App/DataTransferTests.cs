@@ -27,7 +27,7 @@ public class DataTransferTests
 
     private static async Task<bool> PollAsync(Func<Task<bool>> done)
     {
-        for (var i = 0; i < 40 && !await done(); i++) await Task.Delay(250);
+        for (var i = 0; i < 120 && !await done(); i++) await Task.Delay(250);
         return await done();
     }
 

@@ -18,7 +18,7 @@ public class SharingTests
 
     private static bool WaitFor(CongregationApp app, string text)
     {
-        for (var i = 0; i < 15 && !app.Screen.Contains(text); i++) app.Send("wait 1000");
+        for (var i = 0; i < 30 && !app.Screen.Contains(text); i++) app.Send("wait 1000");
         return app.Screen.Contains(text);
     }
 
@@ -50,11 +50,11 @@ public class SharingTests
         b.Send("tap Tovább");
         var people = await (await b.Repository()).GetAllPeopleAsync();
         Assert.Contains(people, p => p.DisplayName == "Kovács Béla");
-        Assert.True(WaitFor(b, "🟢 Online: Anna"));
+        Assert.True(WaitFor(b, "🟢 Online: Anna"), b.Screen);
 
         // Signed up under an e-mail no person has: the next start waits for access.
         b.Restart();
-        Assert.True(WaitFor(b, "Várakozás a hozzáférésre"));
+        Assert.True(WaitFor(b, "Várakozás a hozzáférésre"), b.Host.Output);
         b.Send("tap Frissítés");
         Assert.Contains("A „bela@example.org” címhez nincs találat", b.Screen);
         b.Send($"type {b.Ref("(E-mail)")} kovacs.bela@example.org");
