@@ -38,6 +38,7 @@ public sealed class HostSession : IDisposable
         DataDir = Path.GetFullPath(dataDir);
         _echo = echo;
         _loop.Error = ex => Print("[error] " + ex);
+        _screen.ShowingWebView = view => HostWebViewHandler.Attach(view, this);
     }
 
     /// <summary>
@@ -273,6 +274,14 @@ public sealed class HostSession : IDisposable
             if (dialog.Answer(answer)) return;
         }
         _dialog = dialog;
+    }
+
+    /// <summary>A script a page runs in a WebView: printed, answered with the next queued answer (JSON-quoted as a browser returns it) or null.</summary>
+    internal string AnswerScript(string script)
+    {
+        var answer = _answers.Count > 0 ? _answers.Dequeue() : null;
+        Print($"[js] {(script.Length > 200 ? script[..200] + "…" : script)} → {answer ?? "null"}");
+        return answer is null ? "null" : "\"" + answer.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 
     internal string? TakeFile() { lock (_files) return _files.Count > 0 ? _files.Dequeue() : null; }

@@ -11,6 +11,8 @@ sealed class Screen
 
     public readonly List<Control> Controls = [];
     readonly StringBuilder _sb = new();
+    /// <summary>Called for each WebView shown (the session gives it its handler).</summary>
+    public Action<WebView>? ShowingWebView;
     /// <summary>Inside a collection row, whose labels already stand on the row's own line.</summary>
     bool _inRow;
 
@@ -69,6 +71,10 @@ sealed class Screen
                 break;
             case TimePicker t:
                 Line(depth, $"#{Add(t, "")} Time: {t.Time:hh\\:mm}");
+                break;
+            case WebView wv:
+                ShowingWebView?.Invoke(wv);
+                Line(depth, $"#{Add(wv, "")} {HostWebViewHandler.Describe(wv)}");
                 break;
             case ItemsView iv:
                 Rows(iv, iv.ItemsSource, iv.ItemTemplate, depth);
