@@ -155,7 +155,7 @@ namespace Congregation.App
             // Not built yet: AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
             // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
             // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
-            // Not built yet: AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
+            AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
             // Not built yet: AddPage("Személyek", typeof(MainPage), "MainPage");
             // Not built yet: AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
             // Not built yet: AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");

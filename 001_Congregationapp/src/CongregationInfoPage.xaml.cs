@@ -34,9 +34,19 @@ public partial class CongregationInfoPage : ContentPage
     /// </summary>
     private string _pickerTarget = "";
 
+    /// <summary>The week's days in the order the day picker lists them, Monday first.</summary>
+    private static readonly DayOfWeek[] DayOfWeekOrder =
+    {
+        DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday,
+        DayOfWeek.Friday, DayOfWeek.Saturday, DayOfWeek.Sunday,
+    };
+
+    private static readonly System.Globalization.CultureInfo Hu = new("hu-HU");
+
     public CongregationInfoPage(CongregationRepositoryProvider repositoryProvider)
     {
         InitializeComponent();
+        PickerList.ItemTemplate = new DataTemplate(() => new dh().LoadDataTemplate());
 
         RequireConfirmShortLabel.Text = "Bekapcsolva: a beosztott előbb visszajelzést ad az Értesítésekben; kikapcsolva: a neve azonnal megjelenik publikáláskor.";
         AssignmentConfirmationUi.WireExpandable(RequireConfirmHowItWorksLink, RequireConfirmFullLabel);
@@ -198,6 +208,15 @@ public partial class CongregationInfoPage : ContentPage
             // may be null and only the schedules get written.
             _loaded = true;
         }
+    }
+
+    /// <summary>The stored meeting day (as a DayOfWeekOrder index) and time of the event type, or the defaults when none is stored.</summary>
+    private static async Task<(int, TimeOnly)> LoadScheduleAsync(Congregation.Core.Storage.ICongregationRepository repo, EventType eventType, DayOfWeek defaultDay, TimeOnly defaultTime)
+    {
+        var schedule = await repo.FindCongregationMeetingScheduleAsync(eventType);
+        return schedule is null
+            ? (Array.IndexOf(DayOfWeekOrder, defaultDay), defaultTime)
+            : (Array.IndexOf(DayOfWeekOrder, schedule.DayOfWeek), schedule.StartTime ?? defaultTime);
     }
 
     private async Task LoadProfileAsync(Congregation.Core.Storage.ICongregationRepository repo)
@@ -414,6 +433,20 @@ public partial class CongregationInfoPage : ContentPage
         // A User-Agent header is set on every geocoding request made with this client.
         http.DefaultRequestHeaders.UserAgent.ParseAdd("CongregationApp/1.0 (scheduling app)");
         return http;
+    }
+
+    private const string GeocodingUrlPrefKey = "geocoding.url";
+    private const string DefaultGeocodingUrl = "https://nominatim.openstreetmap.org/search";
+
+    /// <summary>The address's coordinates from the geocoding web service (preference <c>geocoding.url</c>), or null when it finds none.</summary>
+    private static async Task<(string, string)?> GeocodeAsync(string address)
+    {
+        using var http = CreateGeoHttp();
+        var url = Preferences.Default.Get(GeocodingUrlPrefKey, DefaultGeocodingUrl);
+        using var json = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync($"{url}?format=json&limit=1&q={Uri.EscapeDataString(address)}"));
+        if (json.RootElement.GetArrayLength() == 0) return null;
+        var place = json.RootElement[0];
+        return (FormatCoord(place.GetProperty("lat").GetString() ?? ""), FormatCoord(place.GetProperty("lon").GetString() ?? ""));
     }
 
     private static string FormatCoord(string raw)

@@ -141,7 +141,10 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
+                // As a user does: into the field, type, and out of it again.
+                ((IView)input).IsFocused = true;
                 input.Text = value;
+                ((IView)input).IsFocused = false;
                 return null;
             case "pick":
                 if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";
@@ -256,6 +259,7 @@ public sealed class HostSession : IDisposable
 
     string Render()
     {
+
         SyncShownPage();
         var menu = _window.Page is Shell shell
             ? string.Join(" | ", MenuItems(shell).Where(i => i.FlyoutItemIsVisible).Select(i => $"{i.Title} (go {i.Route})"))

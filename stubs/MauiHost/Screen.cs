@@ -85,7 +85,10 @@ sealed class Screen
             case ContentPage cp: Walk(cp.Content, depth); break;
             case ScrollView sv: Walk(sv.Content, depth); break;
             case ContentView cv: Walk(cv.Content, depth); break;
-            case Border bo: Walk(bo.Content, depth); break;
+            case Border bo:
+                if (tap.Length > 0) Line(depth, $"#{Add(bo, RowText(bo))} {RowText(bo)}{tap}");
+                Walk(bo.Content, depth + (tap.Length > 0 ? 1 : 0));
+                break;
             case Layout layout:
                 if (tap.Length > 0) Line(depth, $"#{Add(layout, RowText(layout))} {RowText(layout)}{tap}");
                 foreach (var child in layout.Children.OfType<Element>()) Walk(child, depth + (tap.Length > 0 ? 1 : 0));

@@ -38,6 +38,10 @@ namespace Congregation.Core.Entities
         public required Guid Id { get => id; init => id = value; }
         public required string Code { get => code; init => code = value; }
 
+        /// <summary>A new congregation code: nine random digits, shown as 3-3-3 when joining.</summary>
+        public static string GenerateCode() =>
+            string.Concat(Enumerable.Range(0, 9).Select(_ => (char)('0' + System.Security.Cryptography.RandomNumberGenerator.GetInt32(10))));
+
         /// <summary>
         /// These string properties are non-nullable in declaration, but no setter checks its input,
         /// so whatever a caller passes is stored as is.
