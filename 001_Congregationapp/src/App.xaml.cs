@@ -176,7 +176,7 @@ public partial class App : Application
 
         // Refresh the current user's access.
         try { await _identityService.RefreshAccessAsync().ConfigureAwait(false); } catch { }
-        if (!OnboardingState.HasAppAccess)
+        if (OnboardingState.IsComplete && !OnboardingState.HasAppAccess)
         {
             // No app access yet: show the pending-access screen.
             await MainThread.InvokeOnMainThreadAsync(() => OpenPendingAccess());

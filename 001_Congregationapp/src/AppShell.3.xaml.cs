@@ -124,6 +124,7 @@ namespace Congregation.App
                 SelectionMode = SelectionMode.None,
                 Background = railGradient,
             };
+            RailList.ItemTemplate = new DataTemplate(() => FlyoutRowView(rail: true));
             railScroll.Content = RailList;
             flyoutGrid.Children.Add(railScroll);
 
@@ -142,6 +143,7 @@ namespace Congregation.App
                 SelectionMode = SelectionMode.None,
                 BackgroundColor = Colors.White,
             };
+            SubmenuList.ItemTemplate = new DataTemplate(() => FlyoutRowView(rail: false));
             submenuPane.Children.Add(SubmenuList);
             flyoutGrid.Children.Add(submenuPane);
 
@@ -189,6 +191,37 @@ namespace Congregation.App
             // Not built yet: AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
             // Not built yet: AddPage("Nyomtatás", typeof(PrintPage), "Print");
             // Not built yet: AddPage("Súgó", typeof(HelpPage), "Help");
+        }
+
+        /// <summary>A rail row (icon over the section's title) or a submenu row (the link's title), with its tap and hover handlers.</summary>
+        private View FlyoutRowView(bool rail)
+        {
+            var title = new Label
+            {
+                TextColor = rail ? Colors.White : Color.FromArgb("#222222"),
+                HorizontalTextAlignment = rail ? TextAlignment.Center : TextAlignment.Start,
+                LineBreakMode = LineBreakMode.WordWrap,
+            };
+            title.SetBinding(Label.TextProperty, nameof(FlyoutRow.Title));
+            title.SetDynamicResource(Label.FontSizeProperty, rail ? "Fs11" : "Fs14");
+            var row = new VerticalStackLayout { Padding = rail ? new Thickness(4d, 8d) : new Thickness(14d, 10d), Spacing = 2d };
+            if (rail)
+            {
+                var icon = new Label { TextColor = Colors.White, HorizontalTextAlignment = TextAlignment.Center };
+                icon.SetBinding(Label.TextProperty, nameof(RailIcon.Icon));
+                icon.SetDynamicResource(Label.FontSizeProperty, "Fs22");
+                row.Children.Add(icon);
+            }
+            row.Children.Add(title);
+            var tap = new TapGestureRecognizer();
+            tap.Tapped += rail ? OnRailIconTapped : OnFlyoutLinkTapped;
+            row.GestureRecognizers.Add(tap);
+            var pointer = new PointerGestureRecognizer();
+            pointer.PointerEntered += OnFlyoutPointerEntered;
+            pointer.PointerExited += OnFlyoutPointerExited;
+            row.GestureRecognizers.Add(pointer);
+            row.BindingContextChanged += OnFlyoutRowBindingChanged;
+            return row;
         }
 
         private void AddPage(string title, Type pageType, string route)

@@ -12,6 +12,7 @@ public sealed class HostSession : IDisposable
     /// <summary>MAUI's Application.Current and the Essentials defaults are process-wide: one session at a time.</summary>
     static readonly SemaphoreSlim OneAtATime = new(1, 1);
 
+    static readonly MethodInfo SendLoaded = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!;
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     readonly UiLoop _loop = new();
@@ -237,6 +238,9 @@ public sealed class HostSession : IDisposable
                     p.IsPlatformEnabled = true;
                     FlushPendingActions.Invoke(p, [p, EventArgs.Empty]);
                 }
+            // Shown in the window: loaded, as the platform view reports.
+            foreach (var p in new[] { _window.Page, page })
+                if (p != null && !p.IsLoaded) SendLoaded.Invoke(p, null);
             page.SendAppearing();
         }
         return true;

@@ -9,7 +9,7 @@ public class StartTests
         Assert.Contains("Üdvözöl a Gyülekezeti Ütemező!", app.Screen);
 
         app.Onboard("Anna", "anna@example.org");
-        Assert.Contains("== Én (Anna) ==", app.Screen);
+        Assert.Contains("== Gyülekezeti információk ==", app.Screen);
 
         var repo = await app.Repository();
         var anna = Assert.Single(await repo.GetAllPeopleAsync());
