@@ -316,6 +316,8 @@ public sealed class HostSession : IDisposable
             {
                 _loop.Invoke(() => { ((IWindow)_window).Deactivated(); ((IWindow)_window).Stopped(); ((IWindow)_window).Destroying(); return 0; });
                 Settle(5000);
+                // The moment a closing app has for the work it starts on Stopped (a push, a backup).
+                Thread.Sleep(1000);
             }
             _app?.Dispose();
         }
