@@ -165,9 +165,9 @@ namespace Congregation.App
             // Not built yet: AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
             // Not built yet: AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
             // Not built yet: AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
-            // Not built yet: AddPage("Gyülekezeti események", typeof(GyulekezetiEsemenyekPage), "GyulekezetiEsemenyek");
+            AddPage("Gyülekezeti események", typeof(GyulekezetiEsemenyekPage), "GyulekezetiEsemenyek");
             // Not built yet: AddPage("KÖF szolgálati hét", typeof(KofSzolgalatiHetPage), "KofSzolgalatiHet");
-            // Not built yet: AddPage("Faliújság", typeof(FaliujsagPage), "Faliujsag");
+            AddPage("Faliújság", typeof(FaliujsagPage), "Faliujsag");
             // Not built yet: AddPage("Heti programterv", typeof(HetiProgramtervPage), "HetiProgramterv");
             // Not built yet: AddPage("Életünk és szolgálatunk", typeof(LifeAndMinistrySchedulePage), "LifeAndMinistrySchedule");
             // Not built yet: AddPage("Helyi szükségletek", typeof(HelyiSzuksegletekPage), "HelyiSzuksegletek");
@@ -190,7 +190,7 @@ namespace Congregation.App
             // Not built yet: AddPage("✉\uFE0F E-mail beállítás", typeof(EmailSettingsPage), "EmailSettings");
             // Not built yet: AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
             // Not built yet: AddPage("Nyomtatás", typeof(PrintPage), "Print");
-            // Not built yet: AddPage("Súgó", typeof(HelpPage), "Help");
+            AddPage("Súgó", typeof(HelpPage), "Help");
         }
 
         /// <summary>A rail row (icon over the section's title) or a submenu row (the link's title), with its tap and hover handlers.</summary>

@@ -312,7 +312,7 @@ namespace Congregation.App
 
         // ===== Rail + almenü =====
 
-        private static List<FlyoutSection> BuildFlyoutSections()
+        internal static List<FlyoutSection> BuildFlyoutSections()
         {
             var list = new List<FlyoutSection>();
             // The fixed sections use the indexer, so a missing icon key throws. Catalog sections

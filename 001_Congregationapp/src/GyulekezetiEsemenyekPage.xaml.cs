@@ -1,4 +1,3 @@
-using Congregation.App.Services;
 using Congregation.App.Storage;
 using Congregation.Core.Entities;
 
@@ -24,6 +23,9 @@ public partial class GyulekezetiEsemenyekPage : ContentPage
         _groupOptions = new List<string> { "Mindenki" };
         InitializeComponent();
         _repositoryProvider = repositoryProvider;
+        PickerList.ItemTemplate = BuildCellDataTemplate();
+        StartTimePicker.PropertyChanged += OnTimePickerChanged;
+        EndTimePicker.PropertyChanged += OnTimePickerChanged;
     }
 
     protected override async void OnAppearing()
@@ -93,8 +95,8 @@ public partial class GyulekezetiEsemenyekPage : ContentPage
             var ev = new CongregationEvent
             {
                 Id = Guid.NewGuid(),
-                Type = CongregationEventType.Worship,
-                Name = CongregationEventTypes.Label(CongregationEventType.Worship),
+                Type = CongregationEventType.SpecialEvent,
+                Name = CongregationEventTypes.Label(CongregationEventType.SpecialEvent),
                 StartDate = d,
                 SingleDay = true,
                 UpdatedAt = DateTimeOffset.UtcNow,
@@ -179,7 +181,7 @@ public partial class GyulekezetiEsemenyekPage : ContentPage
             _typeIndex = _typeOptions.IndexOf(chosen);
             TypeButton.Text = chosen;
             CustomNameRow.IsVisible = _typeIndex >= 0 &&
-                                      CongregationEventTypes.All[_typeIndex].Type == CongregationEventType.Custom;
+                                      CongregationEventTypes.All[_typeIndex].Type == CongregationEventType.Other;
         }
         else
         {
@@ -269,7 +271,7 @@ public partial class GyulekezetiEsemenyekPage : ContentPage
         _selected!.Type = CongregationEventTypes.All[typeIdx].Type;
         // Only the Custom type takes its name from the entry; a blank or whitespace entry becomes
         // "Egyéb", and every other type is named after its label, discarding typed text.
-        _selected.Name = _selected.Type == CongregationEventType.Custom
+        _selected.Name = _selected.Type == CongregationEventType.Other
             ? (NameEntry.Text?.Trim() is { Length: > 0 } n ? n : "Egyéb")
             : CongregationEventTypes.All[typeIdx].Label;
         _selected.Description = NullIfBlank(DescEditor.Text);
@@ -291,6 +293,38 @@ public partial class GyulekezetiEsemenyekPage : ContentPage
         var repo = await _repositoryProvider.GetRepositoryAsync();
         await repo.SaveCongregationEventAsync(_selected);
         RefreshRows();
+    }
+
+    private string GroupName(Guid? groupId) =>
+        groupId is Guid id && _groups.FirstOrDefault(g => g.Id == id) is { } group ? group.Name : "Mindenki";
+
+    /// <summary>Fills every control from the event and shows the form; its change events save nothing meanwhile.</summary>
+    private void LoadIntoForm(CongregationEvent ev)
+    {
+        _suppress = true;
+        _typeIndex = Array.FindIndex(CongregationEventTypes.All, t => t.Type == ev.Type);
+        TypeButton.Text = _typeIndex >= 0 ? _typeOptions[_typeIndex] : CongregationEventTypes.Label(ev.Type);
+        CustomNameRow.IsVisible = ev.Type == CongregationEventType.Other;
+        NameEntry.Text = ev.Name;
+        DescEditor.Text = ev.Description ?? "";
+        LinkEntry.Text = ev.Link ?? "";
+        _startDate = ev.StartDate;
+        _endDate = ev.EndDate ?? ev.StartDate;
+        StartDateButton.Text = FormatDate(_startDate);
+        EndDateButton.Text = FormatDate(_endDate);
+        SingleDayCheck.IsChecked = ev.SingleDay;
+        EndDateButton.IsEnabled = !ev.SingleDay;
+        ShowStartTimeCheck.IsChecked = ev.StartTime is not null;
+        StartTimePicker.IsVisible = ev.StartTime is not null;
+        StartTimePicker.Time = (ev.StartTime ?? new TimeOnly(9, 0)).ToTimeSpan();
+        ShowEndTimeCheck.IsChecked = ev.EndTime is not null;
+        EndTimePicker.IsVisible = ev.EndTime is not null;
+        EndTimePicker.Time = (ev.EndTime ?? new TimeOnly(17, 0)).ToTimeSpan();
+        _groupIndex = ev.ServiceGroupId is Guid gid ? _groups.FindIndex(g => g.Id == gid) + 1 : 0;
+        GroupButton.Text = _groupIndex > 0 ? _groupOptions[_groupIndex] : "Mindenki";
+        FormPanel.IsVisible = true;
+        DeleteButton.IsVisible = true;
+        _suppress = false;
     }
 
     private static string? NullIfBlank(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();

@@ -25,6 +25,7 @@ namespace Congregation.Core.Entities
             (CongregationEventType.FieldService,     "Field Service"),
             (CongregationEventType.SpecialEvent,     "Special Event"),
             (CongregationEventType.PublicTalkCoverage, "Public Talk Coverage"),
+            (CongregationEventType.Other,            "Other"),
         };
 
         /// <summary>
