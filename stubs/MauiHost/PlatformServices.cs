@@ -104,7 +104,8 @@ sealed class HostFilePicker(HostSession session) : IFilePicker
     {
         var path = session.TakeFile();
         session.Print(path is null ? "[file picker] no file given (use: file PATH) — cancelled" : $"[file picker] {path}");
-        return Task.FromResult(path is null ? null : new FileResult(Path.GetFullPath(path)));
+        // The type a picked file reports; the platform reads it from the file, here it is left generic.
+        return Task.FromResult(path is null ? null : new FileResult(Path.GetFullPath(path), "application/octet-stream"));
     }
     public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) =>
         await PickAsync(options) is { } file ? [file] : [];
