@@ -24,7 +24,7 @@ public sealed class HostSession : IDisposable
     PendingDialog? _dialog;
     MauiApp _app = null!;
     Window _window = null!;
-    Page? _shown;
+    Page? _shown, _root;
     int _parked, _navigationOps;
     bool _disposed;
 
@@ -79,8 +79,7 @@ public sealed class HostSession : IDisposable
             var handler = new HostWindowHandler();
             handler.SetMauiContext(context);
             _window.Handler = handler;
-            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            SubscribeAlerts();
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
             ((IWindow)_window).Created();
@@ -89,6 +88,13 @@ public sealed class HostSession : IDisposable
         });
         Settle();
         Print(_loop.Invoke(Render));
+    }
+
+    /// <summary>The window's alerts reach the console; a new root page drops the platform's subscription, so it is made again.</summary>
+    void SubscribeAlerts()
+    {
+        var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
+        alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
     }
 
     /// <summary>Runs one command line and returns what it printed (messages, then the page).</summary>
@@ -224,6 +230,11 @@ public sealed class HostSession : IDisposable
     bool SyncShownPage()
     {
         var page = CurrentPage();
+        if (_window.Page != _root)
+        {
+            _root = _window.Page;
+            SubscribeAlerts();
+        }
         if (page == _shown) return false;
         _shown?.SendDisappearing();
         _shown = page;
