@@ -119,9 +119,11 @@ public partial class FaliujsagPage : ContentPage
         _selected.UpdatedAt = DateTimeOffset.UtcNow;
         await (await _repositoryProvider.GetRepositoryAsync()).SaveNoticeBoardItemAsync(_selected);
         UpdateDateButtons();
+        // The rows show the saved values once the list is set again; the selection comes back with it.
+        var saved = _selected;
         ItemsList.ItemsSource = null;
         ItemsList.ItemsSource = _items;
-        ItemsList.SelectedItem = _selected;
+        ItemsList.SelectedItem = saved;
     }
 
     private async void OnMoveUp(object? sender, EventArgs e) => await MoveAsync(-1);
@@ -230,7 +232,7 @@ public partial class FaliujsagPage : ContentPage
         {
             var file = await FilePicker.Default.PickAsync(new PickOptions { PickerTitle = "Melléklet kiválasztása" });
             if (file is null) return;
-            await using var stream = await file.OpenReadAsync();
+            await using var stream = File.OpenRead(file.FullPath);
             using var buffer = new MemoryStream();
             await stream.CopyToAsync(buffer);
             await (await _repositoryProvider.GetRepositoryAsync()).SaveNoticeBoardAttachmentAsync(new NoticeBoardAttachment
