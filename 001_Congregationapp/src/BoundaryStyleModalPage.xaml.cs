@@ -165,3 +165,6 @@ public partial class BoundaryStyleModalPage : ContentPage
 
     static readonly string[] DashNames = { "Folytonos", "Szaggatott", "Pontozott" };
 }
+
+/// <summary>The outline styles chosen in BoundaryStyleModalPage: colour, weight and dash (0 solid, 1 dashed, 2 dotted).</summary>
+public sealed record BoundaryStyleResult(string? MainColor, int MainWeight, int MainDash, string? AreaColor, int AreaWeight, int AreaDash);

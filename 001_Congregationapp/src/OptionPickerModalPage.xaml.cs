@@ -12,7 +12,7 @@ public partial class OptionPickerModalPage : ContentPage
     private readonly TaskCompletionSource<int?> _tcs = new();
     private bool _completed;
 
-    public OptionPickerModalPage(string title, IReadOnlyList<string> options, int selectedIndex)
+    public OptionPickerModalPage(string title, IReadOnlyList<string> options, int selectedIndex = -1)
     {
         InitializeComponent();
         TitleLabel.Text = title;

@@ -295,7 +295,7 @@ public partial class TerritoryImportExportPage : ContentPage
         };
 
     /// <summary>
-    /// Any unrecognised or empty status becomes Pending, including the names of other enum members
+    /// Any unrecognised or empty status becomes Available, including the names of other enum members
     /// not listed here.
     /// </summary>
     private static TerritoryAddressStatus ParseAddressStatus(string? text) =>
@@ -303,7 +303,7 @@ public partial class TerritoryImportExportPage : ContentPage
         {
             "done" or "kész" or "kesz" => TerritoryAddressStatus.Done,
             "donotcall" or "ne keresd" or "do not call" => TerritoryAddressStatus.DoNotCall,
-            _ => TerritoryAddressStatus.Pending,
+            _ => TerritoryAddressStatus.Available,
         };
 
     /// <summary>
