@@ -707,7 +707,7 @@ public partial class TerritoriesPage : ContentPage
             if (result == null) return;
 
             string kml;
-            using (var stream = await result.OpenReadAsync())
+            using (var stream = File.OpenRead(result.FullPath))
             using (var reader = new StreamReader(stream)) kml = await reader.ReadToEndAsync();
 
             var points = ParseKmlToPoints(kml);
@@ -1153,7 +1153,7 @@ public partial class TerritoriesPage : ContentPage
                 PickerTitle = "Terület képe"
             });
             if (file is null) return;
-            using var stream = await file.OpenReadAsync();
+            using var stream = File.OpenRead(file.FullPath);
             using var ms = new MemoryStream();
             await stream.CopyToAsync(ms);
             var repo = await _repositoryProvider.GetRepositoryAsync();

@@ -185,7 +185,7 @@ public partial class TerritoryImportExportPage : ContentPage
         {
             var file = await FilePicker.Default.PickAsync(new PickOptions { PickerTitle = "Importálandó fájl" });
             if (file is null) return;
-            await using Stream stream = await file.OpenReadAsync();
+            await using Stream stream = File.OpenRead(file.FullPath);
             // A byte-order mark picks the encoding. Without one, the text is read as UTF-8.
             using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
             string text = await reader.ReadToEndAsync();
