@@ -1917,6 +1917,7 @@ public partial class TerritoriesPage : ContentPage
     private void ShowRightTab(int tab)
     {
         _activeRightTab = tab;
+        if (Selected is null) { HideAllRightPanels(); return; }
         RPanelInfo.IsVisible = tab == 1;
         RPanelAssign.IsVisible = tab == 2;
         RPanelAddresses.IsVisible = tab == 3;
