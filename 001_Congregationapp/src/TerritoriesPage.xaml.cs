@@ -1149,7 +1149,10 @@ public partial class TerritoriesPage : ContentPage
         {
             var file = await FilePicker.Default.PickAsync(new PickOptions
             {
+#if IOS || MACCATALYST
+                // The image types are the platform's; net10.0 has none to offer.
                 FileTypes = FilePickerFileType.Images,
+#endif
                 PickerTitle = "Terület képe"
             });
             if (file is null) return;
