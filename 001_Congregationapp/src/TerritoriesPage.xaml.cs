@@ -105,7 +105,7 @@ public partial class TerritoriesPage : ContentPage
     private int _catIndex;
     private int _statusIndex;
     private int _infoCatIndex;     // 0 = Nincs, 1..n = category index + 1
-    private int _assignTypeIndex;  // 0 = Otthoni, 1 = Üzleti
+    private int _assignTypeIndex;  // 0 = Személyesen, 1 = Levél, 2 = Telefon (the enum value less one)
     private int _visibilityIndex;  // 0 = Látható, 1 = Rejtett, 2 = Lejárt (mind a kiadáskor, mind a beolvasáskor)
     private DateOnly _outDate;
     private DateOnly _returnDate;
