@@ -238,10 +238,6 @@ public sealed class HostSession : IDisposable
         if (page == _shown) return false;
         _shown?.SendDisappearing();
         _shown = page;
-        // A new root page (onboarding → shell) drops the window's alert subscription; take it again.
-        var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-        if (alerts.GetType().GetField("_subscription", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(alerts) is null)
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
         if (page != null)
         {
             if (!_parkedOps.TryGetValue(page, out _parked)) _parkedOps[page] = _parked = _navigationOps;
