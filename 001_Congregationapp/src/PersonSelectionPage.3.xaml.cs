@@ -8,6 +8,10 @@ namespace Congregation.App
     {
 		private sealed partial class PersonHistItemTemplate
 		{
+			private readonly object root;
+
+			internal PersonHistItemTemplate(object root) => this.root = root;
+
 			internal object LoadDataTemplate()
 			{
 				var grid = new Grid

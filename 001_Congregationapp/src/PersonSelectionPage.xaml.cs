@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+using Congregation.Core.Entities;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
@@ -9,6 +11,167 @@ namespace Congregation.App;
 /// </summary>
 public partial class PersonSelectionPage : ContentPage
 {
+    private const string AllDuties = "Mindenki";
+
+    private Label SlotTitleLabel = null!;
+    private Label DateLabel = null!;
+    private CollectionView PeopleList = null!;
+    private CollectionView HistoryList = null!;
+    private Picker ShowDutyPicker = null!;
+    private Picker LastDutyPicker = null!;
+    private Entry SearchEntry = null!;
+    private Editor NoteEditor = null!;
+    private CheckBox NoneCheck = null!;
+    private Label WarnLabel = null!;
+
+    private readonly PersonPickContext _ctx;
+    private readonly string _dutyName;
+    private readonly DateOnly _date;
+    private readonly IReadOnlyDictionary<Guid, List<string>> _weekAssignments;
+    private readonly IReadOnlyList<Person> _pool;
+    private readonly ObservableCollection<PersonSelRow> _rows = new();
+    private readonly TaskCompletionSource<PersonSelectionResult?> _tcs = new();
+    private Guid? _selectedId;
+    private bool _completed;
+
+    public PersonSelectionPage(PersonPickContext ctx, string slotTitle, string dutyName, DateOnly date,
+        IReadOnlyDictionary<Guid, List<string>> weekAssignments, Guid? currentPersonId = null,
+        string? currentNote = null, string? dateLabel = null, IReadOnlyList<Person>? candidates = null,
+        IReadOnlySet<Guid>? restrictToCandidates = null, string? slotLabel = null)
+    {
+        InitializeComponent();
+        _ctx = ctx;
+        _dutyName = dutyName;
+        _date = date;
+        _weekAssignments = weekAssignments;
+        // The candidates (or everyone) narrowed to the allowed set; a null set restricts nothing.
+        _pool = (candidates ?? ctx.People)
+            .Where(p => restrictToCandidates is null || restrictToCandidates.Contains(p.Id)).ToList();
+
+        SlotTitleLabel.Text = slotTitle;
+        DateLabel.Text = dateLabel ?? slotLabel ?? date.ToString("yyyy.MM.dd.");
+        NoteEditor.Text = currentNote ?? "";
+        PeopleList.ItemTemplate = CreateWarnRowTemplate();
+        PeopleList.ItemsSource = _rows;
+        HistoryList.ItemTemplate = new DataTemplate(() => new PersonHistItemTemplate(this).LoadDataTemplate());
+
+        var dutyNames = ctx.MeetingDutyTypes.Select(d => d.Name).Distinct().ToList();
+        ShowDutyPicker.ItemsSource = new List<string> { AllDuties }.Concat(dutyNames).ToList();
+        ShowDutyPicker.SelectedIndex = Math.Max(0, dutyNames.IndexOf(dutyName) + 1);
+        var lastNames = dutyNames.Contains(dutyName) ? dutyNames : new List<string> { dutyName }.Concat(dutyNames).ToList();
+        LastDutyPicker.ItemsSource = lastNames;
+        LastDutyPicker.SelectedIndex = lastNames.IndexOf(dutyName);
+
+        _selectedId = currentPersonId;
+        RebuildRows();
+        ShowSelected();
+    }
+
+    /// <summary>Megnyitja a lapot modálisan; null, ha bezárták (Mégse).</summary>
+    public Task<PersonSelectionResult?> ShowAsync(INavigation navigation)
+    {
+        navigation.PushModalAsync(this);
+        return _tcs.Task;
+    }
+
+    private void RebuildRows()
+    {
+        var duty = ShowDutyPicker.SelectedIndex > 0
+            ? _ctx.MeetingDutyTypes.FirstOrDefault(d => d.Name == (string)ShowDutyPicker.SelectedItem)
+            : null;
+        var lastDuty = LastDutyPicker.SelectedItem as string ?? _dutyName;
+        var q = (SearchEntry.Text ?? "").Trim();
+        var people = _pool.Where(p => duty is null
+                || (_ctx.DutyTypeIdsByPerson.TryGetValue(p.Id, out var ids) && ids.Contains(duty.Id)))
+            .Where(p => q.Length == 0 || p.DisplayName.Contains(q, StringComparison.CurrentCultureIgnoreCase)
+                || (p.FullName ?? "").Contains(q, StringComparison.CurrentCultureIgnoreCase));
+        // Who did the duty longest ago (or never) comes first.
+        var rows = people
+            .Select(p => new PersonSelRow(p, _ctx.History.LastDate(p.Id, lastDuty, _date),
+                _ctx.History.ForPerson(p.Id).Where(a => a.Date < _date).MaxBy(a => a.Date), WarningFor(p.Id), p.Id == _selectedId))
+            .OrderBy(r => r.LastDate ?? DateOnly.MinValue).ThenBy(r => r.LastName).ThenBy(r => r.FirstName);
+        _rows.Clear();
+        foreach (var r in rows) _rows.Add(r);
+        PeopleList.SelectedItem = _rows.FirstOrDefault(r => r.Id == _selectedId);
+    }
+
+    /// <summary>Same-week assignments and unavailability on the date; null when neither.</summary>
+    private (string? Text, bool Unavailable) WarningFor(Guid id)
+    {
+        var parts = new List<string>();
+        if (_weekAssignments.TryGetValue(id, out var slots) && slots.Count > 0)
+            parts.Add("Ezen a héten már: " + string.Join(", ", slots));
+        var unavailable = false;
+        if (_ctx.Unavailability.TryGetValue(id, out var ranges))
+            foreach (var (start, end, category) in ranges.Where(r => r.Start <= _date && _date <= r.End))
+            {
+                unavailable = true;
+                parts.Add($"Nem elérhető: {start:yyyy.MM.dd.}–{end:yyyy.MM.dd.}" + (string.IsNullOrWhiteSpace(category) ? "" : $" ({category})"));
+            }
+        return (parts.Count == 0 ? null : string.Join("\n", parts), unavailable);
+    }
+
+    /// <summary>The selected person's history and warning, or nothing when none is selected.</summary>
+    private void ShowSelected()
+    {
+        var row = _rows.FirstOrDefault(r => r.Id == _selectedId);
+        HistoryList.ItemsSource = _selectedId is { } id
+            ? _ctx.History.ForPerson(id).OrderByDescending(a => a.Date)
+                .Select(a => new PersonHistItem(a.Date.ToString("yyyy.MM.dd."), a.Label)).ToList()
+            : new List<PersonHistItem>();
+        var warn = row?.WarnText ?? (_selectedId is { } sid ? WarningFor(sid).Text : null);
+        WarnLabel.Text = warn ?? "";
+        WarnLabel.TextColor = FindStaticResource("Danger") as Color;
+        WarnLabel.IsVisible = warn is not null;
+    }
+
+    private void OnPersonSelected(object? sender, SelectionChangedEventArgs e)
+    {
+        if (e.CurrentSelection.FirstOrDefault() is not PersonSelRow row || row.Id == _selectedId) return;
+        _selectedId = row.Id;
+        NoneCheck.IsChecked = false;
+        ShowSelected();
+    }
+
+    private void OnShowDutyChanged(object? sender, EventArgs e) => RebuildRows();
+    private void OnLastDutyChanged(object? sender, EventArgs e) => RebuildRows();
+    private void OnSearchChanged(object? sender, TextChangedEventArgs e) => RebuildRows();
+
+    private void OnNoneToggled(object? sender, CheckedChangedEventArgs e)
+    {
+        if (!e.Value) return;
+        _selectedId = null;
+        PeopleList.SelectedItem = null;
+        ShowSelected();
+    }
+
+    /// <summary>Törlés: nobody and no note.</summary>
+    private void OnClearClicked(object? sender, EventArgs e) => Complete(new PersonSelectionResult(null, null));
+
+    private void OnOkClicked(object? sender, EventArgs e)
+    {
+        var note = string.IsNullOrWhiteSpace(NoteEditor.Text) ? null : NoteEditor.Text.Trim();
+        Complete(new PersonSelectionResult(NoneCheck.IsChecked ? null : _selectedId, note));
+    }
+
+    private void OnCancelClicked(object? sender, EventArgs e) => Complete(null);
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        if (_completed) return;
+        _completed = true;
+        _tcs.TrySetResult(null);
+    }
+
+    private void Complete(PersonSelectionResult? result)
+    {
+        if (_completed) return;
+        _completed = true;
+        Navigation.PopModalAsync();
+        _tcs.TrySetResult(result);
+    }
+
     /// <summary>
     /// Builds the whole page in code: header row, list and side panel in the star row, footer with
     /// buttons.
