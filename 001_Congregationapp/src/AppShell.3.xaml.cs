@@ -157,9 +157,9 @@ namespace Congregation.App
             // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
             // Not built yet: AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
             // Not built yet: AddPage("Személyek", typeof(MainPage), "MainPage");
-            // Not built yet: AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
+            AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
             // Not built yet: AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
-            // Not built yet: AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");
+            AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");
             // Not built yet: AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
             // Not built yet: AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
             // Not built yet: AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");

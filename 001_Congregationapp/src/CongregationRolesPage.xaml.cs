@@ -35,7 +35,7 @@ public partial class CongregationRolesPage
         var repo = await _repositoryProvider.GetRepositoryAsync();
         var people = await repo.GetAllPeopleAsync();
         _males = people
-            .Where(p => p.Gender == Gender.Male && p.Status != PersonStatus.Archived)
+            .Where(p => p.Gender == Gender.Male && p.Status != PersonStatus.Moved)
             .OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
         // Index 0 is the "—" entry and means "nobody". Picker index n maps to _males[n - 1], so
