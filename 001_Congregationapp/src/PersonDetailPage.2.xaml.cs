@@ -43,13 +43,11 @@ namespace Congregation.App
                     roles.Add(CongregationRole.Elder);
                 else if (_selectedPrivilege == CongregationPrivilege.MinisterialServant)
                     roles.Add(CongregationRole.MinisterialServant);
-                else if (_selectedPrivilege is CongregationPrivilege.RegularPioneer or CongregationPrivilege.SpecialPioneer)
-                    roles.Add(CongregationRole.RegularPioneer);
 
-                // Added in addition to the privilege role. RegularPioneer privilege plus a pioneer
-                // status yields both RegularPioneer and Pioneer roles.
-                if (_selectedPioneer != PioneerStatus.None)
-                    roles.Add(CongregationRole.Pioneer);
+                // Added in addition to the privilege role: a regular or special pioneer also gets
+                // the RegularPioneer role (the one PopulateFields reads back).
+                if (_selectedPioneer is PioneerStatus.Regular or PioneerStatus.Special)
+                    roles.Add(CongregationRole.RegularPioneer);
 
                 // The picker always holds a date, so the checkbox decides whether a birth date is
                 // stored at all.
@@ -189,7 +187,7 @@ namespace Congregation.App
         {
             DutyCategory.Meeting   => "Összejövetel",
             DutyCategory.Cleaning  => "Takarítás",
-            DutyCategory.Ministry  => "Mezei szolgálat",
+            DutyCategory.FieldService => "Mezei szolgálat",
             DutyCategory.Other     => "Egyéb",
             _                      => category.ToString(),
         };

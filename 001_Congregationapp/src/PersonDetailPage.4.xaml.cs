@@ -1,7 +1,5 @@
-using Congregation.App.ViewModels;
 using Congregation.Core.Entities;
 using Microsoft.Maui.Controls.Shapes;
-using CoreModels = Congregation.Core.Models;
 
 namespace Congregation.App;
 

@@ -1,9 +1,6 @@
 using Congregation.Core;
 using Congregation.App.Storage;
 using Congregation.Core.Entities;
-using Congregation.Core.Helpers;
-using Congregation.Core.Import;
-using Congregation.Core.Messages;
 using Congregation.Core.Storage;
 
 namespace Congregation.App;
@@ -46,6 +43,7 @@ public partial class PersonDetailPage : ContentPage
         var inactiveColor = Color.FromArgb("#888");
         Tab1Button.BackgroundColor = tab1 ? activeColor : inactiveColor;
         Tab2Button.BackgroundColor = tab1 ? inactiveColor : activeColor;
+        Tab1Button.TextColor = Tab2Button.TextColor = Colors.White;
     }
 
     private void OnTab1Clicked(object? sender, EventArgs e) => ActivateTab(true);
@@ -66,9 +64,9 @@ public partial class PersonDetailPage : ContentPage
         _pioneerChips = new()
         {
             [PioneerStatus.None]               = PioneerNoneBtn,
-            [PioneerStatus.AuxiliaryPioneer]   = PioneerRegAuxBtn,
-            [PioneerStatus.RegularPioneer]     = PioneerRegularBtn,
-            [PioneerStatus.SpecialPioneer]     = PioneerSpecialBtn,
+            [PioneerStatus.RegularAuxiliary]   = PioneerRegAuxBtn,
+            [PioneerStatus.Regular]     = PioneerRegularBtn,
+            [PioneerStatus.Special]     = PioneerSpecialBtn,
         };
         RefreshPrivilegeChips();
         RefreshPioneerChips();
@@ -201,7 +199,7 @@ public partial class PersonDetailPage : ContentPage
         // The legacy role list only maps to regular pioneer; other pioneer kinds come only from
         // the stored status.
         if (pioneerStatus == PioneerStatus.None && p.CongregationRoles.Contains(CongregationRole.RegularPioneer))
-            pioneerStatus = PioneerStatus.RegularPioneer;
+            pioneerStatus = PioneerStatus.Regular;
         SetPioneer(pioneerStatus);
 
         // Baptism date
