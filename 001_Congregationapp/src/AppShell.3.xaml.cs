@@ -156,7 +156,7 @@ namespace Congregation.App
             // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
             // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
             // Not built yet: AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
-            // Not built yet: AddPage("Személyek", typeof(MainPage), "MainPage");
+            AddPage("Személyek", typeof(MainPage), "MainPage");
             AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
             // Not built yet: AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
             AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");

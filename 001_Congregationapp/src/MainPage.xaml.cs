@@ -1,3 +1,5 @@
+using Congregation.App.Storage;
+using Congregation.Core.Entities;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace Congregation.App;
@@ -22,9 +24,71 @@ public partial class MainPage : ContentPage
     private Grid DetailPanel;
     private Label EmptyStateLabel;
 
-    public MainPage()
+    private readonly CongregationRepositoryProvider _repositoryProvider;
+    private List<Person> _people = new();
+    private PersonDetailView? _detail;
+
+    static MainPage() => Routing.RegisterRoute(nameof(AddPersonPage), typeof(AddPersonPage));
+
+    public MainPage(CongregationRepositoryProvider repositoryProvider)
     {
+        _repositoryProvider = repositoryProvider;
         InitializeComponent();
+        PrivilegeFilterPicker.ItemsSource = FilterOption.Privileges;
+        GenderFilterPicker.ItemsSource = FilterOption.Genders;
+        PioneerFilterPicker.ItemsSource = FilterOption.Pioneers;
+        StatusFilterPicker.ItemsSource = FilterOption.Statuses;
+        SpecialFilterPicker.ItemsSource = FilterOption.Specials;
+        foreach (var picker in new[] { PrivilegeFilterPicker, GenderFilterPicker, PioneerFilterPicker, StatusFilterPicker, SpecialFilterPicker })
+            picker.SelectedIndex = 0;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await ReloadPeopleAsync();
+    }
+
+    /// <summary>Reads everyone from the repository and shows the filtered list, keeping the selection.</summary>
+    private async Task ReloadPeopleAsync()
+    {
+        var repository = await _repositoryProvider.GetRepositoryAsync();
+        _people = (await repository.GetAllPeopleAsync()).ToList();
+        RefreshFilter();
+    }
+
+    /// <summary>Shows the people the filter lets through, sorted by name, keeping the selected one selected.</summary>
+    private void ReloadFilter(PeopleFilter filter)
+    {
+        var selectedId = (PeopleList.SelectedItem as PersonListItem)?.Person.Id;
+        var rows = _people.Where(filter.Matches)
+            .OrderBy(p => p.LastName ?? p.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+            .ThenBy(p => p.FirstName, StringComparer.CurrentCultureIgnoreCase)
+            .Select(p => new PersonListItem(p)).ToList();
+        _suppressSelection = true;
+        PeopleList.ItemsSource = rows;
+        PeopleList.SelectedItem = rows.FirstOrDefault(r => r.Person.Id == selectedId);
+        _suppressSelection = false;
+        CountLabel.Text = rows.Count.ToString();
+        StatusLabel.Text = $"{_people.Count} személy összesen";
+        ClearFiltersButton.IsVisible = !filter.IsEmpty;
+    }
+
+    private bool _suppressSelection;
+
+    private static string? LookupToken(object? selectedItem) => (selectedItem as FilterOption)?.Token;
+
+    /// <summary>Hosts the person editor for SELECTED in the detail panel, saving the previous one first.</summary>
+    private async void UpdateDetail(Person selected)
+    {
+        if (_detail?.DisplayedPersonId == selected.Id) return;
+        if (_detail is not null) await _detail.FlushAsync();
+        var view = new PersonDetailView(_repositoryProvider, selected);
+        view.PersonSaved += async (_, _) => await ReloadPeopleAsync();
+        _detail = view;
+        DetailPanel.Clear();
+        DetailPanel.Add(view);
+        await view.LoadAsync();
     }
 
     private void InitializeComponent()
@@ -211,7 +275,7 @@ public partial class MainPage : ContentPage
         PeopleList = new CollectionView
         {
             SelectionMode = SelectionMode.Single,
-            ItemTemplate = new DataTemplate(LoadPersonRowTemplate),
+            ItemTemplate = new DataTemplate(CreatePersonRow),
             EmptyView = emptyListLabel,
         };
         PeopleList.SelectionChanged += OnPersonSelected;
@@ -298,10 +362,12 @@ public partial class MainPage : ContentPage
     private async void OnDeleteSelectedClicked(object? sender, EventArgs e)
     {
         // Deletion only acts on a selected Person; with nothing selected the click does nothing.
-        if (PeopleList.SelectedItem is not Person person) return;
+        if (PeopleList.SelectedItem is not PersonListItem { Person: var person }) return;
         var confirm = await DisplayAlertAsync("Person törlése", $"Biztosan törlöd: {person.DisplayName}?", "Igen", "Nem");
         if (!confirm) return;
-        AppState.DeletePerson(person.ID);
+        _detail?.Discard();
+        await (await _repositoryProvider.GetRepositoryAsync()).DeletePersonAsync(person.Id);
+        _people.RemoveAll(p => p.Id == person.Id);
         // Clearing the selection raises SelectionChanged, so OnPersonSelected puts the empty-state
         // prompt back in the detail panel.
         PeopleList.SelectedItem = null;
@@ -312,7 +378,7 @@ public partial class MainPage : ContentPage
     // =========================================================================
 
     /// <summary>
-    /// Recomputes <see cref="AppState.Filter"/> from all the filter controls and
+    /// Recomputes the <see cref="PeopleFilter"/> from all the filter controls and
     /// refreshes the list. Any filter control's change event calls this.
     /// </summary>
     private void OnFilterChanged(object? sender, EventArgs e) => RefreshFilter();
@@ -334,7 +400,7 @@ public partial class MainPage : ContentPage
         RefreshFilter();
     }
 
-    private void RefreshFilter() => AppState.ReloadFilter(new PeopleFilter
+    private void RefreshFilter() => ReloadFilter(new PeopleFilter
     {
         SearchText = SearchEntry.Text,
         PrivilegeType = LookupToken(PrivilegeFilterPicker.SelectedItem),
@@ -353,8 +419,12 @@ public partial class MainPage : ContentPage
     {
         // A null selection, after deletion or deselection, brings back the prompt instead of
         // leaving stale details.
-        if (PeopleList.SelectedItem is not Person selected)
+        if (_suppressSelection) return;
+        DeleteSelectedButton.IsVisible = PeopleList.SelectedItem is PersonListItem;
+        if (PeopleList.SelectedItem is not PersonListItem { Person: var selected })
         {
+            if (_detail is not null) _ = _detail.FlushAsync();
+            _detail = null;
             // Clear() also removes EmptyStateLabel, so it has to be added again before it is made
             // visible.
             DetailPanel.Clear();
@@ -370,6 +440,7 @@ public partial class MainPage : ContentPage
     public void ClearSelection()
     {
         PeopleList.SelectedItem = null;
+        _detail = null;
         DetailPanel.Clear();
         DetailPanel.Add(EmptyStateLabel);
         EmptyStateLabel.IsVisible = true;

@@ -13,11 +13,11 @@ public partial class PersonDetailView
         if (_dutyRows.Count == 0) return;
 
         bool isElder        = _selectedPrivilege == CongregationPrivilege.Elder;
-        bool isElderOrServant = _selectedPrivilege is CongregationPrivilege.Elder or CongregationPrivilege.Servant;
+        bool isElderOrServant = _selectedPrivilege is CongregationPrivilege.Elder or CongregationPrivilege.MinisterialServant;
         // Publisher, Servant and Elder count as baptised without a date. Any other privilege needs
         // a parseable baptism date in the entry, including one typed but not yet saved.
         bool isBaptisedMale = MaleRadio.IsChecked &&
-                              ((_selectedPrivilege is CongregationPrivilege.Publisher or CongregationPrivilege.Servant or CongregationPrivilege.Elder)
+                              ((_selectedPrivilege is CongregationPrivilege.Publisher or CongregationPrivilege.MinisterialServant or CongregationPrivilege.Elder)
                                || HasBaptismDate());
 
         // Only the normal text colour follows the theme. The dimmed colour is the same in light
@@ -68,7 +68,7 @@ public partial class PersonDetailView
 
     private void UpdateGroupRolePanelVisibility()
     {
-        bool show = _selectedPrivilege is CongregationPrivilege.Elder or CongregationPrivilege.Servant;
+        bool show = _selectedPrivilege is CongregationPrivilege.Elder or CongregationPrivilege.MinisterialServant;
         GroupRolePanel.IsVisible = show;
 
         // Clear any stale selection when the relevant privilege no longer applies —
@@ -167,12 +167,12 @@ public partial class PersonDetailView
 
         // Privilege: fall back to the legacy CongregationRoles when no privilege is set.
         var priv = p.Privilege;
-        // Legacy roles are read only when no privilege is stored. Elder wins over BodyServant,
+        // Legacy roles are read only when no privilege is stored. Elder wins over MinisterialServant,
         // which wins over Publisher.
         if (priv == CongregationPrivilege.None && p.CongregationRoles.Count > 0)
         {
             if (p.CongregationRoles.Contains(CongregationRole.Elder))               priv = CongregationPrivilege.Elder;
-            else if (p.CongregationRoles.Contains(CongregationRole.BodyServant))    priv = CongregationPrivilege.Servant;
+            else if (p.CongregationRoles.Contains(CongregationRole.MinisterialServant)) priv = CongregationPrivilege.MinisterialServant;
             else if (p.CongregationRoles.Contains(CongregationRole.Publisher))      priv = CongregationPrivilege.Publisher;
         }
         SetPrivilege(priv);
@@ -196,7 +196,7 @@ public partial class PersonDetailView
         DisasterLodgingCheck.IsChecked      = p.CanHostDisasterVictims;
         FieldServiceHostCheck.IsChecked     = p.CanHostFieldService;
         EmergencyConsentCheck.IsChecked     = p.EmergencyContactConsent;
-        MovedAwayCheck.IsChecked            = p.Status == PersonStatus.MovedAway;
+        MovedAwayCheck.IsChecked            = p.Status == PersonStatus.Moved;
     }
 
     private void OnBaptismDateChanged(object? sender, TextChangedEventArgs e)

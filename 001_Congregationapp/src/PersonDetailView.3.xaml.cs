@@ -12,23 +12,23 @@ namespace Congregation.App;
 public partial class PersonDetailView : ContentView
 {
     /// <summary>
-    /// Rules match on both section and exact name, so "Elnöklő" differs between Treasures and
+    /// Rules match on both section and exact name, so "Elnöklő" differs between MidweekTreasures and
     /// Weekend. Every Tasks type needs a male, and any other unlisted pair is open to anyone.
     /// </summary>
     private static DutyEligibility RuleFor(DutySection section, string name)
     {
         return (section, name) switch
         {
-            (DutySection.Treasures, "Elnöklő") => DutyEligibility.ElderOnly,
-            (DutySection.Treasures, "Tanácsadó kisteremben") => DutyEligibility.ElderOnly,
-            (DutySection.Treasures, "Szellemi kincsek") => DutyEligibility.ElderOrServant,
-            (DutySection.Treasures, "Gyöngyszemek előadás") => DutyEligibility.ElderOrServant,
-            (DutySection.Treasures, "Imák") => DutyEligibility.BaptizedMale,
-            (DutySection.Treasures, "Bibliaolvasás") => DutyEligibility.BaptizedMale,
-            (DutySection.Ministry, "Előadás") => DutyEligibility.Male,
-            (DutySection.ChristianLiving, "Gyülekezeti bibliatanulmányozás") => DutyEligibility.ElderOrServant,
-            (DutySection.ChristianLiving, "Programrészek") => DutyEligibility.ElderOrServant,
-            (DutySection.ChristianLiving, "Olvasó") => DutyEligibility.BaptizedMale,
+            (DutySection.MidweekTreasures, "Elnöklő") => DutyEligibility.ElderOnly,
+            (DutySection.MidweekTreasures, "Tanácsadó kisteremben") => DutyEligibility.ElderOnly,
+            (DutySection.MidweekTreasures, "Szellemi kincsek") => DutyEligibility.ElderOrServant,
+            (DutySection.MidweekTreasures, "Gyöngyszemek előadás") => DutyEligibility.ElderOrServant,
+            (DutySection.MidweekTreasures, "Imák") => DutyEligibility.BaptizedMale,
+            (DutySection.MidweekTreasures, "Bibliaolvasás") => DutyEligibility.BaptizedMale,
+            (DutySection.MidweekMinistry, "Előadás") => DutyEligibility.Male,
+            (DutySection.MidweekLiving, "Gyülekezeti bibliatanulmányozás") => DutyEligibility.ElderOrServant,
+            (DutySection.MidweekLiving, "Programrészek") => DutyEligibility.ElderOrServant,
+            (DutySection.MidweekLiving, "Olvasó") => DutyEligibility.BaptizedMale,
             (DutySection.Weekend, "Elnöklő") => DutyEligibility.ElderOrServant,
             (DutySection.Weekend, "Helyi nyilvános előadó") => DutyEligibility.ElderOrServant,
             (DutySection.Weekend, "Olvasó") => DutyEligibility.BaptizedMale,
@@ -44,9 +44,9 @@ public partial class PersonDetailView : ContentView
     {
         return section switch
         {
-            DutySection.Treasures => ("Gyöngyszemek Isten Szavából", Color.FromArgb("#2A7B7B")),
-            DutySection.Ministry => ("Fejlődjünk a szolgálatban", Color.FromArgb("#E0911E")),
-            DutySection.ChristianLiving => ("Keresztényi életünk", Color.FromArgb("#B23A2E")),
+            DutySection.MidweekTreasures => ("Gyöngyszemek Isten Szavából", Color.FromArgb("#2A7B7B")),
+            DutySection.MidweekMinistry => ("Fejlődjünk a szolgálatban", Color.FromArgb("#E0911E")),
+            DutySection.MidweekLiving => ("Keresztényi életünk", Color.FromArgb("#B23A2E")),
             DutySection.Weekend => ("Hétvégi összejövetel", Color.FromArgb("#2E5C9E")),
             DutySection.FieldService => ("Szántóföldi szolgálat", Color.FromArgb("#7A2D7A")),
             DutySection.Tasks => ("Feladatok", Color.FromArgb("#1E7A45")),
@@ -89,6 +89,7 @@ public partial class PersonDetailView : ContentView
                         FontAttributes = FontAttributes.Italic,
                         TextColor = Colors.Gray,
                     });
+                PlaceTalkAndTaskFields();
                 return;
             }
 
@@ -103,6 +104,7 @@ public partial class PersonDetailView : ContentView
                 }
             }
 
+            PlaceTalkAndTaskFields();
             // Eligibility is applied only once every row exists.
             ApplyDutyEligibility();
         }
@@ -112,6 +114,69 @@ public partial class PersonDetailView : ContentView
             DutyTypesLoadingLabel.IsVisible = true;
             DutyTypesLoadingLabel.Text = "Hiba a megbízatástípusok betöltésekor: " + ex.Message;
         }
+    }
+
+    /// <summary>
+    /// One section card: its title in the section's accent colour and a check box per duty type,
+    /// registered for saving and for the eligibility rules. The weekend card also holds the public
+    /// talk fields, the tasks card the meeting scope.
+    /// </summary>
+    private View BuildSection(DutySection section, List<DutyType> types, HashSet<Guid> assigned)
+    {
+        var (title, accent) = SectionMeta(section);
+        var card = new VerticalStackLayout { Spacing = 2 };
+        card.Add(new Label { Text = title, FontAttributes = FontAttributes.Bold, TextColor = accent, FontSize = FontScale.Get(14) });
+        var checks = _sectionChecks[section] = new List<CheckBox>();
+        foreach (var dt in types)
+        {
+            var check = new CheckBox { IsChecked = assigned.Contains(dt.Id), Color = accent };
+            var label = new Label { Text = dt.Name, VerticalOptions = LayoutOptions.Center, FontSize = FontScale.Get(13) };
+            check.CheckedChanged += OnFieldChanged;
+            _dutyTypeChecks[dt.Id] = check;
+            checks.Add(check);
+            _dutyRows.Add(new DutyRow(check, label, RuleFor(section, dt.Name)));
+            card.Add(new HorizontalStackLayout { Spacing = 6, Children = { check, label } });
+        }
+        EnsureTalkAndTaskFields();
+        if (section == DutySection.Weekend) AddTalkFields(card);
+        if (section == DutySection.Tasks) AddTaskScope(card);
+        return new Border { Stroke = accent, StrokeThickness = 1, Padding = new Thickness(10, 6), Content = card };
+    }
+
+    /// <summary>The public talk and task scope fields, filled from the person, made once.</summary>
+    private void EnsureTalkAndTaskFields()
+    {
+        if (_talkNumbersEntry is not null) return;
+        _talkNumbersEntry = new Entry { Placeholder = "Pl. 12, 45, 102", Text = _existingPerson?.PublicTalkOutlineNumbers ?? "" };
+        _talkIntervalEntry = new Entry { Placeholder = "hét", WidthRequest = 80, HorizontalOptions = LayoutOptions.Start,
+            Text = _existingPerson?.PublicTalkIntervalWeeks?.ToString() ?? "" };
+        _taskScopePicker = new Picker { ItemsSource = new List<string> { "Mindkét összejövetel", "Csak hétközi", "Csak hétvégi" },
+            SelectedIndex = (int)(_existingPerson?.TaskMeetingScope ?? MeetingScope.All) };
+        _talkNumbersEntry.TextChanged += OnFieldChanged;
+        _talkIntervalEntry.TextChanged += OnFieldChanged;
+        _taskScopePicker.SelectedIndexChanged += OnFieldChanged;
+    }
+
+    private void AddTalkFields(Layout card)
+    {
+        card.Add(new Label { Text = "Nyilvános előadások (vázlatszámok)", FontSize = FontScale.Get(12) });
+        card.Add(_talkNumbersEntry);
+        card.Add(new Label { Text = "Előadások közti idő (hét)", FontSize = FontScale.Get(12) });
+        card.Add(_talkIntervalEntry);
+    }
+
+    private void AddTaskScope(Layout card)
+    {
+        card.Add(new Label { Text = "Feladatok ezeken az összejöveteleken", FontSize = FontScale.Get(12) });
+        card.Add(_taskScopePicker);
+    }
+
+    /// <summary>Fields whose section has no card go below the cards, so their values still save.</summary>
+    private void PlaceTalkAndTaskFields()
+    {
+        EnsureTalkAndTaskFields();
+        if (_talkNumbersEntry.Parent is null) AddTalkFields(DutyTypesPanel);
+        if (_taskScopePicker.Parent is null) AddTaskScope(DutyTypesPanel);
     }
 
     private void ScheduleAutoSave()

@@ -41,12 +41,12 @@ public partial class PersonDetailView : ContentView
 
     private sealed record DutyRow(CheckBox Check, Label NameLabel, DutyEligibility Rule);
 
-    // Duty-type sections that the person type gates on, in row order.
-    private static readonly DutySection[] SectionOrder =
+    // Duty-type sections in row order: the meeting parts first, then every other Core section.
+    private static readonly DutySection[] SectionOrder = new[]
     {
-        DutySection.Attendants, DutySection.SoundVideo, DutySection.StageStreaming, DutySection.Cleaning,
-        DutySection.YouthProgram, DutySection.Entrance, DutySection.Maintenance,
-    };
+        DutySection.MidweekTreasures, DutySection.MidweekMinistry, DutySection.MidweekLiving, DutySection.Weekend,
+        DutySection.FieldService, DutySection.Tasks, DutySection.Cleaning,
+    }.Concat(Enum.GetValues<DutySection>()).Distinct().ToArray();
 
     /// <summary>
     /// This requires an existing person with a ServiceGroupId, because the null-forgiving accesses
@@ -79,7 +79,9 @@ public partial class PersonDetailView : ContentView
             PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Display)));
     }
 
-    private async void OnSaveClicked(object? sender, EventArgs e)
+    private async void OnSaveClicked(object? sender, EventArgs e) => await DoSaveAsync();
+
+    private async Task DoSaveAsync()
     {
         if (_discarded) return;
 
@@ -104,18 +106,16 @@ public partial class PersonDetailView : ContentView
 
             // Build CongregationRole flags
             var roles = new List<CongregationRole>();
-            // At most one of Elder, MinisterialServant or RegularPublisher is added, and other
-            // privileges add none. Pioneer is added on its own, e.g. RegularPioneerChristian with
-            // a pioneer status gives RegularPublisher and Pioneer.
+            // At most one of Elder, MinisterialServant or Publisher is added, and other
+            // privileges add none. A regular or special pioneer also gets RegularPioneer.
             if (_selectedPrivilege == CongregationPrivilege.Elder)
                 roles.Add(CongregationRole.Elder);
             else if (_selectedPrivilege == CongregationPrivilege.MinisterialServant)
                 roles.Add(CongregationRole.MinisterialServant);
-            else if (_selectedPrivilege is CongregationPrivilege.RegularPioneerChristian or
-                                            CongregationPrivilege.PublisherBaptized)
-                roles.Add(CongregationRole.RegularPublisher);
-            if (_selectedPioneer != PioneerStatus.None)
-                roles.Add(CongregationRole.Pioneer);
+            else if (_selectedPrivilege == CongregationPrivilege.Publisher)
+                roles.Add(CongregationRole.Publisher);
+            if (_selectedPioneer is PioneerStatus.Regular or PioneerStatus.Special)
+                roles.Add(CongregationRole.RegularPioneer);
 
             var birthDate = _birthDate;
             // Empty or unparsable text gives null, which clears any stored date on update. The
@@ -127,16 +127,16 @@ public partial class PersonDetailView : ContentView
                 ? (DateOnly?)sv : (DateOnly?)null;
 
             // Status override:
-            //   • "Elköltözött" checkbox sets Away.
-            //   • Unchecking it on an Away person reverts to NeedsAssignment.
-            //   • Otherwise the current status is kept (NeedsAssignment for a new person).
+            //   • "Elköltözött" checkbox sets Moved.
+            //   • Unchecking it on a Moved person reverts to Active.
+            //   • Otherwise the current status is kept (Active for a new person).
             PersonStatus newStatus;
             if (MovedAwayCheck.IsChecked)
-                newStatus = PersonStatus.Away;
-            else if (_existingPerson?.Status == PersonStatus.Away)
-                newStatus = PersonStatus.NeedsAssignment;  // un-check
+                newStatus = PersonStatus.Moved;
+            else if (_existingPerson?.Status == PersonStatus.Moved)
+                newStatus = PersonStatus.Active;  // un-check
             else
-                newStatus = _existingPerson?.Status ?? PersonStatus.NeedsAssignment;
+                newStatus = _existingPerson?.Status ?? PersonStatus.Active;
 
             // Service group
             var selectedGroup = GroupPicker.SelectedItem as ServiceGroup;

@@ -1,5 +1,3 @@
-using Congregation.Application.Errors;
-using Congregation.Application;
 using Congregation.Core;
 
 namespace Congregation.App;

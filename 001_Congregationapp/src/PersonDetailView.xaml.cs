@@ -13,7 +13,6 @@ namespace Congregation.App;
 public partial class PersonDetailView : ContentView
 {
     private readonly CongregationRepositoryProvider _repositoryProvider;
-    private Person? _existingPerson;
 
     private readonly Dictionary<Guid, CheckBox> _dutyTypeChecks = new();
     private readonly Dictionary<DutySection, List<CheckBox>> _sectionChecks = new();
@@ -55,27 +54,10 @@ public partial class PersonDetailView : ContentView
     private CongregationPrivilege _selectedPrivilege = CongregationPrivilege.None;
     private PioneerStatus _selectedPioneer = PioneerStatus.None;
 
-    // Családi státusz
-    private static readonly List<string> FamilyStatusLabels = new()
-    {
-        "Nem megadott", "Egyedülálló", "Nősülti fiatalember",
-        "Szüleinél élő fiatalember", "Kit nem lehet egyedül küldeni",
-        "Kit bizonyos korlátozással lehet egyedül küldeni",
-        "Férfi kit egyedül küldhet", "Nős", "Hajadon nő", "Férjezett nő",
-        "Özvegy nő", "Elvált nő", "Házastársik nem járó",
-        "Örökbefogadott", "Örökbefogadó", "Félárva", "Teljesen árva"
-    };
-
     // Fülek
-    private static int s_lastActiveTab = 1;
     private DateOnly? _birthDate;
     private DateOnly _unavailStart;
     private DateOnly _unavailEnd;
-
-    private static readonly DutySection[] SectionOrder =
-    {
-        DutySection.Platform, DutySection.Audio, DutySection.Hospitality, DutySection.LifeAndMinistry
-    };
 
     private bool _loaded;
     /// <summary>
@@ -120,6 +102,7 @@ public partial class PersonDetailView : ContentView
 
         // Kapcsolattartó lista
         EmergencyContactsList.ItemsSource = _emergencyRows;
+        EmergencyContactsList.ItemTemplate = LoadDataTemplate();
         EcNameEntry.TextChanged += OnEcNameChanged;
 
         WireAutoSave();
@@ -147,7 +130,7 @@ public partial class PersonDetailView : ContentView
             e.TextChanged += OnEcFieldChanged;
         EcNotesEditor.TextChanged += OnEcFieldChanged;
         foreach (var c in new[] { ElderlyCheck, ChildCheck, DeafCheck, BlindCheck, ImprisonedCheck,
-            DisasterLodgingCheck, EmergencyConsentCheck, MovedAwayCheck, AppAccessCheck })
+            DisasterLodgingCheck, FieldServiceHostCheck, EmergencyConsentCheck, MovedAwayCheck, AppAccessCheck })
             c.CheckedChanged += OnFieldChanged;
         foreach (var rb in new[] { MaleRadio, FemaleRadio, GroupRoleNoneRadio, GroupRoleOverseerRadio, GroupRoleAssistantRadio })
             rb.CheckedChanged += OnFieldChanged;
@@ -158,8 +141,7 @@ public partial class PersonDetailView : ContentView
         BirthDateButton.Text = "—";
         GroupPicker.SelectedIndexChanged += OnFieldChanged;
         FamilyStatusPicker.ItemsSource = FamilyStatusLabels;
-        // Index 0 is the "not specified" label, the default before a person's own status is
-        // applied.
+        // Index 0 is FamilyStatus.Single, the default before a person's own status is applied.
         FamilyStatusPicker.SelectedIndex = 0;
         FamilyStatusPicker.SelectedIndexChanged += OnFieldChanged;
     }
@@ -217,7 +199,7 @@ public partial class PersonDetailView : ContentView
         // The four loads run concurrently, so none of them may depend on another's result; _loaded
         // is set only after all have finished.
         await Task.WhenAll(
-            LoadGroupsAsync(),
+            LoadServiceGroupsAsync(),
             LoadDutyTypesAsync(),
             LoadEmergencyContactsAsync(),
             LoadUnavailabilityAsync()
@@ -255,7 +237,7 @@ public partial class PersonDetailView : ContentView
         _privilegeChips = new()
         {
             [CongregationPrivilege.None] = PrivNoneBtn,
-            [CongregationPrivilege.Unbaptized] = PrivUnbaptizedBtn,
+            [CongregationPrivilege.UnbaptizedPublisher] = PrivUnbaptizedBtn,
             [CongregationPrivilege.Publisher] = PrivPublisherBtn,
             [CongregationPrivilege.MinisterialServant] = PrivMinServantBtn,
             [CongregationPrivilege.Elder] = PrivElderBtn,
