@@ -179,7 +179,7 @@ namespace Congregation.App
             // Not built yet: AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");
             // Not built yet: AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");
             // Not built yet: AddPage("Területek", typeof(TerritoriesPage), "Territories");
-            // Not built yet: AddPage("Testvérek a térképen", typeof(PeopleMapPage), "PeopleMap");
+            AddPage("Testvérek a térképen", typeof(PeopleMapPage), "PeopleMap");
             // Not built yet: AddPage("NW Publisher app", typeof(MobileAppPage), "MobileApp");
             // Not built yet: AddPage("NWP app felhasználók", typeof(MobileAppUsersPage), "MobileAppUsers");
             // Not built yet: AddPage("📱 GatherFlow – Eszközök", typeof(MobileAppDevicesPage), "MobileAppDevices");

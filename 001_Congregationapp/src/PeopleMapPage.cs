@@ -236,10 +236,16 @@ function getMoved(){return JSON.stringify(moved);}
         try
         {
             var repo = await _repositoryProvider.GetRepositoryAsync();
+            Congregation.Core.Services.GeocodingService.Url = Preferences.Default.Get("geocoding.url", Congregation.Core.Services.GeocodingService.DefaultUrl);
+            // Reports arrive posted; one that comes after the run has finished must not hide the result.
             var progress = new Progress<(int done, int total)>(p =>
-                SetStatus(p.total == 0 ? "Nincs geokódolandó cím." : $"Geokódolás: {p.done}/{p.total}…"));
+            {
+                if (_busy) SetStatus(p.total == 0 ? "Nincs geokódolandó cím." : $"Geokódolás: {p.done}/{p.total}…");
+            });
             var result = await Congregation.Core.Services.GeocodingService.GeocodePeopleAsync(
                 repo, false, progress);
+            // The map is reloaded first, so its own status line does not hide the result.
+            await LoadAsync();
             if (result.Total == 0)
             {
                 SetStatus("Nincs új geokódolandó cím (mindenkinek van már koordinátája, vagy nincs megadva cím).");
@@ -249,7 +255,6 @@ function getMoved(){return JSON.stringify(moved);}
                 var note = result.Failed.Count == 0 ? "" : $" Nem sikerült: {string.Join(", ", result.Failed)}.";
                 SetStatus($"Kész: {result.Geocoded}/{result.Total} cím bemérve.{note}");
             }
-            await LoadAsync();
         }
         catch (Exception ex)
         {
@@ -304,8 +309,8 @@ function getMoved(){return JSON.stringify(moved);}
         {
             var repo = await _repositoryProvider.GetRepositoryAsync();
             var cleared = await Congregation.Core.Services.GeocodingService.ClearAllCoordinatesAsync(repo);
-            SetStatus($"{cleared} koordináta törölve. Kattints a „Címek geokódolása” gombra az újrakezdéshez.");
             await LoadAsync();
+            SetStatus($"{cleared} koordináta törölve. Kattints a „Címek geokódolása” gombra az újrakezdéshez.");
         }
         catch (Exception ex)
         {
@@ -367,8 +372,8 @@ function getMoved(){return JSON.stringify(moved);}
                     saved++;
                 }
             }
-            SetStatus($"{saved} jelölő új helye elmentve.");
             await LoadAsync();
+            SetStatus($"{saved} jelölő új helye elmentve.");
         }
         catch (Exception ex)
         {
