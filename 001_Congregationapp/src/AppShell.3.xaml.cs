@@ -154,7 +154,7 @@ namespace Congregation.App
             // Not built yet: AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
             // Not built yet: AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
             // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
-            // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
+            AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
             // Not built yet: AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
             AddPage("Személyek", typeof(MainPage), "MainPage");
             AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
