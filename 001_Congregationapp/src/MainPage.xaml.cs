@@ -371,6 +371,7 @@ public partial class MainPage : ContentPage
         // Clearing the selection raises SelectionChanged, so OnPersonSelected puts the empty-state
         // prompt back in the detail panel.
         PeopleList.SelectedItem = null;
+        RefreshFilter();
     }
 
     // =========================================================================

@@ -60,6 +60,8 @@ public partial class ServiceGroupsPage : ContentPage
             if (selectedId.HasValue)
                 GroupsList.SelectedItem = (GroupsList.ItemsSource as List<ServiceGroup>)?.FirstOrDefault(g => g.Id == selectedId.Value);
             _suppressSelectionChange = false;
+            // The restored (or just saved) group can be deleted at once, as one the user selected.
+            DeleteSelectedGroupButton.IsVisible = GroupsList.SelectedItem is ServiceGroup;
 
             StatusLabel.Text = $"{groups.Count} csoport";
         }
