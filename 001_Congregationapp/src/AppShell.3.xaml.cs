@@ -156,12 +156,12 @@ namespace Congregation.App
             // Not built yet: AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
             // Not built yet: AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
             // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
-            // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
+            AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
             AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
-            // Not built yet: AddPage("Személyek", typeof(MainPage), "MainPage");
-            // Not built yet: AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
+            AddPage("Személyek", typeof(MainPage), "MainPage");
+            AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
             // Not built yet: AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
-            // Not built yet: AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");
+            AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");
             // Not built yet: AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
             // Not built yet: AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
             // Not built yet: AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
@@ -181,7 +181,7 @@ namespace Congregation.App
             // Not built yet: AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");
             // Not built yet: AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");
             AddPage("Területek", typeof(TerritoriesPage), "Territories");
-            // Not built yet: AddPage("Testvérek a térképen", typeof(PeopleMapPage), "PeopleMap");
+            AddPage("Testvérek a térképen", typeof(PeopleMapPage), "PeopleMap");
             // Not built yet: AddPage("NW Publisher app", typeof(MobileAppPage), "MobileApp");
             // Not built yet: AddPage("NWP app felhasználók", typeof(MobileAppUsersPage), "MobileAppUsers");
             // Not built yet: AddPage("📱 GatherFlow – Eszközök", typeof(MobileAppDevicesPage), "MobileAppDevices");
