@@ -26,7 +26,12 @@ public class UsersPermissionsTests
         Assert.False(access.CanView("Territories"));
 
         app.Send("tap Előnézet: így látja");
-        Assert.Equal(MenuAccessLevel.View, MenuAccessService.PreviewOverride?.LevelFor("MainPage"));
+        var menu = app.Screen.Split('\n').First(l => l.StartsWith("menu:"));
+        Assert.Contains("(go MainPage)", menu);
+        Assert.DoesNotContain("(go Territories)", menu);
+        app.Send("go MainPage");
+        Assert.Contains("Csak megtekintés", app.Screen);
+        app.Send("go Users");
         app.Send("tap Előnézet vége");
         Assert.False(MenuAccessService.IsPreviewing);
     }
