@@ -151,7 +151,7 @@ namespace Congregation.App
             AddPage("Én", typeof(ProfilePage), "Profile");
             AddPage("⚙ Megjelenés (betűméret)", typeof(AppearancePage), "Appearance");
             // Not built yet: AddPage("⇄ Adatok átvitele", typeof(DataMigrationPage), "DataMigration");
-            // Not built yet: AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
+            AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
             // Not built yet: AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
             // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
             // Not built yet: AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
@@ -187,7 +187,7 @@ namespace Congregation.App
             // Not built yet: AddPage("📤 Elküldött üzenetek", typeof(SentMessagesPage), "SentMessages");
             // Not built yet: AddPage("✉\uFE0F E-mail beállítás", typeof(EmailSettingsPage), "EmailSettings");
             // Not built yet: AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
-            // Not built yet: AddPage("Nyomtatás", typeof(PrintPage), "Print");
+            AddPage("Nyomtatás", typeof(PrintPage), "Print");
             // Not built yet: AddPage("Súgó", typeof(HelpPage), "Help");
         }
 

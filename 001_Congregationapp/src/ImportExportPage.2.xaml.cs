@@ -1,9 +1,6 @@
 using Congregation.Core.Entities;
 using Congregation.Core.Interchange;
-using Congregation.Core.Ipc;
-using Congregation.Core.Models;
 using Congregation.Core.Storage;
-using Congregation.Core.Sync;
 
 namespace Congregation.App;
 
@@ -252,8 +249,9 @@ public partial class ImportExportPage : ContentPage
             sp.Mobile = r.Mobile ?? sp.Mobile;
             sp.Email = r.Email ?? sp.Email;
             sp.TalkNumbers = r.TalkNumbers ?? sp.TalkNumbers;
+            // "Előadásra jogosult: Nem" reads as no privilege.
             if (r.Privilege != null)
-                sp.Privilege = ParsePrivilege(r.Privilege, sp.Privilege);
+                sp.Privilege = ParsePrivilege(r.Privilege.Replace("Nem", "", StringComparison.OrdinalIgnoreCase).Trim() is "" ? "no" : r.Privilege, sp.Privilege);
             sp.UpdatedAt = DateTimeOffset.UtcNow;
             await repo.SaveSpeakerAsync(sp);
 

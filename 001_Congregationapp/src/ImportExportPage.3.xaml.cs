@@ -3,23 +3,14 @@ using Congregation.Core.Entities;
 using Congregation.Core.Interchange;
 using Congregation.Core.LifeAndMinistry;
 using Congregation.Core.Storage;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Congregation.App;
 
 public partial class ImportExportPage : ContentPage
 {
     // --- People ----------------------------------------------------------
-    private async void ExportPeople_Clicked(object sender, EventArgs e)
-    {
-        var repo = App.Services.GetRequiredService<ICongregationRepository>();
-
-        var people  = await repo.GetAllPeopleAsync();
-        var groups  = await repo.GetAllServiceGroupsAsync();
-        // A group id with no stored group exports as an empty group cell.
-        var groupName = groups.ToDictionary(g => g.Id, g => g.Name);
-
-        var text = ScheduleInterchange.ExportPeopleCsv(people.Select(p => new CsvPerson
+    // A group id with no stored group exports as an empty group cell.
+    private static CsvPerson ToCsvPerson(Person p, Dictionary<Guid, string> groupName) => new CsvPerson
             {
                 DisplayName = p.DisplayName, FullName = p.FullName,
                 LastName = p.LastName, FirstName = p.FirstName,
@@ -42,12 +33,7 @@ public partial class ImportExportPage : ContentPage
                 Elderly = p.IsElderly, Child = p.IsChild, Blind = p.IsBlind,
                 Deaf = p.IsDeaf, Incarcerated = p.IsImprisoned,
                 Notes = p.Notes,
-            }));
-
-        // The export is written as UTF-8 so accented names survive.
-        using var stream = new MemoryStream(Encoding.UTF8.GetBytes(text));
-        await SaveCsvAsync(stream, "emberek.csv", "Mentés emberek CSV-ként");
-    }
+            };
 
     // ---------------------------------------------------------------------
     private static async Task<string> ImportPublicTalksAsync(ICongregationRepository repo, string text)

@@ -49,7 +49,7 @@ public partial class ImportExportPage : ContentPage
 
 		root.Children.Add(CreateCard(
 			"📇 Elérhetőségek (általános CSV)",
-			"Egyszerű névjegyzék: NÉV, CÍM, TELEFONSZÁM, Email oszlopokkal. A sorokat NÉV alapján a meglévő személyekhez párosítja (cím, telefon, e-mail frissül), az ismeretleneket létrehozza. A telefonszám a mobil mezőbe kerül.",
+			"Egyszerű névjegyzék: NÉV, CÍM, TELEFONSZÁM, Email oszlopokkal. A sorokat NÉV alapján a meglévő személyekhez párosítja (cím, telefon, e-mail frissül), az ismeretleneket felsorolja, nem hozza létre. A telefonszám a mobil mezőbe kerül.",
 			CreateImportExportRow(OnImportContacts, OnExportContacts)));
 
 		root.Children.Add(CreateCard(

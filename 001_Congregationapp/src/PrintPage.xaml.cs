@@ -143,7 +143,7 @@ public partial class PrintPage : ContentPage
             Padding = new Thickness(10, 9),
             StrokeThickness = 0,
             BackgroundColor = Colors.Transparent,
-            StrokeShape = new RoundRectangle { CornerRadius = 6 }
+            StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle { CornerRadius = 6 }
         };
         var tap = new TapGestureRecognizer();
         tap.Tapped += (_, _) => SelectReport(report);

@@ -5,7 +5,7 @@ using Congregation.Core.Storage;
 
 namespace Congregation.App;
 
-// Felhasználói jogosultságok nyomtatható HTML táblázata: a közös, nem elhunyt
+// Felhasználói jogosultságok nyomtatható HTML táblázata: a közös
 // személyek vezetéknév szerint rendezve, menüpontonként a hozzáférési szinttel.
 // A táblázat szükség esetén kicsinyítve elfér egy fekvő A4-es oldalon.
 public static class UserPermissionsPrinter
@@ -16,7 +16,7 @@ public static class UserPermissionsPrinter
         var profile = await repo.GetCongregationProfileAsync().ConfigureAwait(false);
         var name = profile?.Name ?? "";
         var people = allPeople
-            .Where(p => p.IsSharedPerson && p.Status != PersonStatus.Deceased)
+            .Where(p => p.IsSharedPerson)
             .OrderBy(p => p.LastName ?? p.DisplayName, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
         // perUser is filled in the same order as people, because the cells below look it up by the

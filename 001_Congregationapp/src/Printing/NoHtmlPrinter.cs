@@ -1,20 +1,22 @@
 namespace Congregation.App.Printing;
 
 /// <summary>
-/// Used on platforms that have no HTML printing support. Does nothing;
-/// <see cref="CanPrint"/>/<see cref="CanPreview"/> both report false so
-/// callers just show a "not available on this platform" message instead of
-/// failing silently.
+/// The printer off the Apple platforms: writes the HTML into the cache folder and opens it with
+/// the system's viewer (which prints it).
 /// </summary>
 public sealed class NoHtmlPrinter : IHtmlPrinter
 {
-    public bool CanPrint => false;
-    public bool CanPreview => false;
+    public bool CanPrint => true;
+    public bool CanPreview => true;
 
-    /// <summary>
-    /// Both calls complete at once without doing anything, so callers must check CanPrint or
-    /// CanPreview to tell the user nothing happened.
-    /// </summary>
-    public Task PrintAsync(string html, string jobName, bool landscape = false) => Task.CompletedTask;
-    public Task PreviewAsync(string html, string jobName, bool landscape = false) => Task.CompletedTask;
+    public Task PrintAsync(string html, string jobName, bool landscape = false) => OpenAsync(html, jobName);
+    public Task PreviewAsync(string html, string jobName, bool landscape = false) => OpenAsync(html, jobName);
+
+    private static async Task OpenAsync(string html, string jobName)
+    {
+        var name = string.Concat(jobName.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == ' ' ? '-' : c));
+        var path = Path.Combine(FileSystem.CacheDirectory, name + ".html");
+        await File.WriteAllTextAsync(path, html);
+        await Launcher.Default.OpenAsync(new OpenFileRequest(jobName, new ReadOnlyFile(path)));
+    }
 }
