@@ -266,7 +266,7 @@ public partial class ImportExportPage : ContentPage
         {
             var file = await FilePicker.Default.PickAsync(new PickOptions { PickerTitle = "NWS minta (CSV) – megnézem az oszlopokat" });
             if (file is null) return;
-            await using var stream = await file.OpenReadAsync();
+            await using var stream = File.OpenRead(file.FullPath);
             using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
             var header = await reader.ReadLineAsync();
             var sample = await reader.ReadLineAsync();
@@ -291,7 +291,7 @@ public partial class ImportExportPage : ContentPage
         {
             var file = await FilePicker.Default.PickAsync(new PickOptions { PickerTitle = "Importálandó CSV fájl" });
             if (file is null) return;
-            await using var stream = await file.OpenReadAsync();
+            await using var stream = File.OpenRead(file.FullPath);
             using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
             var text = await reader.ReadToEndAsync();
 

@@ -23,6 +23,7 @@ public sealed class HostSession : IDisposable
     PendingDialog? _dialog;
     MauiApp _app = null!;
     Window _window = null!;
+    object _alerts = null!;
     Page? _shown;
     int _parked, _navigationOps;
     bool _disposed;
@@ -77,8 +78,8 @@ public sealed class HostSession : IDisposable
             var handler = new HostWindowHandler();
             handler.SetMauiContext(context);
             _window.Handler = handler;
-            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            _alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
+            _alerts.GetType().GetMethod("Subscribe")!.Invoke(_alerts, null);
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
             ((IWindow)_window).Created();
@@ -220,6 +221,9 @@ public sealed class HostSession : IDisposable
     {
         var page = CurrentPage();
         if (page == _shown) return false;
+        // Setting the window's Page (the app's onboarding → shell swap) drops the alert subscription: take it again.
+        if (_alerts.GetType().GetProperty("Subscription")!.GetValue(_alerts) is null)
+            _alerts.GetType().GetMethod("Subscribe")!.Invoke(_alerts, null);
         _shown?.SendDisappearing();
         _shown = page;
         if (page != null)
