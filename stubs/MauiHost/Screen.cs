@@ -183,6 +183,9 @@ sealed class Screen
             case View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList() is { Count: > 0 } taps:
                 foreach (var tap in taps) SendTapped.Invoke(tap, [v, null]);
                 return null;
+            // As on UIKit, a touch the view does not take goes to the nearest enclosing view with a tap recognizer.
+            case View v when v.Parent is View p:
+                return Tap(control with { Target = p });
             default:
                 return "nothing to tap there";
         }
