@@ -12,6 +12,7 @@ public sealed class HostSession : IDisposable
     /// <summary>MAUI's Application.Current and the Essentials defaults are process-wide: one session at a time.</summary>
     static readonly SemaphoreSlim OneAtATime = new(1, 1);
 
+    static readonly MethodInfo SendLoaded = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!;
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     readonly UiLoop _loop = new();
@@ -39,6 +40,7 @@ public sealed class HostSession : IDisposable
         DataDir = Path.GetFullPath(dataDir);
         _echo = echo;
         _loop.Error = ex => Print("[error] " + ex);
+        _screen.ShowingWebView = view => HostWebViewHandler.Attach(view, this);
     }
 
     /// <summary>
@@ -141,7 +143,10 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
+                // As a user does: into the field, type, and out of it again.
+                ((IView)input).IsFocused = true;
                 input.Text = value;
+                ((IView)input).IsFocused = false;
                 return null;
             case "pick":
                 if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";
@@ -237,6 +242,9 @@ public sealed class HostSession : IDisposable
                     p.IsPlatformEnabled = true;
                     FlushPendingActions.Invoke(p, [p, EventArgs.Empty]);
                 }
+            // Shown in the window: loaded, as the platform view reports.
+            foreach (var p in new[] { _window.Page, page })
+                if (p != null && !p.IsLoaded) SendLoaded.Invoke(p, null);
             page.SendAppearing();
         }
         return true;
@@ -259,6 +267,7 @@ public sealed class HostSession : IDisposable
 
     string Render()
     {
+
         SyncShownPage();
         var menu = _window.Page is Shell shell
             ? string.Join(" | ", MenuItems(shell).Where(i => i.FlyoutItemIsVisible).Select(i => $"{i.Title} (go {i.Route})"))
@@ -277,6 +286,14 @@ public sealed class HostSession : IDisposable
             if (dialog.Answer(answer)) return;
         }
         _dialog = dialog;
+    }
+
+    /// <summary>A script a page runs in a WebView: printed, answered with the next queued answer (JSON-quoted as a browser returns it) or null.</summary>
+    internal string AnswerScript(string script)
+    {
+        var answer = _answers.Count > 0 ? _answers.Dequeue() : null;
+        Print($"[js] {(script.Length > 200 ? script[..200] + "…" : script)} → {answer ?? "null"}");
+        return answer is null ? "null" : "\"" + answer.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 
     internal string? TakeFile() { lock (_files) return _files.Count > 0 ? _files.Dequeue() : null; }
@@ -303,6 +320,8 @@ public sealed class HostSession : IDisposable
             {
                 _loop.Invoke(() => { ((IWindow)_window).Deactivated(); ((IWindow)_window).Stopped(); ((IWindow)_window).Destroying(); return 0; });
                 Settle(5000);
+                // The moment a closing app has for the work it starts on Stopped (a push, a backup).
+                Thread.Sleep(1000);
             }
             _app?.Dispose();
         }
