@@ -41,12 +41,9 @@ public partial class CongregationsAndSpeakersPage
 
         private object FindResource(string key)
         {
-            // Resources on root win over application resources with the same key; null when
-            // neither has it.
-            if (root is VisualElement element && element.Resources.TryGetValue(key, out var value))
-                return value;
-
-            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+            // The row is built outside the page, so it reads the application resources; null when
+            // they lack the key.
+            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out var value))
                 return value;
 
             return null;

@@ -202,15 +202,5 @@ namespace Congregation.App
                 await DisplayAlertAsync("Hiba", ex.Message, "OK");
             }
         }
-
-        // ---- Picker lists ------------------------------------------------
-
-        // Static privilege list for the Speaker form picker.
-        private static readonly CongregationPrivilege[] SpeakerPrivilegeValues = new[]
-        {
-            CongregationPrivilege.None,
-            CongregationPrivilege.Servant,
-            CongregationPrivilege.Elder,
-        };
     }
 }

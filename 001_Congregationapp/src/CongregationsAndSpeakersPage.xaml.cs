@@ -41,23 +41,12 @@ public partial class CongregationsAndSpeakersPage : ContentPage
     /// </summary>
     private bool _suppressSpeaker;
 
-    /// <summary>
-    /// Parallel to SpeakerPrivilegeValues; the picker index is used as an index into both arrays,
-    /// so they must keep the same length and order.
-    /// </summary>
-    private static readonly string[] SpeakerPrivilegeLabels = { "Nincs", "Fel van kérve", "Beosztott", "Főfelvigyázó" };
-    private static readonly CongregationPrivilege[] SpeakerPrivilegeValues =
-    {
-        CongregationPrivilege.None,
-        CongregationPrivilege.Requested,
-        CongregationPrivilege.Assigned,
-        CongregationPrivilege.Appointed
-    };
-
     public CongregationsAndSpeakersPage(CongregationRepositoryProvider repositoryProvider)
     {
         InitializeComponent();
         _repositoryProvider = repositoryProvider;
+        CongregationsList.ItemTemplate = new DataTemplate(new ep().LoadDataTemplate);
+        SpeakersList.ItemTemplate = CreateSpeakerNameTemplate();
         SpeakerPrivilegePicker.ItemsSource = SpeakerPrivilegeLabels;
         SpeakerPrivilegePicker.SelectedIndex = 0;
     }

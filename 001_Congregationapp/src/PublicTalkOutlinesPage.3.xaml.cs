@@ -1,25 +1,4 @@
-using System.IO.Compression;
-using System.Net.Http.Json;
-using Microsoft.Data.Sqlite;
-using Congregation.Core.Models;
-using Congregation.Core.Services;
-
-
 namespace Congregation.App;
-
-public class OutlineListItem : ObservableObject
-{
-    private string _title = "";
-    public string? Kind { get; set; }
-    public string? Id { get; set; }
-    public int Number { get; set; }
-    public string NumberLabel { get; set; } = "";
-    public bool IsRoleAssignable { get; set; }
-    /// <summary>
-    /// Only Title raises change notification; other properties are read once when the row binds.
-    /// </summary>
-    public string Title { get => _title; set { _title = value; OnPropertyChanged(); } }
-}
 
 public partial class PublicTalkOutlinesPage : ContentPage
 {

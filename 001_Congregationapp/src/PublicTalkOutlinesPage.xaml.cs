@@ -86,6 +86,8 @@ public partial class PublicTalkOutlinesPage : ContentPage
         OutlinesList.SelectedItem = null;
         DeleteSelectedButton.IsVisible = false;
         ShowEdit(null);
+        // Suggest the next unused number so the common case is just typing a title.
+        NumberEntry.Text = (_outlines.Count == 0 ? 1 : _outlines.Max(o => o.Number) + 1).ToString(CultureInfo.InvariantCulture);
     }
 
     private void OnOutlineSelected(object? sender, SelectionChangedEventArgs e)
@@ -210,6 +212,8 @@ public partial class PublicTalkOutlinesPage : ContentPage
     private void OnCancelClicked(object? sender, EventArgs e)
     {
         ShowEmpty();
+        // Clearing the selection lets the same row be picked again and reopen the editor.
+        OutlinesList.SelectedItem = null;
     }
 
     private async void OnImportJwpubClicked(object? sender, EventArgs e)

@@ -1,5 +1,3 @@
-using Congregation.Core.Services;
-using Congregation.Core.Vendor;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;

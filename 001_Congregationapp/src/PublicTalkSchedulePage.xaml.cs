@@ -9,6 +9,148 @@ namespace Congregation.App;
 
 public partial class PublicTalkSchedulePage
 {
+    private readonly Congregation.App.Storage.CongregationRepositoryProvider _repositoryProvider;
+    private List<PublicTalkRow> _rows = new();
+    private readonly Dictionary<PublicTalkRow, List<Label>> _rowCells = new();
+    private List<Person> _people = new();
+    private List<Speaker> _speakers = new();
+    private List<PublicTalkOutline> _outlines = new();
+    private Dictionary<Guid, string> _congregationNames = new();
+    private List<CongregationEvent> _events = new();
+    private Dictionary<Guid, List<(DateOnly Date, string Label)>> _awayByPerson = new();
+    private AssignmentConfirmations _confirm = AssignmentConfirmations.Empty;
+    private bool _requireConfirm;
+    private PublicTalkRow? _selectedRow;
+    private PublicTalkRow? _lastTapRow;
+    private DateTime _lastTapUtc;
+    private CancellationTokenSource _selectionCts = new();
+    private bool _dirty;
+    private bool _suppressPanelEvents;
+    private bool _suppressPublish;
+    private bool _suppressNextAppearingLoad;
+    private int _autoSaveGeneration;
+    private readonly SemaphoreSlim _saveLock = new(1, 1);
+    private Guid? _panelSpeakerId, _panelOutlineId, _panelChairmanId, _panelReaderId, _panelClosingPrayerId, _panelHostId, _panelHostRequestId;
+    private string? _panelSpeakerName, _panelOutlineTitle, _panelHostResponseNote;
+    private MealHostRequestStatus _panelHostRequestStatus;
+
+    public PublicTalkSchedulePage(Congregation.App.Storage.CongregationRepositoryProvider repositoryProvider)
+    {
+        InitializeComponent();
+        _repositoryProvider = repositoryProvider;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Returning from the modal selection dialog must not reload over the panel's fresh choice.
+        if (_suppressNextAppearingLoad) { _suppressNextAppearingLoad = false; return; }
+        await LoadAsync();
+    }
+
+    protected override async void OnDisappearing()
+    {
+        base.OnDisappearing();
+        await FlushAsync();
+    }
+
+    private static Color PrimaryText => IsDarkTheme ? DateNormalDark : DateNormalLight;
+
+    /// <summary>
+    /// Reads people, speakers, outlines, congregations, events, talks elsewhere and the weekend
+    /// meetings, then builds one table row per weekend meeting day from 8 weeks back to the weekend
+    /// schedule's horizon.
+    /// </summary>
+    private async Task LoadAsync()
+    {
+        try
+        {
+            var repo = await _repositoryProvider.GetRepositoryAsync();
+            _people = (await repo.GetAllPeopleAsync()).OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
+            _speakers = (await repo.GetAllSpeakersAsync()).OrderBy(s => s.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+            _outlines = (await repo.GetAllPublicTalkOutlinesAsync()).OrderBy(o => o.Number).ToList();
+            _congregationNames = (await repo.GetAllExternalCongregationsAsync()).ToDictionary(c => c.Id, c => c.Name);
+            _events = (await repo.GetAllCongregationEventsAsync()).ToList();
+            _awayByPerson = (await repo.GetAllSpeakerAwayEngagementsAsync())
+                .GroupBy(a => a.PersonId)
+                .ToDictionary(g => g.Key, g => g.Select(a => (a.WeekendDate, AwayLabel(a))).ToList());
+            _requireConfirm = (await repo.GetCongregationProfileAsync())?.RequireAssignmentConfirmations ?? false;
+            _confirm = await AssignmentConfirmations.LoadAsync(repo, "assign|Weekend|");
+
+            var schedule = await repo.FindCongregationMeetingScheduleAsync(EventType.WeekendMeeting);
+            var today = DateOnly.FromDateTime(DateTime.Today);
+            var thisMonday = CongregationEventRules.MondayOf(today);
+            var first = FirstOccurrenceOnOrAfter(thisMonday.AddDays(-7 * 8), schedule?.DayOfWeek ?? DayOfWeek.Sunday);
+            var last = today.AddDays(schedule?.HorizonDays ?? CongregationMeetingSchedule.DefaultWeekendHorizonDays);
+            var meetingsByDate = (await repo.GetPublicTalkMeetingsInRangeAsync(first, last)).ToDictionary(m => m.Date);
+
+            var previous = _selectedRow?.Date;
+            _rows = new();
+            _rowCells.Clear();
+            BodyGrid.Children.Clear();
+            BodyGrid.RowDefinitions.Clear();
+            var personNames = PersonNameMap();
+            var speakersById = SpeakerMap();
+            var outlinesById = OutlineMap();
+            for (var date = first; date <= last; date = date.AddDays(7))
+            {
+                var row = new PublicTalkRow(date) { IsCurrentWeek = CongregationEventRules.MondayOf(date) == thisMonday };
+                row.DateColor = DateColorFor(row);
+                row.RowBackground = RowBackgroundFor(row);
+                row.DateFontAttributes = row.IsCurrentWeek ? FontAttributes.Bold : FontAttributes.None;
+                var cells = new List<Label>();
+                for (var column = 0; column < 4; column++)
+                {
+                    var cell = new Label { Padding = new Thickness(6, 6), BackgroundColor = row.RowBackground, LineBreakMode = LineBreakMode.TailTruncation };
+                    cell.SetDynamicResource(Label.FontSizeProperty, "Fs13");
+                    if (column == 0) { cell.TextColor = row.DateColor; cell.FontAttributes = row.DateFontAttributes; }
+                    var tap = new TapGestureRecognizer();
+                    tap.Tapped += async (_, _) => await OnRowTappedAsync(row);
+                    cell.GestureRecognizers.Add(tap);
+                    BodyGrid.Add(cell, column, _rows.Count);
+                    cells.Add(cell);
+                }
+                BodyGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                _rows.Add(row);
+                _rowCells[row] = cells;
+                ApplyMeetingToRow(row, meetingsByDate.GetValueOrDefault(date), personNames, speakersById, outlinesById);
+            }
+
+            UpdatePendingBanner(meetingsByDate, personNames);
+            EmptyLabel.IsVisible = _rows.Count == 0;
+            StatusLabel.Text = $"{_rows.Count} vasárnap · {_rows.Count(HasContent)} kitöltve";
+
+            // A reload keeps the chosen week selected (for example after a host decision).
+            _selectedRow = null;
+            if (previous is DateOnly date0 && _rows.FirstOrDefault(r => r.Date == date0) is { } again)
+            {
+                SelectVisual(again);
+                await SelectRowAsync(again);
+            }
+        }
+        catch (Exception ex) { StatusLabel.Text = "Hiba a betöltéskor: " + ex.Message; }
+    }
+
+    private string AwayLabel(SpeakerAwayEngagement a)
+    {
+        var where = a.ExternalCongregationId is Guid cid ? _congregationNames.GetValueOrDefault(cid, "?") : "?";
+        return a.TalkNumber is int n ? $"{where}, {n}. előadás" : where;
+    }
+
+    /// <summary>Highlights the selected row's cells; the others get their own background back.</summary>
+    private void SelectVisual(PublicTalkRow row)
+    {
+        foreach (var (r, cells) in _rowCells)
+        {
+            var selected = r == row;
+            foreach (var cell in cells)
+            {
+                cell.BackgroundColor = selected ? DateCurrentLight : r.RowBackground;
+                cell.TextColor = selected ? Colors.White : cells.IndexOf(cell) == 0 ? r.DateColor : PrimaryText;
+            }
+        }
+    }
+
     /// <summary>
     /// A nyitott, jövőbeli alkalmakra beérkezett vendéglátó-jelentkezéseket listázza
     /// a sávban; jóváhagyás / utánanézek / elutasítás gombokkal.
@@ -440,7 +582,7 @@ public partial class PublicTalkSchedulePage
         {
             // Reader, chairman and closing prayer pickers list brothers only; the host picker
             // lists everyone.
-            if (brothersOnly && p.Gender != Gender.Brother) continue;
+            if (brothersOnly && p.Gender != Gender.Male) continue;
             string? away = AwayWhere(p.Id, _selectedRow.Date);
             string label = away is not null ? p.DisplayName + "  ⚠ máshol: " + away : p.DisplayName;
             // Labels are the keys used to map the chosen text back to a person; two people with

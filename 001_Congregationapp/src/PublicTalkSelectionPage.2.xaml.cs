@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Web;
-using Congregation.App.Services.Authentication;
 using Microsoft.Maui.Controls;
 
 namespace Congregation.App
