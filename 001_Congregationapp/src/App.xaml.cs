@@ -367,7 +367,7 @@ public partial class App : Application
     {
         if (string.IsNullOrWhiteSpace(PublicTalkOutlineWebSync.SourceUrl))
         {
-            PublicTalkOutlineWebSync.SourceUrl = "https://docs.jw.org/hu/-/pub-s-34";
+            PublicTalkOutlineWebSync.SourceUrl = PublicTalkOutlineWebSync.DefaultSourceUrl;
         }
 
         _ = Task.Run(() => outlineSync.SyncAsync(force: false));

@@ -140,7 +140,8 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
-                input.Text = value;
+                // An editor takes several lines, written \n on the one input line (a paste).
+                input.Text = input is Editor ? value.Replace("\\n", "\n") : value;
                 return null;
             case "pick":
                 if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";

@@ -25,8 +25,8 @@ public sealed class PublicTalkOutlineWebSync
     private const string LastHashKey = "outline.sync.hash";
 
     /// <summary>
-    /// Shown as the field's placeholder only — intentionally not pre-filled,
-    /// so the user types their own congregation's link to own the source.
+    /// Written into the preference at launch while it is blank; the user may point it at their
+    /// own congregation's link.
     /// </summary>
     public const string DefaultSourceUrl = "https://docs.jw.org/hu/-/pub-s-34";
 
