@@ -38,6 +38,7 @@ public sealed class HostSession : IDisposable
         DataDir = Path.GetFullPath(dataDir);
         _echo = echo;
         _loop.Error = ex => Print("[error] " + ex);
+        _screen.ShowingWebView = view => HostWebViewHandler.Attach(view, this);
     }
 
     /// <summary>
@@ -140,8 +141,11 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
-                // An editor takes several lines, written \n on the one input line (a paste).
+                // As a user does: into the field, type, and out of it again. An editor takes
+                // several lines, written \n on the one input line (a paste).
+                ((IView)input).IsFocused = true;
                 input.Text = input is Editor ? value.Replace("\\n", "\n") : value;
+                ((IView)input).IsFocused = false;
                 return null;
             case "pick":
                 if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";
@@ -256,6 +260,7 @@ public sealed class HostSession : IDisposable
 
     string Render()
     {
+
         SyncShownPage();
         var menu = _window.Page is Shell shell
             ? string.Join(" | ", MenuItems(shell).Where(i => i.FlyoutItemIsVisible).Select(i => $"{i.Title} (go {i.Route})"))
@@ -274,6 +279,14 @@ public sealed class HostSession : IDisposable
             if (dialog.Answer(answer)) return;
         }
         _dialog = dialog;
+    }
+
+    /// <summary>A script a page runs in a WebView: printed, answered with the next queued answer (JSON-quoted as a browser returns it) or null.</summary>
+    internal string AnswerScript(string script)
+    {
+        var answer = _answers.Count > 0 ? _answers.Dequeue() : null;
+        Print($"[js] {(script.Length > 200 ? script[..200] + "…" : script)} → {answer ?? "null"}");
+        return answer is null ? "null" : "\"" + answer.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 
     internal string? TakeFile() { lock (_files) return _files.Count > 0 ? _files.Dequeue() : null; }
