@@ -314,6 +314,9 @@ public partial class PublicTalkSchedulePage : ContentPage
                 UpdatedAt = DateTimeOffset.UtcNow,
                 UpdatedBy = Guid.Empty,
             };
+            // Cleared before the writes, so a panel edit made while they run marks the page dirty
+            // again and its own autosave (waiting on the lock) writes it; the catch sets it back.
+            _dirty = false;
 
             var repo = await _repositoryProvider.GetRepositoryAsync();
             // A week with nothing filled in is deleted rather than stored as an empty record, and
@@ -331,8 +334,6 @@ public partial class PublicTalkSchedulePage : ContentPage
                 ApplyMeetingToRow(row, meeting, PersonNameMap(), SpeakerMap(), OutlineMap());
             }
 
-            // Cleared only after a successful write; on an exception the catch leaves _dirty true.
-            _dirty = false;
             // The count comes from row display fields, so it reflects what ApplyMeetingToRow just
             // wrote for this row.
             var filled = _rows.Count(HasContent);
@@ -340,6 +341,7 @@ public partial class PublicTalkSchedulePage : ContentPage
         }
         catch (Exception ex)
         {
+            _dirty = true;
             ShowError("Hiba a mentés közben: " + ex.Message);
         }
         finally
