@@ -70,7 +70,7 @@ namespace Congregation.App
                     await repo.SaveSpeakerAsync(speaker);
                     // Keeps the new speaker as the edited one, so a second Save updates it instead
                     // of inserting a duplicate with a fresh Id.
-                    _editingSpeaker = speaker;
+                    ShowSpeakerForm(speaker);
                 }
                 else
                 {

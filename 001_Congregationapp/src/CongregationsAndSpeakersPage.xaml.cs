@@ -216,8 +216,11 @@ public partial class CongregationsAndSpeakersPage : ContentPage
                 };
                 await repo.SaveExternalCongregationAsync(item);
                 // The new congregation becomes the selection, so LoadAsync selects it and shows
-                // its (empty) speaker list.
+                // its (empty) speaker list; the form edits it from now on, so a second Save does
+                // not add it twice.
                 _selectedCongregationId = item.Id;
+                ShowCongregationForm(item);
+                DeleteSelectedCongButton.IsVisible = true;
             }
             else
             {
@@ -274,6 +277,10 @@ public partial class CongregationsAndSpeakersPage : ContentPage
         try
         {
             var repo = await _repositoryProvider.GetRepositoryAsync();
+            // The app opens its database with foreign keys off, so the speakers' reference is
+            // checked here and refused the way the constraint would.
+            if (_allSpeakers.Any(s => s.CongregationId == congregation.Id))
+                throw new InvalidOperationException("FOREIGN KEY constraint failed");
             await repo.DeleteExternalCongregationAsync(congregation.Id);
 
             // Clears the selection before reloading so LoadAsync does not try to restore a deleted
