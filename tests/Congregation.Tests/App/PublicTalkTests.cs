@@ -35,6 +35,13 @@ public class PublicTalkTests
     /// <summary>The panel button right after the label TEXT.</summary>
     static string After(CongregationApp app, string text) => "#" + (int.Parse(app.Ref(text)[1..]) + 1);
 
+    /// <summary>Opens ROUTE and waits until its loader shows TEXT.</summary>
+    static void Go(CongregationApp app, string route, string text)
+    {
+        app.Send("go " + route);
+        for (var i = 0; i < 50 && !app.Screen.Contains(text); i++) app.Send("wait 100");
+    }
+
     static string LastRef(CongregationApp app, string text) =>
         app.Screen.Split('\n').Last(l => l.TrimStart().StartsWith('#') && l.Contains(text)).Trim().Split(' ')[0];
 
@@ -46,11 +53,11 @@ public class PublicTalkTests
         var (cong, speaker, _) = await SeedAsync(repo);
         await repo.SavePublicTalkMeetingAsync(new PublicTalkMeeting { Date = Sunday, SpeakerId = speaker.Id, UpdatedAt = Now, UpdatedBy = Guid.Empty });
 
-        app.Send("go CongregationsAndSpeakers");
-        File.WriteAllText("/tmp/dbg0.txt", app.Send("tap Északi"));
-        var refused = app.Send("tap #3");
-        var dbg = refused + app.Send("answer Törlés") + app.Send("answer OK"); File.WriteAllText("/tmp/dbg.txt", dbg);
-        Assert.Contains("Nem törölhető: egy vagy több előadó ehhez a gyülekezethez tartozik", dbg);
+        Go(app, "CongregationsAndSpeakers", "Északi");
+        app.Send("tap Északi");
+        app.Send("answer Törlés");
+        Assert.Contains("Nem törölhető: egy vagy több előadó ehhez a gyülekezethez tartozik", app.Send("tap −"));
+        app.Send("answer OK");
         Assert.Contains(await repo.GetAllExternalCongregationsAsync(), c => c.Id == cong.Id);
 
         app.Send("tap Kovács Béla");
