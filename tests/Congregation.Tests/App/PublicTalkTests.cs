@@ -244,4 +244,44 @@ public class PublicTalkTests
         Assert.Equal([(7, "Irgalmasság ma"), (8, "Nyolcas")], outlines.OrderBy(o => o.Number).Select(o => (o.Number, o.Title)));
         Assert.Equal(outline.Id, outlines.Single(o => o.Number == 7).Id);
     }
+
+    [Fact]
+    public async Task A38_LocalSpeakersAreMirroredFromTheLocalSpeakerDutyWhenThePageOpens()
+    {
+        using var app = new CongregationApp(onboard: true);
+        var repo = await app.Repository();
+        var anna = Assert.Single(await Until(() => repo.GetAllPeopleAsync(), l => l.Count == 1));
+        var duty = new DutyType { Id = Guid.NewGuid(), Name = "Helyi nyilvános előadó", Category = DutyCategory.Meeting, EligibilityRule = new EligibilityRule { AllowedRoles = [], AllowedGenders = [] } };
+        await repo.SaveDutyTypeAsync(duty);
+        await repo.SavePersonDutyTypeAssignmentAsync(new PersonDutyTypeAssignment { PersonId = anna.Id, DutyTypeId = duty.Id });
+
+        Go(app, "CongregationsAndSpeakers", "1 gyülekezet");
+        var mirrored = Assert.Single(await repo.GetAllSpeakersAsync());
+        Assert.Equal((anna.Id, anna.DisplayName), (mirrored.Id, mirrored.Name));
+        app.Send($"tap {app.Ref("row:")}");
+        Assert.Contains($"row: {anna.DisplayName}", Wait(app, "1 előadó"));
+    }
+
+    [Fact]
+    public async Task A36_ApprovingAHostRequestMakesTheRequesterTheHostAndRejectingKeepsTheMessage()
+    {
+        using var app = new CongregationApp(onboard: true);
+        var repo = await app.Repository();
+        var anna = Assert.Single(await Until(() => repo.GetAllPeopleAsync(), l => l.Count == 1));
+        foreach (var date in new[] { Sunday, Sunday.AddDays(7) })
+            await repo.SavePublicTalkMeetingAsync(new PublicTalkMeeting { Date = date, HostRequestId = anna.Id, HostRequestStatus = MealHostRequestStatus.Pending, UpdatedAt = Now, UpdatedBy = Guid.Empty });
+
+        Go(app, "PublicTalkSchedule", "Vendéglátó-kérelmek (2)");
+        app.Send("tap Jóváhagyás");
+        Wait(app, "Vendéglátó-kérelmek (1)");
+        var approved = await repo.FindPublicTalkMeetingAsync(Sunday);
+        Assert.Equal((anna.Id, null, MealHostRequestStatus.None), (approved!.HostId, approved.HostRequestId, approved.HostRequestStatus));
+
+        app.Send("tap Elutasítás");
+        app.Send("answer Most nem fér bele");
+        var rejected = await Until(() => repo.FindPublicTalkMeetingAsync(Sunday.AddDays(7)), m => m?.HostRequestStatus == MealHostRequestStatus.Rejected);
+        for (var i = 0; i < 50 && app.Screen.Contains("Vendéglátó-kérelmek"); i++) app.Send("wait 100");
+        Assert.DoesNotContain("Vendéglátó-kérelmek", app.Screen);
+        Assert.Equal((MealHostRequestStatus.Rejected, "Most nem fér bele", null), (rejected!.HostRequestStatus, rejected.HostResponseNote, rejected.HostId));
+    }
 }
