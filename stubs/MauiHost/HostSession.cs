@@ -12,6 +12,7 @@ public sealed class HostSession : IDisposable
     /// <summary>MAUI's Application.Current and the Essentials defaults are process-wide: one session at a time.</summary>
     static readonly SemaphoreSlim OneAtATime = new(1, 1);
 
+    static readonly MethodInfo SendLoaded = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!;
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     readonly UiLoop _loop = new();
@@ -23,7 +24,7 @@ public sealed class HostSession : IDisposable
     PendingDialog? _dialog;
     MauiApp _app = null!;
     Window _window = null!;
-    Page? _shown;
+    Page? _shown, _root;
     int _parked, _navigationOps;
     bool _disposed;
 
@@ -78,8 +79,7 @@ public sealed class HostSession : IDisposable
             var handler = new HostWindowHandler();
             handler.SetMauiContext(context);
             _window.Handler = handler;
-            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            SubscribeAlerts();
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
             // A new window page (onboarding → shell) drops MAUI's alert subscription; UIKit's window takes it up
@@ -96,6 +96,13 @@ public sealed class HostSession : IDisposable
         });
         Settle();
         Print(_loop.Invoke(Render));
+    }
+
+    /// <summary>The window's alerts reach the console; a new root page drops the platform's subscription, so it is made again.</summary>
+    void SubscribeAlerts()
+    {
+        var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
+        alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
     }
 
     /// <summary>Runs one command line and returns what it printed (messages, then the page).</summary>
@@ -232,6 +239,11 @@ public sealed class HostSession : IDisposable
     bool SyncShownPage()
     {
         var page = CurrentPage();
+        if (_window.Page != _root)
+        {
+            _root = _window.Page;
+            SubscribeAlerts();
+        }
         if (page == _shown) return false;
         _shown?.SendDisappearing();
         _shown = page;
@@ -246,6 +258,9 @@ public sealed class HostSession : IDisposable
                     p.IsPlatformEnabled = true;
                     FlushPendingActions.Invoke(p, [p, EventArgs.Empty]);
                 }
+            // Shown in the window: loaded, as the platform view reports.
+            foreach (var p in new[] { _window.Page, page })
+                if (p != null && !p.IsLoaded) SendLoaded.Invoke(p, null);
             page.SendAppearing();
         }
         return true;
@@ -321,6 +336,8 @@ public sealed class HostSession : IDisposable
             {
                 _loop.Invoke(() => { ((IWindow)_window).Deactivated(); ((IWindow)_window).Stopped(); ((IWindow)_window).Destroying(); return 0; });
                 Settle(5000);
+                // The moment a closing app has for the work it starts on Stopped (a push, a backup).
+                Thread.Sleep(1000);
             }
             _app?.Dispose();
         }
