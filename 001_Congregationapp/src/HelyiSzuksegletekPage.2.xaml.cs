@@ -15,7 +15,7 @@ public partial class HelyiSzuksegletekPage : ContentPage
         try
         {
             ICongregationRepository repository = await _repositoryProvider.GetRepositoryAsync();
-            CongregationMeetingSchedule? schedule = await repository.FindCongregationMeetingScheduleAsync(EventType.PublicTalkSchedule);
+            CongregationMeetingSchedule? schedule = await repository.FindCongregationMeetingScheduleAsync(EventType.MidweekMeeting);
             // Without a stored schedule, midweek dates fall on Wednesday.
             _midweekDay = schedule?.DayOfWeek ?? DayOfWeek.Wednesday;
 

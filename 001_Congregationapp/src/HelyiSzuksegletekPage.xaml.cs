@@ -1,3 +1,8 @@
+using System.ComponentModel;
+using Congregation.App.Onboarding;
+using Congregation.App.Storage;
+using Congregation.Core.Entities;
+using Congregation.Core.MeetingWorkbook;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
@@ -7,6 +12,115 @@ namespace Congregation.App;
 public partial class HelyiSzuksegletekPage : ContentPage
 {
     const int MonthsForward = 4;
+    /// <summary>The part type the Life and Ministry page writes for a local-needs part.</summary>
+    const string LocalNeedsPartType = "Helyi szükségletek";
+
+    readonly CongregationRepositoryProvider _repositoryProvider;
+    bool _suppress;
+    LocalNeedsTopic? _selectedTopic;
+    Dictionary<Guid, LocalNeedsTopic> _topicsById = new();
+    DayOfWeek _midweekDay = DayOfWeek.Wednesday;
+
+    public HelyiSzuksegletekPage(CongregationRepositoryProvider repositoryProvider)
+    {
+        _repositoryProvider = repositoryProvider;
+        InitializeComponent();
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await LoadDataAsync();
+    }
+
+    static DateOnly DateForDay(DateOnly weekStart, DayOfWeek day) => weekStart.AddDays(((int)day + 6) % 7);
+
+    static bool IsLocalNeeds(LifeAndMinistryPart part) =>
+        string.Equals(part.PartType, LocalNeedsPartType, StringComparison.CurrentCultureIgnoreCase);
+
+    object CreateTopicRow() => new TopicRowTemplate().LoadDataTemplate();
+
+    object CreatePlanRow() => new LocalNeedsRowTemplate().LoadDataTemplate();
+
+    async void OnAddTopic(object? sender, EventArgs e)
+    {
+        var topic = new LocalNeedsTopic
+        {
+            Id = Guid.NewGuid(), Title = "Új téma", UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = OnboardingState.MyPersonId,
+        };
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        await repo.SaveLocalNeedsTopicAsync(topic);
+        _selectedTopic = topic;
+        await LoadDataAsync();
+        ShowTopic();
+    }
+
+    async void OnDeleteTopic(object? sender, EventArgs e)
+    {
+        if (_selectedTopic is not { } topic) return;
+        if (!await DisplayAlert("Téma törlése", $"Törlöd a(z) „{topic.Title}” témát?", "Törlés", "Mégse")) return;
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        await repo.DeleteLocalNeedsTopicAsync(topic.Id);
+        _selectedTopic = null;
+        ShowTopic();
+        await LoadDataAsync();
+    }
+
+    async void OnFieldUnfocused(object? sender, FocusEventArgs e)
+    {
+        if (_selectedTopic is not { } topic) return;
+        var title = (TitleEntry.Text ?? "").Trim();
+        // Üres cím nem menthető: a régi cím marad.
+        if (title.Length > 0) topic.Title = title;
+        topic.Description = string.IsNullOrWhiteSpace(DescEditor.Text) ? null : DescEditor.Text.Trim();
+        topic.UpdatedAt = DateTimeOffset.UtcNow;
+        topic.UpdatedBy = OnboardingState.MyPersonId;
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        await repo.SaveLocalNeedsTopicAsync(topic);
+        await LoadDataAsync();
+    }
+
+    void OnTopicSelected(object? sender, SelectionChangedEventArgs e)
+    {
+        if (_suppress) return;
+        foreach (var row in e.PreviousSelection.OfType<LocalNeedsTopicRow>()) row.IsSelected = false;
+        var selected = e.CurrentSelection.FirstOrDefault() as LocalNeedsTopicRow;
+        if (selected != null) selected.IsSelected = true;
+        _selectedTopic = selected != null && _topicsById.TryGetValue(selected.Id, out var t) ? t : null;
+        ShowTopic();
+    }
+
+    void ShowTopic()
+    {
+        TitleEntry.Text = _selectedTopic?.Title ?? "";
+        DescEditor.Text = _selectedTopic?.Description ?? "";
+        TitleEntry.IsEnabled = DescEditor.IsEnabled = DeleteTopicButton.IsVisible = _selectedTopic != null;
+    }
+
+    async void OnAddExtra(object? sender, EventArgs e)
+    {
+        var monday = WeekPublishState.MondayOf(DateOnly.FromDateTime(DateTime.Today));
+        var weeks = new List<(DateOnly WeekStart, string Label)>();
+        for (var w = monday; w <= monday.AddMonths(MonthsForward); w = w.AddDays(7))
+            weeks.Add((w, DateForDay(w, _midweekDay).ToString("yyyy. MM. dd.", System.Globalization.CultureInfo.InvariantCulture)));
+        var result = await new LocalNeedsAddPage(weeks, _selectedTopic?.Title ?? "").ShowAsync(Navigation);
+        if (result is null) return;
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        var meeting = await repo.FindLifeAndMinistryMeetingAsync(result.WeekStart) ?? new LifeAndMinistryMeeting
+        {
+            WeekStart = result.WeekStart, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = OnboardingState.MyPersonId,
+        };
+        meeting.Parts.Add(new LifeAndMinistryPart
+        {
+            Id = Guid.NewGuid(), WeekStart = result.WeekStart,
+            Ordinal = meeting.Parts.Count == 0 ? 1 : meeting.Parts.Max(p => p.Ordinal) + 1,
+            Section = MeetingSection.ChristianLiving, PartType = LocalNeedsPartType, Title = result.Title,
+        });
+        meeting.UpdatedAt = DateTimeOffset.UtcNow;
+        meeting.UpdatedBy = OnboardingState.MyPersonId;
+        await repo.SaveLifeAndMinistryMeetingAsync(meeting);
+        await LoadDataAsync();
+    }
 
     /// <summary>
     /// Assigned only in InitializeComponent; null! just silences nullable warnings, so any use
@@ -244,4 +358,39 @@ public partial class HelyiSzuksegletekPage : ContentPage
         cell.SetDynamicResource(Label.FontSizeProperty, "Fs12");
         return cell;
     }
+}
+
+/// <summary>A local-needs topic row: where and by whom it is scheduled.</summary>
+public sealed class LocalNeedsTopicRow : INotifyPropertyChanged
+{
+    bool _isSelected;
+    public event PropertyChangedEventHandler? PropertyChanged;
+    public Guid Id { get; init; }
+    public string Title { get; init; } = "";
+    public string Speaker { get; init; } = "";
+    public string Scheduled { get; init; } = "";
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set
+        {
+            if (_isSelected == value) return;
+            _isSelected = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsSelected)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(RowBackground)));
+        }
+    }
+    public Color RowBackground => IsSelected
+        ? (Application.Current?.RequestedTheme == AppTheme.Dark ? Color.FromArgb("#4A471E") : Color.FromArgb("#FFF3B0"))
+        : (Application.Current?.RequestedTheme == AppTheme.Dark ? Color.FromArgb("#1A1A2A") : Colors.White);
+}
+
+/// <summary>A planned local-needs part on its midweek date.</summary>
+public sealed class LocalNeedsPlanRow
+{
+    public DateOnly Date { get; init; }
+    public string DateLabel { get; init; } = "";
+    public string NumberLabel { get; init; } = "";
+    public string Title { get; init; } = "";
+    public string Speaker { get; init; } = "";
 }

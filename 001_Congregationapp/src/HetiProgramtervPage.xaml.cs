@@ -5,6 +5,7 @@ using Congregation.Core;
 using Congregation.Core.Entities;
 using Congregation.Core.Events;
 using Congregation.Core.LifeAndMinistry;
+using Congregation.Core.MeetingWorkbook;
 using Congregation.Core.Printing;
 using Congregation.Core.Storage;
 using Microsoft.Maui.ApplicationModel;
@@ -224,7 +225,7 @@ public partial class HetiProgramtervPage : ContentPage
             var g = NewKvGrid();
             AddKvRow(g, "Elnöklő", Name(meeting.ChairmanId));
             AddKvRow(g, "Kezdő ima", Name(meeting.OpeningPrayerId));
-            foreach (var part in PartsOf(meeting, MeetingWorkbook.MeetingSection.Treasures))
+            foreach (var part in PartsOf(meeting, MeetingSection.Treasures))
                 AddKvRow(g, PartLabel(part), PartValue(part));
             AddKvRow(g, "Záró ima", Name(meeting.ClosingPrayerId));
             treasures.Add(g);
@@ -239,7 +240,7 @@ public partial class HetiProgramtervPage : ContentPage
         else
         {
             var g = NewKvGrid();
-            foreach (var part in PartsOf(meeting, MeetingWorkbook.MeetingSection.Ministry))
+            foreach (var part in PartsOf(meeting, MeetingSection.Ministry))
             {
                 AddKvRow(g, PartLabel(part), PartValue(part));
             }
@@ -255,7 +256,7 @@ public partial class HetiProgramtervPage : ContentPage
         else
         {
             var g = NewKvGrid();
-            foreach (var part in PartsOf(meeting, MeetingWorkbook.MeetingSection.LivingAsChristians))
+            foreach (var part in PartsOf(meeting, MeetingSection.ChristianLiving))
             {
                 // Gyülekezeti bibliatanulmányozás: vezető és olvasó külön sorban,
                 // körzetfelvigyázói látogatáskor elmarad.
@@ -278,7 +279,7 @@ public partial class HetiProgramtervPage : ContentPage
         }
     }
 
-    private static IEnumerable<LifeAndMinistryPart> PartsOf(LifeAndMinistryMeeting m, MeetingWorkbook.MeetingSection section) =>
+    private static IEnumerable<LifeAndMinistryPart> PartsOf(LifeAndMinistryMeeting m, MeetingSection section) =>
         m.Parts.Where(p => p.Section == section).OrderBy(p => p.Ordinal);
 
     private static string PartLabel(LifeAndMinistryPart p)
@@ -386,13 +387,13 @@ public partial class HetiProgramtervPage : ContentPage
         // With no public-talk schedule stored, Sunday is used as the weekend meeting day. Every
         // task assignment not on that single date goes into the midweek column, including ones on
         // other weekend days.
-        var meetingDow = (await repo.FindCongregationMeetingScheduleAsync(EventType.PublicTalk))?.DayOfWeek ?? DayOfWeek.Sunday;
+        var meetingDow = (await repo.FindCongregationMeetingScheduleAsync(EventType.WeekendMeeting))?.DayOfWeek ?? DayOfWeek.Sunday;
         var weekendDate = DateForDay(start, meetingDow);
 
         var all = await repo.GetMeetingTaskAssignmentsInRangeAsync(start, end);
         // Duties named in TaskOrder always get a row even when nobody is assigned this week. Other
         // meeting duties appear only when they have at least one assignment in the range.
-        var items = OrderBy(duties.Where(d => d.Section == DutySection.Meeting &&
+        var items = OrderBy(duties.Where(d => d.Section == DutySection.Tasks &&
                 (TaskOrder.Contains(d.Name) || all.Any(a => a.DutyTypeId == d.Id))).ToList(), TaskOrder);
 
         var grid = new Grid

@@ -1,7 +1,222 @@
+using Congregation.App.Onboarding;
+using Congregation.App.Storage;
+using Congregation.Core.Entities;
+
 namespace Congregation.App;
 
 public partial class KofSzolgalatiHetPage : ContentPage
 {
+    static readonly string[] DayNames = ["hétfő", "kedd", "szerda", "csütörtök", "péntek", "szombat", "vasárnap"];
+    static readonly DayOfWeek[] LunchDays = [DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday, DayOfWeek.Saturday, DayOfWeek.Sunday];
+    const string KingdomHall = "Királyságterem";
+
+    readonly CongregationRepositoryProvider _repositoryProvider;
+    List<Person> _people = new();
+    CongregationEvent? _selected;
+    bool _filling;
+
+    public KofSzolgalatiHetPage(CongregationRepositoryProvider repositoryProvider)
+    {
+        _repositoryProvider = repositoryProvider;
+        InitializeComponent();
+        WeeksList.ItemTemplate = new DataTemplate(() =>
+        {
+            var week = new Label { VerticalOptions = LayoutOptions.Center };
+            week.SetBinding(Label.TextProperty, nameof(KofWeekRow.Week));
+            var name = new Label { VerticalOptions = LayoutOptions.Center };
+            name.SetBinding(Label.TextProperty, nameof(KofWeekRow.Overseer));
+            Grid.SetColumn(name, 1);
+            var row = new Grid
+            {
+                ColumnDefinitions = { new ColumnDefinition(260), new ColumnDefinition(GridLength.Star) },
+                Padding = new Thickness(10, 8), ColumnSpacing = 6, Children = { week, name }
+            };
+            row.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.White, Color.FromArgb("#1A1A2A"));
+            return row;
+        });
+    }
+
+    sealed record KofWeekRow(CongregationEvent Event, string Week, string Overseer);
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        await LoadAsync();
+    }
+
+    async Task LoadAsync()
+    {
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        _people = (await repo.GetAllPeopleAsync()).OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
+        var rows = (await repo.GetAllCongregationEventsAsync())
+            .Where(e => e.Type == CongregationEventType.CircuitOverseerVisit)
+            .OrderBy(e => e.StartDate)
+            .Select(e => new KofWeekRow(e, WeekLabel(e), e.CircuitOverseerName ?? ""))
+            .ToList();
+        var keep = _selected?.Id;
+        _filling = true;
+        WeeksList.ItemsSource = rows;
+        WeeksList.SelectedItem = rows.FirstOrDefault(r => r.Event.Id == keep);
+        _filling = false;
+        _selected = (WeeksList.SelectedItem as KofWeekRow)?.Event;
+        EmptyStateLabel.IsVisible = rows.Count == 0;
+        ShowForm();
+    }
+
+    static string WeekLabel(CongregationEvent e) =>
+        $"{e.StartDate:yyyy.MM.dd.} – {e.EndDate ?? e.StartDate:MM.dd.}";
+
+    void OnWeekSelected(object? sender, SelectionChangedEventArgs e)
+    {
+        if (_filling) return;
+        _selected = (e.CurrentSelection.FirstOrDefault() as KofWeekRow)?.Event;
+        ShowForm();
+    }
+
+    void ShowForm()
+    {
+        var ev = _selected;
+        FormPanel.IsVisible = DeleteButton.IsVisible = ev != null;
+        if (ev == null) return;
+        _filling = true;
+        StartDateButton.Text = ev.StartDate.ToString("yyyy.MM.dd.");
+        EndDateButton.Text = (ev.EndDate ?? ev.StartDate).ToString("yyyy.MM.dd.");
+        CoNameEntry.Text = ev.CircuitOverseerName ?? "";
+        TalkTitleEntry.Text = ev.ConcludingTalkTitle ?? "";
+
+        FieldServiceContainer.Children.Clear();
+        var plan = ev.FieldServicePlan ?? new List<CoFieldServiceSlot>();
+        for (int i = 0; i < plan.Count; i++) FieldServiceContainer.Children.Add(FieldServiceRow(ev, i));
+
+        LunchContainer.Children.Clear();
+        foreach (var day in LunchDays)
+        {
+            var picker = PersonPicker("—", ev.LunchPlan?.FirstOrDefault(s => s.Day == day)?.PersonId);
+            picker.SelectedIndexChanged += async (_, _) =>
+            {
+                if (_filling) return;
+                var list = (ev.LunchPlan ?? new List<CoLunchSlot>()).Where(s => s.Day != day).ToList();
+                if (picker.SelectedIndex > 0) list.Add(new CoLunchSlot(day, _people[picker.SelectedIndex - 1].Id));
+                ev.LunchPlan = list;
+                await SaveAsync(ev);
+            };
+            LunchContainer.Children.Add(FormRow(DayNames[((int)day + 6) % 7], picker));
+        }
+        _filling = false;
+    }
+
+    Picker PersonPicker(string first, Guid? current)
+    {
+        var picker = new Picker { ItemsSource = new[] { first }.Concat(_people.Select(p => p.DisplayName)).ToList() };
+        picker.SelectedIndex = current is { } id ? _people.FindIndex(p => p.Id == id) + 1 : 0;
+        return picker;
+    }
+
+    Grid FieldServiceRow(CongregationEvent ev, int index)
+    {
+        var slot = ev.FieldServicePlan![index];
+        var day = new Picker { ItemsSource = DayNames, SelectedIndex = ((int)slot.Day + 6) % 7 };
+        var time = new TimePicker { Time = slot.Time.ToTimeSpan(), Format = "HH:mm" };
+        var place = PersonPicker(KingdomHall, slot.HostIsKingdomHall ? null : slot.HostId);
+        var remove = new Button { Text = "✕", Padding = new Thickness(0) };
+        async Task Update(CoFieldServiceSlot changed)
+        {
+            if (_filling) return;
+            ev.FieldServicePlan![index] = changed;
+            await SaveAsync(ev);
+        }
+        day.SelectedIndexChanged += async (_, _) => await Update(ev.FieldServicePlan![index] with { Day = (DayOfWeek)((day.SelectedIndex + 1) % 7) });
+        time.PropertyChanged += async (_, e) =>
+        {
+            if (e.PropertyName == nameof(TimePicker.Time) && time.Time is { } t)
+                await Update(ev.FieldServicePlan![index] with { Time = TimeOnly.FromTimeSpan(t) });
+        };
+        place.SelectedIndexChanged += async (_, _) => await Update(place.SelectedIndex > 0
+            ? ev.FieldServicePlan![index] with { HostId = _people[place.SelectedIndex - 1].Id, HostIsKingdomHall = false }
+            : ev.FieldServicePlan![index] with { HostId = null, HostIsKingdomHall = true });
+        remove.Clicked += async (_, _) =>
+        {
+            ev.FieldServicePlan!.RemoveAt(index);
+            await SaveAsync(ev);
+            ShowForm();
+        };
+        Grid.SetColumn(time, 1);
+        Grid.SetColumn(place, 2);
+        Grid.SetColumn(remove, 3);
+        return new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(150), new ColumnDefinition(260), new ColumnDefinition(GridLength.Star), new ColumnDefinition(44) },
+            ColumnSpacing = 8, Children = { day, time, place, remove }
+        };
+    }
+
+    async void OnAddFieldService(object? sender, EventArgs e)
+    {
+        if (_selected is not { } ev) return;
+        (ev.FieldServicePlan ??= new List<CoFieldServiceSlot>()).Add(new CoFieldServiceSlot(DayOfWeek.Wednesday, new TimeOnly(9, 30), null, true));
+        await SaveAsync(ev);
+        ShowForm();
+    }
+
+    async void OnNew(object? sender, EventArgs e)
+    {
+        // A látogatás a következő hét keddjétől vasárnapig tart.
+        var today = DateOnly.FromDateTime(DateTime.Today);
+        var tuesday = WeekPublishState.MondayOf(today).AddDays(8);
+        var ev = new CongregationEvent
+        {
+            Id = Guid.NewGuid(), Type = CongregationEventType.CircuitOverseerVisit, Name = "Körzetfelvigyázói látogatás",
+            StartDate = tuesday, EndDate = tuesday.AddDays(5),
+            UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = OnboardingState.MyPersonId,
+        };
+        _selected = ev;
+        await SaveAsync(ev);
+        await LoadAsync();
+    }
+
+    async void OnDelete(object? sender, EventArgs e)
+    {
+        if (_selected is not { } ev) return;
+        if (!await DisplayAlert("KÖF-hét törlése", $"Törlöd ezt a hetet ({WeekLabel(ev)})?", "Törlés", "Mégse")) return;
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        await repo.DeleteCongregationEventAsync(ev.Id);
+        _selected = null;
+        await LoadAsync();
+    }
+
+    async void OnPickStartDate(object? sender, EventArgs e) => await PickDateAsync(start: true);
+
+    async void OnPickEndDate(object? sender, EventArgs e) => await PickDateAsync(start: false);
+
+    async Task PickDateAsync(bool start)
+    {
+        if (_selected is not { } ev) return;
+        var picked = await new CalendarModalPage(start ? ev.StartDate : ev.EndDate ?? ev.StartDate,
+            start ? "Hét kezdő dátuma" : "Befejezés dátuma").ShowAsync(Navigation);
+        if (picked is not { } d) return;
+        if (start) ev.StartDate = d; else ev.EndDate = d;
+        if (ev.EndDate < ev.StartDate) ev.EndDate = ev.StartDate;
+        await SaveAsync(ev);
+        await LoadAsync();
+    }
+
+    async void OnFieldUnfocused(object? sender, FocusEventArgs e)
+    {
+        if (_selected is not { } ev) return;
+        ev.CircuitOverseerName = string.IsNullOrWhiteSpace(CoNameEntry.Text) ? null : CoNameEntry.Text.Trim();
+        ev.ConcludingTalkTitle = string.IsNullOrWhiteSpace(TalkTitleEntry.Text) ? null : TalkTitleEntry.Text.Trim();
+        await SaveAsync(ev);
+        await LoadAsync();
+    }
+
+    async Task SaveAsync(CongregationEvent ev)
+    {
+        ev.UpdatedAt = DateTimeOffset.UtcNow;
+        ev.UpdatedBy = OnboardingState.MyPersonId;
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        await repo.SaveCongregationEventAsync(ev);
+    }
+
     /// <summary>
     /// These controls are assigned in InitializeComponent; reading them before it runs hits the
     /// null-forgiving defaults.

@@ -5,8 +5,6 @@ using Congregation.Core.Entities;
 using Congregation.Core.LifeAndMinistry;
 using Congregation.Core.MeetingWorkbook;
 using Congregation.Core.Scheduling;
-using Congregation.Core.Storage.Offline;
-using Congregation.Core.Support;
 
 namespace Congregation.App;
 

@@ -252,7 +252,7 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
             var rows = meeting.Parts.OrderBy(p => p.Ordinal).Select((p, i) => MakeRow(p, i + 1)).ToList();
             BindableLayout.SetItemsSource(TreasuresList, rows.Where(r => r.Part.Section == MeetingSection.Treasures).ToList());
             BindableLayout.SetItemsSource(MinistryList, rows.Where(r => r.Part.Section == MeetingSection.Ministry).ToList());
-            BindableLayout.SetItemsSource(LivingList, rows.Where(r => r.Part.Section == MeetingSection.Living).ToList());
+            BindableLayout.SetItemsSource(LivingList, rows.Where(r => r.Part.Section == MeetingSection.ChristianLiving).ToList());
             // Cleared last, so the values set above are not taken as unsaved changes.
             _dirty = false;
         }
@@ -268,7 +268,7 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
         // Ministry parts, and parts that IsCbs reports true for, get a second person, labelled as
         // reader for the latter.
         var hasAssistant = part.Section == MeetingSection.Ministry || isLiza;
-        var editable = part.Section is MeetingSection.Ministry or MeetingSection.Living;
+        var editable = part.Section is MeetingSection.Ministry or MeetingSection.ChristianLiving;
         IReadOnlyList<string>? options = null; int taskIndex = 0;
         if (editable)
         {
@@ -329,7 +329,7 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
     }
 
     private static bool IsLocalNeedsPart(LifeAndMinistryPart part) =>
-        part.Section == MeetingSection.Living
+        part.Section == MeetingSection.ChristianLiving
         && (part.PartType.Contains("helyi szükséglet", StringComparison.CurrentCultureIgnoreCase)
             || part.Title.Contains("helyi szükséglet", StringComparison.CurrentCultureIgnoreCase));
 

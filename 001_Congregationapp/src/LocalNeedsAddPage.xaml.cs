@@ -68,3 +68,6 @@ public partial class LocalNeedsAddPage : ContentPage
         if (pop) Navigation.PopModalAsync();
     }
 }
+
+/// <summary>The week and title chosen in <see cref="LocalNeedsAddPage"/>.</summary>
+public sealed record LocalNeedsAddResult(DateOnly WeekStart, string Title);

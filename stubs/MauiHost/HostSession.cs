@@ -140,7 +140,10 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
+                // As on the device: the field takes focus, gets the text, and loses focus again.
+                ((IView)input).IsFocused = true;
                 input.Text = value;
+                ((IView)input).IsFocused = false;
                 return null;
             case "pick":
                 if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";

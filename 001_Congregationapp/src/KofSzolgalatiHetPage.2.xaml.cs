@@ -1,5 +1,0 @@
-namespace Congregation.App;
-
-public partial class KofSzolgalatiHetPage : ContentPage
-{
-}
