@@ -39,7 +39,8 @@ class JsonStore(string path)
 {
     protected readonly Dictionary<string, string> Values =
         File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new() : new();
-    protected void Save() { lock (Values) File.WriteAllText(path, JsonSerializer.Serialize(Values)); }
+    // Written beside and moved over, so a process that ends mid-write leaves the old file whole.
+    protected void Save() { lock (Values) { File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(Values)); File.Move(path + ".tmp", path, true); } }
 }
 
 sealed class JsonPreferences(string path) : JsonStore(path), IPreferences

@@ -190,6 +190,10 @@ sealed class Screen
                 foreach (var tap in taps) SendTapped.Invoke(tap, [v, null]);
                 return null;
             default:
+                // A tap on a label reaches the nearest enclosing view that has a tap recognizer (a pill, a card).
+                for (var e = (control.Target as Element)?.Parent; e != null; e = e.Parent)
+                    if (e is View parent && parent.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                        return Tap(new Control(parent, control.Text, null));
                 return "nothing to tap there";
         }
     }
