@@ -167,7 +167,7 @@ namespace Congregation.App
             AddPage("KÖF szolgálati hét", typeof(KofSzolgalatiHetPage), "KofSzolgalatiHet");
             // Not built yet: AddPage("Faliújság", typeof(FaliujsagPage), "Faliujsag");
             AddPage("Heti programterv", typeof(HetiProgramtervPage), "HetiProgramterv");
-            // Not built yet: AddPage("Életünk és szolgálatunk", typeof(LifeAndMinistrySchedulePage), "LifeAndMinistrySchedule");
+            AddPage("Életünk és szolgálatunk", typeof(LifeAndMinistrySchedulePage), "LifeAndMinistrySchedule");
             AddPage("Helyi szükségletek", typeof(HelyiSzuksegletekPage), "HelyiSzuksegletek");
             // Not built yet: AddPage("Nyilvános előadások", typeof(PublicTalkSchedulePage), "PublicTalkSchedule");
             // Not built yet: AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");

@@ -217,9 +217,9 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
             var by = OnboardingState.MyPersonId;
             await repo.SaveWeekPublishStateAsync(new WeekPublishState
             {
-                Id = WeekPublishState.MakeId(monday, ScheduleModule.MidweekMeeting),
+                Id = WeekPublishState.MakeId(monday, ScheduleModule.Midweek),
                 WeekStart = monday,
-                Module = ScheduleModule.MidweekMeeting,
+                Module = ScheduleModule.Midweek,
                 Published = e.Value,
                 UpdatedAt = DateTimeOffset.UtcNow,
                 UpdatedBy = by,
@@ -228,9 +228,9 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
             // Making the week ready releases the held confirmations for the whole module;
             // unchecking holds them again.
             if (e.Value)
-                await AssignmentConfirmations.ReleaseForModuleAsync(repo, monday, ScheduleModule.MidweekMeeting, duties, by);
+                await AssignmentConfirmations.ReleaseForModuleAsync(repo, monday, ScheduleModule.Midweek, duties, by);
             else
-                await AssignmentConfirmations.HoldForModuleAsync(repo, monday, ScheduleModule.MidweekMeeting, duties, by);
+                await AssignmentConfirmations.HoldForModuleAsync(repo, monday, ScheduleModule.Midweek, duties, by);
             // The confirmation state is reloaded and the editor refilled so the name labels show
             // the new confirmation status.
             _confirm = await AssignmentConfirmations.LoadAsync(repo);

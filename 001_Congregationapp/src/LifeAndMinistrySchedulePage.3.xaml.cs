@@ -104,7 +104,7 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
 			var published = await PublishGate.LoadPublishedAsync(repository, default);
 			// The published flag is read again on every week change, so it always matches the
 			// selected week.
-			_currentMidweekPublished = PublishGate.IsPublished(published, week.WeekStart, ScheduleModule.LivingAndMinistry);
+			_currentMidweekPublished = PublishGate.IsPublished(published, week.WeekStart, ScheduleModule.Midweek);
 			PopulateEditor(_meeting, week);
 			EmptyStateLabel.IsVisible = false;
 			EditorScroll.IsVisible = true;

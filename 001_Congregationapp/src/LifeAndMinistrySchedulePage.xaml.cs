@@ -46,6 +46,11 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
         InitializeComponent();
         _repositoryProvider = repositoryProvider;
         _importer = importer;
+        // The XAML's templates are empty placeholders; the rows are built in code.
+        WeeksList.ItemTemplate = new LamRowTemplateSelector { MonthTemplate = CreateMonthHeaderTemplate(), WeekTemplate = CreateWeekItemTemplate() };
+        BindableLayout.SetItemTemplate(TreasuresList, CreatePartRowTemplate());
+        BindableLayout.SetItemTemplate(MinistryList, new DataTemplate(LoadPartRowTemplate));
+        BindableLayout.SetItemTemplate(LivingList, new DataTemplate(LoadPartRowTemplate));
         WeeksList.ItemsSource = _rows;
     }
 
@@ -181,10 +186,10 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
             set.Add(d.DutyTypeId);
         }
         var dutyTypes = await repo.GetAllDutyTypesAsync();
-        // Only chairman and prayer duties are offered here, ordered by section first and then by
+        // Only the midweek meeting's duties are offered here, ordered by section first and then by
         // name.
         var meetingDuties = dutyTypes
-            .Where(d => d.Section is DutySection.Chairman or DutySection.OpeningPrayer or DutySection.ClosingPrayer)
+            .Where(d => d.Section is DutySection.MidweekTreasures or DutySection.MidweekMinistry or DutySection.MidweekLiving)
             .OrderBy(d => (int)d.Section).ThenBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
         var unavailability = new Dictionary<Guid, List<(DateOnly Start, DateOnly End, string Reason)>>();
@@ -330,7 +335,7 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
 
     private static bool IsLocalNeedsPart(LifeAndMinistryPart part) =>
         part.Section == MeetingSection.ChristianLiving
-        && (part.PartType.Contains("helyi szükséglet", StringComparison.CurrentCultureIgnoreCase)
+        && ((part.PartType ?? "").Contains("helyi szükséglet", StringComparison.CurrentCultureIgnoreCase)
             || part.Title.Contains("helyi szükséglet", StringComparison.CurrentCultureIgnoreCase));
 
     private string NameOf(Guid? id, string? confirmKey = null)
