@@ -24,6 +24,7 @@ public sealed class HostSession : IDisposable
     MauiApp _app = null!;
     Window _window = null!;
     Page? _shown;
+    object? _alerts;
     int _parked, _navigationOps;
     bool _disposed;
 
@@ -78,8 +79,8 @@ public sealed class HostSession : IDisposable
             var handler = new HostWindowHandler();
             handler.SetMauiContext(context);
             _window.Handler = handler;
-            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            _alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
+            _alerts.GetType().GetMethod("Subscribe")!.Invoke(_alerts, null);
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
             ((IWindow)_window).Created();
@@ -237,6 +238,8 @@ public sealed class HostSession : IDisposable
                     p.IsPlatformEnabled = true;
                     FlushPendingActions.Invoke(p, [p, EventArgs.Empty]);
                 }
+            // A new root page drops the window's alert subscription (its old page's handler went); a platform window keeps it.
+            _alerts?.GetType().GetMethod("Subscribe")!.Invoke(_alerts, null);
             page.SendAppearing();
         }
         return true;
