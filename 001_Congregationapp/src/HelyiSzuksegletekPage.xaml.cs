@@ -6,6 +6,11 @@ using Congregation.Core.MeetingWorkbook;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Congregation.Core.Storage;
 
 namespace Congregation.App;
 
@@ -357,6 +362,232 @@ public partial class HelyiSzuksegletekPage : ContentPage
         var cell = new Label { Text = text, FontAttributes = FontAttributes.Bold, TextColor = Colors.White };
         cell.SetDynamicResource(Label.FontSizeProperty, "Fs12");
         return cell;
+    }
+
+    private async Task LoadDataAsync()
+    {
+        try
+        {
+            ICongregationRepository repository = await _repositoryProvider.GetRepositoryAsync();
+            CongregationMeetingSchedule? schedule = await repository.FindCongregationMeetingScheduleAsync(EventType.MidweekMeeting);
+            // Without a stored schedule, midweek dates fall on Wednesday.
+            _midweekDay = schedule?.DayOfWeek ?? DayOfWeek.Wednesday;
+
+            IReadOnlyList<Person> people = await repository.GetAllPeopleAsync();
+            // A duplicate person Id makes ToDictionary throw. The catch then shows the error in
+            // PlanHint.
+            Dictionary<Guid, string> namesById = people.ToDictionary((Person p) => p.Id, (Person p) => p.DisplayName);
+
+            DateOnly today = DateOnly.FromDateTime(DateTime.Today);
+            DateOnly rangeStart = today.AddMonths(-2);
+            DateOnly rangeEnd = today.AddMonths(MonthsForward);
+
+            List<LocalNeedsPlanRow> planRows = new List<LocalNeedsPlanRow>();
+            // Keys are trimmed titles compared case-insensitively in the current culture, matching
+            // the trimmed topic titles looked up below.
+            Dictionary<string, (string WhenLabel, string SpeakerName)> byTitle =
+                new Dictionary<string, (string WhenLabel, string SpeakerName)>(StringComparer.CurrentCultureIgnoreCase);
+
+            IReadOnlyList<LifeAndMinistryMeeting> meetings = await repository.GetLifeAndMinistryMeetingsInRangeAsync(rangeStart, rangeEnd);
+            foreach (LifeAndMinistryMeeting meeting in meetings)
+            {
+                DateOnly date = DateForDay(meeting.WeekStart, _midweekDay);
+                foreach (LifeAndMinistryPart part in meeting.Parts.Where(IsLocalNeeds).OrderBy((LifeAndMinistryPart p) => p.Ordinal))
+                {
+                    string? name;
+                    string speaker = part.AssigneeId.HasValue && namesById.TryGetValue(part.AssigneeId.GetValueOrDefault(), out name)
+                        ? name
+                        : "";
+                    // A fixed pattern with invariant culture keeps the label identical under any
+                    // UI culture.
+                    string dateLabel = date.ToString("yyyy. MM. dd.", System.Globalization.CultureInfo.InvariantCulture);
+                    string title = (part.Title ?? "").Trim();
+                    // A part titled with the bare part-type name counts as untitled. It then never
+                    // matches a saved topic and shows an empty title.
+                    if (title.Equals(LocalNeedsPartType, StringComparison.CurrentCultureIgnoreCase))
+                    {
+                        title = "";
+                    }
+                    planRows.Add(new LocalNeedsPlanRow
+                    {
+                        Date = date,
+                        DateLabel = dateLabel,
+                        NumberLabel = (part.Minutes?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? ""),
+                        Title = title,
+                        Speaker = speaker
+                    });
+                    // Only the first scheduling of a title is kept, in the order the repository
+                    // returns meetings, not by date. Later parts with the same title do not
+                    // overwrite it.
+                    if (title.Length > 0 && !byTitle.ContainsKey(title))
+                    {
+                        byTitle[title] = (dateLabel, speaker);
+                    }
+                }
+            }
+
+            // Rows are collected per meeting, so they are sorted by date only here.
+            planRows = planRows.OrderBy((LocalNeedsPlanRow r) => r.Date).ToList();
+            PlanList.ItemsSource = planRows;
+            PlanHint.Text = $"{planRows.Count} tervezett rész";
+
+            IReadOnlyList<LocalNeedsTopic> topics = await repository.GetAllLocalNeedsTopicsAsync();
+            _topicsById = topics.ToDictionary((LocalNeedsTopic t) => t.Id, (LocalNeedsTopic t) => t);
+            List<LocalNeedsTopicRow> topicRows = _topicsById.Values
+                .OrderBy((LocalNeedsTopic t) => t.Title, StringComparer.CurrentCultureIgnoreCase)
+                .Select((LocalNeedsTopic t) =>
+                {
+                    // When the title is not found, hit stays default with null fields, so the ??
+                    // "" fallbacks below supply empty text.
+                    byTitle.TryGetValue(t.Title.Trim(), out (string WhenLabel, string SpeakerName) hit);
+                    return new LocalNeedsTopicRow
+                    {
+                        Id = t.Id,
+                        Title = t.Title,
+                        Speaker = hit.SpeakerName ?? "",
+                        Scheduled = hit.WhenLabel ?? ""
+                    };
+                })
+                .ToList();
+
+            // The selection handlers must ignore the ItemsSource swap and the programmatic
+            // reselection below, so the flag is raised first.
+            _suppress = true;
+            TopicsList.ItemsSource = topicRows;
+            if (_selectedTopic != null)
+            {
+                // The previously selected topic may no longer exist. Then SelectedItem becomes
+                // null and nothing is highlighted.
+                LocalNeedsTopicRow? selectedRow = topicRows.FirstOrDefault((LocalNeedsTopicRow r) => r.Id == _selectedTopic.Id);
+                TopicsList.SelectedItem = selectedRow;
+                if (selectedRow != null)
+                {
+                    selectedRow.IsSelected = true;
+                }
+            }
+            _suppress = false;
+        }
+        catch (Exception ex)
+        {
+            PlanHint.Text = "Hiba: " + ex.Message;
+        }
+    }
+
+    private sealed partial class TopicRowTemplate
+    {
+        internal object LoadDataTemplate()
+        {
+            // The title column gets whatever width the fixed 200 and 110 columns leave.
+            var row = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitionCollection(
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(new GridLength(200.0)),
+                    new ColumnDefinition(new GridLength(110.0))),
+                Padding = new Thickness(8.0, 6.0),
+                ColumnSpacing = 6.0,
+                MinimumHeightRequest = 32.0
+            };
+            row.SetBinding(VisualElement.BackgroundColorProperty, nameof(LocalNeedsTopicRow.RowBackground));
+
+            var title = new Label
+            {
+                VerticalOptions = LayoutOptions.Center,
+                LineBreakMode = LineBreakMode.NoWrap
+            };
+            Grid.SetColumn(title, 0);
+            title.SetBinding(Label.TextProperty, nameof(LocalNeedsTopicRow.Title));
+            // Unlike the colours, a dynamic resource follows later changes to "Fs12_5" in rows
+            // already shown.
+            title.SetDynamicResource(Label.FontSizeProperty, "Fs12_5");
+            title.SetAppThemeColor(Label.TextColorProperty, ThemeColor("TextPrimaryLight"), ThemeColor("TextPrimaryDark"));
+            row.Children.Add(title);
+
+            var speaker = new Label
+            {
+                VerticalOptions = LayoutOptions.Center,
+                LineBreakMode = LineBreakMode.NoWrap
+            };
+            Grid.SetColumn(speaker, 1);
+            speaker.SetBinding(Label.TextProperty, nameof(LocalNeedsTopicRow.Speaker));
+            speaker.SetDynamicResource(Label.FontSizeProperty, "Fs12_5");
+            speaker.SetAppThemeColor(Label.TextColorProperty, ThemeColor("TextSecondaryLight"), ThemeColor("TextSecondaryDark"));
+            row.Children.Add(speaker);
+
+            var scheduled = new Label
+            {
+                VerticalOptions = LayoutOptions.Center
+            };
+            Grid.SetColumn(scheduled, 2);
+            scheduled.SetBinding(Label.TextProperty, nameof(LocalNeedsTopicRow.Scheduled));
+            scheduled.SetDynamicResource(Label.FontSizeProperty, "Fs12_5");
+            scheduled.SetAppThemeColor(Label.TextColorProperty, ThemeColor("TextSecondaryLight"), ThemeColor("TextSecondaryDark"));
+            row.Children.Add(scheduled);
+
+            return row;
+        }
+
+        /// <summary>
+        /// Colours are read once when a row is built, so later resource changes reach only new
+        /// rows; theme switches still flip between the two values read. Throws if no application is
+        /// current or the key is missing or is not a Color.
+        /// </summary>
+        private static Color ThemeColor(string key)
+        {
+            return (Color)Application.Current!.Resources[key];
+        }
+    }
+
+    private sealed partial class LocalNeedsRowTemplate
+    {
+        internal object LoadDataTemplate()
+        {
+            Grid row = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition(new GridLength(110)),
+                    new ColumnDefinition(new GridLength(44)),
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(new GridLength(200))
+                },
+                Padding = new Thickness(8, 6),
+                ColumnSpacing = 6,
+                MinimumHeightRequest = 32
+            };
+            row.SetAppThemeColor(VisualElement.BackgroundColorProperty, Colors.White, Color.FromArgb("#1A1A2A"));
+
+            // Column indexes must match the order of ColumnDefinitions above.
+            row.Children.Add(CreateCell(0, nameof(LocalNeedsPlanRow.DateLabel), "TextPrimaryLight", "TextPrimaryDark", false));
+            row.Children.Add(CreateCell(1, nameof(LocalNeedsPlanRow.NumberLabel), "TextSecondaryLight", "TextSecondaryDark", false));
+            row.Children.Add(CreateCell(2, nameof(LocalNeedsPlanRow.Title), "TextPrimaryLight", "TextPrimaryDark", true));
+            row.Children.Add(CreateCell(3, nameof(LocalNeedsPlanRow.Speaker), "TextSecondaryLight", "TextSecondaryDark", true));
+            return row;
+        }
+
+        static Label CreateCell(int column, string path, string lightColorKey, string darkColorKey, bool noWrap)
+        {
+            Label label = new Label { VerticalOptions = LayoutOptions.Center };
+            Grid.SetColumn(label, column);
+            label.SetBinding(Label.TextProperty, new Binding(path));
+            // The font size stays linked to the shared resource and follows its changes.
+            label.SetDynamicResource(Label.FontSizeProperty, "Fs12_5");
+            if (noWrap)
+            {
+                label.LineBreakMode = LineBreakMode.NoWrap;
+            }
+            // The colours are looked up once, when the cell is built, so later changes to these
+            // resources do not reach existing cells. A missing key, or a value that is not a
+            // Color, gives null here.
+            label.SetAppThemeColor(Label.TextColorProperty, FindResource(lightColorKey) as Color, FindResource(darkColorKey) as Color);
+            return label;
+        }
+
+        /// <summary>
+        /// Gives null when there is no current application or the key is absent.
+        /// </summary>
+        static object? FindResource(string key) =>
+            Application.Current?.Resources.TryGetValue(key, out object? value) == true ? value : null;
     }
 }
 
