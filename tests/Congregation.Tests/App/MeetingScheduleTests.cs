@@ -80,6 +80,8 @@ public class MeetingScheduleTests
         await RequireConfirmationsAsync(repo, true);
         var bela = await AddPersonAsync(repo, "Kis Béla");
         await AddMeetingAsync(repo);
+        // Not published yet (stored, so the start-up seeder that publishes weeks with data leaves it).
+        await repo.SaveWeekPublishStateAsync(new WeekPublishState { Id = WeekPublishState.MakeId(Monday, ScheduleModule.Midweek), WeekStart = Monday, Module = ScheduleModule.Midweek, Published = false, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
 
         app.Send("go LifeAndMinistrySchedule");
         Assert.Contains("[ ]", app.Screen);
