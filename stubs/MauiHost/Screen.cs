@@ -196,6 +196,10 @@ sealed class Screen
             case View v when v.Parent is View p:
                 return Tap(control with { Target = p });
             default:
+                // A tap on a label reaches the nearest enclosing view that has a tap recognizer (a pill, a card).
+                for (var e = (control.Target as Element)?.Parent; e != null; e = e.Parent)
+                    if (e is View parent && parent.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                        return Tap(new Control(parent, control.Text, null));
                 return "nothing to tap there";
         }
     }
