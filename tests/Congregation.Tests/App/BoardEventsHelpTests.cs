@@ -32,7 +32,7 @@ public class BoardEventsHelpTests
     }
 
     [Fact]
-    public async Task A54_AnEventIsAddedAndEdited()
+    public async Task A54_AnEventIsAddedAndEditedAndAConventionHidesTheWeeksMeeting()
     {
         using var app = new CongregationApp(onboard: true);
         app.Send("go GyulekezetiEsemenyek");
@@ -45,6 +45,11 @@ public class BoardEventsHelpTests
         var ev = Assert.Single(await (await app.Repository()).GetAllCongregationEventsAsync());
         Assert.Equal((CongregationEventType.Other, "Gyülekezeti kirándulás", false), (ev.Type, ev.Name, ev.SingleDay));
         Assert.Contains("[Mindenki] Gyülekezeti kirándulás", app.Screen);
+
+        // A convention that week: the weekly programme holds no meeting.
+        app.Send($"tap {app.Ref("[Other]")}");
+        app.Send("tap Convention");
+        Assert.Contains("Nincs összejövetel ezen a héten.", app.Send("go HetiProgramterv"));
     }
 
     [Fact]
