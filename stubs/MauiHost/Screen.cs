@@ -192,7 +192,14 @@ sealed class Screen
             case View v when v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList() is { Count: > 0 } taps:
                 foreach (var tap in taps) SendTapped.Invoke(tap, [v, null]);
                 return null;
+            // As on UIKit, a touch the view does not take goes to the nearest enclosing view with a tap recognizer.
+            case View v when v.Parent is View p:
+                return Tap(control with { Target = p });
             default:
+                // A tap on a label reaches the nearest enclosing view that has a tap recognizer (a pill, a card).
+                for (var e = (control.Target as Element)?.Parent; e != null; e = e.Parent)
+                    if (e is View parent && parent.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+                        return Tap(new Control(parent, control.Text, null));
                 return "nothing to tap there";
         }
     }
