@@ -29,6 +29,8 @@ public class SharingTests
         var url = relay.Url.ToString().TrimEnd('/');
 
         using var a = new CongregationApp(onboard: true);
+        // The start-up sync runs first (a sync asked for while another runs is skipped, not queued).
+        a.Send("wait 3000");
         a.Send("go Sharing");
         a.Send($"type {a.Ref("(http://localhost:5005")} {url}");
         a.Send($"type {a.Ref("(gyülekezeti azonosító)")} {Code}");
