@@ -173,7 +173,7 @@ namespace Congregation.App
             // Not built yet: AddPage("Helyi szükségletek", typeof(HelyiSzuksegletekPage), "HelyiSzuksegletek");
             // Not built yet: AddPage("Nyilvános előadások", typeof(PublicTalkSchedulePage), "PublicTalkSchedule");
             // Not built yet: AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");
-            // Not built yet: AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
+            AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
             // Not built yet: AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
             // Not built yet: AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
             // Not built yet: AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");

@@ -397,6 +397,16 @@ public partial class CongregationInfoPage : ContentPage
         catch { }
     }
 
+    private void OnEditMidweekSlots(object? sender, EventArgs e) => OpenSlotGridAsync(EventType.MidweekMeeting, "Hét közbeni összejövetel");
+    private void OnEditWeekendSlots(object? sender, EventArgs e) => OpenSlotGridAsync(EventType.WeekendMeeting, "Hétvégi összejövetel");
+
+    /// <summary>The meeting's slot templates; the generation on return adds their slots to the meetings.</summary>
+    private async void OpenSlotGridAsync(EventType eventType, string label)
+    {
+        await FeladatokPage.EnsureDutyTypesAsync(await _repositoryProvider.GetRepositoryAsync(), DutySection.Tasks, DutyCategory.Meeting, FeladatokPage.TaskDuties);
+        await Navigation.PushAsync(new SlotGridEditorPage(_repositoryProvider, eventType, label));
+    }
+
     private async void OnKingdomHallUnfocused(object? sender, FocusEventArgs e)
     {
         var address = KingdomHallEntry.Text?.Trim();

@@ -16,6 +16,16 @@ public sealed class FeladatokHistory : IPersonAssignmentHistory
     private FeladatokHistory(Dictionary<Guid, List<LamAssignment>> byPerson) =>
         _byPerson = byPerson;
 
+    /// <summary>Every meeting-task assignment, under its duty's name (unknown duties are skipped).</summary>
+    public static FeladatokHistory Build(IEnumerable<Congregation.Core.Entities.MeetingTaskAssignment> assignments, IReadOnlyDictionary<Guid, string> dutyNames)
+    {
+        var byPerson = new Dictionary<Guid, List<LamAssignment>>();
+        foreach (var a in assignments)
+            if (dutyNames.TryGetValue(a.DutyTypeId, out var name))
+                AssignmentLists.Add(byPerson, a.PersonId, a.Date, name, name);
+        return new FeladatokHistory(byPerson);
+    }
+
     public IReadOnlyList<LamAssignment> ForPerson(Guid personId) => AssignmentLists.ForPerson(_byPerson, personId);
 
     public DateOnly? LastDate(Guid personId, string dutyName, DateOnly before) =>
