@@ -174,9 +174,9 @@ namespace Congregation.App
             // Not built yet: AddPage("Nyilvános előadások", typeof(PublicTalkSchedulePage), "PublicTalkSchedule");
             // Not built yet: AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");
             AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
-            // Not built yet: AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
+            AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
             // Not built yet: AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
-            // Not built yet: AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");
+            AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");
             // Not built yet: AddPage("Publikálási beállítások", typeof(ProgramtervSettingsPage), "ProgramtervSettings");
             // Not built yet: AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");
             // Not built yet: AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");

@@ -91,7 +91,7 @@ public partial class PublicWitnessingShiftEditPage : ContentPage
             // The duty is matched by section and by a culture-insensitive name; if none matches,
             // _duty stays null and the picker is not narrowed to duty holders.
             _duty = duties.FirstOrDefault(d =>
-                d.Section == DutySection.PublicWitnessing &&
+                d.Section == DutySection.FieldService &&
                 string.Equals(d.Name, DutyName, StringComparison.CurrentCultureIgnoreCase));
 
             await BuildPickContextAsync(repo);
