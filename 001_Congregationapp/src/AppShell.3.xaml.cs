@@ -153,7 +153,7 @@ namespace Congregation.App
             AddPage("Én", typeof(ProfilePage), "Profile");
             AddPage("⚙ Megjelenés (betűméret)", typeof(AppearancePage), "Appearance");
             // Not built yet: AddPage("⇄ Adatok átvitele", typeof(DataMigrationPage), "DataMigration");
-            // Not built yet: AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
+            AddPage("⤓ Import / Export (NWS)", typeof(ImportExportPage), "ImportExport");
             // Not built yet: AddPage("🔄 Gyülekezeti megosztás", typeof(SharingPage), "Sharing");
             // Not built yet: AddPage("👥 Felhasználók (jogosultságok)", typeof(UsersPermissionsPage), "Users");
             AddPage("Gyülekezet áttekintése", typeof(CongregationOverviewPage), "CongregationOverview");
@@ -166,20 +166,20 @@ namespace Congregation.App
             // Not built yet: AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
             // Not built yet: AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
             AddPage("Gyülekezeti események", typeof(GyulekezetiEsemenyekPage), "GyulekezetiEsemenyek");
-            // Not built yet: AddPage("KÖF szolgálati hét", typeof(KofSzolgalatiHetPage), "KofSzolgalatiHet");
+            AddPage("KÖF szolgálati hét", typeof(KofSzolgalatiHetPage), "KofSzolgalatiHet");
             AddPage("Faliújság", typeof(FaliujsagPage), "Faliujsag");
-            // Not built yet: AddPage("Heti programterv", typeof(HetiProgramtervPage), "HetiProgramterv");
-            // Not built yet: AddPage("Életünk és szolgálatunk", typeof(LifeAndMinistrySchedulePage), "LifeAndMinistrySchedule");
-            // Not built yet: AddPage("Helyi szükségletek", typeof(HelyiSzuksegletekPage), "HelyiSzuksegletek");
-            // Not built yet: AddPage("Nyilvános előadások", typeof(PublicTalkSchedulePage), "PublicTalkSchedule");
-            // Not built yet: AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");
+            AddPage("Heti programterv", typeof(HetiProgramtervPage), "HetiProgramterv");
+            AddPage("Életünk és szolgálatunk", typeof(LifeAndMinistrySchedulePage), "LifeAndMinistrySchedule");
+            AddPage("Helyi szükségletek", typeof(HelyiSzuksegletekPage), "HelyiSzuksegletek");
+            AddPage("Nyilvános előadások", typeof(PublicTalkSchedulePage), "PublicTalkSchedule");
+            AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");
             AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
             AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
             // Not built yet: AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
             AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");
-            // Not built yet: AddPage("Publikálási beállítások", typeof(ProgramtervSettingsPage), "ProgramtervSettings");
-            // Not built yet: AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");
-            // Not built yet: AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");
+            AddPage("Publikálási beállítások", typeof(ProgramtervSettingsPage), "ProgramtervSettings");
+            AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");
+            AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");
             AddPage("Területek", typeof(TerritoriesPage), "Territories");
             AddPage("Testvérek a térképen", typeof(PeopleMapPage), "PeopleMap");
             // Not built yet: AddPage("NW Publisher app", typeof(MobileAppPage), "MobileApp");
@@ -189,7 +189,7 @@ namespace Congregation.App
             // Not built yet: AddPage("📤 Elküldött üzenetek", typeof(SentMessagesPage), "SentMessages");
             // Not built yet: AddPage("✉\uFE0F E-mail beállítás", typeof(EmailSettingsPage), "EmailSettings");
             // Not built yet: AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
-            // Not built yet: AddPage("Nyomtatás", typeof(PrintPage), "Print");
+            AddPage("Nyomtatás", typeof(PrintPage), "Print");
             AddPage("Súgó", typeof(HelpPage), "Help");
         }
 
