@@ -160,9 +160,9 @@ namespace Congregation.App
             // Not built yet: AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
             // Not built yet: AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
             // Not built yet: AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");
-            // Not built yet: AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
+            AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
             // Not built yet: AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
-            // Not built yet: AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
+            AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
             // Not built yet: AddPage("Gyülekezeti események", typeof(GyulekezetiEsemenyekPage), "GyulekezetiEsemenyek");
             // Not built yet: AddPage("KÖF szolgálati hét", typeof(KofSzolgalatiHetPage), "KofSzolgalatiHet");
             // Not built yet: AddPage("Faliújság", typeof(FaliujsagPage), "Faliujsag");

@@ -16,6 +16,9 @@ public partial class FieldServiceReportEntryPage : ContentPage
     private const string AllGroupsLabel = "Minden csoport";
     private const string AllPeopleLabel = "Mindenki";
 
+    private static readonly string[] HungarianMonths =
+        { "január", "február", "március", "április", "május", "június", "július", "augusztus", "szeptember", "október", "november", "december" };
+
     private readonly CongregationRepositoryProvider _repositoryProvider;
     public ObservableCollection<ReportRowVm> Rows { get; } = new();
 
@@ -52,6 +55,10 @@ public partial class FieldServiceReportEntryPage : ContentPage
     {
         InitializeComponent();
         _repositoryProvider = repositoryProvider;
+        // The item templates are built in code (ReportMonthItemTemplate, ReportRowTemplate, CreateTextRowTemplate).
+        MonthsList.ItemTemplate = new DataTemplate(new ReportMonthItemTemplate().LoadDataTemplate);
+        PickerList.ItemTemplate = CreateTextRowTemplate();
+        BindableLayout.SetItemTemplate(RowsHost, new DataTemplate(new ReportRowTemplate().LoadDataTemplate));
         RowsHost.BindingContext = this;
         BuildMonthList();
     }

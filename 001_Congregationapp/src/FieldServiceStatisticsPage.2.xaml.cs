@@ -1,5 +1,3 @@
-using Congregation.App.Services;
-using Congregation.Core.Audit;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -10,8 +8,6 @@ namespace Congregation.App;
 
 public partial class FieldServiceStatisticsPage : ContentPage
 {
-    public FieldServiceStatisticsPage() => InitializeComponent();
-
     private static DataTemplate CreateMonthItemTemplate() => new(() =>
     {
         var cell = new Grid

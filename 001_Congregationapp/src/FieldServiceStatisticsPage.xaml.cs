@@ -1,3 +1,4 @@
+using Congregation.App.Printing;
 using Congregation.App.Storage;
 using Congregation.Core.Entities;
 using Congregation.Core.Printing;
