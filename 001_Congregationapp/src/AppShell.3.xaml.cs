@@ -158,10 +158,10 @@ namespace Congregation.App
             // Not built yet: AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
             // Not built yet: AddPage("Személyek", typeof(MainPage), "MainPage");
             // Not built yet: AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
-            // Not built yet: AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
+            AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
             // Not built yet: AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");
             AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
-            // Not built yet: AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
+            AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
             AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
             // Not built yet: AddPage("Gyülekezeti események", typeof(GyulekezetiEsemenyekPage), "GyulekezetiEsemenyek");
             // Not built yet: AddPage("KÖF szolgálati hét", typeof(KofSzolgalatiHetPage), "KofSzolgalatiHet");
