@@ -173,7 +173,7 @@ namespace Congregation.App
             // Not built yet: AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");
             // Not built yet: AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
             // Not built yet: AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
-            // Not built yet: AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
+            AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
             // Not built yet: AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");
             // Not built yet: AddPage("Publikálási beállítások", typeof(ProgramtervSettingsPage), "ProgramtervSettings");
             // Not built yet: AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");

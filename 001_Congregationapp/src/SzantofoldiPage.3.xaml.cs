@@ -1,8 +1,4 @@
-using Congregation.App.Calendar;
-using Congregation.App.Directory;
-using Congregation.App.Dispatch;
 using Congregation.App.Onboarding;
-using Congregation.App.Replication;
 using Congregation.Core.Entities;
 using Congregation.Core.Scheduling;
 using Congregation.Core.Storage;
@@ -45,10 +41,10 @@ public partial class SzantofoldiPage : ContentPage
         var existingSlot = (await repo.GetFieldServiceAssignmentsInRangeAsync(date, date))
             .FirstOrDefault(x => x.StartTime == time);
 
-        // The row is deleted only when nothing is set and no GroupId is kept, because a saved
+        // The row is deleted only when nothing is set (published included) and no GroupId is kept, because a saved
         // GroupId is not part of the occurrence and would otherwise be lost.
         if (occ.ConductorId == null && occ.HostId == null && occ.TechnicianId == null
-            && occ.Note == null && !occ.Combined && existingSlot?.GroupId == null)
+            && occ.Note == null && !occ.Combined && !occ.Published && existingSlot?.GroupId == null)
         {
             await repo.DeleteFieldServiceAssignmentAsync(date, time);
             _assignments.Remove((date, time));

@@ -80,9 +80,9 @@ public partial class SzantofoldiPage : ContentPage
             _groupName = _groups.ToDictionary(g => g.Id, g => g.Name);
 
             var dutyTypes = await repo.GetAllDutyTypesAsync();
-            _conductorDuty = dutyTypes.FirstOrDefault(d => d.Section == DutySection.Meetings &&
+            _conductorDuty = dutyTypes.FirstOrDefault(d => d.Section == DutySection.Tasks &&
                                                            string.Equals(d.Name, ConductorDutyName, StringComparison.CurrentCultureIgnoreCase));
-            _technicianDuty = dutyTypes.FirstOrDefault(d => d.Section == DutySection.Meetings &&
+            _technicianDuty = dutyTypes.FirstOrDefault(d => d.Section == DutySection.Tasks &&
                                                             string.Equals(d.Name, TechnicianDutyName, StringComparison.CurrentCultureIgnoreCase));
 
             // This must run after the duty types are resolved, because BuildPickContextAsync reads
@@ -213,7 +213,8 @@ public partial class SzantofoldiPage : ContentPage
 
     /// <summary>
     /// Returns the active people who hold the given duty type. If the duty type was not found by
-    /// its exact name within the Meetings section, the pool is empty and that role is never
+    /// its exact name within the Tasks section (where a duty type saved without a section is stored),
+    /// the pool is empty and that role is never
     /// auto-assigned.
     /// </summary>
     private List<Person> DutyHolders(DutyType? duty)
@@ -349,19 +350,19 @@ public partial class SzantofoldiPage : ContentPage
             // role is overwritten in rotation.
             if (options.AssignConductor && (!options.KeepExisting || a.ConductorId is null))
             {
-                var pool = Restrict(_conductorPool, allowed);
+                var pool = Restrict(_conductorPool, allowed, row.Date);
                 if (pool.Count > 0)
                     conductor = pool[conductorIndex++ % pool.Count].Id;
             }
             if (options.AssignHost && (!options.KeepExisting || a.HostId is null))
             {
-                var pool = Restrict(_hosts, allowed);
+                var pool = Restrict(_hosts, allowed, row.Date);
                 if (pool.Count > 0)
                     host = pool[hostIndex++ % pool.Count].Id;
             }
             if (options.AssignTechnician && (!options.KeepExisting || a.TechnicianId is null))
             {
-                var pool = Restrict(_technicianPool, allowed);
+                var pool = Restrict(_technicianPool, allowed, row.Date);
                 if (pool.Count > 0)
                     technician = pool[technicianIndex++ % pool.Count].Id;
             }
@@ -381,9 +382,189 @@ public partial class SzantofoldiPage : ContentPage
     }
 
     /// <summary>
-    /// A null set means there is no restriction for the day, and the original list is returned as
-    /// is, not a copy.
+    /// The pool narrowed to the people allowed that day (a null set means no restriction) and not
+    /// away on <paramref name="date"/>.
     /// </summary>
-    private static List<Person> Restrict(List<Person> pool, IReadOnlySet<Guid>? allowed) =>
-        allowed is null ? pool : pool.Where(p => allowed.Contains(p.Id)).ToList();
+    private List<Person> Restrict(List<Person> pool, IReadOnlySet<Guid>? allowed, DateOnly date) =>
+        pool.Where(p => (allowed is null || allowed.Contains(p.Id))
+            && !(_pickContext?.Unavailability.GetValueOrDefault(p.Id)?.Any(u => u.Start <= date && date <= u.End) ?? false)).ToList();
+
+    private static string FormatDate(DateOnly d) =>
+        d.ToString("yyyy. MM. dd.", System.Globalization.CultureInfo.InvariantCulture) + " " + DayNames[(int)d.DayOfWeek];
+
+    private string GroupsLabel(List<Guid> ids) =>
+        ids.Count == 0 ? "—" : FieldServiceGroupLabel.Format(ids, _groups, _groupName);
+
+    private string NameOrDash(Guid? id, string key)
+    {
+        var person = id is { } v && v != Guid.Empty ? _people.FirstOrDefault(p => p.Id == v) : null;
+        return person is null ? "—" : MarkPrefix(key, person.Id) + person.DisplayName;
+    }
+
+    /// <summary>The host's name with the address ("Name — Address") where one is set.</summary>
+    private string HostLabel(Guid? id, string key)
+    {
+        var host = id is { } v && v != Guid.Empty ? _people.FirstOrDefault(p => p.Id == v) : null;
+        if (host is null)
+            return "—";
+        var line = string.IsNullOrWhiteSpace(host.Address) ? host.DisplayName : $"{host.DisplayName} — {host.Address}";
+        return MarkPrefix(key, host.Id) + line;
+    }
+
+    /// <summary>The confirmation marker before a name, only where the congregation asks for confirmations.</summary>
+    private string MarkPrefix(string key, Guid personId) =>
+        _requireConfirm ? AssignmentConfirmations.Marker(_confirm.Status(key, personId)).Icon + " " : "";
+
+    private FieldServiceMeetingTime? TimeForRow(SzantofoldiRow row) =>
+        _times.FirstOrDefault(t => t.DayOfWeek == row.Date.DayOfWeek && t.StartTime == row.StartTime);
+
+    /// <summary>
+    /// The people of the time's groups; null (anyone) when the time names no group or the day is
+    /// combined (all groups together).
+    /// </summary>
+    private IReadOnlySet<Guid>? AllowedForDay(FieldServiceMeetingTime? time, bool combined)
+    {
+        if (time is null || combined || time.GroupIds.Count == 0)
+            return null;
+        return _people.Where(p => p.ServiceGroupId is { } g && time.GroupIds.Contains(g)).Select(p => p.Id).ToHashSet();
+    }
+
+    private Color SecondaryText =>
+        AppResource<Color>(Application.Current?.RequestedTheme == AppTheme.Dark ? "TextSecondaryDark" : "TextSecondaryLight");
+
+    /// <summary>One grid row per list row: publish cell, date, time, groups, the three roles; a notice spans them.</summary>
+    private void BuildBody()
+    {
+        BodyGrid.Children.Clear();
+        BodyGrid.RowDefinitions.Clear();
+        _rowCells.Clear();
+        _publishCells.Clear();
+        for (int i = 0; i < _rows.Count; i++)
+        {
+            var row = _rows[i];
+            BodyGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            var cells = new List<Label>();
+            if (row.IsCoVisitNotice)
+            {
+                var notice = BodyCell(row, $"{row.DateLabel} — {row.CoVisitMessage}");
+                notice.FontAttributes = FontAttributes.Italic;
+                BodyGrid.Add(notice, 1, i);
+                Grid.SetColumnSpan(notice, 6);
+                cells.Add(notice);
+            }
+            else
+            {
+                _assignments.TryGetValue((row.Date, row.StartTime), out var occ);
+                var publish = BodyCell(row, occ.Published ? "☑" : "☐");
+                publish.TextColor = occ.Published ? AppResource<Color>("Success") : SecondaryText;
+                publish.HorizontalTextAlignment = TextAlignment.Center;
+                publish.GestureRecognizers.Clear();
+                var tap = new TapGestureRecognizer();
+                tap.Tapped += async (_, _) => await TogglePublishAsync(row);
+                publish.GestureRecognizers.Add(tap);
+                _publishCells[row] = publish;
+                string[] texts = { row.DateLabel, row.TimeLabel, row.Groups, row.Conductor, row.Host, row.Technician };
+                cells.Add(publish);
+                cells.AddRange(texts.Select(t => BodyCell(row, t)));
+                for (int c = 0; c < cells.Count; c++)
+                    BodyGrid.Add(cells[c], c, i);
+            }
+            _rowCells[row] = cells;
+        }
+        EmptyLabel.IsVisible = _rows.Count == 0;
+    }
+
+    /// <summary>A table cell in the row's colour; a tap selects the row.</summary>
+    private Label BodyCell(SzantofoldiRow row, string text)
+    {
+        var label = new Label { Text = text, Padding = new Thickness(6, 8), BackgroundColor = row.RowBackground, LineBreakMode = LineBreakMode.TailTruncation };
+        label.SetDynamicResource(Label.FontSizeProperty, "Fs13");
+        var tap = new TapGestureRecognizer();
+        tap.Tapped += (_, _) => SelectRow(row);
+        label.GestureRecognizers.Add(tap);
+        return label;
+    }
+
+    /// <summary>Marks the row selected and shows its date, groups, roles and combined switch in the header.</summary>
+    private void SelectRow(SzantofoldiRow row)
+    {
+        if (_selectedRow is not null)
+            _selectedRow.IsSelected = false;
+        _selectedRow = row;
+        row.IsSelected = true;
+        foreach (var (r, cells) in _rowCells)
+            foreach (var cell in cells)
+                cell.BackgroundColor = r.RowBackground;
+
+        SelectedLabel.Text = row.IsCoVisitNotice ? row.DateLabel : $"{row.DateLabel} {row.TimeLabel}";
+        GroupsDayLabel.Text = row.IsCoVisitNotice ? row.CoVisitMessage : row.Groups;
+        RolesGrid.IsVisible = !row.IsCoVisitNotice;
+        CombinedRow.IsVisible = !row.IsCoVisitNotice;
+        EditButton.IsEnabled = !row.IsCoVisitNotice;
+        ConductorValue.Text = row.Conductor;
+        HostValue.Text = row.Host;
+        TechnicianValue.Text = row.Technician;
+        _assignments.TryGetValue((row.Date, row.StartTime), out var occ);
+        _suppressCombinedToggle = true;
+        CombinedSwitch.IsToggled = occ.Combined;
+        _suppressCombinedToggle = false;
+    }
+
+    private async void OnEditOccurrence(object? sender, EventArgs e)
+    {
+        if (_selectedRow is not { IsCoVisitNotice: false } row || _pickContext is null || _hostPickContext is null)
+            return;
+        _assignments.TryGetValue((row.Date, row.StartTime), out var occ);
+        var allowed = AllowedForDay(TimeForRow(row), occ.Combined) ?? _people.Select(p => p.Id).ToHashSet();
+        var page = new FieldServiceOccurrenceEditPage(_repositoryProvider, row.Date, row.StartTime,
+            $"{row.DateLabel} {row.TimeLabel}", row.Groups, _pickContext, _hostPickContext, _conductorDuty,
+            _technicianDuty, _hosts, allowed, WeekAssignments(row.Date, row.StartTime), occ);
+        await page.ShowAsync(Navigation);
+        await LoadAsync();
+        var again = _rows.FirstOrDefault(r => r.Date == row.Date && r.StartTime == row.StartTime);
+        if (again is not null)
+            SelectRow(again);
+    }
+
+    /// <summary>Each person's other field-service roles in the same week, for the picker's same-week marks.</summary>
+    private Dictionary<Guid, List<string>> WeekAssignments(DateOnly date, TimeOnly time)
+    {
+        var monday = WeekPublishState.MondayOf(date);
+        var result = new Dictionary<Guid, List<string>>();
+        foreach (var ((d, t), o) in _assignments)
+        {
+            if (WeekPublishState.MondayOf(d) != monday || (d == date && t == time))
+                continue;
+            foreach (var (id, role) in new[] { (o.ConductorId, "Levezető"), (o.HostId, "Helyszín"), (o.TechnicianId, "Technikus") })
+                if (id is { } v)
+                    (result.TryGetValue(v, out var list) ? list : result[v] = new List<string>())
+                        .Add($"{role}: {FormatDate(d)} {t:H:mm}");
+        }
+        return result;
+    }
+
+    /// <summary>Points the three role confirmations of the slot at its people; active only while published.</summary>
+    private async Task SyncFieldConfirmationsAsync(ICongregationRepository repo, DateOnly date, TimeOnly time, FieldServiceOccurrence occ)
+    {
+        (string Role, Guid? Id, string What)[] roles =
+        [
+            ("Conductor", occ.ConductorId, "Levezető (szántóföldi)"),
+            ("Host", occ.HostId, "Helyszín (szántóföldi)"),
+            ("Technician", occ.TechnicianId, "Technikus (szántóföldi)"),
+        ];
+        foreach (var (role, id, what) in roles)
+        {
+            var key = AssignmentConfirmations.KeyField(date, time, role);
+            try
+            {
+                await AssignmentConfirmations.SetAssignmentAsync(repo, key, id ?? Guid.Empty, what, date,
+                    Congregation.App.Onboarding.OnboardingState.MyPersonId, occ.Published);
+            }
+            catch
+            {
+                // A failed confirmation does not undo the saved assignment.
+            }
+            _confirm.NoteAssigned(key, id ?? Guid.Empty, occ.Published);
+        }
+    }
 }

@@ -20,6 +20,7 @@ public sealed class HostSession : IDisposable
     readonly Queue<string> _answers = new(), _files = new();
     readonly Screen _screen = new();
     readonly Dictionary<Page, int> _parkedOps = [];
+    readonly HashSet<Element> _scrollViews = [];
     PendingDialog? _dialog;
     MauiApp _app = null!;
     Window _window = null!;
@@ -208,6 +209,19 @@ public sealed class HostSession : IDisposable
         Print($"! still busy after {timeoutMs} ms");
     }
 
+    /// <summary>No layout here: a page's ScrollToAsync is done as soon as it is asked for, as an unanimated UIScrollView scroll is.</summary>
+    void FinishScrolls(Page page)
+    {
+        void Hook(Element? e)
+        {
+            if (e is ScrollView view && _scrollViews.Add(view))
+                view.ScrollToRequested += (_, _) => view.SendScrollFinished();
+        }
+        if (!_scrollViews.Add(page)) return;
+        page.DescendantAdded += (_, e) => Hook(e.Element);
+        foreach (var e in ((IVisualTreeElement)page).GetVisualTreeDescendants()) Hook(e as Element);
+    }
+
     /// <summary>Handlers that ended since a page opened are no longer waiting for it.</summary>
     void Unpark()
     {
@@ -234,6 +248,7 @@ public sealed class HostSession : IDisposable
                     p.IsPlatformEnabled = true;
                     FlushPendingActions.Invoke(p, [p, EventArgs.Empty]);
                 }
+            FinishScrolls(page);
             page.SendAppearing();
         }
         return true;
