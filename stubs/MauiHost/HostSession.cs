@@ -12,6 +12,7 @@ public sealed class HostSession : IDisposable
     /// <summary>MAUI's Application.Current and the Essentials defaults are process-wide: one session at a time.</summary>
     static readonly SemaphoreSlim OneAtATime = new(1, 1);
 
+    static readonly MethodInfo SendLoaded = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!;
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     readonly UiLoop _loop = new();
@@ -24,7 +25,7 @@ public sealed class HostSession : IDisposable
     PendingDialog? _dialog;
     MauiApp _app = null!;
     Window _window = null!;
-    Page? _shown;
+    Page? _shown, _root;
     int _parked, _navigationOps;
     bool _disposed;
 
@@ -79,8 +80,7 @@ public sealed class HostSession : IDisposable
             var handler = new HostWindowHandler();
             handler.SetMauiContext(context);
             _window.Handler = handler;
-            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            SubscribeAlerts();
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
             ((IWindow)_window).Created();
@@ -89,6 +89,13 @@ public sealed class HostSession : IDisposable
         });
         Settle();
         Print(_loop.Invoke(Render));
+    }
+
+    /// <summary>The window's alerts reach the console; a new root page drops the platform's subscription, so it is made again.</summary>
+    void SubscribeAlerts()
+    {
+        var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
+        alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
     }
 
     /// <summary>Runs one command line and returns what it printed (messages, then the page).</summary>
@@ -142,7 +149,10 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
+                // As a user does: into the field, type, and out of it again.
+                ((IView)input).IsFocused = true;
                 input.Text = value;
+                ((IView)input).IsFocused = false;
                 return null;
             case "pick":
                 if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";
@@ -234,6 +244,11 @@ public sealed class HostSession : IDisposable
     bool SyncShownPage()
     {
         var page = CurrentPage();
+        if (_window.Page != _root)
+        {
+            _root = _window.Page;
+            SubscribeAlerts();
+        }
         if (page == _shown) return false;
         _shown?.SendDisappearing();
         _shown = page;
@@ -248,6 +263,9 @@ public sealed class HostSession : IDisposable
                     p.IsPlatformEnabled = true;
                     FlushPendingActions.Invoke(p, [p, EventArgs.Empty]);
                 }
+            // Shown in the window: loaded, as the platform view reports.
+            foreach (var p in new[] { _window.Page, page })
+                if (p != null && !p.IsLoaded) SendLoaded.Invoke(p, null);
             FinishScrolls(page);
             page.SendAppearing();
         }
@@ -271,6 +289,7 @@ public sealed class HostSession : IDisposable
 
     string Render()
     {
+
         SyncShownPage();
         var menu = _window.Page is Shell shell
             ? string.Join(" | ", MenuItems(shell).Where(i => i.FlyoutItemIsVisible).Select(i => $"{i.Title} (go {i.Route})"))
@@ -323,6 +342,8 @@ public sealed class HostSession : IDisposable
             {
                 _loop.Invoke(() => { ((IWindow)_window).Deactivated(); ((IWindow)_window).Stopped(); ((IWindow)_window).Destroying(); return 0; });
                 Settle(5000);
+                // The moment a closing app has for the work it starts on Stopped (a push, a backup).
+                Thread.Sleep(1000);
             }
             _app?.Dispose();
         }
