@@ -70,7 +70,7 @@ namespace Congregation.App
                     await repo.SaveSpeakerAsync(speaker);
                     // Keeps the new speaker as the edited one, so a second Save updates it instead
                     // of inserting a duplicate with a fresh Id.
-                    _editingSpeaker = speaker;
+                    ShowSpeakerForm(speaker);
                 }
                 else
                 {
@@ -202,15 +202,5 @@ namespace Congregation.App
                 await DisplayAlertAsync("Hiba", ex.Message, "OK");
             }
         }
-
-        // ---- Picker lists ------------------------------------------------
-
-        // Static privilege list for the Speaker form picker.
-        private static readonly CongregationPrivilege[] SpeakerPrivilegeValues = new[]
-        {
-            CongregationPrivilege.None,
-            CongregationPrivilege.Servant,
-            CongregationPrivilege.Elder,
-        };
     }
 }

@@ -1,4 +1,3 @@
-using Congregation.App.Printing;
 using Congregation.App.Storage;
 using Congregation.Core.Entities;
 using Congregation.Core.Printing;

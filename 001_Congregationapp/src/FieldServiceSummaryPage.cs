@@ -1,5 +1,4 @@
 using System.Globalization;
-using Congregation.App.Printing;
 using Congregation.App.Storage;
 using Congregation.Core.Printing;
 using Congregation.Core.Reporting;

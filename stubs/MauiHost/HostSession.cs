@@ -149,9 +149,10 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
-                // As a user does: into the field, type, and out of it again.
+                // As a user does: into the field, type, and out of it again. An editor takes
+                // several lines, written \n on the one input line (a paste).
                 ((IView)input).IsFocused = true;
-                input.Text = value;
+                input.Text = input is Editor ? value.Replace("\\n", "\n") : value;
                 ((IView)input).IsFocused = false;
                 return null;
             case "pick":

@@ -52,6 +52,7 @@ public class ShellTests
         Microsoft.Maui.Storage.Preferences.Default.Set("is_administrator", false);
 
         app.Restart();
+        app.Send("wait 3000");
         var menu = app.Send("go CongregationInfo").Split('\n').First(l => l.StartsWith("menu:"));
         Assert.Contains("Gyülekezeti információk", menu);
         Assert.DoesNotContain("Személyek", menu);
