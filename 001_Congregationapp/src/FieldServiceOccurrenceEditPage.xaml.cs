@@ -94,8 +94,9 @@ public partial class FieldServiceOccurrenceEditPage : ContentPage
     {
         base.OnDisappearing();
         // A close from outside the page still completes the task, so a caller awaiting ShowAsync
-        // is released.
-        Complete();
+        // is released; a person picker opened over the page leaves it open.
+        if (!Navigation.ModalStack.Contains(this))
+            Complete();
     }
 
     // ---- Személyválasztók ----

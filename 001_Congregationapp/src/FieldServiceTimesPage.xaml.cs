@@ -81,8 +81,9 @@ public partial class FieldServiceTimesPage : ContentPage
     {
         base.OnDisappearing();
         // Covers closing the modal without Ok or Cancel: the awaiting caller gets false. pop is
-        // false because the page is already leaving.
-        Complete(result: false, pop: false);
+        // false because the page is already leaving. The group picker opened over it leaves it open.
+        if (!Navigation.ModalStack.Contains(this))
+            Complete(result: false, pop: false);
     }
 
     private void OnAddClicked(object sender, EventArgs e)
