@@ -160,11 +160,11 @@ namespace Congregation.App
             AddPage("Gyülekezeti információk", typeof(CongregationInfoPage), "CongregationInfo");
             AddPage("Személyek", typeof(MainPage), "MainPage");
             AddPage("Szántóföldi csoportok", typeof(ServiceGroupsPage), "ServiceGroups");
-            // Not built yet: AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
+            AddPage("Összejöveteli létszám", typeof(MeetingAttendancePage), "MeetingAttendance");
             AddPage("Gyülekezeti feladatok", typeof(CongregationRolesPage), "CongregationRoles");
-            // Not built yet: AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
-            // Not built yet: AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
-            // Not built yet: AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
+            AddPage("Szántóföldi jelentés", typeof(FieldServiceReportEntryPage), "SzantofoldiJelentes");
+            AddPage("Gyülekezeti összesítő (S-1)", typeof(FieldServiceSummaryPage), "SzantofoldiOsszesito");
+            AddPage("Gyülekezeti kimutatás", typeof(FieldServiceStatisticsPage), "SzantofoldiStatisztika");
             AddPage("Gyülekezeti események", typeof(GyulekezetiEsemenyekPage), "GyulekezetiEsemenyek");
             AddPage("KÖF szolgálati hét", typeof(KofSzolgalatiHetPage), "KofSzolgalatiHet");
             AddPage("Faliújság", typeof(FaliujsagPage), "Faliujsag");
@@ -175,7 +175,7 @@ namespace Congregation.App
             AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");
             AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
             AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
-            // Not built yet: AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
+            AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
             AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");
             AddPage("Publikálási beállítások", typeof(ProgramtervSettingsPage), "ProgramtervSettings");
             AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");
