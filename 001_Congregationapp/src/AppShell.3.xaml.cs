@@ -180,13 +180,13 @@ namespace Congregation.App
             // Not built yet: AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");
             // Not built yet: AddPage("Területek", typeof(TerritoriesPage), "Territories");
             // Not built yet: AddPage("Testvérek a térképen", typeof(PeopleMapPage), "PeopleMap");
-            // Not built yet: AddPage("NW Publisher app", typeof(MobileAppPage), "MobileApp");
-            // Not built yet: AddPage("NWP app felhasználók", typeof(MobileAppUsersPage), "MobileAppUsers");
-            // Not built yet: AddPage("📱 GatherFlow – Eszközök", typeof(MobileAppDevicesPage), "MobileAppDevices");
-            // Not built yet: AddPage("📨 Üzenetküldés", typeof(MessageComposePage), "MessageCompose");
-            // Not built yet: AddPage("📤 Elküldött üzenetek", typeof(SentMessagesPage), "SentMessages");
-            // Not built yet: AddPage("✉\uFE0F E-mail beállítás", typeof(EmailSettingsPage), "EmailSettings");
-            // Not built yet: AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
+            AddPage("NW Publisher app", typeof(MobileAppPage), "MobileApp");
+            AddPage("NWP app felhasználók", typeof(MobileAppUsersPage), "MobileAppUsers");
+            AddPage("📱 GatherFlow – Eszközök", typeof(MobileAppDevicesPage), "MobileAppDevices");
+            AddPage("📨 Üzenetküldés", typeof(MessageComposePage), "MessageCompose");
+            AddPage("📤 Elküldött üzenetek", typeof(SentMessagesPage), "SentMessages");
+            AddPage("✉\uFE0F E-mail beállítás", typeof(EmailSettingsPage), "EmailSettings");
+            AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
             // Not built yet: AddPage("Nyomtatás", typeof(PrintPage), "Print");
             // Not built yet: AddPage("Súgó", typeof(HelpPage), "Help");
         }

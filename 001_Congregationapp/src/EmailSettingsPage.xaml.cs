@@ -18,7 +18,7 @@ public partial class EmailSettingsPage : ContentPage
         _email              = email;
         _repositoryProvider = repositoryProvider;
         PlaceholderHint.Text = "Behelyettesíthető mezők: " +
-            string.Join("  ", EmailTemplates.Placeholders.Select(p => p.Name + " (" + p.Description + ")"));
+            string.Join("  ", EmailTemplates.Placeholders.Select(p => p.Token + " (" + p.Description + ")"));
         // Account fields and status are filled once at construction; templates are reloaded on
         // every appearance instead.
         LoadAccount();
@@ -48,6 +48,7 @@ public partial class EmailSettingsPage : ContentPage
 
     private void RefreshStatus()
     {
+        GoogleCard.IsVisible = DeviceInfo.Current.Idiom == DeviceIdiom.Desktop;
         var googleIn    = _email.Google.IsSignedIn;
         var withMicro   = _email.Microsoft.IsSignedIn;
         var hasSender   = _email.Smtp.IsConfigured;
@@ -71,13 +72,22 @@ public partial class EmailSettingsPage : ContentPage
         MicrosoftSignOutButton.IsVisible = withMicro;
         SmtpSignOutButton.IsVisible     = hasSender;
 
+        // Without a client id for this build the sign-in buttons stay hidden; say why.
+        if (!_email.Google.IsAvailable)
+            StatusLabel.Text += "\n(A Google-belépés nincs bekonfigurálva ehhez a buildhez.)";
+        if (!_email.Microsoft.IsAvailable)
+            StatusLabel.Text += "\n(A Microsoft-belépés nincs bekonfigurálva ehhez a buildhez.)";
+
         // Depends on the service-level IsConfigured, not only on the SMTP fields, so an OAuth
         // sign-in alone enables the test.
         TestButton.IsEnabled = _email.IsConfigured;
     }
 
-    private void OnEmailUnfocused(object? sender, FocusEventArgs e)
+    private async void OnEmailUnfocused(object? sender, FocusEventArgs e)
     {   // Ha a host mező üres, találgatunk a címből.
+        var domain = (EmailEntry.Text ?? "").Trim().ToLowerInvariant().Split('@')[^1];
+        if (domain is "outlook.com" or "hotmail.com" or "live.com")
+            await DisplayAlert("Outlook / Hotmail / Live", "A Microsoft csak OAuth-on keresztül engedi az SMTP-t. Próbáld a felső Google gombból.", "OK");
         // Never overwrites a host the user typed; only fills an empty host field, and only when
         // the guess is non-empty.
         if (!string.IsNullOrWhiteSpace(HostEntry.Text)) return;
@@ -91,6 +101,7 @@ public partial class EmailSettingsPage : ContentPage
         {
             try
             {
+                StatusLabel.Text = "Megnyílik a böngésző a Google-bejelentkezéshez...";
                 var who = await _email.Google.SignInAsync();
                 await DisplayAlert("Bejelentkezés", string.IsNullOrWhiteSpace(who) ? "Sikeres bejelentkezés." : $"Bejelentkezve: {who}", "OK");
             }
@@ -111,7 +122,8 @@ public partial class EmailSettingsPage : ContentPage
         {
             try
             {
-                var who = await _email.Microsoft.SignInAsync();
+                StatusLabel.Text = "Megnyílik a böngésző a Microsoft-bejelentkezéshez...";
+                var who = await _email.Microsoft.SignInAsync(EmailEntry.Text);   // a feladó címe előre kitöltve
                 await DisplayAlert("Bejelentkezés", string.IsNullOrWhiteSpace(who) ? "Sikeres bejelentkezés." : $"Bejelentkezve: {who}", "OK");
             }
             catch (Exception ex) { await DisplayAlert("Bejelentkezés", $"Sikertelen: {ex.Message}", "OK"); }
@@ -130,7 +142,7 @@ public partial class EmailSettingsPage : ContentPage
     private async Task LoadTemplatesAsync()
     {
         var repo = await _repositoryProvider.GetRepositoryAsync();
-        var t = await repo.GetEmailTemplatesAsync();
+        var t = await repo.GetEmailTemplatesAsync() ?? new EmailTemplates();
         MessageSubject.Text      = t.MessageSubject;
         MessageBody.Text         = t.MessageBody;
         AssignmentSubject.Text   = t.AssignmentSubject;
@@ -205,7 +217,7 @@ public partial class EmailSettingsPage : ContentPage
             var repo = await _repositoryProvider.GetRepositoryAsync();
             // Reloads the stored record and overwrites only the edited fields, keeping any other
             // stored fields on the record instead of building a new one.
-            var t = await repo.GetEmailTemplatesAsync();
+            var t = await repo.GetEmailTemplatesAsync() ?? new EmailTemplates();
             // Subjects and the link are trimmed, bodies are kept as typed so leading and trailing
             // lines survive; null fields become empty strings.
             t.MessageSubject        = MessageSubject.Text?.Trim() ?? "";

@@ -25,7 +25,7 @@ public partial class MessageComposePage : ContentPage
         _repositoryProvider = repositoryProvider;
         _syncCoordinator = syncCoordinator;
         _email = email;
-        PlaceholderHint.Text = "Behelyettesíthető: " + string.Join("  ", MessageTemplate.Placeholders.Select(p => $"{p.Token} ({p.Label})"));
+        PlaceholderHint.Text = "Behelyettesíthető: " + string.Join("  ", MessageTemplate.Placeholders.Select(p => $"{p.Key} ({p.Label})"));
         UpdateRecipientSummary();
     }
 
@@ -245,7 +245,7 @@ public partial class MessageComposePage : ContentPage
             var code = profile?.Code ?? "";
             var region = repo is SqliteCongregationRepository es ? (await es.GetSharingConfigAsync())?.Region ?? "" : "";
             var templates = await repo.GetEmailTemplatesAsync();
-            var link = templates.AppDownloadLink;
+            var link = templates?.AppDownloadLink ?? "";
             var senderName = byId.TryGetValue(me, out var senderPerson) ? senderPerson.DisplayName : "";
 
             foreach (var recipientId in recipients)
@@ -262,7 +262,7 @@ public partial class MessageComposePage : ContentPage
                 {
                     Id = Guid.NewGuid(),
                     RecipientPersonId = recipientId,
-                    Kind = NotificationKind.General,
+                    Kind = NotificationKind.Message,
                     Title = personalizedTitle,
                     Body = personalizedBody.Length == 0 ? null : personalizedBody,
                     RequiresResponse = requireResponse,
@@ -419,7 +419,7 @@ public partial class MessageComposePage : ContentPage
         // stay in the synced notifications.
         await http.PostAsJsonAsync("push/alert", new
         {
-            personIds = recipients.Select(id => id.ToString()).ToArray(),
+            recipientPersonIds = recipients.Select(id => id.ToString()).ToArray(),
             title = "GatherFlow",
             body = "Új értesítésed érkezett a gyülekezettől."
         });

@@ -35,10 +35,10 @@ public partial class MobileAppPage : ContentPage
         var settings = await repo.GetMobileAppSettingsAsync();
         // Kept so the PIN dialog can prefill the current value and the save writes back the same
         // settings object.
-        _settings = settings;
+        _settings = settings ??= new MobileAppSettings();
 
         var allPeople = await repo.GetAllPeopleAsync();
-        var visiblePeople = allPeople.Where(p => p.Status != PersonStatus.Archived).ToList();
+        var visiblePeople = allPeople.Where(p => p.Status != PersonStatus.Moved).ToList();
         var allMobileUsers = await repo.GetAllMobileAppUsersAsync();
 
         var hirnokCount = visiblePeople.Count;
@@ -58,7 +58,7 @@ public partial class MobileAppPage : ContentPage
         AddStat("PIN-kóddal", pinCount.ToString());
         AddStat("Delegate", delegateCount.ToString());
         AddStat("Nincs PIN-kód", noPinCount.ToString());
-        AddStat("Eszközök", "0");
+        AddStat("Eszközök", (await repo.GetAllMobileAppInstallsAsync()).Count.ToString());
 
         AccessContainer.Children.Clear();
         AddAccess("Hírnök jelentések", settings.AllowReportSending);

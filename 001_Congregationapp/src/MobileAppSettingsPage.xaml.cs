@@ -48,7 +48,7 @@ public partial class MobileAppSettingsPage : ContentPage
         if (_loaded) return;
         _loaded = true;
         var repo = await _repositoryProvider.GetRepositoryAsync();
-        _settings = await repo.GetMobileAppSettingsAsync();
+        _settings = await repo.GetMobileAppSettingsAsync() ?? new MobileAppSettings();
         Build();
     }
 

@@ -40,7 +40,7 @@ public partial class MobileAppUsersPage : ContentPage
         var byId = users.ToDictionary(u => u.PersonId);
         var people = await repo.GetAllPeopleAsync();
 
-        _all = people.Where(p => p.Status != PersonStatus.Deleted)
+        _all = people.Where(p => !p.IsRemoved)
             .OrderBy(p => p.LastName ?? p.DisplayName, StringComparer.CurrentCulture)
             .Select(p =>
             {

@@ -85,7 +85,7 @@ public partial class SentMessagesPage : ContentPage
         // nem az üzenetek közé.
         var mine = all
             .Where(n => n.CreatedBy == me
-                && n.Kind == NotificationKind.Manual
+                && n.Kind == NotificationKind.Message
                 // A "Válasz: …" sorok a *címzettnek* szóló visszakérdezések — azok
                 // válaszok valakitől, nem olyan üzenetek, amiket én küldtem. Nem ide
                 // valók.
@@ -160,12 +160,12 @@ public partial class SentMessagesPage : ContentPage
                      .OrderBy(g => g.Key)
                      .ToList())
         {
-            var yes = group.Count(n => n.Response == NotificationResponse.Yes);
-            var no = group.Count(n => n.Response == NotificationResponse.No);
-            // Pending is counted by a null ResponseChoice, not by Response, so the three figures
+            var yes = group.Count(n => n.Response == NotificationResponse.Accepted);
+            var no = group.Count(n => n.Response == NotificationResponse.Declined);
+            // Pending is counted by an empty ResponseChoice, not by Response, so the three figures
             // can add up to less than the group size when a choice is recorded with some other
             // Response value.
-            var wait = group.Count(n => n.ResponseChoice == null);
+            var wait = group.Count(n => string.IsNullOrEmpty(n.ResponseChoice));
 
             var stack = new VerticalStackLayout { Spacing = 5, Padding = new Thickness(14, 12) };
 
@@ -184,7 +184,7 @@ public partial class SentMessagesPage : ContentPage
             });
 
             // A függőben levők elöl, utána a már válaszolók; mindkettő név szerint.
-            foreach (var n in group.OrderBy(n => n.ResponseChoice != null)
+            foreach (var n in group.OrderBy(n => !string.IsNullOrEmpty(n.ResponseChoice))
                          .ThenBy(n => byId.TryGetValue(n.RecipientPersonId, out var p)
                              ? p.DisplayName : "", StringComparer.CurrentCulture))
             {
@@ -198,11 +198,11 @@ public partial class SentMessagesPage : ContentPage
                     : n.Title;
                 string answer;
                 Color color;
-                // Any non-null ResponseChoice that is not Yes gets the red ✗, so a choice with a
+                // Any non-empty ResponseChoice that is not Accepted gets the red ✗, so a choice with a
                 // Response other than Yes or No also shows as a refusal.
-                if (n.ResponseChoice is not null)
+                if (!string.IsNullOrEmpty(n.ResponseChoice))
                 {
-                    (answer, color) = n.Response == NotificationResponse.Yes
+                    (answer, color) = n.Response == NotificationResponse.Accepted
                         ? ($"✓ {n.ResponseChoice}", Color.FromArgb("#2E8B57"))
                         : ($"✗ {n.ResponseChoice}", Color.FromArgb("#C0392B"));
                 }
@@ -261,9 +261,9 @@ public partial class SentMessagesPage : ContentPage
     /// </summary>
     private static DateOnly AssignmentDate(Notification n)
     {
-        var parts = (n.Link ?? string.Empty).Split(':');
-        // Link is split on ':' and only the third field is read. A value such as "x:y:2024-05-12"
-        // groups under 12 May, while a missing, short or unparsable Link falls back to the local
+        var parts = (n.Link ?? string.Empty).Split('|', ':');
+        // Link is split on '|' and ':' and only the third field is read. A value such as
+        // "assign|Task|2024-05-12|…" groups under 12 May, while a missing, short or unparsable Link falls back to the local
         // creation day, so old notifications still land in some group.
         return parts.Length >= 3
             && DateOnly.TryParseExact(parts[2], "yyyy-MM-dd",
@@ -282,9 +282,9 @@ public partial class SentMessagesPage : ContentPage
         // below also filters on RequiresResponse, so recipients who were not asked are never
         // counted as pending.
         var asked = batch.Any(n => n.RequiresResponse);
-        var yes = batch.Count(n => n.RequiresResponse && n.Response == NotificationResponse.Yes);
-        var no = batch.Count(n => n.RequiresResponse && n.Response == NotificationResponse.No);
-        var wait = batch.Count(n => n.RequiresResponse && n.ResponseChoice == null);
+        var yes = batch.Count(n => n.RequiresResponse && n.Response == NotificationResponse.Accepted);
+        var no = batch.Count(n => n.RequiresResponse && n.Response == NotificationResponse.Declined);
+        var wait = batch.Count(n => n.RequiresResponse && string.IsNullOrEmpty(n.ResponseChoice));
 
         var stack = new VerticalStackLayout { Spacing = 6, Padding = new Thickness(14, 12) };
 
@@ -328,7 +328,7 @@ public partial class SentMessagesPage : ContentPage
             });
 
             // A függőben levők elöl, utána a már válaszolók; mindkettő név szerint.
-            foreach (var n in batch.OrderBy(n => n.ResponseChoice != null)
+            foreach (var n in batch.OrderBy(n => !string.IsNullOrEmpty(n.ResponseChoice))
                          .ThenBy(n => byId.TryGetValue(n.RecipientPersonId, out var p)
                              ? p.DisplayName : "", StringComparer.CurrentCulture))
             {
@@ -336,9 +336,9 @@ public partial class SentMessagesPage : ContentPage
                     ? person.DisplayName : "(ismeretlen)";
                 string answer;
                 Color color;
-                if (n.ResponseChoice is not null)
+                if (!string.IsNullOrEmpty(n.ResponseChoice))
                 {
-                    (answer, color) = n.Response == NotificationResponse.Yes
+                    (answer, color) = n.Response == NotificationResponse.Accepted
                         ? ($"✓ {n.ResponseChoice}", Color.FromArgb("#2E8B57"))
                         : ($"✗ {n.ResponseChoice}", Color.FromArgb("#C0392B"));
                 }

@@ -79,8 +79,11 @@ public sealed class SmtpEmailSender
         message.Body = new TextPart("plain") { Text = body };
 
         using var client = new SmtpClient();
-        // Port 465 = implicit TLS; port 587 = STARTTLS. Both authenticated.
-        var security = port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
+        // Port 465 = implicit TLS; port 587 = STARTTLS. Both authenticated. A mail server on this
+        // machine itself (localhost) is spoken to without TLS.
+        var security = port == 465 ? SecureSocketOptions.SslOnConnect
+            : host is "localhost" || System.Net.IPAddress.TryParse(host, out var ip) && System.Net.IPAddress.IsLoopback(ip) ? SecureSocketOptions.None
+            : SecureSocketOptions.StartTls;
 
         await client.ConnectAsync(host, port, security, cancellationToken).ConfigureAwait(false);
         await client.AuthenticateAsync(from, password, cancellationToken).ConfigureAwait(false);

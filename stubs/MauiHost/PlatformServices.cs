@@ -1,11 +1,12 @@
 // Stand-ins for the Apple implementations of MAUI Essentials (NSUserDefaults, Keychain, file system, document
-// picker, browser launch, share sheet, clipboard, mail, device info), which MAUI's net10.0 assembly leaves out.
+// picker, browser launch, share sheet, clipboard, mail, device info, web authenticator), which MAUI's net10.0 assembly leaves out.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Authentication;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
 
@@ -28,6 +29,7 @@ static class PlatformServices
         Set(typeof(Clipboard), "SetDefault", new HostClipboard(session));
         Set(typeof(Email), "SetDefault", new HostEmail(session));
         Set(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
+        Set(typeof(WebAuthenticator), "SetDefault", new HostWebAuthenticator(session));
     }
 
     static void Set(Type type, string method, params object[] args) =>
@@ -142,6 +144,23 @@ sealed class HostEmail(HostSession session) : IEmail
     {
         session.Print($"[mail] to {string.Join(", ", message?.To ?? [])}: {message?.Subject}\n{message?.Body}");
         return Task.CompletedTask;
+    }
+}
+
+/// <summary>ASWebAuthenticationSession: opens the sign-in URL, follows its redirect and hands back the callback's query.</summary>
+sealed class HostWebAuthenticator(HostSession session) : IWebAuthenticator
+{
+    public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions options) => AuthenticateAsync(options, default);
+    public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions options, CancellationToken cancellationToken)
+    {
+        session.Print($"[web authenticator] open {options.Url}");
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var response = await http.GetAsync(options.Url, cancellationToken);
+        var back = response.Headers.Location;
+        if (back is null || !back.ToString().StartsWith(options.CallbackUrl!.ToString().TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+            throw new TaskCanceledException($"the sign-in page did not return to the app ({(int)response.StatusCode})");
+        session.Print($"[web authenticator] back to {back}");
+        return new WebAuthenticatorResult(back);
     }
 }
 

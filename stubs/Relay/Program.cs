@@ -131,6 +131,7 @@ namespace Congregation.Stubs.Relay
                 lock (all)
                 {
                     if (Authorized(request) is not { } c) return Results.Unauthorized();
+                    if (body["recipientPersonIds"] is not JsonArray) return Results.BadRequest(); // whom to wake
                     c.Alerts.Add(body);
                     Console.WriteLine($"push/alert {request.Headers["X-Congregation-Id"]}: {body.ToJsonString()}");
                     return Results.Ok();

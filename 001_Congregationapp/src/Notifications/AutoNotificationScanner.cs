@@ -335,7 +335,7 @@ public sealed class AutoNotificationScanner
         }
 
         EmailTemplates templates = await repo.GetEmailTemplatesAsync().ConfigureAwait(false);
-        if (!templates.AutoSendAssignmentEmails)
+        if (templates?.AutoSendAssignmentEmails != true)
         {
             return;
         }
@@ -560,7 +560,7 @@ public sealed class AutoNotificationScanner
         foreach (Notification n in allNotifs)
         {
             if (n.Kind != NotificationKind.Assignment || !n.RequiresResponse) continue;
-            if (n.ResponseChoice != null) continue;          // already accepted or declined
+            if (!string.IsNullOrEmpty(n.ResponseChoice)) continue;          // already accepted or declined
             if (n.CreatedBy != me) continue;                 // admin-authored per-person asks only
             if (string.IsNullOrEmpty(n.Link)) continue;
 

@@ -14,9 +14,13 @@ public sealed class EmailTemplates
     /// </summary>
     public static readonly (string Token, string Description)[] Placeholders =
     [
-        ("{{firstName}}",     "Individual member's first name"),
-        ("{{lastName}}",      "Individual member's last name"),
-        ("{{assignmentRows}}", "Bullet list of assignments (message/upcoming only)")
+        ("{nev}",        "a címzett neve"),
+        ("{feladat}",    "a feladat"),
+        ("{targy}",      "az értesítés tárgya"),
+        ("{uzenet}",     "az értesítés szövege"),
+        ("{datum}",      "a beosztás napja"),
+        ("{hatarido}",   "a válasz határideje"),
+        ("{gyulekezet}", "a gyülekezet neve"),
     ];
 
     private string _messageSubject = null!;

@@ -2,23 +2,25 @@ namespace Congregation.Core.Entities;
 
 /// <summary>
 /// Vzor zpravy pro programova prirazeni: predmet + telo, v obou lze pouzit
-/// zastupce (napr. <c>{{Jmeno}}</c>, <c>{{Datum}}</c>, <c>{{Ukol}}</c>),
-/// ktere se nahradi konkretnimi hodnotami z programu daneho konkretniho
-/// dne. Sada zastupcu je pevna v kodu (<see cref="Placeholders"/>).
+/// zastupce (napr. <c>{nev}</c>, <c>{gyulekezet}</c>), ktere se pri odeslani
+/// nahradi udaji prijemce. Sada zastupcu je pevna v kodu (<see cref="Placeholders"/>).
 /// </summary>
 public sealed class MessageTemplate
 {
     /// <summary>
-    /// Placeholder keys appear in templates wrapped in double braces, so {{Jmeno}} matches the key
-    /// Jmeno; renaming a key breaks saved templates that use it.
+    /// Placeholder keys appear in templates as written, so {nev} matches the key {nev}; renaming a
+    /// key breaks saved templates that use it.
     /// </summary>
     public static readonly (string Key, string Label)[] Placeholders =
     [
-        ("Jmeno", "Jméno příjemce"),
-        ("Datum", "Datum dne"),
-        ("Ukol", "Úkol příjemce (jednotný)"),
-        ("Forma", "Způsob zapojení"),
-        ("Zbor", "Název sboru"),
+        ("{nev}", "a címzett neve"),
+        ("{vezeteknev}", "vezetéknév"),
+        ("{keresztnev}", "keresztnév"),
+        ("{gyulekezet}", "a gyülekezet neve"),
+        ("{felado}", "a feladó neve"),
+        ("{gyulekezet_id}", "gyülekezeti azonosító"),
+        ("{regio}", "régió"),
+        ("{app_link}", "az app letöltési linkje"),
     ];
 
     public required Guid Id { get; init; }
