@@ -78,6 +78,10 @@ sealed class Screen
                 break;
             case ContentPage cp: Walk(cp.Content, depth); break;
             case ScrollView sv: Walk(sv.Content, depth); break;
+            case ContentView or Border when tap.Length > 0:
+                Line(depth, $"#{Add(element, RowText(element))} {RowText(element)}{tap}");
+                Walk(element is Border tb ? tb.Content : ((ContentView)element).Content, depth + 1);
+                break;
             case ContentView cv: Walk(cv.Content, depth); break;
             case Border bo: Walk(bo.Content, depth); break;
             case Layout layout:
