@@ -81,6 +81,14 @@ public sealed class HostSession : IDisposable
             alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
+            // A new window page (onboarding → shell) drops MAUI's alert subscription; UIKit's window takes it up
+            // again when the new page gets its handler, the stand-in once the page has changed.
+            _window.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName != nameof(Window.Page)) return;
+                if (_window.Page is Shell next) next.Navigating += (_, _) => _navigationOps = _loop.Operations;
+                _loop.Dispatch(() => alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null));
+            };
             ((IWindow)_window).Created();
             ((IWindow)_window).Activated();
             return 0;
