@@ -11,6 +11,8 @@ sealed class Screen
 
     public readonly List<Control> Controls = [];
     readonly StringBuilder _sb = new();
+    /// <summary>Called for each WebView shown (the session gives it its handler).</summary>
+    public Action<WebView>? ShowingWebView;
     /// <summary>Inside a collection row, whose labels already stand on the row's own line.</summary>
     bool _inRow;
 
@@ -70,6 +72,10 @@ sealed class Screen
             case TimePicker t:
                 Line(depth, $"#{Add(t, "")} Time: {t.Time:hh\\:mm}");
                 break;
+            case WebView wv:
+                ShowingWebView?.Invoke(wv);
+                Line(depth, $"#{Add(wv, "")} {HostWebViewHandler.Describe(wv)}");
+                break;
             case ItemsView iv:
                 Rows(iv, iv.ItemsSource, iv.ItemTemplate, depth);
                 break;
@@ -78,12 +84,11 @@ sealed class Screen
                 break;
             case ContentPage cp: Walk(cp.Content, depth); break;
             case ScrollView sv: Walk(sv.Content, depth); break;
-            case ContentView or Border when tap.Length > 0:
-                Line(depth, $"#{Add(element, RowText(element))} {RowText(element)}{tap}");
-                Walk(element is Border tb ? tb.Content : ((ContentView)element).Content, depth + 1);
-                break;
             case ContentView cv: Walk(cv.Content, depth); break;
-            case Border bo: Walk(bo.Content, depth); break;
+            case Border bo:
+                if (tap.Length > 0) Line(depth, $"#{Add(bo, RowText(bo))} {RowText(bo)}{tap}");
+                Walk(bo.Content, depth + (tap.Length > 0 ? 1 : 0));
+                break;
             case Layout layout:
                 if (tap.Length > 0) Line(depth, $"#{Add(layout, RowText(layout))} {RowText(layout)}{tap}");
                 foreach (var child in layout.Children.OfType<Element>()) Walk(child, depth + (tap.Length > 0 ? 1 : 0));
