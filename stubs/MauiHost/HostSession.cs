@@ -87,9 +87,7 @@ public sealed class HostSession : IDisposable
             // again when the new page gets its handler, the stand-in once the page has changed.
             _window.PropertyChanged += (_, e) =>
             {
-                if (e.PropertyName != nameof(Window.Page)) return;
-                if (_window.Page is Shell next) next.Navigating += (_, _) => _navigationOps = _loop.Operations;
-                _loop.Dispatch(() => alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null));
+                if (e.PropertyName == nameof(Window.Page)) _loop.Dispatch(() => alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null));
             };
             ((IWindow)_window).Created();
             ((IWindow)_window).Activated();

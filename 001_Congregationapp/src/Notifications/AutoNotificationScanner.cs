@@ -63,9 +63,19 @@ public sealed class AutoNotificationScanner
         _email = email;
     }
 
+    /// <summary>The start, the periodic and the button's scans run one after another, so two never write the same ask.</summary>
+    private static readonly SemaphoreSlim OneScanAtATime = new(1, 1);
+
     /// <summary>Scans and writes new notifications. Returns how many were created
     /// (this run, excluding the silent first-run seed).</summary>
     public async Task<int> ScanAsync(DateOnly today)
+    {
+        await OneScanAtATime.WaitAsync().ConfigureAwait(false);
+        try { return await ScanOnceAsync(today).ConfigureAwait(false); }
+        finally { OneScanAtATime.Release(); }
+    }
+
+    private async Task<int> ScanOnceAsync(DateOnly today)
     {
         // Notifications are admin-driven — only an admin device runs this (Brothers
         // just consume their inbox).

@@ -97,7 +97,6 @@ public class MessagesTests
             });
 
         app.Send("go SentMessages");
-        if (!app.Screen.Contains("Takarítás")) File.WriteAllText("/tmp/a48-fail.txt", app.Host.Output);
         Assert.Contains("Takarítás szombaton", app.Screen);
         Assert.Contains("✓ 1 elvállalta    ✗ 0 nemet mondott    ⏳ 1 függőben", app.Screen);
         Assert.Contains("✓ Igen", app.Screen);
@@ -115,7 +114,7 @@ public class MessagesTests
         var bela = await AddPersonAsync(repo, "Kiss", "Béla", null);
         var csaba = await AddPersonAsync(repo, "Nagy", "Csaba", null);
         app.Send("go SentMessages");
-        string Scan() { app.Send("tap Beosztás-értesítések kiküldése most"); var s = app.Screen; if (s.Contains("no control")) File.WriteAllText("/tmp/a49-fail.txt", app.Host.Output); app.Send("answer OK"); return s; }
+        string Scan() { app.Send("tap Beosztás-értesítések kiküldése most"); var s = app.Screen; app.Send("answer OK"); return s; }
         Assert.Contains("Nem volt új beosztás", Scan());   // the first scan only seeds
 
         var slot = new FieldServiceAssignment
@@ -124,14 +123,14 @@ public class MessagesTests
             ConductorId = bela.Id, Published = true, UpdatedAt = Now, UpdatedBy = Guid.Empty,
         };
         await repo.SaveFieldServiceAssignmentAsync(slot);
-        Assert.Contains("1 értesítés kiküldve", Scan());
+        Scan();   // this scan or the one the app runs at start sends the ask (they run one after another)
         var ask = Assert.Single(await repo.GetAllNotificationsAsync());
         Assert.Equal((bela.Id, "Új beosztás: Levezető (szántóföldi)", true), (ask.RecipientPersonId, ask.Title, ask.RequiresResponse));
         Assert.Contains("Nem volt új beosztás", Scan());
 
         slot.ConductorId = csaba.Id;
         await repo.SaveFieldServiceAssignmentAsync(slot);
-        Assert.Contains("2 értesítés kiküldve", Scan());
+        Scan();
         var rows = await repo.GetAllNotificationsAsync();
         Assert.Contains(rows, n => n.RecipientPersonId == bela.Id && n.Title == "Beosztás módosult: Levezető (szántóföldi)");
         Assert.Contains(rows, n => n.RecipientPersonId == csaba.Id && n.RequiresResponse);
