@@ -138,6 +138,31 @@ public class MessagesTests
     }
 
     [Fact]
+    public async Task A49_AnUnansweredAskCloseToItsDateGetsOneReminder()
+    {
+        using var app = new CongregationApp(onboard: true);
+        var repo = await app.Repository();
+        var profile = await repo.GetCongregationProfileAsync()
+            ?? new CongregationProfile { Id = Guid.NewGuid(), Code = "123", UpdatedAt = Now, UpdatedBy = Guid.Empty };
+        profile.RequireAssignmentConfirmations = true;
+        await repo.SaveCongregationProfileAsync(profile);
+        var bela = await AddPersonAsync(repo, "Kiss", "Béla", null);
+        app.Send("go SentMessages");
+        void Scan() { app.Send("tap Beosztás-értesítések kiküldése most"); app.Send("answer OK"); }
+        Scan();
+        await repo.SaveFieldServiceAssignmentAsync(new FieldServiceAssignment
+        {
+            Date = DateOnly.FromDateTime(DateTime.Today).AddDays(2), StartTime = new TimeOnly(9, 30),
+            ConductorId = bela.Id, Published = true, UpdatedAt = Now, UpdatedBy = Guid.Empty,
+        });
+        Scan();
+        Scan();
+        Scan();
+        var reminder = Assert.Single(await repo.GetAllNotificationsAsync(), n => n.Title.StartsWith("Emlékeztető"));
+        Assert.Equal((bela.Id, "Emlékeztető: Levezető (szántóföldi)"), (reminder.RecipientPersonId, reminder.Title));
+    }
+
+    [Fact]
     public void A50_SmtpAccountSavedTestEmailReceivedThenCleared()
     {
         using var smtp = SimpleSmtpServer.Start();
