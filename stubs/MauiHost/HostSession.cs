@@ -24,7 +24,7 @@ public sealed class HostSession : IDisposable
     PendingDialog? _dialog;
     MauiApp _app = null!;
     Window _window = null!;
-    Page? _shown;
+    Page? _shown, _root;
     int _parked, _navigationOps;
     bool _disposed;
 
@@ -79,22 +79,22 @@ public sealed class HostSession : IDisposable
             var handler = new HostWindowHandler();
             handler.SetMauiContext(context);
             _window.Handler = handler;
-            var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
-            alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
+            SubscribeAlerts();
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
-            // A new window page (onboarding → shell) drops MAUI's alert subscription; UIKit's window takes it up
-            // again when the new page gets its handler, the stand-in once the page has changed.
-            _window.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(Window.Page)) _loop.Dispatch(() => alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null));
-            };
             ((IWindow)_window).Created();
             ((IWindow)_window).Activated();
             return 0;
         });
         Settle();
         Print(_loop.Invoke(Render));
+    }
+
+    /// <summary>The window's alerts reach the console; a new root page drops the platform's subscription, so it is made again.</summary>
+    void SubscribeAlerts()
+    {
+        var alerts = typeof(Window).GetProperty("AlertManager", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(_window)!;
+        alerts.GetType().GetMethod("Subscribe")!.Invoke(alerts, null);
     }
 
     /// <summary>Runs one command line and returns what it printed (messages, then the page).</summary>
@@ -148,9 +148,10 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
-                // As a user does: into the field, type, and out of it again.
+                // As a user does: into the field, type, and out of it again. An editor takes
+                // several lines, written \n on the one input line (a paste).
                 ((IView)input).IsFocused = true;
-                input.Text = value;
+                input.Text = input is Editor ? value.Replace("\\n", "\n") : value;
                 ((IView)input).IsFocused = false;
                 return null;
             case "pick":
@@ -230,6 +231,11 @@ public sealed class HostSession : IDisposable
     bool SyncShownPage()
     {
         var page = CurrentPage();
+        if (_window.Page != _root)
+        {
+            _root = _window.Page;
+            SubscribeAlerts();
+        }
         if (page == _shown) return false;
         _shown?.SendDisappearing();
         _shown = page;

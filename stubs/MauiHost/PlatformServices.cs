@@ -41,7 +41,8 @@ class JsonStore(string path)
 {
     protected readonly Dictionary<string, string> Values =
         File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new() : new();
-    protected void Save() { lock (Values) File.WriteAllText(path, JsonSerializer.Serialize(Values)); }
+    // Written beside and moved over, so a process that ends mid-write leaves the old file whole.
+    protected void Save() { lock (Values) { File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(Values)); File.Move(path + ".tmp", path, true); } }
 }
 
 sealed class JsonPreferences(string path) : JsonStore(path), IPreferences
@@ -106,7 +107,8 @@ sealed class HostFilePicker(HostSession session) : IFilePicker
     {
         var path = session.TakeFile();
         session.Print(path is null ? "[file picker] no file given (use: file PATH) — cancelled" : $"[file picker] {path}");
-        return Task.FromResult(path is null ? null : new FileResult(Path.GetFullPath(path)));
+        // The type a picked file reports; the platform reads it from the file, here it is left generic.
+        return Task.FromResult(path is null ? null : new FileResult(Path.GetFullPath(path), "application/octet-stream"));
     }
     public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) =>
         await PickAsync(options) is { } file ? [file] : [];
