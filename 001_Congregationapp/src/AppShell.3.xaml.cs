@@ -173,10 +173,10 @@ namespace Congregation.App
             AddPage("Helyi szükségletek", typeof(HelyiSzuksegletekPage), "HelyiSzuksegletek");
             AddPage("Nyilvános előadások", typeof(PublicTalkSchedulePage), "PublicTalkSchedule");
             AddPage("Nyilvános előadások – Máshol", typeof(SpeakerAwayPage), "SpeakerAway");
-            // Not built yet: AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
-            // Not built yet: AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
+            AddPage("Feladatok", typeof(FeladatokPage), "Feladatok");
+            AddPage("Takarítás", typeof(TakaritasPage), "Takaritas");
             // Not built yet: AddPage("Szántóföldi szolgálat", typeof(SzantofoldiPage), "Szantofoldi");
-            // Not built yet: AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");
+            AddPage("Közterületi tanúskodás", typeof(KozteruletiTanuskodasPage), "KozteruletiTanuskodas");
             AddPage("Publikálási beállítások", typeof(ProgramtervSettingsPage), "ProgramtervSettings");
             AddPage("Előadások", typeof(PublicTalkOutlinesPage), "PublicTalkOutlines");
             AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");
