@@ -182,13 +182,13 @@ namespace Congregation.App
             AddPage("Gyülekezetek és előadók", typeof(CongregationsAndSpeakersPage), "CongregationsAndSpeakers");
             AddPage("Területek", typeof(TerritoriesPage), "Territories");
             AddPage("Testvérek a térképen", typeof(PeopleMapPage), "PeopleMap");
-            // Not built yet: AddPage("NW Publisher app", typeof(MobileAppPage), "MobileApp");
-            // Not built yet: AddPage("NWP app felhasználók", typeof(MobileAppUsersPage), "MobileAppUsers");
-            // Not built yet: AddPage("📱 GatherFlow – Eszközök", typeof(MobileAppDevicesPage), "MobileAppDevices");
-            // Not built yet: AddPage("📨 Üzenetküldés", typeof(MessageComposePage), "MessageCompose");
-            // Not built yet: AddPage("📤 Elküldött üzenetek", typeof(SentMessagesPage), "SentMessages");
-            // Not built yet: AddPage("✉\uFE0F E-mail beállítás", typeof(EmailSettingsPage), "EmailSettings");
-            // Not built yet: AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
+            AddPage("NW Publisher app", typeof(MobileAppPage), "MobileApp");
+            AddPage("NWP app felhasználók", typeof(MobileAppUsersPage), "MobileAppUsers");
+            AddPage("📱 GatherFlow – Eszközök", typeof(MobileAppDevicesPage), "MobileAppDevices");
+            AddPage("📨 Üzenetküldés", typeof(MessageComposePage), "MessageCompose");
+            AddPage("📤 Elküldött üzenetek", typeof(SentMessagesPage), "SentMessages");
+            AddPage("✉\uFE0F E-mail beállítás", typeof(EmailSettingsPage), "EmailSettings");
+            AddPage("NWP alkalmazásbeállítások", typeof(MobileAppSettingsPage), "MobileAppSettings");
             AddPage("Nyomtatás", typeof(PrintPage), "Print");
             AddPage("Súgó", typeof(HelpPage), "Help");
         }
