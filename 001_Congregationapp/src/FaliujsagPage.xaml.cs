@@ -204,6 +204,27 @@ public partial class FaliujsagPage : ContentPage
             await DisplayAlert("Google Drive", "A mellékletek Google Drive-ra töltéséhez előbb jelentkezz be Google-fiókkal az E-mail beállítás oldalon.", "OK");
             return;
         }
+        if (!await DisplayAlert("Google Drive", $"A még fel nem töltött mellékletek feltöltése ide: {_email.Google.SenderAddress}.", "Feltöltés", "Mégse")) return;
+        try
+        {
+            var repo = await _repositoryProvider.GetRepositoryAsync();
+            var uploaded = 0;
+            foreach (var item in await repo.GetNoticeBoardItemsAsync())
+                foreach (var attachment in (await repo.GetNoticeBoardAttachmentsAsync(item.Id)).Where(a => string.IsNullOrEmpty(a.DriveFileId)))
+                {
+                    var data = await repo.GetNoticeBoardAttachmentDataAsync(attachment.Id);
+                    if (data is null) continue;
+                    var (id, link) = await _email.Google.UploadToDriveAsync(attachment.FileName, attachment.ContentType ?? "application/octet-stream", data);
+                    await repo.UpdateNoticeBoardAttachmentDriveAsync(attachment.Id, id, link, DateTimeOffset.UtcNow);
+                    uploaded++;
+                }
+            AttachmentStatusLabel.Text = $"Google Drive: {uploaded} melléklet feltöltve.";
+            await LoadAttachmentsAsync();
+        }
+        catch (Exception ex)
+        {
+            AttachmentStatusLabel.Text = $"Hiba: {ex.Message}";
+        }
     }
 
     private async Task LoadAttachmentsAsync()
@@ -213,7 +234,8 @@ public partial class FaliujsagPage : ContentPage
         var repo = await _repositoryProvider.GetRepositoryAsync();
         foreach (var attachment in await repo.GetNoticeBoardAttachmentsAsync(_selected.Id))
         {
-            var open = new Button { Text = $"📄 {attachment.FileName} ({attachment.Size / 1024.0:0.#} KB)", HorizontalOptions = LayoutOptions.Start };
+            var drive = string.IsNullOrEmpty(attachment.DriveLink) ? "" : " ☁";
+            var open = new Button { Text = $"📄 {attachment.FileName} ({attachment.Size / 1024.0:0.#} KB){drive}", HorizontalOptions = LayoutOptions.Start };
             open.Clicked += async (_, _) => await OpenAttachmentAsync(attachment);
             var remove = new Button { Text = "✕", Padding = new Thickness(10, 0) };
             remove.Clicked += async (_, _) =>

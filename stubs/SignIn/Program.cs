@@ -2,7 +2,7 @@
 // Microsoft Graph sendMail), as GmailOAuthSender and MicrosoftOAuthSender use them. The authorize step
 // returns straight to the redirect URI with a code (no login page); the token step answers a bearer token
 // and an unsigned id_token for the address the stand-in was started with; each sent message is written
-// as a text file into the output folder. Start:
+// as a text file into the output folder, and each Drive upload as its file there. Start:
 // dotnet run --project stubs/SignIn -- --urls http://127.0.0.1:5095 --address anna@example.org --out /tmp/sent-mail
 using System.Text;
 using System.Text.Json.Nodes;
@@ -77,6 +77,20 @@ namespace Congregation.Stubs.SignIn
                 var m = body["message"];
                 var to = string.Join(", ", m?["toRecipients"]?.AsArray().Select(r => (string?)r?["emailAddress"]?["address"]) ?? []);
                 return Write($"X-Sender: {address}\r\nTo: {to}\r\nSubject: {m?["subject"]}\r\n\r\n{m?["body"]?["content"]}");
+            });
+
+            // Drive (multipart/related upload: JSON metadata, then the file): the file is kept in the output folder.
+            app.MapPost("/drive/upload", async (HttpRequest request) =>
+            {
+                if (!Authorized(request)) return Results.Unauthorized();
+                var boundary = Microsoft.Net.Http.Headers.HeaderUtilities.RemoveQuotes(
+                    Microsoft.Net.Http.Headers.MediaTypeHeaderValue.Parse(request.ContentType).Boundary).Value!;
+                var reader = new Microsoft.AspNetCore.WebUtilities.MultipartReader(boundary, request.Body);
+                var metadata = JsonNode.Parse(await new StreamReader((await reader.ReadNextSectionAsync())!.Body).ReadToEndAsync());
+                var id = Guid.NewGuid().ToString("N");
+                await using (var file = File.Create(Path.Combine(outDir, id + "-" + Path.GetFileName((string?)metadata?["name"] ?? "file"))))
+                    await (await reader.ReadNextSectionAsync())!.Body.CopyToAsync(file);
+                return Results.Json(new { id, webViewLink = $"{request.Scheme}://{request.Host}/drive/{id}" });
             });
 
             return app;

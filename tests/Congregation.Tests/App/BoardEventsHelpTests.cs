@@ -1,4 +1,5 @@
 using Congregation.Core.Entities;
+using Congregation.Stubs.SignIn;
 
 namespace Congregation.Tests.App;
 
@@ -29,6 +30,40 @@ public class BoardEventsHelpTests
         app.Send("answer Törlés");
         app.Send("tap −");
         Assert.Equal(["Takarítási rend"], (await repo.GetNoticeBoardItemsAsync()).Select(i => i.Title));
+    }
+
+    [Fact]
+    public async Task A53_AttachmentsGoToGoogleDriveWithTheEmailSettingsAccount()
+    {
+        var outDir = Path.Combine(Path.GetTempPath(), "drive-" + Guid.NewGuid().ToString("N"));
+        await using var signIn = SignInStandIn.Build(["--urls", "http://127.0.0.1:0", "--address", "anna@gmail.example", "--out", outDir]);
+        await signIn.StartAsync();
+        var url = signIn.Urls.First();
+        using var app = new CongregationApp(onboard: true, preferences: new Dictionary<string, string>
+        {
+            ["google.clientId"] = "test", ["google.authUrl"] = url + "/google/authorize",
+            ["google.tokenUrl"] = url + "/google/token", ["google.driveUploadUrl"] = url + "/drive/upload",
+        });
+        app.Send("go Faliujsag");
+        app.Send("tap ＋");
+        var file = Path.Combine(app.Dir, "rend.txt");
+        File.WriteAllText(file, "hétfő: 1. csoport");
+        app.Send("file " + file);
+        app.Send("tap Melléklet hozzáadása");
+        Assert.Contains("Google-fiókkal az E-mail beállítás", app.Send("tap ☁ Google Drive"));
+        app.Send("answer OK");
+
+        app.Send("go EmailSettings");
+        app.Send("tap Bejelentkezés Google-fiókkal");
+        app.Send("answer OK");
+        app.Send("go Faliujsag");
+        app.Send("answer Feltöltés");
+        Assert.Contains("Google Drive: 1 melléklet feltöltve.", app.Send("tap ☁ Google Drive"));
+        var repo = await app.Repository();
+        var attachment = Assert.Single(await repo.GetNoticeBoardAttachmentsAsync((await repo.GetNoticeBoardItemsAsync()).Single().Id));
+        Assert.StartsWith(url + "/drive/", attachment.DriveLink);
+        Assert.Equal("hétfő: 1. csoport", File.ReadAllText(Assert.Single(Directory.GetFiles(outDir, "*rend.txt"))));
+        Directory.Delete(outDir, true);
     }
 
     [Fact]
