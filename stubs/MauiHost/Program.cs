@@ -16,8 +16,4 @@ while (Console.ReadLine() is { } line)
     session.Send(line);
     if (line.Trim().Equals("quit", StringComparison.OrdinalIgnoreCase)) break;
 }
-session.Dispose();
-// The OS ends a quit app's process a moment after its window has closed: the work the app starts on
-// Stopped/Destroying (a last push, the automatic backup) runs in that moment.
-Thread.Sleep(1000);
 return 0;
