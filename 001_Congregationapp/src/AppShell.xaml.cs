@@ -239,12 +239,14 @@ namespace Congregation.App
             _readOnlyDisabled.Clear();
 
             if (page == null || !_currentReadOnly) return;
-            foreach (var v in Descendants(page))
-            {
-                // Only controls that are currently enabled are disabled and recorded. Controls the
-                // page itself disabled are therefore never re-enabled by this shell.
-                if (IsReadOnlyTarget(v) && v.IsEnabled) { v.IsEnabled = false; _readOnlyDisabled.Add(v); }
-            }
+            foreach (var v in Descendants(page)) DisableForReadOnly(v);
+        }
+
+        private void DisableForReadOnly(VisualElement v)
+        {
+            // Only controls that are currently enabled are disabled and recorded. Controls the
+            // page itself disabled are therefore never re-enabled by this shell.
+            if (IsReadOnlyTarget(v) && v.IsEnabled) { v.IsEnabled = false; _readOnlyDisabled.Add(v); }
         }
 
         private static bool IsReadOnlyTarget(VisualElement v) =>
@@ -514,6 +516,16 @@ namespace Congregation.App
             HookInputs(page);
             // Ha a vizuális fa még nem kész, a Loaded eseménykor újra felhookolja a beviteleket.
             page.Loaded += OnWatchedPageLoaded;
+            page.DescendantAdded += OnWatchedDescendantAdded;
+        }
+
+        // Controls the page adds later (e.g. an editor put into a detail panel) are watched and
+        // made read-only too, once the code that added them has set them up.
+        private void OnWatchedDescendantAdded(object? sender, ElementEventArgs e)
+        {
+            if (e.Element is not VisualElement v) return;
+            HookInput(v);
+            Dispatcher.Dispatch(() => { if (_currentReadOnly && sender == _watchedPage) DisableForReadOnly(v); });
         }
 
         private void OnWatchedPageLoaded(object? sender, EventArgs e)
@@ -529,7 +541,11 @@ namespace Congregation.App
 
         private void DetachFocusWatch()
         {
-            if (_watchedPage != null) _watchedPage.Loaded -= OnWatchedPageLoaded;
+            if (_watchedPage != null)
+            {
+                _watchedPage.Loaded -= OnWatchedPageLoaded;
+                _watchedPage.DescendantAdded -= OnWatchedDescendantAdded;
+            }
             foreach (var input in _watchedInputs)
             {
                 input.Focused -= OnInputFocused;
@@ -544,19 +560,21 @@ namespace Congregation.App
 
         private void HookInputs(Element root)
         {
-            foreach (var v in Descendants(root))
-            {
-                if (!IsInput(v)) continue;
-                // HashSet.Add returns false for an input already hooked. The second pass from the
-                // Loaded event therefore does not subscribe the same handlers twice.
-                if (!_watchedInputs.Add(v)) continue;
-                v.Focused += OnInputFocused;
-                v.Unfocused += OnInputUnfocused;
-                // An input that already has focus when hooked will not raise Focused, so it is
-                // counted here.
-                if (v.IsFocused) _focusedInputs++;
-            }
+            foreach (var v in Descendants(root)) HookInput(v);
             _presence?.SetEditing(_focusedInputs > 0);
+        }
+
+        private void HookInput(VisualElement v)
+        {
+            if (!IsInput(v)) return;
+            // HashSet.Add returns false for an input already hooked. The second pass from the
+            // Loaded event therefore does not subscribe the same handlers twice.
+            if (!_watchedInputs.Add(v)) return;
+            v.Focused += OnInputFocused;
+            v.Unfocused += OnInputUnfocused;
+            // An input that already has focus when hooked will not raise Focused, so it is
+            // counted here.
+            if (v.IsFocused) _focusedInputs++;
         }
 
         private void OnInputFocused(object? sender, FocusEventArgs e)

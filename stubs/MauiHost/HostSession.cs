@@ -149,6 +149,7 @@ public sealed class HostSession : IDisposable
                 return Target() is { } toggled ? Screen.Toggle(toggled) : $"no control '{reference}'";
             case "type":
                 if (Target()?.Target is not InputView input) return $"'{reference}' is not a text field";
+                if (!input.IsEnabled) return "field is disabled";
                 // As a user does: into the field, type, and out of it again. An editor takes
                 // several lines, written \n on the one input line (a paste).
                 ((IView)input).IsFocused = true;

@@ -47,7 +47,10 @@ public static class MenuCatalog
     };
 
     /// <summary>Screens that are Administrator-only (on the sidebar, so not View-controllable).</summary>
-    public static readonly IReadOnlySet<string> AdminOnly = new HashSet<string>();
+    public static readonly IReadOnlySet<string> AdminOnly = new HashSet<string>
+    {
+        "Users", "DataMigration", "ImportExport",
+    };
 
     /// <summary>Section order for the permissions matrix, matching the sidebar groups.</summary>
     public static readonly IReadOnlyList<string> Sections = new[]

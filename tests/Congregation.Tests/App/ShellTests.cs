@@ -47,6 +47,7 @@ public class ShellTests
         await repo.SavePersonAsync(bela);
         await repo.SaveGlobalPermissionGrantAsync(new GlobalPermissionGrant { PersonId = bela.Id, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
         await repo.SaveMenuPermissionAsync(new MenuPermission { PersonId = bela.Id, MenuKey = "CongregationInfo", Level = MenuAccessLevel.View, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
+        await repo.SaveMenuPermissionAsync(new MenuPermission { PersonId = bela.Id, MenuKey = "MainPage", Level = MenuAccessLevel.View, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
         Microsoft.Maui.Storage.Preferences.Default.Set("my_person_id", bela.Id.ToString());
         Microsoft.Maui.Storage.Preferences.Default.Set("user_email", "bela@example.org");
         Microsoft.Maui.Storage.Preferences.Default.Set("is_administrator", false);
@@ -55,12 +56,23 @@ public class ShellTests
         app.Send("wait 3000");
         var menu = app.Send("go CongregationInfo").Split('\n').First(l => l.StartsWith("menu:"));
         Assert.Contains("Gyülekezeti információk", menu);
-        Assert.DoesNotContain("Személyek", menu);
+        Assert.DoesNotContain("Területek", menu);
+        foreach (var adminOnly in new[] { "Users", "DataMigration", "ImportExport" })
+            Assert.DoesNotContain($"(go {adminOnly})", menu);
         Assert.Contains("🔒 Csak megtekintés", app.Screen);
         Assert.Contains("Entry: \"\" (disabled)", app.Screen);
 
+        // The person editor that the people page adds once a person is selected is read-only too.
+        app.Send("go MainPage");
+        app.Send("tap Béla");
+        Assert.Contains("Entry: \"Béla\" (Pl. Kovács) (disabled)", app.Screen);
+        Assert.Contains("field is disabled", app.Send($"type {app.Ref("(Pl. Kovács)")} Nagy"));
+        Assert.Contains("disabled", app.Send("tap Gyülekezeti").Split('\n').SkipWhile(l => !l.Contains("Megbízatások")).ElementAt(2));
+        Assert.Equal("Kiss Béla", (await repo.FindPersonAsync(bela.Id))!.FullName);
+
         // A14: with no menu left to see, the app says so.
-        await repo.SaveMenuPermissionAsync(new MenuPermission { PersonId = bela.Id, MenuKey = "CongregationInfo", Level = MenuAccessLevel.None, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
+        foreach (var key in new[] { "CongregationInfo", "MainPage" })
+            await repo.SaveMenuPermissionAsync(new MenuPermission { PersonId = bela.Id, MenuKey = key, Level = MenuAccessLevel.None, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
         app.Restart();
         Assert.Contains("Nincs még jogosultságod", app.Screen);
     }

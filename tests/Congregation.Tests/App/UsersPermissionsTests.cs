@@ -29,6 +29,7 @@ public class UsersPermissionsTests
         var menu = app.Screen.Split('\n').First(l => l.StartsWith("menu:"));
         Assert.Contains("(go MainPage)", menu);
         Assert.DoesNotContain("(go Territories)", menu);
+        Assert.Contains("(go Users)", menu);
         app.Send("go MainPage");
         Assert.Contains("Csak megtekintés", app.Screen);
         app.Send("go Users");
