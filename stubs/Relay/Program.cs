@@ -2,7 +2,8 @@
 // (Core's RelayHttpClient, RelayDirectoryClient, PresenceRelayClient and the apps' POST push/alert).
 // It keeps everything in memory: per congregation the opaque encrypted envelopes with a growing
 // sequence number, the registered invite (whose auth proof every other call must present as
-// "Authorization: Bearer <base64>"), presence blobs with their time, and the alerts it received.
+// "Authorization: Bearer <base64>"), presence blobs with their time (listed for 30 s after the last
+// heartbeat), and the alerts it received. A withdrawn registration drops the records and presence.
 // It never sees plaintext. Start: dotnet run --project stubs/Relay -- --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -14,6 +15,7 @@ namespace Congregation.Stubs.Relay
     public static class RelayStandIn
     {
         private const int PageSize = 500;
+        private const long PresenceTimeoutMs = 30_000;
 
         private sealed class Congregation
         {
@@ -69,7 +71,11 @@ namespace Congregation.Stubs.Relay
                 {
                     if (!all.TryGetValue(id, out var c) || c.Invite is null) return Results.NotFound();
                     if (!ProofMatches(c, request)) return Results.Unauthorized();
+                    // The congregation leaves the relay: a new registration starts from no records (under
+                    // a new key); the sequence counts on, so a device's cursor stays valid.
                     c.Invite = null;
+                    c.Envelopes.Clear();
+                    c.Presence.Clear();
                     return Results.NoContent();
                 }
             });
@@ -121,6 +127,9 @@ namespace Congregation.Stubs.Relay
                 lock (all)
                 {
                     if (Authorized(request) is not { } c) return Results.Unauthorized();
+                    // A device that missed three heartbeats (10 s apart) has gone.
+                    var stale = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - PresenceTimeoutMs;
+                    foreach (var device in c.Presence.Where(p => p.Value.LastSeenUnixMs < stale).Select(p => p.Key).ToList()) c.Presence.Remove(device);
                     return Results.Json(c.Presence.Select(p => new { deviceId = p.Key, payload = p.Value.Payload, lastSeenUnixMs = p.Value.LastSeenUnixMs }).ToList());
                 }
             });

@@ -81,5 +81,11 @@ public class SyncRelayTests
         Assert.Equal(device, entry.DeviceId);
         Assert.Equal(blob, entry.Payload);
         Assert.InRange(entry.LastSeenUnixMs, DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeMilliseconds(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+
+        // A device that missed three heartbeats (10 s apart) is no longer listed.
+        await Task.Delay(TimeSpan.FromSeconds(31));
+        var other = Guid.NewGuid();
+        await client.SendHeartbeatAsync(other, blob);
+        Assert.Equal(other, Assert.Single(await client.ListAsync()).DeviceId);
     }
 }
