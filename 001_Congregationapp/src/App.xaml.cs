@@ -159,6 +159,16 @@ public partial class App : Application
         if (OnboardingState.IsAdministrator)
         {
             try { await _identityService.EnsureAdminSeededAsync().ConfigureAwait(false); } catch { }
+            // The duty types that the field-service and speaker pages look up by name.
+            try
+            {
+                var repository = await _repositoryProvider.GetRepositoryAsync().ConfigureAwait(false);
+                await FeladatokPage.EnsureDutyTypesAsync(repository, DutySection.Tasks, DutyCategory.FieldService,
+                    [SzantofoldiPage.ConductorDutyName, SzantofoldiPage.TechnicianDutyName]).ConfigureAwait(false);
+                await FeladatokPage.EnsureDutyTypesAsync(repository, DutySection.Weekend, DutyCategory.Meeting,
+                    [LocalSpeakerSync.LocalSpeakerDutyName]).ConfigureAwait(false);
+            }
+            catch { }
         }
 
         // Heartbeat: stamp the user's row with their platform on every launch.

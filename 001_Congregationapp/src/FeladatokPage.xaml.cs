@@ -350,8 +350,8 @@ public partial class FeladatokPage : ContentPage
         await LoadAsync();
     }
 
-    /// <summary>The five task duties, added as duty types when missing (same id on every device).</summary>
-    internal static async Task<List<DutyType>> EnsureDutyTypesAsync(Congregation.Core.Storage.ICongregationRepository repo,
+    /// <summary>The named duty types of a section, added when missing (same id on every device).</summary>
+    public static async Task<List<DutyType>> EnsureDutyTypesAsync(Congregation.Core.Storage.ICongregationRepository repo,
         DutySection section, DutyCategory category, IEnumerable<string> names)
     {
         var all = await repo.GetAllDutyTypesAsync();

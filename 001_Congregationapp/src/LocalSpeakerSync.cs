@@ -10,7 +10,7 @@ public static class LocalSpeakerSync
     /// </summary>
     public static readonly Guid LocalCongregationId = new("a1b2c3d4-0000-4000-8000-000000000001");
 
-    private const string LocalSpeakerDutyName = "Helyi nyilvános előadó";
+    internal const string LocalSpeakerDutyName = "Helyi nyilvános előadó";
 
     public static async Task SyncAsync(
         ICongregationRepository repo,

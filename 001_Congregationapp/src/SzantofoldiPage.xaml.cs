@@ -15,8 +15,8 @@ namespace Congregation.App;
 /// </summary>
 public partial class SzantofoldiPage : ContentPage
 {
-    private const string ConductorDutyName = "Szántóföldi összejövetelek vezetése";
-    private const string TechnicianDutyName = "Technikus";
+    internal const string ConductorDutyName = "Szántóföldi összejövetelek vezetése";
+    internal const string TechnicianDutyName = "Technikus";
     private const int DaysBack = 28;
     private const int DaysForward = 120;
 

@@ -22,6 +22,7 @@ internal static class WeekPublishSeeder
 
     public static async Task SeedExistingAsync(ICongregationRepository repo, Guid by)
     {
+        if (Microsoft.Maui.Storage.Preferences.Default.Get(SeededKey, false)) return;
         // Only data from three years back to one year ahead is scanned; weeks outside this window
         // get no row.
         var min = DateOnly.FromDateTime(DateTime.Today.AddYears(-3));

@@ -31,6 +31,19 @@ public class DutiesTests
     }
 
     [Fact]
+    public async Task A42_PublishFlagsAreSeededOnceSoAWeekWithDataLeftUnpublishedStaysSo()
+    {
+        using var app = new CongregationApp(onboard: true);
+        // The administrator's start seeds the flags of the weeks that had data then.
+        app.Restart();
+        app.Send("wait 3000");
+        await (await app.Repository()).SavePublicTalkMeetingAsync(new PublicTalkMeeting { Date = Monday.AddDays(13), UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
+        app.Restart();
+        app.Send("wait 3000");
+        Assert.DoesNotContain(await (await app.Repository()).GetAllWeekPublishStatesAsync(), s => s.WeekStart == Monday.AddDays(7));
+    }
+
+    [Fact]
     public async Task A43_SlotTemplatesAreSavedInOrderAndUsedByTheGeneration()
     {
         using var app = new CongregationApp(onboard: true);

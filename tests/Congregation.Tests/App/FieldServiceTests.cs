@@ -82,6 +82,31 @@ public class FieldServiceTests
     }
 
     [Fact]
+    public async Task A39_A17_ABrotherGivenTheDutiesTheAppMadeAtStartIsAutoAssignedAsConductorAndTechnician()
+    {
+        using var app = new CongregationApp(onboard: true);
+        var repo = await app.Repository();
+        var bela = FieldServiceApp.Person("Béla");
+        await repo.SavePersonAsync(bela);
+        await repo.SaveFieldServiceMeetingTimeAsync(new FieldServiceMeetingTime { Id = Guid.NewGuid(), DayOfWeek = Tomorrow.DayOfWeek, StartTime = NineThirty, GroupIds = [], UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
+        // The duty types are made at the administrator's start, and ticked in the person editor.
+        app.Restart();
+        app.Send("wait 3000");
+        app.Send("go MainPage");
+        app.Send("tap Béla");
+        app.Send("tap Gyülekezeti");
+        app.Send($"toggle {After(app, "Szántóföldi összejövetelek vezetése", -1)}");
+        app.Send($"toggle {After(app, "Technikus", -1)}");
+        app.Send("wait 1500");
+
+        app.Send("go Szantofoldi");
+        app.Send("tap Automatikus beosztás");
+        app.Send("tap Beosztás");
+        var first = (await repo.GetFieldServiceAssignmentsInRangeAsync(Tomorrow, Tomorrow)).Single();
+        Assert.Equal((bela.Id, bela.Id), (first.ConductorId, first.TechnicianId));
+    }
+
+    [Fact]
     public async Task A39_ConductorPickedInTheOccurrenceThenCombinedAndPublishedAreSaved()
     {
         var (app, bela, _) = await ScheduleAsync();

@@ -250,16 +250,23 @@ public class PublicTalkTests
     {
         using var app = new CongregationApp(onboard: true);
         var repo = await app.Repository();
-        var anna = Assert.Single(await Until(() => repo.GetAllPeopleAsync(), l => l.Count == 1));
-        var duty = new DutyType { Id = Guid.NewGuid(), Name = "Helyi nyilvános előadó", Category = DutyCategory.Meeting, EligibilityRule = new EligibilityRule { AllowedRoles = [], AllowedGenders = [] } };
-        await repo.SaveDutyTypeAsync(duty);
-        await repo.SavePersonDutyTypeAssignmentAsync(new PersonDutyTypeAssignment { PersonId = anna.Id, DutyTypeId = duty.Id });
+        var bela = Congregation.Tests.FieldService.FieldServiceApp.Person("Béla");
+        bela.Privilege = CongregationPrivilege.Elder;
+        await repo.SavePersonAsync(bela);
+        // The duty type is made at the administrator's start, and ticked in the person editor.
+        app.Restart();
+        app.Send("wait 3000");
+        app.Send("go MainPage");
+        app.Send("tap Béla");
+        app.Send("tap Gyülekezeti");
+        app.Send($"toggle #{int.Parse(app.Ref("Helyi nyilvános előadó")[1..]) - 1}");
+        app.Send("wait 1500");
 
         Go(app, "CongregationsAndSpeakers", "1 gyülekezet");
         var mirrored = Assert.Single(await repo.GetAllSpeakersAsync());
-        Assert.Equal((anna.Id, anna.DisplayName), (mirrored.Id, mirrored.Name));
+        Assert.Equal((bela.Id, bela.DisplayName), (mirrored.Id, mirrored.Name));
         app.Send($"tap {app.Ref("row:")}");
-        Assert.Contains($"row: {anna.DisplayName}", Wait(app, "1 előadó"));
+        Assert.Contains($"row: {bela.DisplayName}", Wait(app, "1 előadó"));
     }
 
     [Fact]

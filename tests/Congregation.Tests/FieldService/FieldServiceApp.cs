@@ -63,8 +63,8 @@ public sealed class FieldServiceApp : IDisposable
         }
         foreach (var (name, holders) in new[] { (FieldServiceEligibility.ConductorDutyName, conductors), (FieldServiceEligibility.TechnicianDutyName, technicians) })
         {
-            var duty = new DutyType { Id = Guid.NewGuid(), Name = name, Category = DutyCategory.FieldService, EligibilityRule = new() { AllowedRoles = [], AllowedGenders = [] } };
-            await repo.SaveDutyTypeAsync(duty);
+            // The main app's own duty types (it adds them at start), so the two never stand twice.
+            var duty = (await Congregation.App.FeladatokPage.EnsureDutyTypesAsync(repo, DutySection.Tasks, DutyCategory.FieldService, [name]))[0];
             foreach (var p in holders)
                 await repo.SavePersonDutyTypeAssignmentAsync(new PersonDutyTypeAssignment { PersonId = p.Id, DutyTypeId = duty.Id });
         }
