@@ -27,7 +27,7 @@ public sealed class HostSession : IDisposable
     Window _window = null!;
     Page? _shown, _root;
     int _parked, _navigationOps;
-    bool _disposed;
+    bool _disposed, _shownModal;
 
     public string DataDir { get; }
     /// <summary>The app's services (what its MauiProgram registered).</summary>
@@ -253,7 +253,12 @@ public sealed class HostSession : IDisposable
         }
         if (page == _shown) return false;
         _shown?.SendDisappearing();
+        // As on the platform, the page beneath a dismissed modal appears once the dismissal has
+        // finished: after the handlers that waited for the modal have taken its result.
+        if (_shownModal && page != null && _parkedOps.TryGetValue(page, out var beneath) && _loop.Operations > beneath && _dialog is null)
+            return true;
         _shown = page;
+        _shownModal = _window.Navigation.ModalStack.Count > 0;
         if (page != null)
         {
             if (!_parkedOps.TryGetValue(page, out _parked)) _parkedOps[page] = _parked = _navigationOps;

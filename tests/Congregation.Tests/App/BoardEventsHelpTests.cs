@@ -88,6 +88,34 @@ public class BoardEventsHelpTests
     }
 
     [Fact]
+    public async Task A54_EachEndDatePickedInTheCalendarIsShownAndKept()
+    {
+        using var app = new CongregationApp(onboard: true);
+        var repo = await app.Repository();
+        var start = DateOnly.FromDateTime(DateTime.Today).AddMonths(1);
+        start = start.AddDays(1 - start.Day);
+        static string Label(DateOnly d) => d.ToString("yyyy. MM. dd.", System.Globalization.CultureInfo.InvariantCulture);
+        foreach (var name in new[] { "Első", "Második" })
+            await repo.SaveCongregationEventAsync(new CongregationEvent { Id = Guid.NewGuid(), Type = CongregationEventType.Other, Name = name, StartDate = start, EndDate = start, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
+        app.Send("go GyulekezetiEsemenyek");
+        app.Send("tap Első");
+        var end = start;
+        foreach (var day in new[] { 3, 5, 7, 9, 11 })
+        {
+            app.Send($"tap #{int.Parse(app.Ref("Befejezés dátuma")[1..]) + 1}");
+            app.Send($"tap {day}");
+            app.Send("tap Kész");
+            end = start.AddDays(day - 1);
+            Assert.Contains($"{Label(start)} - {Label(end)} [Mindenki] Első", app.Screen);
+        }
+        app.Send("tap Második");
+        app.Send("tap Első");
+        Assert.Contains($"{Label(start)} - {Label(end)} [Mindenki] Első", app.Screen);
+        Assert.Contains($"[{Label(end)}]", app.Screen);
+        Assert.Equal(end, (await repo.GetAllCongregationEventsAsync()).Single(e => e.Name == "Első").EndDate);
+    }
+
+    [Fact]
     public void A64_HelpListsTheSectionsAndOpensAPage()
     {
         using var app = new CongregationApp(onboard: true);
