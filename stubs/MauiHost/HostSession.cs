@@ -14,6 +14,7 @@ public sealed class HostSession : IDisposable
 
     static readonly MethodInfo SendLoaded = typeof(VisualElement).GetMethod("SendLoaded", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)!;
     static readonly MethodInfo FlushPendingActions = typeof(Page).GetMethod("FlushPendingActions", BindingFlags.Instance | BindingFlags.NonPublic)!;
+    static readonly FieldInfo HasAppeared = typeof(Page).GetField("_hasAppeared", BindingFlags.Instance | BindingFlags.NonPublic)!;
 
     readonly UiLoop _loop = new();
     readonly StringBuilder _output = new();
@@ -25,7 +26,7 @@ public sealed class HostSession : IDisposable
     PendingDialog? _dialog;
     MauiApp _app = null!;
     Window _window = null!;
-    Page? _shown, _root;
+    Page? _shown, _root, _held;
     int _parked, _navigationOps;
     bool _disposed, _shownModal;
 
@@ -82,6 +83,7 @@ public sealed class HostSession : IDisposable
             _window.Handler = handler;
             SubscribeAlerts();
             _window.ModalPushing += (_, _) => _navigationOps = _loop.Operations;
+            _window.ModalPopping += (_, _) => HoldAppearing();
             if (_window.Page is Shell shell) shell.Navigating += (_, _) => _navigationOps = _loop.Operations;
             ((IWindow)_window).Created();
             ((IWindow)_window).Activated();
@@ -257,6 +259,8 @@ public sealed class HostSession : IDisposable
         // finished: after the handlers that waited for the modal have taken its result.
         if (_shownModal && page != null && _parkedOps.TryGetValue(page, out var beneath) && _loop.Operations > beneath && _dialog is null)
             return true;
+        if (_held != null) HasAppeared.SetValue(_held, false);
+        _held = null;
         _shown = page;
         _shownModal = _window.Navigation.ModalStack.Count > 0;
         if (page != null)
@@ -277,6 +281,22 @@ public sealed class HostSession : IDisposable
             page.SendAppearing();
         }
         return true;
+    }
+
+    /// <summary>
+    /// MAUI's pop without a platform raises the Appearing of the page beneath at once; on the platform it
+    /// comes once the dismissal has finished. It is held here (marked as appeared) until SyncShownPage shows it.
+    /// </summary>
+    void HoldAppearing()
+    {
+        var stack = _window.Navigation.ModalStack;
+        var beneath = stack.Count > 1 ? Leaf(stack[^2])
+            : _window.Page is Shell { CurrentItem.CurrentItem: { } section } // the shell's page, under its modals
+                ? section.Stack.LastOrDefault() ?? ((IShellContentController)section.CurrentItem).GetOrCreateContent()
+                : Leaf(_window.Page);
+        if (beneath == null || (bool)HasAppeared.GetValue(beneath)!) return;
+        HasAppeared.SetValue(beneath, true);
+        _held = beneath;
     }
 
     Page? CurrentPage() => Leaf(_window.Navigation.ModalStack.LastOrDefault() ?? _window.Page);
