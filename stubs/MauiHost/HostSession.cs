@@ -27,8 +27,9 @@ public sealed class HostSession : IDisposable
     MauiApp _app = null!;
     Window _window = null!;
     Page? _shown, _root, _held;
+    readonly Stopwatch _dismissal = new();
     int _parked, _navigationOps;
-    bool _disposed, _shownModal;
+    bool _disposed;
 
     public string DataDir { get; }
     /// <summary>The app's services (what its MauiProgram registered).</summary>
@@ -256,13 +257,14 @@ public sealed class HostSession : IDisposable
         if (page == _shown) return false;
         _shown?.SendDisappearing();
         // As on the platform, the page beneath a dismissed modal appears once the dismissal has
-        // finished: after the handlers that waited for the modal have taken its result.
-        if (_shownModal && page != null && _parkedOps.TryGetValue(page, out var beneath) && _loop.Operations > beneath && _dialog is null)
+        // finished (here: the handlers that waited for the modal have taken its result, 2 s at most).
+        if (_dismissal.IsRunning && _dismissal.ElapsedMilliseconds < 2000 && page != null
+            && _parkedOps.TryGetValue(page, out var beneath) && _loop.Operations > beneath && _dialog is null)
             return true;
+        _dismissal.Reset();
         if (_held != null) HasAppeared.SetValue(_held, false);
         _held = null;
         _shown = page;
-        _shownModal = _window.Navigation.ModalStack.Count > 0;
         if (page != null)
         {
             if (!_parkedOps.TryGetValue(page, out _parked)) _parkedOps[page] = _parked = _navigationOps;
@@ -289,6 +291,7 @@ public sealed class HostSession : IDisposable
     /// </summary>
     void HoldAppearing()
     {
+        _dismissal.Restart();
         var stack = _window.Navigation.ModalStack;
         var beneath = stack.Count > 1 ? Leaf(stack[^2])
             : _window.Page is Shell { CurrentItem.CurrentItem: { } section } // the shell's page, under its modals

@@ -10,7 +10,8 @@ public partial class SchedulePage : ContentPage
 	private FieldServiceSchedule? _schedule;
 	private ScheduleRowView? _selected;
 	/// <summary>
-	/// Set while auto-assign runs, so the reload of the reappearing page waits for its writes.
+	/// Set while the auto-assign options page is open: the page's reappearance after it is not reloaded,
+	/// since the run reloads it once its writes are done (the reappearance may come before or after).
 	/// </summary>
 	private bool _busy;
 
@@ -27,7 +28,9 @@ public partial class SchedulePage : ContentPage
 	protected override async void OnAppearing()
 	{
 		base.OnAppearing();
-		if (!_busy)
+		if (_busy)
+			_busy = false;
+		else
 			await LoadAndRender();
 	}
 
@@ -92,10 +95,6 @@ public partial class SchedulePage : ContentPage
 		catch (Exception ex)
 		{
 			StatusLabel.Text = ex.Message;
-		}
-		finally
-		{
-			_busy = false;
 		}
 	}
 
