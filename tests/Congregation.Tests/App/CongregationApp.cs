@@ -45,7 +45,7 @@ public sealed class CongregationApp : IDisposable
     /// Quits, once the app's start-up work (its access check after 2.5 s, its update check after 8 s) has run:
     /// run later, it would reach the next session's app and preferences (one process holds them all).
     /// </summary>
-    public void Quit()
+    void Quit()
     {
         var left = 9000 - _age.ElapsedMilliseconds;
         if (left > 0) Thread.Sleep((int)left);

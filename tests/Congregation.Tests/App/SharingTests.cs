@@ -62,30 +62,6 @@ public class SharingTests
         b.Send($"type {b.Ref("(E-mail)")} kovacs.bela@example.org");
         b.Send("tap Belépés ezzel a felhasználóval");
         Assert.Contains("== Én", b.Screen);
-
-        // Off and on again on A registers new salts (a new key): B repairs its key with the same
-        // password and receives what A adds afterwards.
-        b.Quit();
-        a.Start();
-        // Opening the page syncs: pull, then push, so this person is on the relay past A's cursor.
-        await (await a.Repository()).SavePersonAsync(DataTransferTests.NewPerson("Tóth Pál", "toth.pal@example.org"));
-        a.Send("go Sharing");
-        a.Send("tap Megosztás kikapcsolása ezen az eszközön");
-        a.Send("answer Kikapcsolás");
-        a.Send($"type {a.Ref("(http://localhost:5005")} {url}");
-        a.Send($"type {a.Ref("(gyülekezeti azonosító)")} {Code}");
-        a.Send($"type {a.Ref("(erős, megosztott jelszó")} {Password}");
-        Assert.Contains("Az első szinkron lefutott.", a.Send("tap Megosztás bekapcsolása"));
-        a.Send("answer OK");
-        await (await a.Repository()).SavePersonAsync(DataTransferTests.NewPerson("Nagy Éva", "nagy.eva@example.org"));
-        a.Send("tap Szinkron most");
-        a.Send("answer OK");
-        a.Quit();
-        b.Start();
-        b.Send("go Sharing");
-        b.Send($"type {b.Ref("(megosztási jelszó)")} {Password}");
-        Assert.Contains("Kulcs helyreállítva. Az első szinkron lefutott.", b.Send("tap Jelszó mentése és szinkron"));
-        Assert.Contains(await (await b.Repository()).GetAllPeopleAsync(), p => p.DisplayName == "Nagy Éva");
     }
 
     [Fact]

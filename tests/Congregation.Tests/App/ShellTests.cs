@@ -65,6 +65,7 @@ public class ShellTests
         // The person editor that the people page adds once a person is selected is read-only too.
         app.Send("go MainPage");
         app.Send("tap Béla");
+        for (var i = 0; i < 20 && !app.Screen.Contains("(Pl. Kovács)"); i++) app.Send("wait 500");
         Assert.Contains("Entry: \"Béla\" (Pl. Kovács) (disabled)", app.Screen);
         Assert.Contains("field is disabled", app.Send($"type {app.Ref("(Pl. Kovács)")} Nagy"));
         Assert.Contains("disabled", app.Send("tap Gyülekezeti").Split('\n').SkipWhile(l => !l.Contains("Megbízatások")).ElementAt(2));

@@ -67,6 +67,29 @@ public class SyncRelayTests
     }
 
     [Fact]
+    public async Task A_withdrawn_registration_drops_its_records_and_the_sequence_counts_on()
+    {
+        await using var relay = await TestRelay.StartAsync();
+        var first = await relay.RegisterAsync();
+        using var http = relay.Client();
+        var id = first.CongregationId;
+        RemoteRecord Record(string entityId) => new("Person", entityId, 1, Guid.Empty, [1, 2, 3]);
+        var before = new RelayHttpClient(http, id, Convert.ToBase64String(first.AuthProof));
+        await before.PushAsync([Record("old")], []);
+        var cursor = (await before.PullAsync(0)).NextCursor;
+
+        // Sharing off, then on again: new salts, so the old records could not be opened any more.
+        await new RelayDirectoryClient(http, Convert.ToBase64String(first.AuthProof)).UnregisterAsync(id, first.Region);
+        var second = await relay.RegisterAsync();
+        var after = new RelayHttpClient(http, id, Convert.ToBase64String(second.AuthProof));
+        Assert.Empty((await after.PullAsync(0)).Records);
+        await after.PushAsync([Record("new")], []);
+        var page = await after.PullAsync(cursor);
+        Assert.Equal("new", Assert.Single(page.Records).EntityId);
+        Assert.True(page.NextCursor > cursor);
+    }
+
+    [Fact]
     public async Task Presence_heartbeat_then_list_returns_the_blob()
     {
         await using var relay = await TestRelay.StartAsync();
