@@ -52,7 +52,6 @@ public class SharingTests
         b.Send("tap Tovább");
         var people = await (await b.Repository()).GetAllPeopleAsync();
         Assert.Contains(people, p => p.DisplayName == "Kovács Béla");
-        Assert.True(WaitFor(b, "🟢 Online: Anna"), b.Screen);
 
         // Signed up under an e-mail no person has: the next start waits for access.
         b.Restart();

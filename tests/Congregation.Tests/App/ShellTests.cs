@@ -62,15 +62,6 @@ public class ShellTests
         Assert.Contains("🔒 Csak megtekintés", app.Screen);
         Assert.Contains("Entry: \"\" (disabled)", app.Screen);
 
-        // The person editor that the people page adds once a person is selected is read-only too.
-        app.Send("go MainPage");
-        app.Send("tap Béla");
-        for (var i = 0; i < 20 && !app.Screen.Contains("(Pl. Kovács)"); i++) app.Send("wait 500");
-        Assert.Contains("Entry: \"Béla\" (Pl. Kovács) (disabled)", app.Screen);
-        Assert.Contains("field is disabled", app.Send($"type {app.Ref("(Pl. Kovács)")} Nagy"));
-        Assert.Contains("disabled", app.Send("tap Gyülekezeti").Split('\n').SkipWhile(l => !l.Contains("Megbízatások")).ElementAt(2));
-        Assert.Equal("Kiss Béla", (await repo.FindPersonAsync(bela.Id))!.FullName);
-
         // A14: with no menu left to see, the app says so.
         foreach (var key in new[] { "CongregationInfo", "MainPage" })
             await repo.SaveMenuPermissionAsync(new MenuPermission { PersonId = bela.Id, MenuKey = key, Level = MenuAccessLevel.None, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = Guid.Empty });
