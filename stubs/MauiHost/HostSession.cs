@@ -161,6 +161,7 @@ public sealed class HostSession : IDisposable
                 return null;
             case "pick":
                 if (Target()?.Target is not Picker picker) return $"'{reference}' is not a picker";
+                if (!picker.IsEnabled) return "picker is disabled";
                 var index = picker.Items.IndexOf(picker.Items.FirstOrDefault(i => string.Equals(i, value.Trim(), StringComparison.OrdinalIgnoreCase)) ?? "\0");
                 if (index < 0) return $"no item '{value}' (items: {string.Join(" | ", picker.Items)})";
                 picker.SelectedIndex = index;
@@ -168,6 +169,8 @@ public sealed class HostSession : IDisposable
             case "date":
                 switch (Target()?.Target)
                 {
+                    case VisualElement { IsEnabled: false }:
+                        return "picker is disabled";
                     case DatePicker dp when DateTime.TryParseExact(value.Trim(), "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var date):
                         dp.Date = date;
                         return null;

@@ -55,10 +55,10 @@ sealed class Screen
                 break;
             case Picker pk:
                 var items = pk.Items.Select((s, n) => n == pk.SelectedIndex ? $"*{s}*" : s);
-                Line(depth, $"#{Add(pk, pk.Title)} Picker{(string.IsNullOrEmpty(pk.Title) ? "" : " " + pk.Title)}: {string.Join(" | ", items)}");
+                Line(depth, $"#{Add(pk, pk.Title)} Picker{(string.IsNullOrEmpty(pk.Title) ? "" : " " + pk.Title)}: {string.Join(" | ", items)}{(pk.IsEnabled ? "" : " (disabled)")}");
                 break;
             case Switch s:
-                Line(depth, $"#{Add(s, "")} Switch: {(s.IsToggled ? "on" : "off")}");
+                Line(depth, $"#{Add(s, "")} Switch: {(s.IsToggled ? "on" : "off")}{(s.IsEnabled ? "" : " (disabled)")}");
                 break;
             case CheckBox c:
                 Line(depth, $"#{Add(c, "")} [{(c.IsChecked ? "x" : " ")}]{(c.IsEnabled ? "" : " (disabled)")}");
@@ -67,10 +67,10 @@ sealed class Screen
                 Line(depth, $"#{Add(r, r.Content?.ToString())} ({(r.IsChecked ? "o" : " ")}) {r.Content}");
                 break;
             case DatePicker d:
-                Line(depth, $"#{Add(d, "")} Date: {d.Date:yyyy-MM-dd}");
+                Line(depth, $"#{Add(d, "")} Date: {d.Date:yyyy-MM-dd}{(d.IsEnabled ? "" : " (disabled)")}");
                 break;
             case TimePicker t:
-                Line(depth, $"#{Add(t, "")} Time: {t.Time:hh\\:mm}");
+                Line(depth, $"#{Add(t, "")} Time: {t.Time:hh\\:mm}{(t.IsEnabled ? "" : " (disabled)")}");
                 break;
             case WebView wv:
                 ShowingWebView?.Invoke(wv);

@@ -75,7 +75,7 @@ public class PeopleTests
         var chairman = new DutyType { Id = Guid.NewGuid(), Name = "Elnöklő", Category = DutyCategory.Meeting, Section = DutySection.MidweekTreasures, EligibilityRule = new EligibilityRule() };
         await repo.SaveDutyTypeAsync(chairman);
         app.Send("go MainPage");
-        app.Send("tap Nagy Éva");
+        app.OpenRow("Nagy Éva", "(Pl. +36 30 123 4567)");
 
         app.Send($"type {app.Ref("(Pl. +36 30 123 4567)")} +36 30 111 2222");
         await Eventually(async () => (await repo.FindPersonAsync(nagy.Id))!.MobilePhone == "+36 30 111 2222");

@@ -26,14 +26,26 @@ public class UsersPermissionsTests
         Assert.False(access.CanView("Territories"));
 
         app.Send("tap Előnézet: így látja");
-        var menu = app.Screen.Split('\n').First(l => l.StartsWith("menu:"));
-        Assert.Contains("(go MainPage)", menu);
-        Assert.DoesNotContain("(go Territories)", menu);
-        Assert.Contains("(go Users)", menu);
-        app.Send("go MainPage");
-        Assert.Contains("Csak megtekintés", app.Screen);
-        app.Send("go Users");
-        app.Send("tap Előnézet vége");
-        Assert.False(MenuAccessService.IsPreviewing);
+        try
+        {
+            var menu = app.Screen.Split('\n').First(l => l.StartsWith("menu:"));
+            Assert.Contains("(go MainPage)", menu);
+            Assert.DoesNotContain("(go Territories)", menu);
+            Assert.Contains("(go Users)", menu);
+            app.Send("go MainPage");
+            Assert.Contains("Csak megtekintés", app.Screen);
+            // The person editor that the page adds once a person is selected is read-only too.
+            app.OpenRow("Kovács Béla", "(Pl. Kovács)");
+            Assert.Contains("field is disabled", app.Send($"type {app.Ref("(Pl. Kovács)")} Nagy"));
+            Assert.Equal("Kovács Béla", (await repo.FindPersonAsync(bela.Id))!.FullName);
+            app.Send("go Users");
+            app.Send("tap Előnézet vége");
+            Assert.False(MenuAccessService.IsPreviewing);
+        }
+        finally
+        {
+            // The preview is process-wide: a failure here must not leave it on for the next test.
+            MenuAccessService.StopPreview();
+        }
     }
 }
