@@ -74,17 +74,6 @@ public sealed class CongregationApp : IDisposable
     public Task<ICongregationRepository> Repository() =>
         Host.Services.GetRequiredService<CongregationRepositoryProvider>().GetRepositoryAsync();
 
-    /// <summary>
-    /// Taps the list row TEXT until what it opens (SHOWN) is printed, 10 s at most: in the full run, where
-    /// earlier sessions' background work goes on in the same process, the first selection is sometimes lost.
-    /// </summary>
-    public void OpenRow(string text, string shown)
-    {
-        Send($"tap {text}");
-        for (var i = 0; i < 20 && !Screen.Contains(shown); i++) { Send("wait 500"); Send($"tap {text}"); }
-        Assert.True(Screen.Contains(shown), Screen);
-    }
-
     /// <summary>The #N of the first printed line containing TEXT.</summary>
     public string Ref(string text) =>
         Screen.Split('\n').First(l => l.TrimStart().StartsWith('#') && l.Contains(text)).Trim().Split(' ')[0];

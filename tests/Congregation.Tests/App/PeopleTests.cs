@@ -75,7 +75,9 @@ public class PeopleTests
         var chairman = new DutyType { Id = Guid.NewGuid(), Name = "Elnöklő", Category = DutyCategory.Meeting, Section = DutySection.MidweekTreasures, EligibilityRule = new EligibilityRule() };
         await repo.SaveDutyTypeAsync(chairman);
         app.Send("go MainPage");
-        app.OpenRow("Nagy Éva", "(Pl. +36 30 123 4567)");
+        app.Send("tap Nagy Éva");
+        // The editor opens on the tab last used in this process.
+        app.Send("tap Személyes");
 
         app.Send($"type {app.Ref("(Pl. +36 30 123 4567)")} +36 30 111 2222");
         await Eventually(async () => (await repo.FindPersonAsync(nagy.Id))!.MobilePhone == "+36 30 111 2222");

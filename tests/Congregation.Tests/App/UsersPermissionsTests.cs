@@ -35,7 +35,9 @@ public class UsersPermissionsTests
             app.Send("go MainPage");
             Assert.Contains("Csak megtekintés", app.Screen);
             // The person editor that the page adds once a person is selected is read-only too.
-            app.OpenRow("Kovács Béla", "(Pl. Kovács)");
+            app.Send("tap Kovács Béla");
+            // The editor opens on the tab last used in this process.
+            app.Send("tap Személyes");
             Assert.Contains("field is disabled", app.Send($"type {app.Ref("(Pl. Kovács)")} Nagy"));
             Assert.Equal("Kovács Béla", (await repo.FindPersonAsync(bela.Id))!.FullName);
             app.Send("go Users");
