@@ -40,6 +40,7 @@ sealed class Screen
     {
         if (element is null || element is VisualElement { IsVisible: false }) return;
         var tap = element is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() ? " [tap]" : "";
+        var off = element is VisualElement { IsEnabled: false } ? " (disabled)" : "";
         switch (element)
         {
             case Label l:
@@ -47,30 +48,30 @@ sealed class Screen
                 if (tap.Length > 0 || (text.Length > 0 && !_inRow)) Line(depth, $"#{Add(l, text)} {text}{tap}");
                 break;
             case Button b:
-                Line(depth, $"#{Add(b, b.Text)} [{b.Text}]{(b.IsEnabled ? "" : " (disabled)")}");
+                Line(depth, $"#{Add(b, b.Text)} [{b.Text}]{off}");
                 break;
             case InputView i:
                 var hint = i is Entry { Placeholder: { Length: > 0 } p } ? $" ({p})" : i is Editor { Placeholder: { Length: > 0 } q } ? $" ({q})" : "";
-                Line(depth, $"#{Add(i, i.Text)} {i.GetType().Name}: \"{i.Text}\"{hint}{(i.IsEnabled ? "" : " (disabled)")}");
+                Line(depth, $"#{Add(i, i.Text)} {i.GetType().Name}: \"{i.Text}\"{hint}{off}");
                 break;
             case Picker pk:
                 var items = pk.Items.Select((s, n) => n == pk.SelectedIndex ? $"*{s}*" : s);
-                Line(depth, $"#{Add(pk, pk.Title)} Picker{(string.IsNullOrEmpty(pk.Title) ? "" : " " + pk.Title)}: {string.Join(" | ", items)}{(pk.IsEnabled ? "" : " (disabled)")}");
+                Line(depth, $"#{Add(pk, pk.Title)} Picker{(string.IsNullOrEmpty(pk.Title) ? "" : " " + pk.Title)}: {string.Join(" | ", items)}{off}");
                 break;
             case Switch s:
-                Line(depth, $"#{Add(s, "")} Switch: {(s.IsToggled ? "on" : "off")}{(s.IsEnabled ? "" : " (disabled)")}");
+                Line(depth, $"#{Add(s, "")} Switch: {(s.IsToggled ? "on" : "off")}{off}");
                 break;
             case CheckBox c:
-                Line(depth, $"#{Add(c, "")} [{(c.IsChecked ? "x" : " ")}]{(c.IsEnabled ? "" : " (disabled)")}");
+                Line(depth, $"#{Add(c, "")} [{(c.IsChecked ? "x" : " ")}]{off}");
                 break;
             case RadioButton r:
                 Line(depth, $"#{Add(r, r.Content?.ToString())} ({(r.IsChecked ? "o" : " ")}) {r.Content}");
                 break;
             case DatePicker d:
-                Line(depth, $"#{Add(d, "")} Date: {d.Date:yyyy-MM-dd}{(d.IsEnabled ? "" : " (disabled)")}");
+                Line(depth, $"#{Add(d, "")} Date: {d.Date:yyyy-MM-dd}{off}");
                 break;
             case TimePicker t:
-                Line(depth, $"#{Add(t, "")} Time: {t.Time:hh\\:mm}{(t.IsEnabled ? "" : " (disabled)")}");
+                Line(depth, $"#{Add(t, "")} Time: {t.Time:hh\\:mm}{off}");
                 break;
             case WebView wv:
                 ShowingWebView?.Invoke(wv);
