@@ -249,9 +249,11 @@ namespace Congregation.App
             if (IsReadOnlyTarget(v) && v.IsEnabled) { v.IsEnabled = false; _readOnlyDisabled.Add(v); }
         }
 
+        // Besides the inputs, a button (or a layout of them) that changes data carries ClassId "Edit".
         private static bool IsReadOnlyTarget(VisualElement v) =>
             v is Entry || v is Editor || v is SearchBar || v is Picker || v is DatePicker || v is TimePicker
-            || v is Stepper || v is Slider || v is Switch || v is CheckBox;
+            || v is Stepper || v is Slider || v is Switch || v is CheckBox || v is RadioButton
+            || v.ClassId == nameof(MenuAccessLevel.Edit);
 
         // ===== Navigáció =====
 

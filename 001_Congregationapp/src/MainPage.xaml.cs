@@ -139,6 +139,7 @@ public partial class MainPage : ContentPage
         DeleteSelectedButton = new Button
         {
             Text = "−",
+            ClassId = "Edit",
             IsVisible = false,
             Padding = new Thickness(0),
             Margin = new Thickness(0, 0, 6, 0),
@@ -152,6 +153,7 @@ public partial class MainPage : ContentPage
         var addButton = new Button
         {
             Text = "+",
+            ClassId = "Edit",
             Padding = new Thickness(0),
             BackgroundColor = ResourceColor("Primary"),
             TextColor = Colors.White,

@@ -65,7 +65,7 @@ sealed class Screen
                 Line(depth, $"#{Add(c, "")} [{(c.IsChecked ? "x" : " ")}]{off}");
                 break;
             case RadioButton r:
-                Line(depth, $"#{Add(r, r.Content?.ToString())} ({(r.IsChecked ? "o" : " ")}) {r.Content}");
+                Line(depth, $"#{Add(r, r.Content?.ToString())} ({(r.IsChecked ? "o" : " ")}) {r.Content}{off}");
                 break;
             case DatePicker d:
                 Line(depth, $"#{Add(d, "")} Date: {d.Date:yyyy-MM-dd}{off}");

@@ -39,6 +39,11 @@ public class UsersPermissionsTests
             // The editor opens on the tab last used in this process.
             app.Send("tap Személyes");
             Assert.Contains("field is disabled", app.Send($"type {app.Ref("(Pl. Kovács)")} Nagy"));
+            // So are its buttons that change data, and the page's own add and delete.
+            Assert.Contains("button is disabled", app.Send("tap Mentés"));
+            Assert.Contains("button is disabled", app.Send("tap −"));
+            app.Send("tap Gyülekezeti");
+            Assert.Contains("button is disabled", app.Send("tap Vén"));
             Assert.Equal("Kovács Béla", (await repo.FindPersonAsync(bela.Id))!.FullName);
             app.Send("go Users");
             app.Send("tap Előnézet vége");
