@@ -286,7 +286,12 @@ public partial class App : Application
             }
             await _syncReupload.ReuploadAllAsync().ConfigureAwait(false);
         }
-        catch { }
+        catch
+        {
+            // Keep the old URL so the migration runs again on the next launch.
+            Preferences.Set("sync-relay-url", currentUrl);
+            return;
+        }
         Preferences.Set(RelayMigratedFlagKey, true);
     }
 
