@@ -230,11 +230,7 @@ public partial class CongregationsAndSpeakersPage : ContentPage
 
         if (matches.Any())
         {
-            ShowAutocomplete();
-        }
-        else
-        {
-            HideAutocomplete();
+            SpeakerResultsListView.IsVisible = true;
         }
 
         // Sync with top panel
@@ -313,7 +309,6 @@ public partial class CongregationsAndSpeakersPage : ContentPage
         }
 
         _selectedSpeaker = selected;
-        SearchEntry.Text = selected.Name;
         SearchSpeakerEntry.Text = selected.Name;
         HideAutocomplete();
 
