@@ -26,13 +26,14 @@ public partial class EmailSettingsPage : ContentPage
     }
 
     /// <summary>
-    /// async void: an exception from loading the templates here is not caught and is not shown as
+    /// async void: an exception from loading the templates here is caught and shown as
     /// an alert.
     /// </summary>
     protected override async void OnAppearing()
     {   // A szervezői sablonokat minden megnyitáskor a legfrissebb verzióról mutatjuk.
         base.OnAppearing();
-        await LoadTemplatesAsync();
+        try { await LoadTemplatesAsync(); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     // --- Feladó fiók (SMTP) ---------------------------------------------------------------
