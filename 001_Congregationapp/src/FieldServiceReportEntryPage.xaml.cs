@@ -267,9 +267,9 @@ public partial class FieldServiceReportEntryPage : ContentPage
             ? FieldServiceRoster.Roster(_people, true, null, personFilter.Value)
             : FieldServiceRoster.Roster(_people, includeInactive, groupFilter);
 
-        // The rows are rebuilt from scratch, so dirty references to the old row objects are
-        // dropped with them.
-        _dirty.Clear();
+        // The rows are rebuilt from scratch, so the pending edits of the old row objects are
+        // saved first.
+        _ = FlushAsync();
         Rows.Clear();
         foreach (Person person in targets)
         {
@@ -365,6 +365,8 @@ public partial class FieldServiceReportEntryPage : ContentPage
             // Captured once inside the lock, so every pending row is saved to the same month.
             // OnMonthSelected awaits the flush before it changes _year and _month.
             int month = _month;
+            // The cache of the month being saved; a month switch during the awaits replaces the field.
+            Dictionary<Guid, FieldServiceReport> cache = _reportsByPerson;
 
             foreach (ReportRowVm row in pending)
             {
@@ -375,14 +377,14 @@ public partial class FieldServiceReportEntryPage : ContentPage
                     // from ToReport, and the cache entry goes too, so a later rebuild shows the
                     // row blank.
                     await repo.DeleteFieldServiceReportAsync(report.Id);
-                    _reportsByPerson.Remove(report.PersonId);
+                    cache.Remove(report.PersonId);
                 }
                 else
                 {
                     await repo.SaveFieldServiceReportAsync(report);
                     // Keeps the cache in step with the store so a filter change rebuilds rows from
                     // what was just saved, without reloading the month.
-                    _reportsByPerson[report.PersonId] = report;
+                    cache[report.PersonId] = report;
                 }
             }
         }

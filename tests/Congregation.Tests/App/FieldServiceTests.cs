@@ -142,6 +142,11 @@ public class FieldServiceTests
         app.Send("wait 900");
         var report = Assert.Single(await repo.GetFieldServiceReportsForMonthAsync(Today.Year, Today.Month));
         Assert.Equal((bela.Id, true, (int?)2), (report.PersonId, report.Participated, report.BibleStudies));
+        // Typed and the filter changed at once: the edit is saved, not dropped with the old rows.
+        app.Send($"type {After(app, "Béla", 2)} 3");
+        app.Send($"toggle {app.Ref("Switch:")}");
+        app.Send("wait 900");
+        Assert.Equal(3, Assert.Single(await repo.GetFieldServiceReportsForMonthAsync(Today.Year, Today.Month)).BibleStudies);
 
         app.Send($"toggle {After(app, "Béla")}");
         app.Send("wait 900");
