@@ -70,8 +70,8 @@ public partial class FieldServiceStatisticsPage : ContentPage
     }
 
     /// <summary>
-    /// async void event handler: an exception thrown in LoadAsync is not caught here and is not
-    /// shown on StatusLabel.
+    /// async void event handler: an exception thrown in LoadAsync is caught here and shown on
+    /// StatusLabel.
     /// </summary>
     private async void OnMonthSelected(object? sender, SelectionChangedEventArgs e)
     {
@@ -85,7 +85,14 @@ public partial class FieldServiceStatisticsPage : ContentPage
         _month = item.Month;
         MonthTitleLabel.Text = item.Label;
         StatusLabel.Text = string.Empty;
-        await LoadAsync();
+        try
+        {
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = "Hiba: " + ex.Message;
+        }
     }
 
     private async Task LoadAsync()
