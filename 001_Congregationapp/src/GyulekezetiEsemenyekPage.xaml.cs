@@ -40,16 +40,23 @@ public partial class GyulekezetiEsemenyekPage : ContentPage
         {
             var repo = await _repositoryProvider.GetRepositoryAsync();
             var groups = await repo.GetAllServiceGroupsAsync();
+            Guid? prevGroupId = _groupIndex > 0 && _groupIndex <= _groups.Count ? _groups[_groupIndex - 1].Id : null;
             // The group list is sorted by name, ignoring case in the current culture, and the
             // picker order follows it.
             _groups = groups.OrderBy(g => g.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
             // Group options are rebuilt on every appearance so groups added elsewhere show up;
-            // _groupIndex is not adjusted and may point to a different group afterwards.
+            // _groupIndex is mapped to the same group's new position.
             _groupOptions = new List<string> { "Mindenki" };
             _groupOptions.AddRange(_groups.Select(g => g.Name));
+            if (prevGroupId is Guid gid)
+            {
+                _groupIndex = _groups.FindIndex(g => g.Id == gid) + 1;
+                GroupButton.Text = _groupOptions[_groupIndex];
+            }
 
             var evs = await repo.GetAllCongregationEventsAsync();
             _events = evs.ToList();
+            if (_selected is { } cur) _selected = _events.FirstOrDefault(x => x.Id == cur.Id);
             RefreshRows();
         }
         catch (Exception ex)
