@@ -17,6 +17,7 @@ public partial class HetiProgramtervPage : ContentPage
 {
     private readonly CongregationRepositoryProvider _repositoryProvider;
     private DateOnly _weekStart;
+    private readonly SemaphoreSlim _loadLock = new(1, 1);
 
     // Körzetfelvigyázói látogatáson más résztvevő látja el a megjelölt feladatokat
     private bool _coVisit;
@@ -129,6 +130,13 @@ public partial class HetiProgramtervPage : ContentPage
     private static DateOnly MondayOf(DateOnly d) => d.AddDays(-(((int)d.DayOfWeek + 6) % 7));
 
     private async Task LoadAsync()
+    {
+        await _loadLock.WaitAsync();
+        try { await LoadWeekAsync(); }
+        finally { _loadLock.Release(); }
+    }
+
+    private async Task LoadWeekAsync()
     {
         WeekLabel.Text = FormatWeek(_weekStart);
         // Children are cleared before the awaits. If an exception is thrown, only the sections
