@@ -104,6 +104,7 @@ public sealed class MenuPickerHandler : ViewHandler<MenuPicker, UIButton>
             items[i] = action;
         }
 
+        PlatformView.ChangesSelectionAsPrimaryAction = selected >= 0 && selected < labels.Count;
         PlatformView.Menu = UIMenu.Create(items);
 
         // With a valid selection the button shows the chosen entry by itself; the placeholder
