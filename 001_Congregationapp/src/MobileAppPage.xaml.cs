@@ -33,8 +33,7 @@ public partial class MobileAppPage : ContentPage
         var repo = await _repositoryProvider.GetRepositoryAsync();
         var profile = await repo.GetCongregationProfileAsync();
         var settings = await repo.GetMobileAppSettingsAsync();
-        // Kept so the PIN dialog can prefill the current value and the save writes back the same
-        // settings object.
+        // Kept so the PIN dialog can prefill the current value.
         _settings = settings ??= new MobileAppSettings();
 
         var allPeople = await repo.GetAllPeopleAsync();
@@ -160,10 +159,11 @@ public partial class MobileAppPage : ContentPage
         // A typed PIN is only trimmed, not checked for format, so any non-blank text is stored as
         // the congregation PIN.
         var final = string.IsNullOrWhiteSpace(newPin) ? RandomPin() : newPin.Trim();
+        var repo = await _repositoryProvider.GetRepositoryAsync();
+        _settings = await repo.GetMobileAppSettingsAsync() ?? _settings;
         _settings.CongregationPin = final;
         _settings.UpdatedAt = DateTimeOffset.UtcNow;
 
-        var repo = await _repositoryProvider.GetRepositoryAsync();
         await repo.SaveMobileAppSettingsAsync(_settings);
         // Reload so the summary shows the saved PIN and the settings field holds the stored
         // values.

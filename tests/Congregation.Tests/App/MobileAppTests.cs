@@ -34,5 +34,14 @@ public class MobileAppTests
 
         app.Send("go MobileApp");
         Assert.Contains("✔ Területek", app.Screen);
+
+        // Turned off again on the settings page: a PIN changed afterwards on the page shown before keeps that.
+        app.Send("go MobileAppSettings");
+        app.Send($"toggle #{int.Parse(app.Ref("Területek megjelenítése")[1..]) - 1}");
+        app.Send("go MobileApp");
+        app.Send("answer 1234-5678");
+        app.Send("tap PIN módosítása");
+        settings = (await repo.GetMobileAppSettingsAsync())!;
+        Assert.Equal(("1234-5678", false), (settings.CongregationPin, settings.ShowTerritories));
     }
 }
