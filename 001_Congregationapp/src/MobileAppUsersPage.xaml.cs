@@ -84,9 +84,10 @@ public partial class MobileAppUsersPage : ContentPage
             var repo = await _repositoryProvider.GetRepositoryAsync();
             await repo.SaveMobileAppUserAsync(ToEntity(row));
         }
-        catch
+        catch (Exception ex)
         {
             // A jelzőt a mentés hibája nem zavarja (a felhasználó újraprobálhatja).
+            await DisplayAlert("Hiba", $"A módosítás mentése nem sikerült: {ex.Message}", "OK");
         }
     }
 
