@@ -175,9 +175,13 @@ public sealed class IdentityService
         }
 
         var repo = await _repositoryProvider.GetRepositoryAsync().ConfigureAwait(false);
-        var personId = OnboardingState.MyPersonId != Guid.Empty
-            ? OnboardingState.MyPersonId
-            : OnboardingState.EnsureLocalUser();
+        var people = await repo.GetAllPeopleAsync(cancellationToken).ConfigureAwait(false);
+        // A stored id that already belongs to a person is not reused for the new record.
+        var personId = OnboardingState.MyPersonId == Guid.Empty
+            ? OnboardingState.EnsureLocalUser()
+            : people.Any(p => p.Id == OnboardingState.MyPersonId)
+                ? Guid.NewGuid()
+                : OnboardingState.MyPersonId;
         var now = DateTimeOffset.UtcNow;
         // With no first name, the trimmed e-mail doubles as the display, full and first name.
         var displayName = string.IsNullOrWhiteSpace(OnboardingState.FirstName)
