@@ -170,7 +170,14 @@ public partial class PublicTalkSchedulePage : ContentPage
             var meeting = await repo.FindPublicTalkMeetingAsync(_selectedRow.Date);
             ApplyMeetingToRow(_selectedRow, meeting, PersonNameMap(), SpeakerMap(), OutlineMap());
         }
-        catch { }
+        catch (Exception ex)
+        {
+            ShowError("Hiba a kiküldhetőség mentésekor: " + ex.Message);
+            if (_selectedRow is not null)
+            {
+                await ShowPublishForWeekAsync(_selectedRow.Date);
+            }
+        }
     }
 
     /// <summary>A panel gombjain a visszaigazolás-állapot frissítése.</summary>
