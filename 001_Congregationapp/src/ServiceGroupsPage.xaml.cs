@@ -12,6 +12,8 @@ public partial class ServiceGroupsPage : ContentPage
     private bool _suppressSelectionChange;
     private bool _suppressFormEvents;
     private int _autoSaveGeneration;
+    private bool _autoSavePending;
+    private int _formGeneration;
 
     public ServiceGroupsPage(CongregationRepositoryProvider repositoryProvider)
     {
@@ -26,6 +28,7 @@ public partial class ServiceGroupsPage : ContentPage
         // start a save.
         if (_suppressFormEvents || !FormPanel.IsVisible) return;
         var gen = ++_autoSaveGeneration;
+        _autoSavePending = true;
         _ = AutoSaveAfterDelayAsync(gen);
     }
 
@@ -35,6 +38,7 @@ public partial class ServiceGroupsPage : ContentPage
         // Only the most recent keystroke's timer saves: any edit within 500 ms bumps the counter
         // and makes earlier delays return here without saving.
         if (generation != _autoSaveGeneration) return;
+        _autoSavePending = false;
         await DoSaveAsync();
     }
 
@@ -124,6 +128,14 @@ public partial class ServiceGroupsPage : ContentPage
 
     private void ShowForm(ServiceGroup? group)
     {
+        // An edit still waiting for its autosave is saved now, against the form it was typed in.
+        if (_autoSavePending)
+        {
+            _autoSavePending = false;
+            _autoSaveGeneration++;
+            _ = DoSaveAsync();
+        }
+        _formGeneration++;
         _editingGroup = group;
 
         EmptyStateLabel.IsVisible = false;
@@ -165,6 +177,8 @@ public partial class ServiceGroupsPage : ContentPage
         // A blank or whitespace-only name is never saved, so clearing the entry leaves the stored
         // name unchanged.
         if (name.Length == 0) return;
+        var formGeneration = _formGeneration;
+        var target = _editingGroup;
 
         // Saves are serialized so two autosaves finishing close together cannot both see a null
         // _editingGroup and insert the group twice.
@@ -175,8 +189,9 @@ public partial class ServiceGroupsPage : ContentPage
 
             var repository = await _repositoryProvider.GetRepositoryAsync();
             var now = DateTimeOffset.UtcNow;
+            var editing = formGeneration == _formGeneration ? _editingGroup : target;
 
-            if (_editingGroup is null)
+            if (editing is null)
             {
                 var group = new ServiceGroup
                 {
@@ -188,13 +203,14 @@ public partial class ServiceGroupsPage : ContentPage
                 await repository.SaveServiceGroupAsync(group);
                 // Keeping the newly created group here makes later autosaves update the same row
                 // instead of inserting a new group on every pause.
-                _editingGroup = group;
+                if (formGeneration == _formGeneration)
+                    _editingGroup = group;
             }
             else
             {
-                _editingGroup.Name = name;
-                _editingGroup.UpdatedAt = now;
-                await repository.SaveServiceGroupAsync(_editingGroup);
+                editing.Name = name;
+                editing.UpdatedAt = now;
+                await repository.SaveServiceGroupAsync(editing);
             }
 
             await LoadGroupsAsync();

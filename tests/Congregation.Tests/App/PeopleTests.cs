@@ -149,7 +149,11 @@ public class PeopleTests
         await Eventually(async () => (await repo.GetAllServiceGroupsAsync()).Any(g => g.Name == "Dél"));
         app.Send($"type {app.Ref("(Pl. 1. csoport)")} Dél-Buda");
         await Eventually(async () => (await repo.GetAllServiceGroupsAsync()).Single().Name == "Dél-Buda");
-        app.Send("show");
+        // Renamed and "+" tapped within the autosave's delay: the name goes to the group it was typed for.
+        app.Send($"type {app.Ref("(Pl. 1. csoport)")} Dél-Pest");
+        app.Send("tap +");
+        await Eventually(async () => (await repo.GetAllServiceGroupsAsync()).Single().Name == "Dél-Pest");
+        app.Send("tap Dél-Pest");
         app.Send("tap −");
         app.Send("answer Törlés");
         Assert.Empty(await repo.GetAllServiceGroupsAsync());
