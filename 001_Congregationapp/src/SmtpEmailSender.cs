@@ -11,11 +11,11 @@ namespace Congregation.App;
 /// their Sent folder with their normal rate limits (mail-merge etiquette).
 ///
 /// The sender account (address + password/App Password + SMTP host/port) is kept
-/// per-device in Preferences: it never touches the shared database, so a member can
+/// per-device in Preferences and SecureStorage: it never touches the shared database, so a member can
 /// never accidentally send from someone else's mailbox, and another workstation
 /// logged into the same DB can't overwrite the configuration.
 ///
-/// Credentials live in MAUI Preferences.
+/// The password lives in MAUI SecureStorage; the other settings live in MAUI Preferences.
 /// </summary>
 public sealed class SmtpEmailSender
 {
@@ -28,14 +28,20 @@ public sealed class SmtpEmailSender
     /// <summary>The address that appears in From — the logged-in user's own mailbox (null until configured).</summary>
     public string? SenderAddress => Preferences.Default.Get<string?>(EmailKey, null);
 
-    /// <summary>Async wrapper around <see cref="IsConfigured"/> — reads the Preferences-local snapshot.</summary>
+    /// <summary>Async wrapper around <see cref="IsConfigured"/> — reads the device-local snapshot.</summary>
     public Task<bool> IsConfiguredAsync() => Task.FromResult(IsConfigured);
 
     /// <summary>A ready-to-use client is saved: address + password + SMTP host are all present.</summary>
     public bool IsConfigured =>
         !string.IsNullOrWhiteSpace(Preferences.Default.Get<string?>(EmailKey, null))
         && !string.IsNullOrWhiteSpace(Preferences.Default.Get<string?>(HostKey, null))
-        && !string.IsNullOrWhiteSpace(Preferences.Default.Get<string?>(PasswordKey, null));
+        && !string.IsNullOrWhiteSpace(LoadPassword());
+
+    private static string? LoadPassword()
+    {
+        var stored = Task.Run(() => SecureStorage.Default.GetAsync(PasswordKey)).GetAwaiter().GetResult();
+        return stored ?? Preferences.Default.Get<string?>(PasswordKey, null);
+    }
 
     public (string Host, int Port, string DisplayName) LoadConfig()
         => (Preferences.Default.Get(HostKey, ""),
@@ -45,7 +51,8 @@ public sealed class SmtpEmailSender
     public void SaveConfig(string email, string password, string host, int port, string? displayName)
     {
         Preferences.Default.Set(EmailKey, email.Trim());
-        Preferences.Default.Set(PasswordKey, password);
+        Task.Run(() => SecureStorage.Default.SetAsync(PasswordKey, password)).GetAwaiter().GetResult();
+        Preferences.Default.Remove(PasswordKey);
         Preferences.Default.Set(HostKey, host.Trim());
         Preferences.Default.Set(PortKey, port);
         Preferences.Default.Set(NameKey, displayName?.Trim() ?? "");
@@ -55,6 +62,7 @@ public sealed class SmtpEmailSender
     {
         foreach (var key in new[] { EmailKey, PasswordKey, HostKey, PortKey, NameKey })
             Preferences.Default.Remove(key);
+        SecureStorage.Default.Remove(PasswordKey);
     }
 
     /// <summary>
@@ -65,7 +73,7 @@ public sealed class SmtpEmailSender
     {
         var from = Preferences.Default.Get<string?>(EmailKey, null)
             ?? throw new InvalidOperationException("Nincs beállítva feladó e-mail fiók ezen a gépen.");
-        var password = Preferences.Default.Get<string?>(PasswordKey, null)
+        var password = LoadPassword()
             ?? throw new InvalidOperationException("Hiányzik a feladó fiók jelszava.");
         var host = Preferences.Default.Get<string?>(HostKey, null)
             ?? throw new InvalidOperationException("Hiányzik az SMTP-szerver.");

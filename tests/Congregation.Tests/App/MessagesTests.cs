@@ -175,6 +175,7 @@ public class MessagesTests
         app.Send("tap Fiók mentése");
         app.Send("answer OK");
         Assert.Contains("✅ Feladó fiók (SMTP): anna@example.org", app.Screen);
+        Assert.DoesNotContain("titok", File.ReadAllText(Path.Combine(app.Dir, "preferences.json")));
         app.Send($"type {app.Ref("(teszt címzett")} bob@example.org");
         app.Send("tap Teszt e-mail");
         Assert.Contains("Elküldve ide: bob@example.org", app.Screen);
