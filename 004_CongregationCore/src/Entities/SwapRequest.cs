@@ -11,9 +11,9 @@ public sealed class SwapRequest
     public required Guid RequestedByPersonId { get; set; }
     public Guid? ProposedReplacementPersonId { get; set; }
     /// <summary>
-    /// Every new request starts as Open.
+    /// Every new request starts as Pending.
     /// </summary>
-    public SwapRequestStatus Status { get; set; } = SwapRequestStatus.Open;
+    public SwapRequestStatus Status { get; set; } = SwapRequestStatus.Pending;
     /// <summary>
     /// This and ResolvedAt are both null while the request is unresolved.
     /// </summary>

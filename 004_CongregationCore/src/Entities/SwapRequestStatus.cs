@@ -5,7 +5,6 @@ namespace Congregation.Core.Entities;
 /// </summary>
 public enum SwapRequestStatus
 {
-    Open,
     Pending,
     Approved,
     Rejected,
