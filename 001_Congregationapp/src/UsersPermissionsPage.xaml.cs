@@ -84,9 +84,7 @@ public partial class UsersPermissionsPage : ContentPage
             picker.IsEnabled = grant?.IsAdmin != true;
         }
         _loading = false;
-        StatusLabel.Text = grant is null
-            ? $"{person.DisplayName}: még nincs jogosultsági beállítása, ezért mindenhez hozzáfér. Egy szint megadásával a többi menü „Nincs” lesz."
-            : grant.IsAdmin ? $"{person.DisplayName} adminisztrátor: mindent szerkeszthet." : string.Empty;
+        StatusLabel.Text = grant?.IsAdmin == true ? $"{person.DisplayName} adminisztrátor: mindent szerkeszthet." : string.Empty;
     }
 
     private async Task OnLevelChangedAsync(string menuKey, Picker picker)
@@ -96,10 +94,6 @@ public partial class UsersPermissionsPage : ContentPage
         {
             var repo = await _provider.GetRepositoryAsync();
             var now = DateTimeOffset.UtcNow;
-            // A globális jog nélküli személyt a resolver teljes hozzáféréssel engedi be: a szint csak egy
-            // (nem adminisztrátori) globális joggal együtt számít.
-            if (await repo.FindGlobalPermissionGrantAsync(person.Id) is null)
-                await repo.SaveGlobalPermissionGrantAsync(new GlobalPermissionGrant { PersonId = person.Id, UpdatedAt = now, UpdatedBy = OnboardingState.MyPersonId });
             await repo.SaveMenuPermissionAsync(new MenuPermission
             {
                 PersonId = person.Id,

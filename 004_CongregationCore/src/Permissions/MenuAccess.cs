@@ -21,7 +21,7 @@ public sealed class MenuAccess
 
     public static MenuAccess FullAccess() => new(true, new Dictionary<string, MenuAccessLevel>());
 
-    /// <summary>Callers without a person (or without any grant) are not locked out.</summary>
+    /// <summary>Callers without a person are not locked out.</summary>
     public static MenuAccess FullAccessForServer() => FullAccess();
 
     public MenuAccessLevel LevelFor(string key)

@@ -17,18 +17,12 @@ public static class MenuAccessResolver
         }
 
         var global = await repo.FindGlobalPermissionGrantAsync(personId.Value, cancellationToken).ConfigureAwait(false);
-        // A person with no global grant record is treated like the server, not locked out.
-        if (global is null)
-        {
-            return MenuAccess.FullAccessForServer();
-        }
-
-        if (global.IsAdmin)
+        if (global?.IsAdmin == true)
         {
             return MenuAccess.FullAccess();
         }
 
-        // Only people below complete access reach the per-menu table.
+        // Only people below complete access, or with no global grant record, reach the per-menu table.
         var menus = await repo.GetMenuPermissionsForPersonAsync(personId.Value, cancellationToken).ConfigureAwait(false);
         return new MenuAccess(false, menus.ToDictionary(m => m.MenuKey, m => m.Level));
     }

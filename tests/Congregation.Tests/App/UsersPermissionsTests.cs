@@ -16,7 +16,7 @@ public class UsersPermissionsTests
 
         app.Send("go Users");
         app.Send($"pick {app.Ref("Picker Személy:")} Kovács Béla");
-        Assert.Contains("mindenhez hozzáfér", app.Screen);
+        Assert.Contains("Picker Személyek: *Nincs*", app.Screen);
         app.Send($"pick {app.Ref("Picker Személyek:")} Megtekintés");
         Assert.Contains("Picker Területek: *Nincs*", app.Screen);
 

@@ -13,7 +13,7 @@ public class MenuAccessTests : RepositoryFixture
         await repo.SavePersonAsync(new Person { Id = me, DisplayName = "Kiss Béla", FullName = "Kiss Béla", Gender = Gender.Male, CreatedAt = Now, UpdatedAt = Now, UpdatedBy = By });
 
         Assert.True((await MenuAccessResolver.ResolveAsync(repo, null)).IsAdmin);
-        Assert.True((await MenuAccessResolver.ResolveAsync(repo, me)).IsAdmin);     // no grant row yet
+        Assert.False((await MenuAccessResolver.ResolveAsync(repo, me)).CanView("Szantofoldi"));     // no grant row yet
 
         var grant = new GlobalPermissionGrant { PersonId = me, IsAdmin = true, UpdatedAt = DateTimeOffset.UtcNow, UpdatedBy = me };
         await repo.SaveGlobalPermissionGrantAsync(grant);
