@@ -61,7 +61,7 @@ public static class PermissionRoleCatalog
             switch (roleKey)
             {
                 case "Administrator":
-                    viewRoles[entry.Key] = noAdmin ? MenuAccessLevel.None : MenuAccessLevel.Edit;
+                    viewRoles[entry.Key] = MenuAccessLevel.Edit;
                     editRoles[entry.Key] = MenuAccessLevel.Edit;
                     break;
                 case "Elder":
