@@ -44,7 +44,8 @@ public class CongregationOverviewPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await LoadSummaryAsync();
+        try { await LoadSummaryAsync(); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
         await LoadWeekAsync();
     }
 
@@ -79,11 +80,15 @@ public class CongregationOverviewPage : ContentPage
 
     private async Task LoadWeekAsync()
     {
-        var repo = await _repositoryProvider.GetRepositoryAsync();
-        _weekLabel.Text = WeeklyProgramPrinter.WeekLabel(_monday);
-        _weekView.Source = new HtmlWebViewSource
+        try
         {
-            Html = await WeeklyOverviewPrinter.BuildHtmlAsync(repo, [_monday], withFieldService: true, withAddress: false, landscape: false),
-        };
+            var repo = await _repositoryProvider.GetRepositoryAsync();
+            _weekLabel.Text = WeeklyProgramPrinter.WeekLabel(_monday);
+            _weekView.Source = new HtmlWebViewSource
+            {
+                Html = await WeeklyOverviewPrinter.BuildHtmlAsync(repo, [_monday], withFieldService: true, withAddress: false, landscape: false),
+            };
+        }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 }

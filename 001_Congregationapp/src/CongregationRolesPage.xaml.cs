@@ -32,23 +32,31 @@ public partial class CongregationRolesPage
         if (_loaded) return;
         _loaded = true;
 
-        var repo = await _repositoryProvider.GetRepositoryAsync();
-        var people = await repo.GetAllPeopleAsync();
-        _males = people
-            .Where(p => p.Gender == Gender.Male && p.Status != PersonStatus.Moved)
-            .OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase)
-            .ToList();
-        // Index 0 is the "—" entry and means "nobody". Picker index n maps to _males[n - 1], so
-        // IndexOfId and IdFromIndex must keep this one-slot offset.
-        _pickerItems = new List<string> { "—" }
-            .Concat(_males.Select(m => m.DisplayName)).ToList();
+        try
+        {
+            var repo = await _repositoryProvider.GetRepositoryAsync();
+            var people = await repo.GetAllPeopleAsync();
+            _males = people
+                .Where(p => p.Gender == Gender.Male && p.Status != PersonStatus.Moved)
+                .OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+                .ToList();
+            // Index 0 is the "—" entry and means "nobody". Picker index n maps to _males[n - 1], so
+            // IndexOfId and IdFromIndex must keep this one-slot offset.
+            _pickerItems = new List<string> { "—" }
+                .Concat(_males.Select(m => m.DisplayName)).ToList();
 
-        var all = await repo.GetAllCongregationRoleAssignmentsAsync();
-        foreach (var a in all) _assignments[a.RoleKey] = a;
+            var all = await repo.GetAllCongregationRoleAssignmentsAsync();
+            foreach (var a in all) _assignments[a.RoleKey] = a;
 
-        BuildHeaders();
-        // Groups must contain at least one group, or this index fails.
-        ToggleGroup(Groups[0]); // első csoport induláskor kinyitva
+            BuildHeaders();
+            // Groups must contain at least one group, or this index fails.
+            ToggleGroup(Groups[0]); // első csoport induláskor kinyitva
+        }
+        catch (Exception ex)
+        {
+            _loaded = false;
+            await DisplayAlert("Hiba", ex.Message, "OK");
+        }
     }
 
     private void BuildHeaders()

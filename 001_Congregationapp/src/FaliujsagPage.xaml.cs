@@ -25,7 +25,8 @@ public partial class FaliujsagPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await LoadAsync(_selected?.Id);
+        try { await LoadAsync(_selected?.Id); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     private void UpdateCategoryToggle()
@@ -48,7 +49,8 @@ public partial class FaliujsagPage : ContentPage
     {
         _category = _category == NoticeCategory.Announcement ? NoticeCategory.Document : NoticeCategory.Announcement;
         UpdateCategoryToggle();
-        await LoadAsync(null);
+        try { await LoadAsync(null); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     private async void OnNew(object? sender, EventArgs e)

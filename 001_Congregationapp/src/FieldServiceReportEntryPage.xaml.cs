@@ -66,7 +66,8 @@ public partial class FieldServiceReportEntryPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await LoadReferenceDataAsync();
+        try { await LoadReferenceDataAsync(); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); return; }
         // The default (current) month is selected only the first time — the month the user
         // browsed earlier is kept when returning from another page.
         if (MonthsList.SelectedItem == null)
@@ -128,7 +129,8 @@ public partial class FieldServiceReportEntryPage : ContentPage
         _year = item.Year;
         _month = item.Month;
         MonthTitleLabel.Text = item.Label;
-        await LoadMonthAsync();
+        try { await LoadMonthAsync(); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     /// <summary>People + service groups; group and picker options (picker options: "All" + actual order).</summary>

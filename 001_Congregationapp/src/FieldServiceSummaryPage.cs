@@ -21,7 +21,11 @@ public sealed class FieldServiceSummaryPage : ContentPage
         Title = "Gyülekezeti összesítő (S-1)";
         _monthPicker.ItemsSource = ReportMonthItem.Recent(24);
         _monthPicker.ItemDisplayBinding = new Binding(nameof(ReportMonthItem.Label));
-        _monthPicker.SelectedIndexChanged += async (_, _) => await LoadAsync();
+        _monthPicker.SelectedIndexChanged += async (_, _) =>
+        {
+            try { await LoadAsync(); }
+            catch (Exception ex) { _statusLabel.Text = "Hiba: " + ex.Message; }
+        };
         var print = new Button { Text = "Nyomtatás", HorizontalOptions = LayoutOptions.Start };
         print.Clicked += OnPrintClicked;
         Content = new ScrollView

@@ -41,7 +41,8 @@ public partial class KofSzolgalatiHetPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await LoadAsync();
+        try { await LoadAsync(); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     async Task LoadAsync()

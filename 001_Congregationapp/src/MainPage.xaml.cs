@@ -52,9 +52,13 @@ public partial class MainPage : ContentPage
     /// <summary>Reads everyone from the repository and shows the filtered list, keeping the selection.</summary>
     private async Task ReloadPeopleAsync()
     {
-        var repository = await _repositoryProvider.GetRepositoryAsync();
-        _people = (await repository.GetAllPeopleAsync()).ToList();
-        RefreshFilter();
+        try
+        {
+            var repository = await _repositoryProvider.GetRepositoryAsync();
+            _people = (await repository.GetAllPeopleAsync()).ToList();
+            RefreshFilter();
+        }
+        catch (Exception ex) { await DisplayAlertAsync("Hiba", ex.Message, "OK"); }
     }
 
     /// <summary>Shows the people the filter lets through, sorted by name, keeping the selected one selected.</summary>

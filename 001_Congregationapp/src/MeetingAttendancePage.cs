@@ -23,7 +23,11 @@ public sealed class MeetingAttendancePage : ContentPage
         Title = "Összejöveteli létszám";
         _monthPicker.ItemsSource = ReportMonthItem.Recent(24);
         _monthPicker.ItemDisplayBinding = new Binding(nameof(ReportMonthItem.Label));
-        _monthPicker.SelectedIndexChanged += async (_, _) => await LoadAsync();
+        _monthPicker.SelectedIndexChanged += async (_, _) =>
+        {
+            try { await LoadAsync(); }
+            catch (Exception ex) { _statusLabel.Text = "Hiba: " + ex.Message; }
+        };
         var save = new Button { Text = "Mentés", HorizontalOptions = LayoutOptions.Start };
         save.Clicked += OnSaveClicked;
         Content = new ScrollView

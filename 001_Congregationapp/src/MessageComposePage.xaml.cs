@@ -41,17 +41,21 @@ public partial class MessageComposePage : ContentPage
         }
 
         _loaded = true;
-        var repo = await _repositoryProvider.GetRepositoryAsync();
-
-        // alapból bent pár alap sablon (csak admin — a központi lista)
-        if (Onboarding.OnboardingState.IsAdministrator)
+        try
         {
-            // Seeding presets is optional; a failure here must not stop the templates from
-            // loading.
-            try { await MessageTemplatePresets.SeedIfNeededAsync(repo, Onboarding.OnboardingState.MyPersonId); } catch { }
-        }
+            var repo = await _repositoryProvider.GetRepositoryAsync();
 
-        await LoadTemplatesAsync(repo);
+            // alapból bent pár alap sablon (csak admin — a központi lista)
+            if (Onboarding.OnboardingState.IsAdministrator)
+            {
+                // Seeding presets is optional; a failure here must not stop the templates from
+                // loading.
+                try { await MessageTemplatePresets.SeedIfNeededAsync(repo, Onboarding.OnboardingState.MyPersonId); } catch { }
+            }
+
+            await LoadTemplatesAsync(repo);
+        }
+        catch (Exception ex) { _loaded = false; await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     private async void OnPickRecipients(object? sender, EventArgs e)

@@ -19,7 +19,8 @@ public partial class MobileAppDevicesPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await LoadAsync();
+        try { await LoadAsync(); }
+        catch (Exception ex) { SummaryLabel.Text = "Hiba: " + ex.Message; }
     }
 
     private async Task LoadAsync()

@@ -25,7 +25,8 @@ public partial class MobileAppPage : ContentPage
         // PIN change triggers a refresh.
         if (_loaded) return;
         _loaded = true;
-        await RefreshAsync();
+        try { await RefreshAsync(); }
+        catch (Exception ex) { _loaded = false; await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     private async Task RefreshAsync()

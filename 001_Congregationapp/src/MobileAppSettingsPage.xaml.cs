@@ -36,8 +36,8 @@ public partial class MobileAppSettingsPage : ContentPage
     }
 
     /// <summary>
-    /// async void: an exception from the repository here is not caught and is not observed by any
-    /// caller.
+    /// async void: an exception from the repository here is caught and shown as an alert, and the
+    /// next appearance loads again.
     /// </summary>
     protected override async void OnAppearing()
     {
@@ -47,9 +47,17 @@ public partial class MobileAppSettingsPage : ContentPage
         // rebuilt.
         if (_loaded) return;
         _loaded = true;
-        var repo = await _repositoryProvider.GetRepositoryAsync();
-        _settings = await repo.GetMobileAppSettingsAsync() ?? new MobileAppSettings();
-        Build();
+        try
+        {
+            var repo = await _repositoryProvider.GetRepositoryAsync();
+            _settings = await repo.GetMobileAppSettingsAsync() ?? new MobileAppSettings();
+            Build();
+        }
+        catch (Exception ex)
+        {
+            _loaded = false;
+            await DisplayAlert("Hiba", ex.Message, "OK");
+        }
     }
 
     // ── építés: bal oldalon 3, jobb oldalon 2 csoport ──────────

@@ -33,26 +33,34 @@ public partial class MobileAppUsersPage : ContentPage
         }
 
         _loaded = true;
-        var repo = await _repositoryProvider.GetRepositoryAsync();
-        var users = await repo.GetAllMobileAppUsersAsync();
-        // ToDictionary throws if two users share a PersonId, so at most one mobile user per person
-        // is expected.
-        var byId = users.ToDictionary(u => u.PersonId);
-        var people = await repo.GetAllPeopleAsync();
+        try
+        {
+            var repo = await _repositoryProvider.GetRepositoryAsync();
+            var users = await repo.GetAllMobileAppUsersAsync();
+            // ToDictionary throws if two users share a PersonId, so at most one mobile user per person
+            // is expected.
+            var byId = users.ToDictionary(u => u.PersonId);
+            var people = await repo.GetAllPeopleAsync();
 
-        _all = people.Where(p => !p.IsRemoved)
-            .OrderBy(p => p.LastName ?? p.DisplayName, StringComparer.CurrentCulture)
-            .Select(p =>
-            {
-                byId.TryGetValue(p.Id, out var u);
-                var row = new MobileUserRow { PersonId = p.Id, Name = p.DisplayName, PinValue = u?.Pin, DelegateValue = u?.Delegate ?? false };
-                // Each row saves itself on change, so edits reach the repository immediately with
-                // no separate save step.
-                row.OnChanged = () => SaveRow(row);
-                return row;
-            })
-            .ToList();
-        ApplyFilter();
+            _all = people.Where(p => !p.IsRemoved)
+                .OrderBy(p => p.LastName ?? p.DisplayName, StringComparer.CurrentCulture)
+                .Select(p =>
+                {
+                    byId.TryGetValue(p.Id, out var u);
+                    var row = new MobileUserRow { PersonId = p.Id, Name = p.DisplayName, PinValue = u?.Pin, DelegateValue = u?.Delegate ?? false };
+                    // Each row saves itself on change, so edits reach the repository immediately with
+                    // no separate save step.
+                    row.OnChanged = () => SaveRow(row);
+                    return row;
+                })
+                .ToList();
+            ApplyFilter();
+        }
+        catch (Exception ex)
+        {
+            _loaded = false;
+            await DisplayAlert("Hiba", ex.Message, "OK");
+        }
     }
 
     private void OnSearch(object? sender, TextChangedEventArgs e) => ApplyFilter();

@@ -108,7 +108,8 @@ function getMoved(){return JSON.stringify(moved);}
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await LoadAsync();
+        try { await LoadAsync(); }
+        catch (Exception ex) { SetStatus("Hiba: " + ex.Message); }
     }
 
     private async Task LoadAsync()

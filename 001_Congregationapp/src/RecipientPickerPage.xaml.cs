@@ -52,7 +52,8 @@ public partial class RecipientPickerPage : ContentPage
     {
         base.OnAppearing();
         if (_allRows.Count > 0) return;   // keep the selection when the page re-appears
-        await LoadAsync();
+        try { await LoadAsync(); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     private async Task LoadAsync()

@@ -68,7 +68,8 @@ public partial class SentMessagesPage : ContentPage
         base.OnAppearing();
         // Data is reloaded every time the page becomes visible, not just once in the constructor,
         // so responses that arrive while the user is on other pages show up.
-        await LoadAsync();
+        try { await LoadAsync(); }
+        catch (Exception ex) { await DisplayAlert("Hiba", ex.Message, "OK"); }
     }
 
     private async Task LoadAsync()

@@ -30,15 +30,19 @@ public partial class UsersPermissionsPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        var repo = await _provider.GetRepositoryAsync();
-        var selected = Selected?.Id;
-        _people = (await repo.GetAllPeopleAsync()).Where(p => !p.IsRemoved)
-            .OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
-        _loading = true;
-        PersonPicker.ItemsSource = _people.Select(p => p.DisplayName).ToList();
-        PersonPicker.SelectedIndex = _people.FindIndex(p => p.Id == selected);
-        _loading = false;
-        await LoadPersonAsync();
+        try
+        {
+            var repo = await _provider.GetRepositoryAsync();
+            var selected = Selected?.Id;
+            _people = (await repo.GetAllPeopleAsync()).Where(p => !p.IsRemoved)
+                .OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
+            _loading = true;
+            PersonPicker.ItemsSource = _people.Select(p => p.DisplayName).ToList();
+            PersonPicker.SelectedIndex = _people.FindIndex(p => p.Id == selected);
+            _loading = false;
+            await LoadPersonAsync();
+        }
+        catch (Exception ex) { StatusLabel.Text = "Hiba: " + ex.Message; }
     }
 
     private Person? Selected => PersonPicker.SelectedIndex >= 0 && PersonPicker.SelectedIndex < _people.Count ? _people[PersonPicker.SelectedIndex] : null;
@@ -64,7 +68,8 @@ public partial class UsersPermissionsPage : ContentPage
 
     private async void OnPersonChanged(object? sender, EventArgs e)
     {
-        if (!_loading) await LoadPersonAsync();
+        try { if (!_loading) await LoadPersonAsync(); }
+        catch (Exception ex) { StatusLabel.Text = "Hiba: " + ex.Message; }
     }
 
     /// <summary>A kiválasztott személy tényleges szintjei (amit a MenuAccessResolver ad neki).</summary>

@@ -19,7 +19,8 @@ public partial class UnavailabilityPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await ReloadAsync();
+        try { await ReloadAsync(); }
+        catch (Exception ex) { await DisplayAlertAsync("Hiba", ex.Message, "OK"); }
     }
 
     private async Task ReloadAsync()
