@@ -235,7 +235,7 @@ public partial class CongregationRolesPage
 
     /// <summary>
     /// This is async void, so callers do not wait for it and saves can overlap. Errors are
-    /// swallowed, so the screen can differ from storage until the next load.
+    /// shown as an alert.
     /// </summary>
     private async void Save(CongregationRoleAssignment a)
     {
@@ -245,9 +245,9 @@ public partial class CongregationRolesPage
             var repo = await _repositoryProvider.GetRepositoryAsync();
             await repo.SaveCongregationRoleAssignmentAsync(a);
         }
-        catch
+        catch (Exception ex)
         {
-            // a UI már mutat; a következő megnyitáskor újratöltődik
+            await DisplayAlert("Hiba", $"A módosítás mentése nem sikerült: {ex.Message}", "OK");
         }
     }
 

@@ -238,9 +238,10 @@ public partial class MobileAppSettingsPage : ContentPage
             var repo = await _repositoryProvider.GetRepositoryAsync();
             await repo.SaveMobileAppSettingsAsync(_settings);
         }
-        catch
+        catch (Exception ex)
         {
             // mentési hiba — a beállítások a memóriában maradnak, a következő változás újra ment.
+            await DisplayAlert("Hiba", $"A módosítás mentése nem sikerült: {ex.Message}", "OK");
         }
     }
 }
