@@ -236,6 +236,8 @@ public partial class MobileAppSettingsPage : ContentPage
         try
         {
             var repo = await _repositoryProvider.GetRepositoryAsync();
+            // The PIN is changed on the NW Publisher app page, so the stored one is kept.
+            _settings.CongregationPin = (await repo.GetMobileAppSettingsAsync())?.CongregationPin ?? _settings.CongregationPin;
             await repo.SaveMobileAppSettingsAsync(_settings);
         }
         catch (Exception ex)

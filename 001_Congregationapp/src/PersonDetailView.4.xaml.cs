@@ -216,6 +216,8 @@ public partial class PersonDetailView : ContentView
             }
             else
             {
+                // Read again, so what other pages stored meanwhile (e.g. the map's coordinates) is kept.
+                _existingPerson = await repo.FindPersonAsync(_existingPerson.Id) ?? _existingPerson;
                 // The fields are assigned before SavePersonAsync runs. If it throws, this
                 // in-memory object already holds the edited values.
                 _existingPerson.DisplayName             = fullName;
