@@ -130,6 +130,8 @@ public partial class CongregationsAndSpeakersPage : ContentPage
         SpeakersList.SelectedItem = keepId is { } sid
             ? speakers.FirstOrDefault(s => s.Id == sid)
             : null;
+        // The edited speaker is the reloaded one, so a move does not write back what was stored before.
+        if (SpeakersList.SelectedItem is Speaker reloaded) _editingSpeaker = reloaded;
         _suppressSpeaker = false;
 
         AddSpeakerButton.IsEnabled = true;

@@ -12,15 +12,16 @@ public partial class PersonDetailPage : ContentPage
             var repo = await _repositoryProvider.GetRepositoryAsync();
             var groups = await repo.GetAllServiceGroupsAsync();
             _loadedGroups = groups.ToList();
+            // The group picked before a reload (groups may have been added elsewhere) stays picked.
+            var groupId = (GroupPicker.SelectedItem as ServiceGroup)?.Id ?? _existingPerson?.ServiceGroupId;
 
             GroupPicker.ItemsSource = _loadedGroups;
 
-            if (_existingPerson?.ServiceGroupId.HasValue == true)
+            if (groupId.HasValue)
             {
                 // Selection matches by Id against freshly loaded groups, since the member's own
                 // group object is a different instance the picker would not recognise.
-                var po = _loadedGroups.FirstOrDefault(g => g.Id == _existingPerson.ServiceGroupId.Value);
-                if (po != null) GroupPicker.SelectedItem = po;
+                GroupPicker.SelectedItem = _loadedGroups.FirstOrDefault(g => g.Id == groupId.Value);
             }
         }
         catch { }

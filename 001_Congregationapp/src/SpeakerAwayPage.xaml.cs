@@ -45,6 +45,9 @@ public partial class SpeakerAwayPage : ContentPage
         try
         {
             var repo = await _repositoryProvider.GetRepositoryAsync();
+            // The form's picks are kept by id: people or congregations added elsewhere shift the sorted lists.
+            Guid? personId = PersonPicker.SelectedIndex >= 0 ? _brothers[PersonPicker.SelectedIndex].Id : null;
+            Guid? congregationId = CongregationPicker.SelectedIndex > 0 ? _congregations[CongregationPicker.SelectedIndex - 1].Id : null;
             _brothers = (await repo.GetAllPeopleAsync()).Where(p => p.Gender == Gender.Male)
                 .OrderBy(p => p.DisplayName, StringComparer.CurrentCultureIgnoreCase).ToList();
             _congregations = (await repo.GetAllExternalCongregationsAsync())
@@ -53,7 +56,9 @@ public partial class SpeakerAwayPage : ContentPage
             EngagementsList.ItemsSource = _engagements.Select(a => new Row(a, RowText(a))).ToList();
             StatusLabel.Text = $"{_engagements.Count} előadás máshol";
             PersonPicker.ItemsSource = _brothers.Select(p => p.DisplayName).ToList();
+            PersonPicker.SelectedIndex = _brothers.FindIndex(p => p.Id == personId);
             CongregationPicker.ItemsSource = new[] { "—" }.Concat(_congregations.Select(c => c.Name)).ToList();
+            CongregationPicker.SelectedIndex = _congregations.FindIndex(c => c.Id == congregationId) + 1;
         }
         catch (Exception ex) { StatusLabel.Text = "Hiba: " + ex.Message; }
     }

@@ -828,6 +828,7 @@ public partial class TerritoriesPage : ContentPage
             _personName = allPeople.ToDictionary(p => p.Id, p => p.DisplayName);
 
             var cats = await repo.GetAllTerritoryCategoriesAsync();
+            var infoCategory = _infoCatIndex > 0 && _infoCatIndex <= _categories.Count ? _categories[_infoCatIndex - 1] : null;
             _categories = cats.Select(c => c.Name).OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase).ToList();
 
             _catItems = new List<string>(_categories);
@@ -843,6 +844,9 @@ public partial class TerritoriesPage : ContentPage
             var infoCats = new List<string> { "Nincs kategória" };
             infoCats.AddRange(_categories);
             _infoCatItems = infoCats;
+            // The territory's category stays the same name after the sorted list changes.
+            _infoCatIndex = infoCategory is null ? 0 : _categories.IndexOf(infoCategory) + 1;
+            InfoCategoryButton.Text = _infoCatItems[_infoCatIndex];
 
             RebuildList();
             RebuildSubMap(null, autoZoom: false);
