@@ -568,6 +568,8 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
         _currentMidweekPublished = e.Value;
         try
         {
+            // Typed songs are saved before the editor is refilled from the meeting below.
+            await FlushAsync();
             var monday = WeekPublishState.MondayOf(_meeting.WeekStart);
             var repo = await _repositoryProvider.GetRepositoryAsync();
             var by = OnboardingState.MyPersonId;

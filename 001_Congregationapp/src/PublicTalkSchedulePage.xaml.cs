@@ -232,6 +232,8 @@ public partial class PublicTalkSchedulePage
     {
         try
         {
+            // The panel's pending edits are saved before the decision reloads the page.
+            await FlushAsync();
             string? note = null;
             if (decision != HostDecision.Approve)
             {
