@@ -1,8 +1,0 @@
-using Microsoft.Maui.Controls;
-
-namespace Congregation.App
-{
-    public partial class CongregationsAndSpeakersPage : ContentPage
-    {
-    }
-}
