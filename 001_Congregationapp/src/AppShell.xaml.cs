@@ -464,7 +464,7 @@ namespace Congregation.App
 
         private async void OnFlyoutLinkTapped(object? sender, TappedEventArgs e)
         {
-            if (sender is not VisualElement ckc || ckc.BindingContext is not FlyoutRow row) return;
+            if (sender is not VisualElement element || element.BindingContext is not FlyoutRow row) return;
             string route = row.Route;
             if (route == null) return;
             try { await GoToAsync("//" + route); } catch { }

@@ -6,7 +6,7 @@ namespace Congregation.App;
 
 public partial class CongregationInfoPage : global::Microsoft.Maui.Controls.ContentPage
 {
-  private sealed partial class dh
+  private sealed partial class PickerItemTemplate
   {
     internal object LoadDataTemplate()
     {

@@ -46,7 +46,7 @@ public partial class CongregationInfoPage : ContentPage
     public CongregationInfoPage(CongregationRepositoryProvider repositoryProvider)
     {
         InitializeComponent();
-        PickerList.ItemTemplate = new DataTemplate(() => new dh().LoadDataTemplate());
+        PickerList.ItemTemplate = new DataTemplate(() => new PickerItemTemplate().LoadDataTemplate());
 
         RequireConfirmShortLabel.Text = "Bekapcsolva: a beosztott előbb visszajelzést ad az Értesítésekben; kikapcsolva: a neve azonnal megjelenik publikáláskor.";
         AssignmentConfirmationUi.WireExpandable(RequireConfirmHowItWorksLink, RequireConfirmFullLabel);

@@ -7,7 +7,7 @@ using global::Microsoft.Maui.Graphics;
 
 public partial class CongregationsAndSpeakersPage
 {
-    private sealed partial class ep
+    private sealed partial class CongregationRowTemplate
     {
         /// <summary>
         /// Builds one row; the binding path expects each item to expose Name.

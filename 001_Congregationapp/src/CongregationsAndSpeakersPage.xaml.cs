@@ -45,7 +45,7 @@ public partial class CongregationsAndSpeakersPage : ContentPage
     {
         InitializeComponent();
         _repositoryProvider = repositoryProvider;
-        CongregationsList.ItemTemplate = new DataTemplate(new ep().LoadDataTemplate);
+        CongregationsList.ItemTemplate = new DataTemplate(new CongregationRowTemplate().LoadDataTemplate);
         SpeakersList.ItemTemplate = CreateSpeakerNameTemplate();
         SpeakerPrivilegePicker.ItemsSource = SpeakerPrivilegeLabels;
         SpeakerPrivilegePicker.SelectedIndex = 0;

@@ -267,46 +267,46 @@ public partial class FeladatokPage : ContentPage
             label.SetAppThemeColor(Label.TextColorProperty, LookupColor("TextSecondaryLight"), LookupColor("TextSecondaryDark"));
             grid.Children.Add(label);
 
-            var button = new Button
+            var person1Button = new Button
             {
                 Padding = new Thickness(10, 4),
                 HorizontalOptions = LayoutOptions.Fill,
                 HeightRequest = 34
             };
-            Grid.SetColumn(button, 1);
-            button.SetBinding(Button.TextProperty, nameof(FeladatEditorItem.Person1));
-            button.Clicked += OnPickPos1;
-            button.SetBinding(VisualElement.IsEnabledProperty, nameof(FeladatEditorItem.Editable));
-            button.SetDynamicResource(Button.FontSizeProperty, "Fs13");
-            button.SetAppThemeColor(VisualElement.BackgroundColorProperty, LookupColor("PersonButtonLight"), LookupColor("PersonButtonDark"));
-            button.SetAppThemeColor(Button.TextColorProperty, LookupColor("TextPrimaryLight"), LookupColor("TextPrimaryDark"));
-            grid.Children.Add(button);
+            Grid.SetColumn(person1Button, 1);
+            person1Button.SetBinding(Button.TextProperty, nameof(FeladatEditorItem.Person1));
+            person1Button.Clicked += OnPickPos1;
+            person1Button.SetBinding(VisualElement.IsEnabledProperty, nameof(FeladatEditorItem.Editable));
+            person1Button.SetDynamicResource(Button.FontSizeProperty, "Fs13");
+            person1Button.SetAppThemeColor(VisualElement.BackgroundColorProperty, LookupColor("PersonButtonLight"), LookupColor("PersonButtonDark"));
+            person1Button.SetAppThemeColor(Button.TextColorProperty, LookupColor("TextPrimaryLight"), LookupColor("TextPrimaryDark"));
+            grid.Children.Add(person1Button);
 
-            var label0 = new Label
+            var ampersandLabel = new Label
             {
                 Text = "&",
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalTextAlignment = TextAlignment.Center
             };
-            Grid.SetColumn(label0, 2);
-            label0.SetDynamicResource(Label.FontSizeProperty, "Fs13");
-            label0.SetAppThemeColor(Label.TextColorProperty, LookupColor("TextMutedLight"), LookupColor("TextMutedDark"));
-            grid.Children.Add(label0);
+            Grid.SetColumn(ampersandLabel, 2);
+            ampersandLabel.SetDynamicResource(Label.FontSizeProperty, "Fs13");
+            ampersandLabel.SetAppThemeColor(Label.TextColorProperty, LookupColor("TextMutedLight"), LookupColor("TextMutedDark"));
+            grid.Children.Add(ampersandLabel);
 
-            var button0 = new Button
+            var person2Button = new Button
             {
                 Padding = new Thickness(10, 4),
                 HorizontalOptions = LayoutOptions.Fill,
                 HeightRequest = 34
             };
-            Grid.SetColumn(button0, 3);
-            button0.SetBinding(Button.TextProperty, nameof(FeladatEditorItem.Person2));
-            button0.Clicked += OnPickPos2;
-            button0.SetBinding(VisualElement.IsEnabledProperty, nameof(FeladatEditorItem.Editable));
-            button0.SetDynamicResource(Button.FontSizeProperty, "Fs13");
-            button0.SetAppThemeColor(VisualElement.BackgroundColorProperty, LookupColor("PersonButtonAltLight"), LookupColor("PersonButtonAltDark"));
-            button0.SetAppThemeColor(Button.TextColorProperty, LookupColor("TextPrimaryLight"), LookupColor("TextPrimaryDark"));
-            grid.Children.Add(button0);
+            Grid.SetColumn(person2Button, 3);
+            person2Button.SetBinding(Button.TextProperty, nameof(FeladatEditorItem.Person2));
+            person2Button.Clicked += OnPickPos2;
+            person2Button.SetBinding(VisualElement.IsEnabledProperty, nameof(FeladatEditorItem.Editable));
+            person2Button.SetDynamicResource(Button.FontSizeProperty, "Fs13");
+            person2Button.SetAppThemeColor(VisualElement.BackgroundColorProperty, LookupColor("PersonButtonAltLight"), LookupColor("PersonButtonAltDark"));
+            person2Button.SetAppThemeColor(Button.TextColorProperty, LookupColor("TextPrimaryLight"), LookupColor("TextPrimaryDark"));
+            grid.Children.Add(person2Button);
 
             return grid;
         }

@@ -65,18 +65,18 @@ partial class FieldServiceStatisticsPage
 
         Title = "Gyülekezeti kimutatás";
 
-        var style = new Style(typeof(Label));
-        style.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = new DynamicResource("Fs14") });
-        style.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
-        style.Setters.Add(new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center });
-        style.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.End });
-        Resources.Add("ActName", style);
+        var nameStyle = new Style(typeof(Label));
+        nameStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = new DynamicResource("Fs14") });
+        nameStyle.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
+        nameStyle.Setters.Add(new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center });
+        nameStyle.Setters.Add(new Setter { Property = Label.HorizontalTextAlignmentProperty, Value = TextAlignment.End });
+        Resources.Add("ActName", nameStyle);
 
-        var style1 = new Style(typeof(Label));
-        style1.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = new DynamicResource("Fs14") });
-        style1.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
-        style1.Setters.Add(new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center });
-        Resources.Add("ActValue", style1);
+        var valueStyle = new Style(typeof(Label));
+        valueStyle.Setters.Add(new Setter { Property = Label.FontSizeProperty, Value = new DynamicResource("Fs14") });
+        valueStyle.Setters.Add(new Setter { Property = Label.FontAttributesProperty, Value = FontAttributes.Bold });
+        valueStyle.Setters.Add(new Setter { Property = View.VerticalOptionsProperty, Value = LayoutOptions.Center });
+        Resources.Add("ActValue", valueStyle);
 
         var rootGrid = new Grid
         {
@@ -181,14 +181,14 @@ partial class FieldServiceStatisticsPage
             Grid.SetRow(nameLabel, row);
             Grid.SetColumn(nameLabel, 0);
             nameLabel.Text = text;
-            nameLabel.Style = style;
+            nameLabel.Style = nameStyle;
             nameLabel.SetAppTheme<object>(Label.TextColorProperty, StaticResource(lightKey), StaticResource(darkKey));
             statsGrid.Children.Add(nameLabel);
 
             Grid.SetRow(valueLabel, row);
             Grid.SetColumn(valueLabel, 1);
             valueLabel.Text = "0";
-            valueLabel.Style = style1;
+            valueLabel.Style = valueStyle;
             valueLabel.SetAppTheme<object>(Label.TextColorProperty, StaticResource(lightKey), StaticResource(darkKey));
             statsGrid.Children.Add(valueLabel);
         }

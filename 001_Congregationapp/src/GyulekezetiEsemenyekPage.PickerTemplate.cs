@@ -19,20 +19,20 @@ public partial class GyulekezetiEsemenyekPage : ContentPage
                 Color.FromArgb("#F4F4F6"),
                 Color.FromArgb("#26263C"));
 
-            var label1 = new Label
+            var label = new Label
             {
                 VerticalOptions = LayoutOptions.Center
             };
             // Binds to the item itself.
-            label1.SetBinding(Label.TextProperty, new Binding("."));
-            label1.SetDynamicResource(Label.FontSizeProperty, "Fs16");
+            label.SetBinding(Label.TextProperty, new Binding("."));
+            label.SetDynamicResource(Label.FontSizeProperty, "Fs16");
             // Both colours are looked up once per row, so later changes to these keys don't reach
             // existing rows; a missing key gives null.
-            label1.SetAppThemeColor(Label.TextColorProperty,
+            label.SetAppThemeColor(Label.TextColorProperty,
                 FindResource("TextPrimaryLight") as Color,
                 FindResource("TextPrimaryDark") as Color);
 
-            root.Children.Add(label1);
+            root.Children.Add(label);
             return root;
         });
     }

@@ -240,10 +240,10 @@ public partial class HetiProgramtervPage : ContentPage
         }
 
         // Fejlődjünk a szolgálatban
-        var minis = AddSection("Fejlődjünk a szolgálatban", Amber);
+        var ministry = AddSection("Fejlődjünk a szolgálatban", Amber);
         if (meeting == null)
         {
-            minis.Add(EmptyNote());
+            ministry.Add(EmptyNote());
         }
         else
         {
@@ -252,7 +252,7 @@ public partial class HetiProgramtervPage : ContentPage
             {
                 AddKvRow(g, PartLabel(part), PartValue(part));
             }
-            minis.Add(g);
+            ministry.Add(g);
         }
 
         // Keresztényi életünk

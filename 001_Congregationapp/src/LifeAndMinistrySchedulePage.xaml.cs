@@ -282,15 +282,15 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
 
     private LamPartRow MakeRow(LifeAndMinistryPart part, int displayNumber)
     {
-        var isLiza = LifeAndMinistryDuties.IsCbs(part);
+        var isCbs = LifeAndMinistryDuties.IsCbs(part);
         // Ministry parts, and parts that IsCbs reports true for, get a second person, labelled as
         // reader for the latter.
-        var hasAssistant = part.Section == MeetingSection.Ministry || isLiza;
+        var hasAssistant = part.Section == MeetingSection.Ministry || isCbs;
         var editable = part.Section is MeetingSection.Ministry or MeetingSection.ChristianLiving;
         IReadOnlyList<string>? options = null; int taskIndex = 0;
         if (editable)
         {
-            var current = isLiza ? "Gyülekezeti BT" : string.IsNullOrWhiteSpace(part.PartType) ? part.Title : part.PartType;
+            var current = isCbs ? "Gyülekezeti BT" : string.IsNullOrWhiteSpace(part.PartType) ? part.Title : part.PartType;
             var builtins = part.Section == MeetingSection.Ministry ? MinistryTaskTypes : LivingTaskTypes;
             var list = new List<string>();
             // A task type that is not among the built-in types is put first, so the current value
@@ -318,7 +318,7 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
             localTitles.Insert(1, curTopic);
         int localIndex = noTopic ? 0 : Math.Max(0, localTitles.FindIndex(t => string.Equals(t, curTopic, StringComparison.CurrentCultureIgnoreCase)));
 
-        var row = new LamPartRow
+        return new LamPartRow
         {
             Part = part, NumberPrefix = $"{displayNumber}.",
             Header = $"{displayNumber}. {part.Title}",
@@ -326,13 +326,12 @@ public partial class LifeAndMinistrySchedulePage : ContentPage
             MinutesLabel = part.Minutes is { } m ? $"{m} perc" : "",
             MinutesText = part.Minutes?.ToString(CultureInfo.InvariantCulture) ?? "",
             TitleText = part.Title,
-            ShowAssistant = hasAssistant, AssistantLabel = isLiza ? "Olvasó" : "Segítő",
+            ShowAssistant = hasAssistant, AssistantLabel = isCbs ? "Olvasó" : "Segítő",
             TaskIndex = taskIndex,
             LocalNeedsOptions = localTitles, IsLocalNeeds = isLocalNeeds, LocalNeedsIndex = localIndex,
             AssigneeName = NameOf(part.AssigneeId, PartKey(part, false)),
             AssistantName = NameOf(part.AssistantId, PartKey(part, true)),
         };
-        return row;
     }
 
     private string? PartKey(LifeAndMinistryPart part, bool assistant)

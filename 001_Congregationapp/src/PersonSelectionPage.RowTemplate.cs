@@ -14,7 +14,7 @@ public partial class PersonSelectionPage : ContentPage
 	{
 		// The factory runs once per realized row, so every row gets its own grid and labels;
 		// nothing built here is shared between items.
-		var weWarnDataTemplate = new DataTemplate(() =>
+		return new DataTemplate(() =>
 		{
 			var weWarnGrid = new Grid
 			{
@@ -107,25 +107,24 @@ public partial class PersonSelectionPage : ContentPage
 					Path = "PrimaryColor"
 				});
 
-			// Despite its name, this label shows LastLabel, the person's last assignment.
-			var weWarnTelLabel = new Label { };
-			weWarnGrid.Children.Add(weWarnTelLabel);
-			weWarnTelLabel.SetValue(Grid.ColumnProperty, 3);
-			weWarnTelLabel.SetBinding(Label.TextProperty, new Binding
+			var weWarnLastLabel = new Label { };
+			weWarnGrid.Children.Add(weWarnLastLabel);
+			weWarnLastLabel.SetValue(Grid.ColumnProperty, 3);
+			weWarnLastLabel.SetBinding(Label.TextProperty, new Binding
 				{
 					Path = "LastLabel"
 				});
-			weWarnTelLabel.SetBinding(Label.FontSizeProperty, new Binding
+			weWarnLastLabel.SetBinding(Label.FontSizeProperty, new Binding
 				{
 					Path = "RowFontSize"
 				});
-			weWarnTelLabel.VerticalOptions = LayoutOptions.Center;
-			weWarnTelLabel.SetBinding(Label.FontAttributesProperty, new Binding
+			weWarnLastLabel.VerticalOptions = LayoutOptions.Center;
+			weWarnLastLabel.SetBinding(Label.FontAttributesProperty, new Binding
 				{
 					Path = "RowFont"
 				});
-			weWarnTelLabel.LineBreakMode = LineBreakMode.NoWrap;
-			weWarnTelLabel.SetBinding(Label.TextColorProperty, new Binding
+			weWarnLastLabel.LineBreakMode = LineBreakMode.NoWrap;
+			weWarnLastLabel.SetBinding(Label.TextColorProperty, new Binding
 				{
 					Path = "SecondaryColor"
 				});
@@ -155,6 +154,5 @@ public partial class PersonSelectionPage : ContentPage
 			return weWarnGrid;
 
 		});
-		return weWarnDataTemplate;
 	}
 }

@@ -31,7 +31,7 @@ namespace Congregation.App;public partial class PublicTalkSchedulePage : Content
     private static readonly Color RowCurrentLight = Color.FromArgb("#D7EBFF");
     private static readonly Color RowCurrentDark = Color.FromArgb("#243A55");
 
-    private void gnu() { _suppressPanelEvents = false; }
+    private void ResumePanelEvents() { _suppressPanelEvents = false; }
     // ── host-decision flow ─────────────────────────────────────────
 
     private enum HostDecision

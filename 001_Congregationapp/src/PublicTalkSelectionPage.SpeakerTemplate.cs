@@ -3,7 +3,7 @@ using Microsoft.Maui.Controls;
 namespace Congregation.App;
 public partial class PublicTalkSelectionPage : ContentPage
 {
-    private sealed partial class abz
+    private sealed partial class SpeakerRowTemplate
     {
         internal object LoadDataTemplate()
         {

@@ -68,7 +68,7 @@ public partial class PublicTalkSelectionPage : ContentPage
         if (_speaker is not null) _speaker.IsSelected = true;
         if (_outline is not null) _outline.IsSelected = true;
 
-        SpeakersList.ItemTemplate = new DataTemplate(new abz().LoadDataTemplate);
+        SpeakersList.ItemTemplate = new DataTemplate(new SpeakerRowTemplate().LoadDataTemplate);
         OutlinesList.ItemTemplate = new DataTemplate(new OutlineRowTemplate().LoadDataTemplate);
         SpeakersList.ItemsSource = _speakerItems;
         SpeakersList.SelectedItem = _speaker;

@@ -132,8 +132,8 @@ public partial class TerritoryImportExportPage : ContentPage
             IReadOnlyList<Territory> exStored = await repo.GetAllTerritoriesAsync();
             var byNumber = exStored.GroupBy(t => t.Number, StringComparer.CurrentCultureIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.CurrentCultureIgnoreCase);
-            IReadOnlyList<Person> exStored1 = await repo.GetAllPeopleAsync();
-            var people = exStored1.ToList();
+            IReadOnlyList<Person> storedPeople = await repo.GetAllPeopleAsync();
+            var people = storedPeople.ToList();
             var added = 0;
             var noPerson = 0;
             var createdTerritories = 0;
@@ -213,8 +213,8 @@ public partial class TerritoryImportExportPage : ContentPage
     private async void OnExportTerritoriesCsv(object? s, EventArgs e) =>
         await RunExportAsync("teruletek.csv", async repo =>
         {
-            IReadOnlyList<Territory> exTerritories1 = await repo.GetAllTerritoriesAsync();
-            var list = exTerritories1.OrderBy(t => t.Number, StringComparer.CurrentCultureIgnoreCase)
+            IReadOnlyList<Territory> territories = await repo.GetAllTerritoriesAsync();
+            var list = territories.OrderBy(t => t.Number, StringComparer.CurrentCultureIgnoreCase)
                 .Select(t => new CsvTerritory(t.Number, t.CityArea, t.Category, t.Name, t.AssignmentType.ToString(), t.Notes, t.PointsText, t.Link1, t.Link2)).ToList();
             return TerritoryInterchange.WriteTerritoriesCsv(list);
         });
@@ -235,8 +235,8 @@ public partial class TerritoryImportExportPage : ContentPage
     private async void OnExportAssignmentsCsv(object? s, EventArgs e) =>
         await RunExportAsync("terulet_kiutalasok.csv", async repo =>
         {
-            IReadOnlyList<Territory> territories1 = await repo.GetAllTerritoriesAsync();
-            var number = territories1.ToDictionary(t => t.Id, t => t.Number);
+            IReadOnlyList<Territory> territories = await repo.GetAllTerritoriesAsync();
+            var number = territories.ToDictionary(t => t.Id, t => t.Number);
             IReadOnlyList<Person> people = await repo.GetAllPeopleAsync();
             // An assignment whose person is gone is exported with an empty name. Re-importing that
             // row skips it as an unknown person.

@@ -153,17 +153,17 @@ public sealed class PublicTalkOutlineWebSync
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var rebelled = existingByNumber.TryGetValue(item.Number, out var current);
+            var exists = existingByNumber.TryGetValue(item.Number, out var current);
             // An active outline with the same title is left alone; an inactive or retitled one is
             // rewritten and reactivated under its existing Id.
-            if (rebelled && current!.IsActive && current.Title == item.Title)
+            if (exists && current!.IsActive && current.Title == item.Title)
             {
                 continue;
             }
 
             var outline = new PublicTalkOutline
             {
-                Id = rebelled ? current!.Id : Guid.NewGuid(),
+                Id = exists ? current!.Id : Guid.NewGuid(),
                 Number = item.Number,
                 Title = item.Title,
                 IsActive = true,
@@ -172,7 +172,7 @@ public sealed class PublicTalkOutlineWebSync
             };
 
             await repository.SavePublicTalkOutlineAsync(outline).ConfigureAwait(false);
-            if (rebelled)
+            if (exists)
             {
                 updated++;
             }

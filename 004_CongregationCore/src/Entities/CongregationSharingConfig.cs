@@ -7,7 +7,7 @@ namespace Congregation.Core.Entities
     /// </summary>
     public sealed class CongregationSharingConfig
     {
-        private readonly Guid id;
+        private readonly Guid congregationId;
         private string region;
         private bool sharingEnabled;
         private byte[] encryptionSalt;
@@ -15,10 +15,7 @@ namespace Congregation.Core.Entities
         private int keyDerivationParametersVersion;
         private byte syncEnvelopeFormatVersion;
 
-        /// <summary>
-        /// The backing field is named id but holds the congregation's Guid.
-        /// </summary>
-        public required Guid CongregationId { get => id; init => id = value; }
+        public required Guid CongregationId { get => congregationId; init => congregationId = value; }
         /// <summary>
         /// Region is required; the other settings fall back to defaults (false, null, zero) when
         /// not set.

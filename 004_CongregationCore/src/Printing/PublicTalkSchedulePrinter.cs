@@ -32,13 +32,13 @@ public static class PublicTalkSchedulePrinter
         var people   = await repo.GetAllPeopleAsync().ConfigureAwait(false);
         var speakers = await repo.GetAllSpeakersAsync().ConfigureAwait(false);
         var outlines = await repo.GetAllPublicTalkOutlinesAsync().ConfigureAwait(false);
-        var cngs     = await repo.GetAllExternalCongregationsAsync().ConfigureAwait(false);
+        var congregations = await repo.GetAllExternalCongregationsAsync().ConfigureAwait(false);
         var profile  = await repo.GetCongregationProfileAsync().ConfigureAwait(false);
 
         // ToDictionary throws on duplicate ids in any of these lists.
         var personName  = people.ToDictionary(p => p.Id, p => PersonNames.Format(p.FirstName, p.LastName) is { Length: > 0 } n ? n : p.DisplayName);
         var speakerById = speakers.ToDictionary(s => s.Id);
-        var congName    = cngs.ToDictionary(c => c.Id, c => c.Name);
+        var congName    = congregations.ToDictionary(c => c.Id, c => c.Name);
         var outlineById = outlines.ToDictionary(o => o.Id);
 
         var pages = new List<StringBuilder>();
@@ -111,10 +111,9 @@ public static class PublicTalkSchedulePrinter
                 if (m.SongNumber is { } song)
                     rows.Add(new[] { "Ének", song.ToString() });
 
-                const double lineH = 13;
                 // Example: 4 rows cost 14 + 13 × 4 + 9 = 75. The header row is covered by the
                 // fixed 14, not by a row line.
-                double cost = 14 + lineH * rows.Count + Pad;
+                double cost = 14 + LineH * rows.Count + Pad;
                 Need(cost);
 
                 var tbl = new StringBuilder("<table><tr><th style=\"width:120px\">Szerepkör</th><th>Kitöltött hely</th></tr>");
