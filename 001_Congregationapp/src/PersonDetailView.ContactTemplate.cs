@@ -12,7 +12,7 @@ public partial class PersonDetailView : ContentView
         object FindResource(string key) =>
             Resources.TryGetValue(key, out var value) ? value : Application.Current!.Resources[key];
 
-        var tpl = new DataTemplate(() =>
+        return new DataTemplate(() =>
         {
             var label = new Label
             {
@@ -28,6 +28,5 @@ public partial class PersonDetailView : ContentView
                 (Color)FindResource("TextPrimaryDark"));
             return label;
         });
-        return tpl;
     }
 }

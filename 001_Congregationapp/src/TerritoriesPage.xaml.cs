@@ -300,8 +300,8 @@ public partial class TerritoriesPage : ContentPage
 
     private readonly ObservableCollection<TerritoryRow> _rows = new();
     private readonly ObservableCollection<TerritoryAddressRow> _addressRows = new();
-    private string _center = "47.4979,19.0402";
-    private int _zoom = 12;
+    private string _center = DefaultCenter;
+    private int _zoom = DefaultZoom;
     private string _mainPoints = "";
 
     // Cached full data for the dashboard.
@@ -564,7 +564,7 @@ public partial class TerritoriesPage : ContentPage
 
         var todayD = DateOnly.FromDateTime(DateTime.Today);
         var cutoff = todayD.AddMonths(-_dashPeriodMonths);
-        var chartMonths = Math.Min(_dashPeriodMonths, DefaultZoom);
+        var chartMonths = Math.Min(_dashPeriodMonths, 12);
         var firstMonth = new DateOnly(todayD.Year, todayD.Month, 1).AddMonths(-(chartMonths - 1));
 
         // Apply the active filters.
@@ -595,7 +595,7 @@ public partial class TerritoriesPage : ContentPage
                     if (days >= 0) durations.Add(days);
                     if (r >= firstMonth)
                     {
-                        int idx = (r.Year - firstMonth.Year) * DefaultZoom + (r.Month - firstMonth.Month);
+                        int idx = (r.Year - firstMonth.Year) * 12 + (r.Month - firstMonth.Month);
                         if (idx >= 0 && idx < chartMonths) monthly[idx]++;
                     }
                     if (r >= cutoff) recentDone.Add((t, r));
@@ -671,7 +671,7 @@ public partial class TerritoriesPage : ContentPage
     private string BuildStatsChartHtml(string[] monthLabels, int[] monthly, int done, int inProgress, int notWorked)
     {
         var dark = Application.Current?.RequestedTheme == AppTheme.Dark;
-        string best = StatsChartTemplate
+        return StatsChartTemplate
             .Replace("__LABELS__", "[" + string.Join(",", monthLabels.Select(l => "\"" + l + "\"")) + "]")
             .Replace("__MONTHLY__", "[" + string.Join(",", monthly) + "]")
             .Replace("__DONE__", done.ToString(System.Globalization.CultureInfo.InvariantCulture))
@@ -680,7 +680,6 @@ public partial class TerritoriesPage : ContentPage
             .Replace("__TEXT__", dark ? "#DDDDDD" : "#333333")
             .Replace("__GRID__", dark ? "#333333" : "#E5E5E5")
             .Replace("__BG__", dark ? "#1F1F2B" : "#FFFFFF");
-        return best;
     }
 
     private async void OnOpenImportExport(object? s, EventArgs e) => await Navigation.PushAsync(new TerritoryImportExportPage(_repositoryProvider));

@@ -41,8 +41,6 @@ public static class MauiProgram
         builder.Services.AddTransient<Congregation.FieldService.Pages.PrintPage>();
         builder.Services.AddTransient<Congregation.FieldService.Pages.BackupPage>();
 
-        var app = builder.Build();
-
-        return app;
+        return builder.Build();
     }
 }

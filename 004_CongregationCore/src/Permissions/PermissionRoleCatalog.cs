@@ -50,7 +50,7 @@ public static class PermissionRoleCatalog
         // falls to None.
         var defaultRole = roleKey switch
         {
-            "Administrator" => MenuAccessLevel.Edit, "Elder" => MenuAccessLevel.Edit,
+            Administrator => MenuAccessLevel.Edit, "Elder" => MenuAccessLevel.Edit,
             "MinisterialServant" => MenuAccessLevel.View, _ => MenuAccessLevel.None,
         };
         // Every controlled key gets both a view and an edit entry, so a stored profile has no gaps
@@ -60,7 +60,7 @@ public static class PermissionRoleCatalog
             var noAdmin = MenuCatalog.AdminOnly.Contains(entry.Key);
             switch (roleKey)
             {
-                case "Administrator":
+                case Administrator:
                     viewRoles[entry.Key] = MenuAccessLevel.Edit;
                     editRoles[entry.Key] = MenuAccessLevel.Edit;
                     break;
@@ -95,7 +95,7 @@ public static class PermissionRoleCatalog
         var preset = Preset(roleKey);
         var onceView = new Dictionary<string, MenuAccessLevel>(preset.ViewRoles, StringComparer.OrdinalIgnoreCase);
         var onceEdit = new Dictionary<string, MenuAccessLevel>(preset.EditRoles, StringComparer.OrdinalIgnoreCase);
-        var elder = roleKey == "Elder" || roleKey == "Administrator";
+        var elder = roleKey == "Elder" || roleKey == Administrator;
         // With null rows the two service menus keep the preset's values instead of following duty
         // grants.
         if (rows is not null)
