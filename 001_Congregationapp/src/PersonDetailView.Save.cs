@@ -7,7 +7,7 @@ namespace Congregation.App;
 /// <summary>
 /// Person detail editor.  Used two ways:
 ///
-///   • Embedded in the right side of <see cref="PersonListView"/> (two-column Roster layout) for
+///   • Embedded in the right side of <see cref="MainPage"/> (two-column Roster layout) for
 ///     both add (Id=null) and edit (id provided).  Cancel / Save fire events that the host
 ///     translates into "clear detail" or "refresh list".
 ///

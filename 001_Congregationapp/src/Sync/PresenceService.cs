@@ -9,7 +9,7 @@ using Congregation.Crypto;
 namespace Congregation.App.Sync;
 
 /// <summary>
-/// Sync-Phase 3 presence: a background loop that, while sharing is on, posts this device's
+/// Presence: a background loop that, while sharing is on, posts this device's
 /// display name + current page to the relay (encrypted, shared-key AEAD – the relay can't read
 /// it) and reads the others in. Best-effort, never throws into the UI.
 /// </summary>

@@ -3,10 +3,10 @@ namespace Congregation.Core.Storage;
 /// <summary>
 /// One row of the sync outbox: a local change queued for sending to peers.
 /// </summary>
-/// <param name="EntityType">The <c>outbox</c> row's <c>entity_type</c>.</param>
-/// <param name="EntityId">The <c>outbox</c> row's <c>entity_id</c>.</param>
+/// <param name="EntityType">The <c>SyncOutbox</c> row's <c>EntityType</c>.</param>
+/// <param name="EntityId">The <c>SyncOutbox</c> row's <c>EntityId</c>.</param>
 /// <param name="Operation">The kind of change.</param>
-/// <param name="HlcTimestamp">The <c>outbox</c> row's <c>hlc_timestamp</c>.</param>
+/// <param name="HlcTimestamp">The <c>SyncOutbox</c> row's <c>HlcTimestamp</c>.</param>
 /// <param name="UpdatedBy">The instance that authored the change.</param>
 /// <param name="CreatedAt">When the row was queued.</param>
 /// <param name="Payload">The serialized change.</param>
