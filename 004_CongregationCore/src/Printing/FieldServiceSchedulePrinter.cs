@@ -108,9 +108,6 @@ public static class FieldServiceSchedulePrinter
                     }
                     table.Append("</table>");
                     page.Append(table);
-                    // Need has already added cost, so this adds it a second time and a chunk uses
-                    // twice its estimate from the page budget.
-                    used += cost;
                     idx += n;
                 }
             }
@@ -156,7 +153,6 @@ public static class FieldServiceSchedulePrinter
                     }
                     table.Append("</table>");
                     page.Append(table);
-                    used += cost;
                     idx += n;
                 }
             }

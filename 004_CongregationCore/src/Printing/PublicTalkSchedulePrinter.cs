@@ -123,9 +123,6 @@ public static class PublicTalkSchedulePrinter
                 }
                 tbl.Append("</table>");
                 page.Append(tbl);
-                // Need already counted cost, so this second addition double-charges the table
-                // against PageBody.
-                used += cost;
             }
         }
 

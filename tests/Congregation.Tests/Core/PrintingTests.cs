@@ -171,6 +171,11 @@ public class PrintingTests : RepositoryFixture
             Assert.Contains(text, html);
         var ranged = await D(PublicTalkSchedulePrinter.BuildHtmlAsync(Repo, soon, soon));
         Assert.DoesNotContain("Kongresszus", ranged);
+
+        // Each meeting's table is counted once against the page: five meetings fit one sheet.
+        foreach (var week in new[] { 14, 21, 28 })
+            await Repo.SavePublicTalkMeetingAsync(new PublicTalkMeeting { Date = soon.AddDays(week), SpecialLabel = "Körzetfelvigyázó", UpdatedAt = Now, UpdatedBy = By });
+        Assert.Equal(1, Pages(await PublicTalkSchedulePrinter.BuildHtmlAsync(Repo)));
     }
 
     [Fact]
@@ -189,6 +194,11 @@ public class PrintingTests : RepositoryFixture
         var clipped = await D(FieldServiceSchedulePrinter.BuildHtmlAsync(Repo, [Monday], true, clipEnd: Monday.AddDays(2)));
         Assert.Contains("size:A4 landscape", clipped);
         Assert.DoesNotContain("Gazda Gábor", clipped);
+
+        // Each table is counted once against the page: eight weeks with two evenings fit one sheet.
+        foreach (var day in new[] { 2, 3 })
+            await Repo.SaveCongregationEventAsync(new CongregationEvent { Id = Guid.NewGuid(), Name = "Közösségi est", StartDate = Monday.AddDays(day), UpdatedAt = Now, UpdatedBy = By });
+        Assert.Equal(1, Pages(await FieldServiceSchedulePrinter.BuildHtmlAsync(Repo, [.. Enumerable.Range(0, 8).Select(w => Monday.AddDays(7 * w))], false)));
     }
 
     [Fact]
