@@ -167,9 +167,9 @@ public partial class ImportExportPage : ContentPage
         // containing "ven" is read as Elder before the later rules are tried.
         if (t == "e" || t == "elder" || t.Contains("vén") || t.Contains("ven")) return CongregationPrivilege.Elder;
         if (t == "ms" || t.Contains("ministerial") || t.Contains("kisegítő") || t.Contains("kisegito") || t.Contains("szolga")) return CongregationPrivilege.MinisterialServant;
-        // "keresztel" matches any text that contains it, so a value naming baptism in any form
-        // becomes UnbaptizedPublisher unless an earlier rule matched.
-        if (t == "ubp" || t.Contains("unbaptized") || t.Contains("keresztel")) return CongregationPrivilege.UnbaptizedPublisher;
+        // Only a negated baptism wording ("meg nem keresztelkedett", "kereszteletlen") is
+        // unbaptized; "megkeresztelt hírnök" goes on to the publisher rule.
+        if (t == "ubp" || t.Contains("unbaptized") || (t.Contains("keresztel") && (t.Contains("nem ") || t.Contains("etlen")))) return CongregationPrivilege.UnbaptizedPublisher;
         if (t == "pub" || t.Contains("publisher") || t.Contains("hírnök") || t.Contains("hirnok")) return CongregationPrivilege.Publisher;
         // The empty-string case is never reached from the callers shown, because they skip blank
         // values before calling.

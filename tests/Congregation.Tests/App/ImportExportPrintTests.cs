@@ -46,7 +46,7 @@ public class ImportExportPrintTests
         var repo = await app.Repository();
 
         Assert.Contains("Személyek: 2 új", Import(app, "#5", "people.csv",
-            "NÉV,TELJES NÉV,NEM,TELEFONSZÁM,KERESZTELKEDŐ FOKA?\nKovács Péter,Kovács Péter János,férfi,+36 30 111 2222,vén\nNagy Éva,,nő,,hírnök\n"));
+            "NÉV,TELJES NÉV,NEM,TELEFONSZÁM,KERESZTELKEDŐ FOKA?\nKovács Péter,Kovács Péter János,férfi,+36 30 111 2222,vén\nNagy Éva,,nő,,megkeresztelt hírnök\n"));
         var peter = (await repo.GetAllPeopleAsync()).Single(p => p.DisplayName == "Kovács Péter");
         Assert.Equal(("Kovács Péter János", "+36 30 111 2222", CongregationPrivilege.Elder), (peter.FullName, peter.MobilePhone, peter.Privilege));
 
@@ -54,7 +54,8 @@ public class ImportExportPrintTests
         Assert.Contains("1 név nem található (nem jött létre új személy):\n• Ismeretlen Ödön", contacts);
         var people = await repo.GetAllPeopleAsync();
         Assert.Equal(3, people.Count);
-        Assert.Equal("Szeged", people.Single(p => p.DisplayName == "Nagy Éva").Address);
+        var eva = people.Single(p => p.DisplayName == "Nagy Éva");
+        Assert.Equal(("Szeged", CongregationPrivilege.Publisher), (eva.Address, eva.Privilege));
 
         Import(app, "#13", "congregations.csv", "Név\nDebrecen-Dél\n");
         Assert.Contains("Előadók: 2 új", Import(app, "#17", "speakers.csv",
