@@ -184,6 +184,9 @@ public sealed class HostSession : IDisposable
                 if (_window.Page is not Shell shell) return "the app has no shell";
                 var item = MenuItems(shell).FirstOrDefault(i => string.Equals(i.Title, argument, StringComparison.OrdinalIgnoreCase) || string.Equals(i.Route, argument, StringComparison.OrdinalIgnoreCase));
                 Watch(shell.GoToAsync(item != null ? "//" + item.Route : argument));
+                // No handler of the app waits for a page the host navigated to: the handlers running
+                // now are not parked with it.
+                _navigationOps = 0;
                 return null;
             case "back":
                 var navigation = _window.Navigation;
