@@ -153,6 +153,8 @@ public class PeopleTests
         app.Send($"type {app.Ref("(Pl. 1. csoport)")} Dél-Pest");
         app.Send("tap +");
         await Eventually(async () => (await repo.GetAllServiceGroupsAsync()).Single().Name == "Dél-Pest");
+        // The list shows the new name once the save's reload is done.
+        await Eventually(() => Task.FromResult(app.Send("show").Contains("row: Dél-Pest")));
         app.Send("tap Dél-Pest");
         app.Send("tap −");
         app.Send("answer Törlés");
